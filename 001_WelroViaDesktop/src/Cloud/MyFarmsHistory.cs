@@ -1,0 +1,52 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text.Json;
+
+namespace WelroVia.Desktop.Cloud;
+
+/// <summary>Farms you have recently opened, kept on this PC so the picker can show them.</summary>
+internal static class MyFarmsHistory
+{
+    /// <summary>
+    /// Entries go to and from JSON through these public setters, so renaming a property drops that
+    /// value from files already saved.
+    /// </summary>
+    internal sealed class Entry
+    {
+        public string Id { get; set; }
+        public string Name { get; set; }
+        public string FarmId { get; set; }
+        public string FarmName { get; set; }
+        public string Role { get; set; }
+    }
+
+    private static string FilePath => Path.Combine(AppState.DataFolder, "recent-farms.json");
+
+    public static List<Entry> Recent()
+    {
+        try
+        {
+            if (File.Exists(FilePath))
+                return JsonSerializer.Deserialize<List<Entry>>(File.ReadAllText(FilePath)) ?? new List<Entry>();
+        }
+        catch (Exception) { }
+        return new List<Entry>();
+    }
+
+    public static void Add(string id, string name, string farmId, string farmName, string role)
+    {
+        // Any older entry with the same Id is dropped, so reopening a farm moves it to the front
+        // instead of listing it twice.
+        var list = Recent().Where(e => e.Id != id).ToList();
+        list.Insert(0, new Entry { Id = id, Name = name, FarmId = farmId, FarmName = farmName, Role = role });
+        try
+        {
+            Directory.CreateDirectory(AppState.DataFolder);
+            // Only the eight newest are saved, and a failed write is ignored.
+            File.WriteAllText(FilePath, JsonSerializer.Serialize(list.Take(8).ToList()));
+        }
+        catch (Exception) { }
+    }
+}

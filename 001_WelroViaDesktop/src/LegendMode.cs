@@ -1,0 +1,15 @@
+using System.Text.Json;
+using SysPath = System.IO.Path;
+using WelroVia.Desktop.Cloud;
+using WelroVia.Desktop.Imagery.Backgrounds;
+using RevitLandscapePlugin.Core;
+using RevitLandscapePlugin.Core.Data;
+using RevitLandscapePlugin.Core.Diagnostics;
+
+namespace WelroVia.Desktop;
+
+/// <summary>
+/// How a polygon's colour is explained in the legend: by what category it is, by its
+/// assigned class, or by a 1-to-10 scale key.
+/// </summary>
+public enum LegendMode { Categories, Classes, Scale }

@@ -1,0 +1,5 @@
+namespace RevitLandscapePlugin.Core.Climate
+{
+    /// <summary>How a climate was obtained.</summary>
+    public enum ClimateSourceKind { Online, Csv, Demo }
+}

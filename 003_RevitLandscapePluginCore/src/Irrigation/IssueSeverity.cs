@@ -1,0 +1,5 @@
+namespace RevitLandscapePlugin.Core.Irrigation
+{
+    /// <summary>How bad a finding is.</summary>
+    public enum IssueSeverity { Info, Warning, Red }
+}
