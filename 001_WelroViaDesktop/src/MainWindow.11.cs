@@ -10,7 +10,6 @@ using WelroVia.Desktop.Cloud;
 using WelroVia.Desktop.Map;
 using WelroVia.Desktop.Settings;
 using WelroVia.Desktop.Shell;
-using WelroVia.Ui.Profile;
 using RevitLandscapePlugin.Core.Calculation;
 using RevitLandscapePlugin.Core.Imagery;
 using RevitLandscapePlugin.Core.Measure;

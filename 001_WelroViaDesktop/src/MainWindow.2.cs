@@ -15,7 +15,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using WelroVia.Ui.Controls;
 using WelroVia.Desktop.Shell;
 using RevitLandscapePlugin.Core;
 using RevitLandscapePlugin.Core.Project;
@@ -41,8 +40,6 @@ using RevitLandscapePlugin.Core.Recommendations;
 using ProjectRoot = RevitLandscapePlugin.Core.Project.PlannerProject;
 using System.Drawing.Imaging;
 using System.Windows.Threading;
-using WelroVia.Ui;
-using MessageBox = WelroVia.Ui.Dialogs.ThemedMessageBox;
 
 namespace WelroVia.Desktop;
 

@@ -5,7 +5,6 @@ using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
 using WelroVia.Desktop.Shell;
-using WelroVia.Ui;
 using RevitLandscapePlugin.Core.Geometry;
 using RevitLandscapePlugin.Core.Models;
 using RevitLandscapePlugin.Core.Project;

@@ -12,7 +12,6 @@ using System.Windows.Threading;
 using WelroVia.Desktop.Cloud;
 using WelroVia.Desktop.Manage;
 using WelroVia.Desktop.Shell;
-using WelroVia.Ui;
 using Microsoft.Win32;
 using RevitLandscapePlugin.Core.Climate;
 using RevitLandscapePlugin.Core.Crops;

@@ -11,7 +11,6 @@ using WelroVia.Desktop.Cloud;
 using WelroVia.Desktop.Mobile;
 using WelroVia.Desktop.Shell;
 using WelroVia.Desktop.Workspace;
-using WelroVia.Ui.Mokup1.Maps;
 using RevitLandscapePlugin.Core;
 using RevitLandscapePlugin.Core.Geometry;
 using RevitLandscapePlugin.Core.Project;

@@ -6,7 +6,6 @@ using WelroVia;
 using RevitLandscapePlugin.Core.Geometry;
 using RevitLandscapePlugin.Core.Viewer3D;
 using RevitLandscapePlugin.Services;
-using WelroVia.Ui;
 using Tr = RevitLandscapePlugin.Services.Tr;
 namespace WelroVia.Desktop
 {

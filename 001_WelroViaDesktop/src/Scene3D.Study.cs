@@ -11,7 +11,6 @@ using RevitLandscapePlugin.Core.Water;
 using RevitLandscapePlugin.Core.Wind;
 using RevitLandscapePlugin.Services;
 using RevitLandscapePlugin.TestScene;
-using WelroVia.Ui;
 using Tr = RevitLandscapePlugin.Services.Tr;
 
 namespace WelroVia.Desktop

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using WelroVia.Ui;
 using System.Text.Json;
 using System.Threading.Tasks;
 using System.Windows;

@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using WelroVia.Desktop.Cloud;
-using WelroVia.Ui;
 using RevitLandscapePlugin.Core.Management;
 using RevitLandscapePlugin.Core.Production;
 using RevitLandscapePlugin.Core.Project;

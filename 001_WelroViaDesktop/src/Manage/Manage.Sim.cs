@@ -1,6 +1,5 @@
 using System.Linq;
 using WelroVia.Desktop.Shell;
-using WelroVia.Ui;
 using RevitLandscapePlugin.Core.Livestock;
 using RevitLandscapePlugin.UI.Controls;
 

@@ -7,7 +7,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using WelroVia.Desktop.Cloud;
-using WelroVia.Ui.Semantic;
 using RevitLandscapePlugin.Core.Management;
 
 namespace WelroVia.Desktop.Shell;
