@@ -32,11 +32,11 @@ public sealed class CadPlaceDialog : CzDialogWindow
     private static bool _lastCentre;
 
     /// <summary>The default unit is the drawing's own, when it names one; else millimetres.</summary>
-    public CadPlaceDialog(string importName, string? fileUnit)
+    public CadPlaceDialog(string importName, string? fileUnit, int items = 0)
         : base(Tr.F("Import {0}", importName),
             Tr.T("Most CAD layouts are not in the same units as the landscape, and have no fixed "
                 + "place on the ground. Say what unit the drawing is in and how it should lie."),
-            CzDialogSize.Auto)
+            CzDialogSize.Small)
     {
         var grid = CzFormGrid.Create();
         var unit = CzFormGrid.AddSelectRow(grid, "The drawing's units",
@@ -59,6 +59,8 @@ public sealed class CadPlaceDialog : CzDialogWindow
             (Tr.T("An object — a tag, a title block or new work over the terrain"), (object)1),
         });
         status.SelectedIndex = 0;
+        if (items > 0)
+            AddBodySection(new TextBlock { Text = Tr.F("{0} plant symbols, circles, points or outlines were read.", items.ToString("#,##0")), TextWrapping = System.Windows.TextWrapping.Wrap });
         AddBodySection(CzGroup.Create(Tr.T("How its coordinates map to the ground"), grid));
 
         var cancel = CzButtons.Secondary(Tr.T("Cancel"));
@@ -72,7 +74,8 @@ public sealed class CadPlaceDialog : CzDialogWindow
             MetersPerUnit = Units[Math.Max(0, unit.SelectedIndex)].Meters;
             // _lastCentre changes only on Import. Cancelling keeps the earlier choice.
             CentreOnMap = _lastCentre = where.SelectedIndex == 1;
-            Existing = status.SelectedIndex == 1;
+            // The first choice is the existing condition.
+            Existing = status.SelectedIndex == 0;
             DialogResult = true;
         };
         SetFooterButtons(cancel, ok);

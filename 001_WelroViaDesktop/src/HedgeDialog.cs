@@ -14,6 +14,10 @@ public sealed class HedgeDialog : CzDialogWindow
     public double HeightMeters { get; private set; }
     public double WidthMeters { get; private set; }
 
+    /// <summary>For a hedge drawn in several segments: the title counts them.</summary>
+    public HedgeDialog(string name, double height, double width, int segments)
+        : this(segments > 1 ? Tr.F("Hedge in {0} segments", segments) : Tr.T("Hedge"), name, height, width) { }
+
     public HedgeDialog(string title, string name, double height, double width)
         : base(title, Tr.T("Where units are not fixed, they apply to the plant. They do NOT change this hedge's siblings. See the bonus tabs for details."), CzDialogSize.Medium)
     {

@@ -1,10 +1,7 @@
 using System.Text.Json;
 using SysPath = System.IO.Path;
 using WelroVia.Desktop.Cloud;
-using WelroVia.Desktop.Imagery.Backgrounds;
 using RevitLandscapePlugin.Core;
-using RevitLandscapePlugin.Core.Data;
-using RevitLandscapePlugin.Core.Diagnostics;
 
 namespace WelroVia.Desktop;
 

@@ -218,8 +218,8 @@ public sealed partial class MainWindow : Window, IPlantEditor
         StartLiveWork();
         WireCropHealth();
         _layers.ImageAction += ImageAction;
-        _layers.LayerChosen += key => ApplyLayer(key, fit: true);
-        _layers.UpdateRequested += () => ApplyLayer(_layers.Active, fit: true);
+        _layers.LayerChosen += key => ApplyLayer(key, asked: true);
+        _layers.UpdateRequested += () => ApplyLayer(_layers.Active, asked: true);
         _layers.LabelsChanged += mode =>
         {
             _labelMode = mode == "none" ? null : mode;

@@ -7,13 +7,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using WelroVia.Desktop.Cloud;
-using WelroVia.Desktop.Map;
-using WelroVia.Desktop.Settings;
 using WelroVia.Desktop.Shell;
-using RevitLandscapePlugin.Core.Calculation;
-using RevitLandscapePlugin.Core.Imagery;
-using RevitLandscapePlugin.Core.Measure;
-using RevitLandscapePlugin.Core.Products;
 using RevitLandscapePlugin.Core.Project;
 using RevitLandscapePlugin.Services;
 
@@ -116,7 +110,7 @@ public sealed partial class MainWindow : Window, IPlantEditor
         try
         {
             _host.PrepareScene();
-            var forecast = ProductionService.QuickForecast();
+            var forecast = ProductionService.QuickForecast(0, YearBar.MaxYear + 1);
             _yearBar.SetHarvest(forecast?.SiteKg);
         }
         catch (Exception) { _yearBar.SetHarvest(null); }
@@ -196,15 +190,15 @@ public sealed partial class MainWindow : Window, IPlantEditor
         A("Save", "Ctrl+S", () => _ = SaveState());
         A("Save as...", "Ctrl+Shift+S", () => _ = SaveStateAs());
         menu.Items.Add(new Separator());
-        A("My Farms...", null, OpenMyFarms);
+        A("My Farms...", null, () => _ = OpenMyFarms());
         // Only the five most recent farms whose folders still exist are listed.
         foreach (var e in MyFarmsHistory.Recent().Where(e => !string.IsNullOrEmpty(e.Directory) && Directory.Exists(e.Directory)).Take(5))
             A(e.Name, null, () => OpenFarmProject(e.Directory!, e.Name));
         A("Open from my farms...", null, async () => { if (await PickFarmProject() is { } picked) LoadProject(picked); });
         A(_state.Project.Cloud is { } cc ? "Save to " + cc.FarmName + " / " + cc.SiteName : "Save to a farm...", null,
-            async () => await SaveToLocation());
+            async () => await SaveToCloud(false));
         // This entry appears only once a report has been produced.
-        if (_lastReport is not null) A("Send the last report to the farm", null, async () => await BootstrapSaveMineReport());
+        if (_lastReport is not null) A("Send the last report to the farm", null, async () => await SendLastReport());
         menu.Items.Add(new Separator());
         A("Design options...", null, OpenDesignOptions);
         A("Export the 3D view (HTML file)", null, Export3D);
@@ -228,7 +222,7 @@ public sealed partial class MainWindow : Window, IPlantEditor
         {
             menu.Items.Add(new Separator());
             var uses = new MenuItem { Header = "This farm uses..." };
-            uses.Click += (_, _) => ChooseFarmUses();
+            uses.Click += (_, _) => ChooseFarmUses(false);
             menu.Items.Add(uses);
             var everything = new MenuItem { Header = "Show every tool", IsCheckable = true, IsChecked = UiSettingsService.GetShowEveryTool() };
             everything.Click += (_, _) => { UiSettingsService.SetShowEveryTool(everything.IsChecked); UpdateRail(); };

@@ -14,17 +14,11 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
-using RevitLandscapePlugin.Core.Agro;
-using RevitLandscapePlugin.Core.Analysis;
 using RevitLandscapePlugin.Core.Climate;
 using RevitLandscapePlugin.Core.Geometry;
 using RevitLandscapePlugin.Core.Models;
-using RevitLandscapePlugin.Core.Obstacles;
 using RevitLandscapePlugin.Core.Project;
 using RevitLandscapePlugin.Core.Reporting;
-using RevitLandscapePlugin.Core.Export;
-using RevitLandscapePlugin.Core.Layout;
-using RevitLandscapePlugin.Core.Plants;
 using RevitLandscapePlugin.Core.Site;
 using RevitLandscapePlugin.Services;
 using RevitLandscapePlugin.UI.Controls;
@@ -212,11 +206,11 @@ public sealed partial class MainWindow : Window, IPlantEditor
 
     public async System.Threading.Tasks.Task SelfTest3DLayer(string folder)
     {
-        ApplyLayer("tolerance", apply: true);
+        ApplyLayer("tolerance", asked: true);
         await System.Threading.Tasks.Task.Delay(4000);
         await SelfTestCapture(Path.Combine(folder, "app-3d-layer.png"));
         // Switches back to the species layer, so later tests start from the usual view.
-        ApplyLayer("species", apply: true);
+        ApplyLayer("species", asked: true);
         await System.Threading.Tasks.Task.Delay(1000);
     }
 
@@ -233,7 +227,7 @@ public sealed partial class MainWindow : Window, IPlantEditor
 
         ChooseTool("select");
         _labelMode = "numbers";
-        PushMap();
+        PushMap(false);
         Script("cz.labels(true)");
         var (lat, lon) = SiteGeo.ToLatLon(site, -50, 0);
         Script($"cz.goTo({lat.ToString(CultureInfo.InvariantCulture)}, {lon.ToString(CultureInfo.InvariantCulture)}, 19)");

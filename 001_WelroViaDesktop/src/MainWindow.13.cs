@@ -114,7 +114,7 @@ public sealed partial class MainWindow : Window, IPlantEditor
         {
             new(-90, -40), new(-10, -40), new(-10, 40), new(-90, 40),
         };
-        var layer = await DetectionImage(-100, -50, 0, 50)!;
+        var layer = await PrepareImageryMapAsync(-100, 0, -50, 50)!;
         if (layer is null) return "no image: " + _status.Text;
 
         // The outline fills the whole 80 x 80 m raster bounds, inside the 100 x 100 m image
@@ -193,7 +193,7 @@ public sealed partial class MainWindow : Window, IPlantEditor
         await Task.Delay(800);
         foreach (var (lat, lon) in lls)
         {
-            await _web.CoreWebView2.ExecuteScriptAsync(atf((lat, lon)));
+            await _web.CoreWebView2.ExecuteScriptAsync(MapClickScript((lat, lon)));
             await Task.Delay(600);
         }
         await Task.Delay(400);
@@ -202,7 +202,7 @@ public sealed partial class MainWindow : Window, IPlantEditor
         // What the Finish bar shows once the corners are in.
         var bar = _drawBar!.Visibility == Visibility.Visible ? _drawCount.Text : "no Finish bar";
         // Two clicks on the last corner: the double-click that finishes the shape.
-        await _web.CoreWebView2.ExecuteScriptAsync(atf(lls[^1]) + atf(lls[^1]));
+        await _web.CoreWebView2.ExecuteScriptAsync(MapClickScript(lls[^1]) + MapClickScript(lls[^1]));
         await Task.Delay(800);
         return $"bar '{bar}', finish enabled {_drawFinish!.IsEnabled}; "
             + $"double-click planted {_state.Project.Plants.Count - before} trees - {_status.Text}";
@@ -264,7 +264,7 @@ public sealed partial class MainWindow : Window, IPlantEditor
                 // Ctrl+Shift+S and projects without a cloud copy fall through to the local save
                 // below, so this case has to come first.
                 case "S" when !shift && _state.Project.Cloud is not null:
-                    SaveToCloud(overwrite: true);
+                    _ = SaveToCloud(quiet: true);
                     return true;
                 case "S": SaveProject(saveAs: shift); return true;
             }
@@ -473,7 +473,7 @@ public sealed partial class MainWindow : Window, IPlantEditor
     /// same for an edit made any other way.
     /// </summary>
     private void DoneToast(string text) =>
-        RevitLandscapePlugin.UI.Controls.CzToast.Show(text, RevitLandscapePlugin.UI.Controls.CzToastKind.Ok, "Undo", Undo);
+        RevitLandscapePlugin.UI.Controls.CzToast.Show(text, RevitLandscapePlugin.UI.Controls.CzToastKind.Done, "Undo", Undo);
 
     // ---- What the farm uses ----
 
@@ -521,9 +521,9 @@ public sealed partial class MainWindow : Window, IPlantEditor
         form.Wide(ShellUi.Text(RevitLandscapePlugin.Services.Tr.T("Trees and orchards") + " · " + RevitLandscapePlugin.Services.Tr.T("always shown"),
             13, FontWeights.SemiBold, "CZ.Brush.Ink"));
         var picks = UseChoices
-            .Select(c => (c.Key, Pick: form.Checkbox(c.Title, c.Subtitle, now.Uses(c.Key))))
+            .Select(c => (c.Key, Pick: AddUseCheck(form, c.Title, c.Subtitle, now.Uses(c.Key))))
             .ToList();
-        var all = form.Checkbox("Show every tool", "For me, on every farm, whatever each farm uses",
+        var all = AddUseCheck(form, "Show every tool", "For me, on every farm, whatever each farm uses",
             RevitLandscapePlugin.Services.UiSettingsService.GetShowEveryTool());
         // The closure holds the checkbox getters, so the ticks are read when save runs, after the
         // dialog is accepted.

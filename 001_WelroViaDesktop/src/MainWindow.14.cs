@@ -246,7 +246,7 @@ namespace WelroVia.Desktop
         private static readonly string ProblemOrange = Hex(MapPalette.Class("orange"));
         private static readonly string ProblemRed = Hex(MapPalette.Class("red"));
 
-        private static readonly (string, string)[] GuideSteps =
+        private static readonly (string Title, string Lead)[] GuideSteps =
         {
             ("Find your site", "1 min"),
             ("Choose climate data", "1 min"),
@@ -259,7 +259,7 @@ namespace WelroVia.Desktop
         /// Each entry is key, icon, tooltip and sub-tools; single tools have null sub-tools. Each
         /// sub-tool is key, icon, label and shortcut, and a null shortcut means none.
         /// </summary>
-        private static readonly (string, string, string, (string, string, string, string)[])[] ToolGroups =
+        private static readonly (string Key, string Icon, string Tip, (string Key, string Icon, string Label, string Shortcut)[])[] ToolGroups =
         {
             ("plant", "place-tree", "Plant: trees, rows, a line or hedge, a planted area, a crop field", new (string, string, string, string)[]
             {
@@ -285,7 +285,7 @@ namespace WelroVia.Desktop
 
         private static readonly HttpClient Geocoder = CreateGeocoder();
 
-        internal static readonly (string, string, string)[] UseChoices =
+        internal static readonly (string Key, string Title, string Subtitle)[] UseChoices =
         {
             ("crops", "Field crops", "Crop field tool, crop costs and labour"),
             ("greenhouses", "Greenhouses and shade", "Greenhouse tool and inside conditions"),

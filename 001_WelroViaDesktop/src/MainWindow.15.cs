@@ -134,30 +134,30 @@ public sealed partial class MainWindow : System.Windows.Window, WelroVia.Desktop
         project.Crops.Add(new ProjectCrop
         {
             Id = "testcrop", CropId = "tomato", Name = "Tomatoes",
-            Boundary = RectBoundary(maxX + 6, minY, maxX + 40, minY + 30),
+            Boundary = BoxRing(maxX + 6, minY, maxX + 40, minY + 30),
             SowingMonth = 3, ZoneId = project.Zones.FirstOrDefault()?.Id,
         });
         project.Crops.Add(new ProjectCrop
         {
             Id = "testwheat", CropId = "wheat", Name = "Wheat",
-            Boundary = RectBoundary(maxX + 6, minY + 36, maxX + 40, maxY),
+            Boundary = BoxRing(maxX + 6, minY + 36, maxX + 40, maxY),
             SowingMonth = 11, ZoneId = project.Zones.LastOrDefault()?.Id,
         });
         var areaPlant = NewPlantAndAdd(project.Plants[0].SpeciesId, 5, minX - 20, minY + 15);
-        areaPlant.AreaBoundary = RectBoundary(minX - 35, minY, minX - 6, minY + 30);
+        areaPlant.AreaBoundary = BoxRing(minX - 35, minY, minX - 6, minY + 30);
         areaPlant.Label = "Test planted area";
         // Greenhouse takes the lower-left 35% × 40% of the plant extent and shade the upper-right
         // 40% × 40%, so they never overlap. With extent 0–100, 0–35 versus 60–100.
         project.Greenhouses.Add(new ProjectGreenhouse
         {
             Id = 901, Name = "Test greenhouse",
-            Footprint = RectBoundary(minX, minY, minX + (maxX - minX) * 0.35, minY + (maxY - minY) * 0.4),
+            Footprint = BoxRing(minX, minY, minX + (maxX - minX) * 0.35, minY + (maxY - minY) * 0.4),
             HeightMeters = 4, GlazingTransmittance = 0.75,
         });
         project.ShadeStructures.Add(new ProjectShadeStructure
         {
             Id = 902, Name = "Test shade",
-            Footprint = RectBoundary(minX + (maxX - minX) * 0.6, minY + (maxY - minY) * 0.6, maxX, maxY),
+            Footprint = BoxRing(minX + (maxX - minX) * 0.6, minY + (maxY - minY) * 0.6, maxX, maxY),
             HeightMeters = 3.5, ShadingPercent = 50,
         });
         _state.Dirty = true;

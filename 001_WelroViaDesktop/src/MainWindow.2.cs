@@ -19,25 +19,10 @@ using WelroVia.Desktop.Shell;
 using RevitLandscapePlugin.Core;
 using RevitLandscapePlugin.Core.Project;
 using RevitLandscapePlugin.Services;
-using RevitLandscapePlugin.Core.Orchard;
-using RevitLandscapePlugin.Core.Arable;
-using RevitLandscapePlugin.Core.Market;
 using RevitLandscapePlugin.Core.Irrigation;
-using RevitLandscapePlugin.Core.Pests;
-using RevitLandscapePlugin.Core.Nursery;
-using RevitLandscapePlugin.Core.Species;
-using RevitLandscapePlugin.Core.Engine;
 using RevitLandscapePlugin.Core.Geometry;
 using RevitLandscapePlugin.Core.Management;
-using RevitLandscapePlugin.Core.Weather;
 using RevitLandscapePlugin.Core.Livestock;
-using RevitLandscapePlugin.Core.Aquaculture;
-using RevitLandscapePlugin.Core.Mushrooms;
-using RevitLandscapePlugin.Core.ShortCycle;
-using RevitLandscapePlugin.Core.Multispecies;
-using RevitLandscapePlugin.Core.Processing;
-using RevitLandscapePlugin.Core.Recommendations;
-using ProjectRoot = RevitLandscapePlugin.Core.Project.PlannerProject;
 using System.Drawing.Imaging;
 using System.Windows.Threading;
 
@@ -46,8 +31,6 @@ namespace WelroVia.Desktop;
 /// <summary>Main window: WebView2 map + menus/tools + side panels.</summary>
 public sealed partial class MainWindow : Window, IPlantEditor
 {
-    private string _outlineLine;
-
     private (List<object> dots, List<object> labels) AnimalDots()
     {
         var dots = new List<object>();

@@ -1,14 +1,13 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using WelroVia.Desktop.Services;
 using WelroVia.Desktop.Shell;
-using RevitLandscapePlugin.ClimateData;
 using RevitLandscapePlugin.Core.Geometry;
 using RevitLandscapePlugin.Core.Irrigation;
 using RevitLandscapePlugin.Core.Project;
 using RevitLandscapePlugin.Core.Site;
 using RevitLandscapePlugin.Core.Water;
+using RevitLandscapePlugin.UI;
 
 namespace WelroVia.Desktop;
 
@@ -222,9 +221,8 @@ public sealed partial class MainWindow : Window, IPlantEditor
         Add("Map tools", "tool.crop", "Crop field", "Cereals, forage, lawn or vegetable beds", "Map tools › Plant", "culture cereales fourrage legumes gazon champ crop field محاصيل حبوب خضر علف", () => SetMode("cropfield", null));
         Add("Map tools", "tool.zone", "Soil and water zone", "An area with its own soil and water tests", "Map tools › Areas", "zone sol eau parcelle منطقة تربة ماء قطعة", () => SetMode("zone", null));
         Add("Map tools", "tool.structure", "Greenhouse or shade structure", "Draw a greenhouse or a shade house", "Map tools › Areas", "serre ombriere tunnel greenhouse بيت محمي ظلة", () => SetMode("structure", null));
-        // The structure tool gets the animal building kind as its number in text form, so it opens
-        // preset to that kind.
-        Add("Map tools", "tool.animal", "Animal building, yard or fence", "Where the animals live and graze", "Map tools › Areas", "animaux etable bergerie cloture enclos paturage barn fence حيوانات حظيرة سياج مرعى", () => SetMode("structure", ((int)StructureKind.AnimalBuilding).ToString()));
+        // The animal tool asks whether to draw a building, a fenced area or a fence.
+        Add("Map tools", "tool.animal", "Animal building, yard or fence", "Where the animals live and graze", "Map tools › Areas", "animaux etable bergerie cloture enclos paturage barn fence حيوانات حظيرة سياج مرعى", ChooseAnimalTool);
         Add("Map tools", "tool.origin", "Site origin", "The point plant positions are measured from", "Map tools › Areas", "origine zero point repere أصل نقطة", () => SetMode("origin", null));
         Add("Map tools", "tool.detect", "Detect trees", "Find the existing trees in the satellite image", "Map tools", "detecter detection satellite image arbres existants كشف أشجار صورة قمر", () => ShowDetectDialog(_selection.ToList()));
         Add("Map tools", "tool.measure", "Measure", "A distance or an area on the map", "Map tools", "mesurer distance surface metre قياس مسافة مساحة", () => SetMode("measure", null));
@@ -244,7 +242,7 @@ public sealed partial class MainWindow : Window, IPlantEditor
             ("stock", "Inventory", "Products, fertilisers and equipment in stock", "stock inventaire produits magasin مخزون جرد"),
             ("review", "Yearly review", "The season's results, measured against planned", "bilan annuel saison مراجعة سنوية حصيلة"),
             ("audit", "Audits and settings", "Certification checklists and the farm's settings", "audit certification bio organic globalgap parametres تدقيق شهادة إعدادات")})
-            Add("Farm records", "farm." + key, label, desc, "Farm records", en, () => ShowFarmSection(key));
+            Add("Farm records", "farm." + key, label, desc, "Farm records", en, () => OpenFarm(key));
         // Animals: the herd, housing, feeding, health and the engineer's recommendations.
         foreach (var (key, label, desc, en) in new[] {
             ("groups", "Groups and animals", "The herd, flock or poultry by group", "troupeau animaux moutons chevres vaches volaille قطيع حيوانات أغنام ماعز أبقار دواجن"),
@@ -255,17 +253,18 @@ public sealed partial class MainWindow : Window, IPlantEditor
             ("simulation", "Herd simulation", "How the herd grows over the years", "simulation troupeau croissance محاكاة القطيع"),
             ("records", "Animal records", "Health, treatments and events", "registre sante traitement veterinaire سجل صحة علاج"),
             ("engineer", "Engineer's notes", "Recommendations for the farm", "recommandations notes ingenieur توصيات ملاحظات")})
-            Add("Animals", "animals." + key, label, desc, "Animals", en, () => ShowAnimalSection(key));
-        Add("Farms and project", "myfarms", "My Farms and clients", "All your farms, clients, agreements and invoices", "My Farms", "fermes clients factures contrats paiement abonnement ضيعات حرفاء فواتير عقود", () => OpenFarms());
+            Add("Animals", "animals." + key, label, desc, "Animals", en, () => OpenAnimals(key));
+        Add("Farms and project", "myfarms", "My Farms and clients", "All your farms, clients, agreements and invoices", "My Farms", "fermes clients factures contrats paiement abonnement ضيعات حرفاء فواتير عقود", () => _ = OpenMyFarms());
         Add("Farms and project", "library", "Plant library", "Species, varieties and what they need", "Plant library", "especes varietes plantes bibliotheque أنواع أصناف نباتات مكتبة", OpenLibrary);
+        Add("Farms and project", "finder", "Find plants for the site", "Site conditions in, the library plants that suit them out", "Plant library", "trouver especes adaptees conditions sol climat suitable plants finder إيجاد نباتات ملائمة ظروف", () => new PlantFinderWindow(_state.Library, ShowLibrary) { Owner = this }.Show());
         Add("Farms and project", "new", "New project", "Start a new site", "Project menu", "nouveau projet جديد مشروع", NewProject);
         Add("Farms and project", "open", "Open a project", "A .welrovia file on this computer", "Project menu", "ouvrir fichier فتح ملف", OpenProject);
         Add("Farms and project", "save", "Save", "Save the project", "Project menu", "enregistrer sauvegarder حفظ", () => SaveProject(false));
-        Add("Farms and project", "cloudsave", "Save to a farm", "Send the plan to the farm, for the phones", "Project menu", "cloud envoyer telephones سحابة إرسال هواتف", () => CloudSave());
-        Add("Farms and project", "cloudopen", "Open from my farms", "A farm's plan from the cloud", "Project menu", "cloud ouvrir telecharger سحابة فتح", () => OpenFarms());
-        Add("Farms and project", "settings", "Theme and units", "Light or dark, metric or imperial", "Settings", "theme sombre clair unites parametres langue سمة وحدات إعدادات لغة", () => ChangeSettings());
+        Add("Farms and project", "cloudsave", "Save to a farm", "Send the plan to the farm, for the phones", "Project menu", "cloud envoyer telephones سحابة إرسال هواتف", () => _ = SaveToCloud(false));
+        Add("Farms and project", "cloudopen", "Open from my farms", "A farm's plan from the cloud", "Project menu", "cloud ouvrir telecharger سحابة فتح", () => _ = OpenFromCloud());
+        Add("Farms and project", "settings", "Theme and units", "Light or dark, metric or imperial", "Settings", "theme sombre clair unites parametres langue سمة وحدات إعدادات لغة", () => ThemeMenu(null));
         Add("Farms and project", "language", "Language", "English, French or Arabic", "Settings", "langue francais anglais arabe لغة عربية فرنسية", () => CycleLanguage());
-        Add("Farms and project", "help", "Help and keyboard", "The user guide and the keyboard shortcuts", "Help", "aide guide raccourcis clavier مساعدة دليل اختصارات", () => Help());
+        Add("Farms and project", "help", "Help and keyboard", "The user guide and the keyboard shortcuts", "Help", "aide guide raccourcis clavier مساعدة دليل اختصارات", () => ShowHelp());
         return list;
     }
 

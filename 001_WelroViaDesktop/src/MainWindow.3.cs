@@ -11,10 +11,6 @@ using System.Windows.Media;
 using Microsoft.Win32;
 using RevitLandscapePlugin.Core.Crops;
 using RevitLandscapePlugin.Core.Geometry;
-using RevitLandscapePlugin.Core.Housing;
-using RevitLandscapePlugin.Core.Koppen;
-using RevitLandscapePlugin.Core.Layers;
-using RevitLandscapePlugin.Core.Phenology;
 using RevitLandscapePlugin.Core.Project;
 using RevitLandscapePlugin.Core.Site;
 using RevitLandscapePlugin.UI;
@@ -56,7 +52,7 @@ public sealed partial class MainWindow : Window, Shell.IPlantEditor
             await _cloud.VerifyAsync("+21699000001", "246810", "Self Test");
             UpdateAccountButton();
 
-            var farm = await _cloud.CreateFarmAsync("Self-test farm " + DateTime.Now.ToString("HHmmss"), makeDefault: true);
+            var farm = await _cloud.CreateFarmAsync("Self-test farm " + DateTime.Now.ToString("HHmmss"), acceptTerms: true);
             var site = await _cloud.CreateSiteAsync(farm.Id, "Sfax grove",
                 _state.Project.Site.Latitude, _state.Project.Site.Longitude);
             await _cloud.RefreshAsync();
@@ -65,7 +61,7 @@ public sealed partial class MainWindow : Window, Shell.IPlantEditor
                 Server = _cloud.Server, FarmId = farm.Id, FarmName = farm.Name,
                 SiteId = site.Id, SiteName = site.Name, Version = 0,
             };
-            var pushed = await SaveToCloud(newVersion: true);
+            var pushed = await SaveToCloud(quiet: true);
             lines.Add($"saved {pushed}, version {Link.Version}");
 
             // The push above moved the site past version 0, so this put is expected to throw

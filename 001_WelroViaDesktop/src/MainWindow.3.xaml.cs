@@ -12,8 +12,6 @@ using System.Windows.Threading;
 using Microsoft.Web.WebView2.Core;
 using RevitLandscapePlugin.Core.Climate;
 using RevitLandscapePlugin.Core.Geometry;
-using RevitLandscapePlugin.Core.Licence;
-using RevitLandscapePlugin.Core.Plants;
 using RevitLandscapePlugin.Core.Project;
 using RevitLandscapePlugin.Services;
 using RevitLandscapePlugin.UI;

@@ -104,10 +104,10 @@ public sealed partial class MainWindow : Window, Shell.IPlantEditor
         await Task.Delay(600);
 
         // Climate layer: wind.
-        ApplyLayer("wind", fit: true);
+        ApplyLayer("wind", asked: true);
         await Task.Delay(3000);
         await SelfTestCapture(Path.Combine(folder, "app-map-wind.png"), false);
-        ApplyLayer("species", fit: true);
+        ApplyLayer("species", asked: true);
         await Task.Delay(800);
 
         // Choice: a drip-irrigated vegetable bed.
@@ -124,7 +124,7 @@ public sealed partial class MainWindow : Window, Shell.IPlantEditor
         // polygon of the chosen crop.
         foreach (var (lat, lon) in new[] { (-90.0, -150.0), (-30.0, -150.0), (-30.0, -110.0), (-90.0, -110.0) })
         {
-            await _web.CoreWebView2.ExecuteScriptAsync(Core.FocusRing.InvokeClickJs(lat, lon));
+            await _web.CoreWebView2.ExecuteScriptAsync(MapClickScript(_state.Project.Site, lat, lon));
             await Task.Delay(450);
         }
         await _web.CoreWebView2.ExecuteScriptAsync("cz.finish()");
@@ -250,11 +250,11 @@ public sealed partial class MainWindow : Window, Shell.IPlantEditor
             // nothing and the untranslated text stays. Serialize keeps quotes and backslashes in
             // the translation valid JavaScript.
             const string offline = "The map images could not load. Check the internet connection: you can still work, and your plants and zones still show.";
-            _web.NavigateToString(ReadAsset("map.html")
+            _web.NavigateToString(ReadResource("map.html")
                 .Replace("\"" + offline + "\"", JsonSerializer.Serialize(Tr.T(offline)))
                 .Replace("/*CZ_TILES*/null", MapTiles.Json())
-                .Replace("/*LEAFLET_CSS*/", ReadAsset("leaflet.css"))
-                .Replace("/*LEAFLET_JS*/", ReadAsset("leaflet.js")));
+                .Replace("/*LEAFLET_CSS*/", ReadResource("leaflet.css"))
+                .Replace("/*LEAFLET_JS*/", ReadResource("leaflet.js")));
         }
         catch (Exception ex)
         {

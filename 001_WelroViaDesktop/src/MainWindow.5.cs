@@ -41,7 +41,7 @@ public sealed partial class MainWindow : Window, IPlantEditor
             case "ready":
                 _mapReady = true;
                 PushTheme();
-                PushMap(center: true);
+                PushMap(fit: true);
                 RestoreBasemap();
                 if (!HasOrigin)
                 {
@@ -201,7 +201,7 @@ public sealed partial class MainWindow : Window, IPlantEditor
         done(line);
     }
 
-    private void SetMode(string mode, string hint)
+    private void SetMode(string mode, string hint = null)
     {
         // Leaving outline mode drops the housing and fence being reshaped. This happens even when
         // the origin check below refuses the change.

@@ -209,8 +209,7 @@ public sealed partial class MainWindow : Window, Shell.IPlantEditor
                 PrepareScene();
                 var options = PollinizerPatterns.CompareAll(
                     PollinationService.Run(), female, male, WindAnalysisService.Current,
-                    maleRatio: run.GetProperty("ratio").GetDouble(),
-                    applySoilCarbonRefinement: true);
+                    3, 3, 9, 3, run.GetProperty("ratio").GetDouble(), true);
                 foreach (var o in options)
                     Note($"  pollination option {o.Name}: {o.Males} males, {o.RatioText}, {o.CoveredShare:P0} of trees covered"
                        + (o.Best ? "  <- recommended" : string.Empty));
@@ -321,6 +320,7 @@ public sealed partial class MainWindow : Window, Shell.IPlantEditor
             // done.
             pdf.ShowDialog();
             Note(pdf.Error is null ? "pdf: report.pdf" : "pdf: failed - " + pdf.Error);
+            if (pdf.Error is null) await FarmPublish.Run(studyPath, Path.Combine(folder, "report.pdf"), project.Name + " - full report", Path.Combine(folder, "publish.txt"));
         }
         finally
         {

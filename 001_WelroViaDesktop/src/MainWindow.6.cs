@@ -28,12 +28,12 @@ public sealed partial class MainWindow : Window, IPlantEditor
         // A parcel needs at least three boundary points. Without any, boundary drawing starts
         // instead.
         var parcels = _state.Project.Zones.Where(z => z.Boundary?.Count >= 3).ToList();
-        if (parcels.Count == 0) { DrawBoundary(); return; }
+        if (parcels.Count == 0) { StartDetect(); return; }
 
         var menu = new ContextMenu { PlacementTarget = _tools["detect"], Placement = System.Windows.Controls.Primitives.PlacementMode.Right };
         var draw = new MenuItem();
         draw.Header = "Draw the parcel on the map";
-        draw.Click += (_, _) => DrawBoundary();
+        draw.Click += (_, _) => StartDetect();
         menu.Items.Add(draw);
         menu.Items.Add(new Separator());
         foreach (var parcel in parcels)
@@ -62,7 +62,7 @@ public sealed partial class MainWindow : Window, IPlantEditor
 
         BaseMapUnderlay.Layer? image;
         // The image bounds are the outline's bounding box widened by 10 on every side.
-        try { image = await DetectionImage(minX - 10, minY - 10, maxX + 10, maxY + 10); }
+        try { image = await PrepareImageryMapAsync(minX - 10, maxX + 10, minY - 10, maxY + 10); }
         catch (Exception ex) { _status.Text = "The satellite image could not be downloaded: " + ex.Message; return; }
         if (image == null) return;
 

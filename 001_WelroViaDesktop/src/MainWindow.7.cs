@@ -390,10 +390,10 @@ namespace WelroVia.Desktop
             {
                 // A failed maintenance analysis gives only a toast. The other lists are still
                 // returned.
-                try { operations.AddRange(ManagementPlanner.FromMaintenance(MaintenanceAnalysisService.Analyze(), id => byPlant.TryGetValue(id, out var zone) ? zone : null, s => Icons.OfSpecies(0, s))); }
+                try { operations.AddRange(ManagementPlanner.FromMaintenance(MaintenanceAnalysisService.Analyze(), id => byPlant.TryGetValue(id, out var zone) ? zone : null, s => ZoneName(p, s))); }
                 catch (Exception ex) { CzToast.Show("Maintenance schedule not read: " + ex.Message, CzToastKind.Info); }
             }
-            operations.AddRange(ManagementPlanner.FromSalinity(_host.LastSalinityRun, s => Icons.OfSpecies(0, s)));
+            operations.AddRange(ManagementPlanner.FromSalinity(_host.LastSalinityRun, s => ZoneName(p, s)));
             // Crop records are read off the scene as it is now.
             if (p.Crops.Count > 0)
             {

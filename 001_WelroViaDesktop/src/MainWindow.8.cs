@@ -107,7 +107,7 @@ namespace WelroVia.Desktop
             foreach (var (kind, label) in new[]
             {
                 (StructureKind.Greenhouse, "Greenhouse"),
-                (StructureKind.Shade, "Shade structure (net, shade house, pergola)")
+                (StructureKind.ShadeStructure, "Shade structure (net, shade house, pergola)")
             })
             {
                 var item = new MenuItem { Header = label };
@@ -188,7 +188,7 @@ namespace WelroVia.Desktop
                     HeightMeters = t.HeightMeters, ShadingPercent = t.ShadingPercent, Type = t.Type ?? "Shade net",
                     CoveredFromRain = t.CoveredFromRain
                 };
-                var d = new StructureSetupDialog(StructureKind.Shade, t.Name, true, null, def, false, true) { Owner = this };
+                var d = new StructureSetupDialog(StructureKind.ShadeStructure, t.Name, true, null, def, false, true) { Owner = this };
                 if (d.ShowDialog() != true) return;
                 if (d.Deleted) p.ShadeStructures.Remove(t); else Apply(t, d);
             }

@@ -149,14 +149,9 @@ public sealed partial class MainWindow
         }
         catch (Exception ex) { panel.Children.Add(ShellUi.Text("Check not run: " + ex.Message, 12, null, "CZ.Brush.InkMuted", wrap: true)); }
         var buttons = new WrapPanel { Margin = new Thickness(0, 10, 0, 0) };
-        void Btn(string text, Action click)
-        {
-            var b = Flat(text);
-            b.Click += (s, e) => click();
-            buttons.Children.Add(b);
-        }
+        void Btn(string text, Action click) => AddHousingButton(buttons, text, click);
         Btn("Settings", () => OpenAnimals("groups"));
-        Btn("Outline", () => EditOutline("housing", h.Id));
+        Btn("Outline", () => EditHousingOutline(h));
         Btn("Housing check", () => OpenAnimals("housing"));
         var del = CzButtons.Danger("Delete");
         del.Height = 30;

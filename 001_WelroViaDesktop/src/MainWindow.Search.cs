@@ -346,7 +346,7 @@ namespace WelroVia.Desktop
             await Task.Delay(800);
             SelfTest.RenderElement((FrameworkElement)found.Content, Path.Combine(folder, "layout-ai-species.png"));
             File.WriteAllLines(Path.Combine(folder, "layout-ai-species.txt"),
-                found.FieldRows.Where(r => !r.Include).Select(r => r.Path + " | " + r.Status));
+                found.FieldRows.Cast<ResearchSpeciesWindow.FieldRow>().Where(r => !r.Include).Select(r => r.Path + " | " + r.Status));
             found.Close();
             // Spreadsheet of nursery varieties → editor fills.
             var csv = Path.Combine(folder, "nursery.csv");
@@ -365,7 +365,7 @@ namespace WelroVia.Desktop
             SelfTest.RenderElement((FrameworkElement)importWindow.Content, Path.Combine(folder, "layout-species-table.png"));
             importWindow.Close();
             HelpPanel.SelfTestRender(this, "check.salinity", folder);
-            await SelfTestAreas(folder);
+            await SelfTestLayoutAreas(folder);
             var testWind = WindClimateBuilder.FromSimple(0, 5, 15, "Test wind");
             // Integer division steps the direction once per quarter: months 0-2 get 0°, 3-5 get
             // 90°, 6-8 get 180° and 9-11 get 270°, so the four sampled months below each show a

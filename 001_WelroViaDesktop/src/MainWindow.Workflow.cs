@@ -5,17 +5,11 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Documents;
 using System.Windows.Media;
-using RevitLandscapePlugin.Aerial;
 using RevitLandscapePlugin.Core.Climate;
-using RevitLandscapePlugin.Core.Optimization;
 using RevitLandscapePlugin.Core.Project;
-using RevitLandscapePlugin.Irrigation;
 using RevitLandscapePlugin.Services;
-using RevitLandscapePlugin.Shared.Geometry;
 using RevitLandscapePlugin.UI.Controls;
-using WelroVia.Desktop.Maps;
 using WelroVia.Desktop.Shell;
-using WelroVia.Desktop.Web;
 using static WelroVia.Desktop.Shell.ShellUi;
 
 namespace WelroVia.Desktop;
@@ -237,8 +231,8 @@ public sealed partial class MainWindow
                 // the figure at 40,000.
                 Lead($"Three ways: one tree at a time, rows in an outline ({options.RowSpacing:0.#} x {options.TreeSpacing:0.#} m ≈ {10_000.0 / Math.Max(0.25, options.RowSpacing * options.TreeSpacing):#,##0} trees per hectare), or the trees already there.");
                 Go("Rows in an outline", StartRowsPlacement, true, "rows");
-                Go("One tree at a time", () => SetBackendFilter(), false, "place-tree");
-                Go("Find the trees in the satellite image", SearchTreesInImage, false, "search");
+                Go("One tree at a time", ChoosePlace, false, "place-tree");
+                Go("Find the trees in the satellite image", StartDetect, false, "search");
                 break;
             case 3:
                 var checks = GuideChecks();
@@ -413,12 +407,12 @@ public sealed partial class MainWindow
             // The project is marked changed only when the climate download succeeded.
             _state.Dirty = true;
             _status.Text = $"Climate: {data.Name} ({data.Period}).{windMessage}";
-            CzToast.Show(data.Name + " in use", CzToastKind.Ok, "Open", OpenClimate);
+            CzToast.Show(data.Name + " in use", CzToastKind.Done, "Open", OpenClimate);
         }
         catch (Exception error)
         {
             _status.Text = "Download failed: " + error.Message;
-            CzToast.Show("The climate could not be downloaded - try again or import a file.", CzToastKind.Danger);
+            CzToast.Show("The climate could not be downloaded - try again or import a file.", CzToastKind.Error);
         }
         finally
         {

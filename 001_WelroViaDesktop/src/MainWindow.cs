@@ -11,15 +11,11 @@ using WelroVia.Desktop.Shell;
 using RevitLandscapePlugin.Core.Models;
 using RevitLandscapePlugin.Core.Project;
 using RevitLandscapePlugin.Core.Site;
-using RevitLandscapePlugin.Core.Locations;
 using RevitLandscapePlugin.Core.Solar;
-using RevitLandscapePlugin.Data;
 using RevitLandscapePlugin.Services;
 using RevitLandscapePlugin.TestScene;
 using RevitLandscapePlugin.UI;
-using RevitLandscapePlugin.Core.Growth;
 using RevitLandscapePlugin.UI.Controls;
-using RevitLandscapePlugin.Core.Farms;
 using WelroVia.Desktop.Manage;
 using WelroVia.Desktop.Cloud;
 using Microsoft.Win32;
@@ -36,7 +32,7 @@ namespace WelroVia.Desktop
         RevitLandscapePlugin.UI.TimelineWindow _timeline;
         string _selectedHousing, _outlineHousing, _outlineFence, _animalDraw;
         Button _accountButton;
-        readonly CloudClient _cloud = new();
+        readonly CloudClient _cloud = CloudClient.Current;
         bool _homeShown;
         FullReportResult _lastReport;
         CropPicker _cropPicker;
@@ -59,10 +55,10 @@ namespace WelroVia.Desktop
         string _codesKey;
         List<int> _changeIds;
         string _editLine, _outlineLine;
-        readonly List<(Border Card, Action Click, bool Map)> _found = new();
+        readonly List<(Border Row, Action Run, bool Keep)> _found = new();
         int _foundIndex;
         bool _focusMode, _focusHinted, _focusWasCollapsed;
-        StructureKind _structureKind = StructureKind.Building;
+        StructureKind _structureKind = StructureKind.Greenhouse;
         int? _outlinePlant;
         const string OwnImageCredit = "Your image";
         double _imageOpacity;
@@ -84,7 +80,7 @@ namespace WelroVia.Desktop
         readonly System.Windows.Threading.DispatcherTimer _hintTimer;
         string _modeHint;
         readonly Dictionary<string, System.Windows.Controls.Primitives.ToggleButton> _tools = new();
-        readonly Dictionary<string, (System.Windows.Controls.Primitives.ToggleButton Button, Border Panel, int Step)> _steps = new();
+        readonly Dictionary<string, (System.Windows.Controls.Primitives.ToggleButton Button, Border Check, int Step)> _steps = new();
         TextBox _search;
         TextBlock _projectName, _projectState;
         Button _undo, _redo, _view3DButton, _myFarmsButton;
@@ -209,7 +205,7 @@ namespace WelroVia.Desktop
                 List<ShadowAnalyzer.ShadowCoverageDisc> discs;
                 (double, double) hours;
                 var results = ShadowAnalysisService.Analyze(offset,
-                    dialog.SelectedDate, out discs, out hours, showProgress: true);
+                    dialog.SelectedDate, out discs, out hours);
                 Show(new ShadowAnalysisResultsWindow(dialog.SelectedDate, offset,
                     results, null, hours, dialog.ShadowMapMode, dialog.SelectedHour));
             }
@@ -433,7 +429,7 @@ namespace WelroVia.Desktop
             try
             {
                 Show(new PollinationResultsWindow(
-                    PollinationService.Run(windDirection: true), null));
+                    PollinationService.Run(true), null));
             }
             catch (Exception ex) { Failed("Wind pollination", ex); }
         }

@@ -8,15 +8,10 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using WelroVia.Desktop.Cloud;
-using WelroVia.Desktop.Mobile;
 using WelroVia.Desktop.Shell;
-using WelroVia.Desktop.Workspace;
 using RevitLandscapePlugin.Core;
 using RevitLandscapePlugin.Core.Geometry;
 using RevitLandscapePlugin.Core.Project;
-using RevitLandscapePlugin.Core.QrWeb;
-using RevitLandscapePlugin.Core.Quote;
-using PlantItem = RevitLandscapePlugin.Core.Master.PlantItem;
 using RevitLandscapePlugin.Services;
 using RevitLandscapePlugin.UI;
 using RevitLandscapePlugin.UI.Controls;
@@ -128,7 +123,7 @@ public sealed partial class MainWindow : Window, IPlantEditor
     var plan = win.Plan;
 
     var project = _state.Project;
-    // Zones are added before plants and fields, so the ZoneIdForName calls below already find them
+    // Zones are added before plants and fields, so the ZoneIdAt calls below already find them
     // in project.Zones.
     foreach (var z in plan.Zones)
     {
@@ -145,7 +140,7 @@ public sealed partial class MainWindow : Window, IPlantEditor
     {
       var plant = NewPlantAndAdd(p.Species.Id, p.AgeYears, p.X, p.Y);
       plant.ZMeters = p.Z;
-      plant.ZoneId = ZoneIdForName(p.ZoneName, p.X, p.Y);
+      plant.ZoneId = ZoneIdAt(project, p.ZoneName, p.X, p.Y);
       // Imported plants are marked existing when the dialog says the drawing shows what is already
       // planted.
       if (place.Existing) plant.Status = "existing";   // a surveyed state, not tomorrow's plan
@@ -160,7 +155,7 @@ public sealed partial class MainWindow : Window, IPlantEditor
       // Area corners are stored as [x, y] pairs rounded to 3 decimals, so 12.34567 becomes 12.346.
       plant.AreaBoundary = a.Boundary.Select(q => new[] { System.Math.Round(q.X, 3), System.Math.Round(q.Y, 3) }).ToList();
       plant.Label = a.Species.CommonName + " - field (" + a.Layer + ")";
-      plant.ZoneId = ZoneIdForName(a.ZoneName, cx, cy);
+      plant.ZoneId = ZoneIdAt(project, a.ZoneName, cx, cy);
       if (place.Existing) plant.Status = "existing";
     }
     _state.Dirty = true;
@@ -408,7 +403,7 @@ public sealed partial class MainWindow : Window, IPlantEditor
   {
     if (!_cloud.SignedIn && !await SignIn()) return;
     if (!ConfirmDiscard()) return;
-    var pick = new CloudOpenWindow(wantFarm: false, currentName: _state.Project.Name) { Owner = this };
+    var pick = new CloudOpenWindow(false, _state.Project.Name) { Owner = this };
     if (pick.ShowDialog() != true) return;
     await OpenSite(pick.Farm, pick.Site);
   }
@@ -537,9 +532,10 @@ public sealed partial class MainWindow : Window, IPlantEditor
       {
         string name = Prompt.Ask(this, "Save to a farm", "Name the new farm", _state.Project.Name ?? "My farm");
         if (string.IsNullOrWhiteSpace(name)) return false;
+        if (!Legal.TermsWindow.AcceptForWorkspace(this)) return false;
         try
         {
-          var farm = await _cloud.CreateFarmAsync(name.Trim());
+          var farm = await _cloud.CreateFarmAsync(name.Trim(), true);
           await AddFirstSiteAsync(farm);
           link = Link;
         }
@@ -635,7 +631,7 @@ public sealed partial class MainWindow : Window, IPlantEditor
     {
       var again = CzAsk.YesNo(this, "The project changed in the cloud",
         "Someone else saved this site while you had it open. Save anyway? (Their version stays in the site's history.)");
-      if (again == CzDialogResult.Yes)
+      if (again == CzAnswer.Yes)
       {
         // With -1 the next put overwrites the server copy. The link now has a SiteId, so the retry
         // skips the picker and goes straight to the put.

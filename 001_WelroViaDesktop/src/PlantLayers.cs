@@ -218,7 +218,7 @@ public static class PlantLayers
         if (scene.WindClimate == null) { r.Problem = "No wind climate yet: set it up (Analyze > Wind climate)."; return; }
         var run = WindAnalysisService.Run();
         Classes(r, run.Rows.Select(x => (x.Id, WindClass(x.Class), WindRiskClasses.Label(x.Class))),
-            ("green", WindRiskClasses.Label(WindRiskClass.Low)), ("yellow", WindRiskClasses.Label(WindRiskClass.Moderate)), ("orange", WindRiskClasses.Label(WindRiskClass.High)), ("red", WindRiskClasses.Label(WindRiskClass.Extreme)));
+            ("green", WindRiskClasses.Label(WindRiskClass.Green)), ("yellow", WindRiskClasses.Label(WindRiskClass.Yellow)), ("orange", WindRiskClasses.Label(WindRiskClass.Orange)), ("red", WindRiskClasses.Label(WindRiskClass.Red)));
     }
 
     // --- the movie layers: one value per plant, rainbow scale ---
@@ -296,7 +296,7 @@ public static class PlantLayers
     internal static string LightWords(LightVerdict v) => v switch { LightVerdict.Unsuitable => "Unsuitable", LightVerdict.Marginal => "Marginal", LightVerdict.Suitable => "Suitable", _ => "Not rated" };
     internal static string LightClass(LightVerdict v) => v switch { LightVerdict.Unsuitable => "red", LightVerdict.Marginal => "yellow", LightVerdict.Suitable => "green", _ => "none" };
     /// <summary>
-    /// Any class other than Low, Moderate or High shows as red, never as "none".
+    /// Any class other than Green, Yellow or Orange shows as red, never as "none".
     /// </summary>
-    internal static string WindClass(WindRiskClass c) => c switch { WindRiskClass.High => "orange", WindRiskClass.Moderate => "yellow", WindRiskClass.Low => "green", _ => "red" };
+    internal static string WindClass(WindRiskClass c) => c switch { WindRiskClass.Orange => "orange", WindRiskClass.Yellow => "yellow", WindRiskClass.Green => "green", _ => "red" };
 }

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using RevitLandscapePlugin.Core.Livestock;
-using RevitLandscapePlugin.Core.Fmis;
 using RevitLandscapePlugin.Core.Pollination;
 using RevitLandscapePlugin.Core.Project;
 using RevitLandscapePlugin.Core.Viewer3D;
@@ -87,10 +86,10 @@ namespace WelroVia.Desktop
                 // The key is stored before the run. If the run throws or finds no rows, later
                 // calls with the same key return null without running again.
                 _pollenKey = key; _pollen = null;
-                var run = PollinationService.Run(physicalOnly: true);
+                var run = PollinationService.Run(atMaturity: true);
                 // Mixed trees count both as receivers and as pollinizers.
-                var row = run.Rows.Where(r => r.Role == PollinationRole.Receiver || r.Role == PollinationRole.Mixed).ToList();
-                var res = run.Rows.Where(r => r.Role == PollinationRole.Pollinizer || r.Role == PollinationRole.Mixed).ToList();
+                var row = run.Rows.Where(r => r.Role == PollinationRole.Receiver || r.Role == PollinationRole.Both).ToList();
+                var res = run.Rows.Where(r => r.Role == PollinationRole.Source || r.Role == PollinationRole.Both).ToList();
                 if (row.Count == 0 && res.Count == 0) return null;
                 var main = PollinationService.MainReceiverSpecies(run);
                 var v = new Viewer3DPollination
@@ -98,14 +97,14 @@ namespace WelroVia.Desktop
                     Species = row.FirstOrDefault(r => r.SpeciesId == main)?.SpeciesName ?? main,
                     Note = string.Join(" ", run.Warnings.Select(Tr.T))
                 };
-                foreach (var r in run.Rows.Where(r => r.Role != PollinationRole.None))
+                foreach (var r in run.Rows.Where(r => r.Role != PollinationRole.Skipped))
                     v.Trees.Add(new Viewer3DPollenTree { Id = r.Id, Color = PollinationService.HexOf(r) });
                 // This class counts pure pollinizers only. Mixed trees appear in the coverage
                 // classes instead.
-                v.Classes.Add(new Viewer3DPollenClass { Label = Tr.T("Pollen source (pollinizer)"), Color = "#1e6fd9", Count = run.Rows.Count(r => r.Role == PollinationRole.Pollinizer) });
-                foreach (var c in new[] { CoverageClass.Optimal, CoverageClass.Adequate, CoverageClass.Limited, CoverageClass.Low })
+                v.Classes.Add(new Viewer3DPollenClass { Label = Tr.T("Pollen source (pollinizer)"), Color = "#1e6fd9", Count = run.Rows.Count(r => r.Role == PollinationRole.Source) });
+                foreach (var c in new[] { CoverageClass.Green, CoverageClass.Yellow, CoverageClass.Orange, CoverageClass.Red })
                     v.Classes.Add(new Viewer3DPollenClass { Label = Tr.T(CoverageClasses.Label(c)), Color = CoverageClasses.Hex(c), Count = row.Count(r => r.Class == c) });
-                var optimal = row.Count(r => r.Class == CoverageClass.Optimal);
+                var optimal = row.Count(r => r.Class == CoverageClass.Green);
                 // The share is truncated to an integer: 7 optimal of 9 receivers gives "77 %".
                 v.Chip = row.Count > 0 ? optimal * 100 / row.Count + " %" : string.Empty;
                 // Plume of each pollen source.

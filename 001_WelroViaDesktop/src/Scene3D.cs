@@ -15,7 +15,6 @@ using RevitLandscapePlugin.Core.Project;
 using RevitLandscapePlugin.Core.Salinity;
 using RevitLandscapePlugin.Core.Site;
 using RevitLandscapePlugin.Core.Viewer3D;
-using RevitLandscapePlugin.Core.Temperatures;
 using RevitLandscapePlugin.Services;
 using TextBox = System.Windows.Controls.TextBox;
 

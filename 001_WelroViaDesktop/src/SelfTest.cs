@@ -407,7 +407,7 @@ public static class SelfTest
                 new DateTime(DateTime.Today.Year, 6, 21), offset,
                 Services.ShadowAnalysisService.Analyze(offset,
                     new DateTime(DateTime.Today.Year, 6, 21), out _, out var span, true),
-                null, span, ShadowMapMode.Both, 12)),
+                null, span, ShadowMapMode.FullDay, 12)),
             ("water", () => new WaterAnalysisResultsWindow(offset, 28, 0.75,
                 Services.WaterAnalysisService.AnalyzeWeek(offset, 28, 0.75), null)),
             ("nutrients", () => new NutrientAnalysisResultsWindow(
@@ -448,8 +448,8 @@ public static class SelfTest
             File.AppendAllText(Path.Combine(folder, "app-selftest.txt"),
                 $"budget gather failed: {e}{Environment.NewLine}");
         }
-        // The optimize and compare simulations, run directly.
-        foreach (var kind in new[] { Services.SimKind.Optimize, Services.SimKind.Compare })
+        // The site simulations, run directly (the suite holds S1-S8 and no optimize or compare kind).
+        foreach (var kind in Enum.GetValues<Services.SimKind>())
         {
             try
             {
@@ -558,7 +558,7 @@ public static class SelfTest
                     SpacingMeters = best.SpacingM,
                     Rows = 1,
                     RowSpacingMeters = 1.0,
-                    Fit = RevitLandscapePlugin.Core.Geometry.HedgeFitMode.ExactCount,
+                    Fit = RevitLandscapePlugin.Core.Geometry.HedgeFitMode.FitEvenly,
                 };
                 var layout = RevitLandscapePlugin.Core.Geometry.HedgeRowLayout.Compute(
                     hedge.Path, hedge.SpacingMeters, 1, 1.0, false, 0, 0, hedge.Fit, 600);

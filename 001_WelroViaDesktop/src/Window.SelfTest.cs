@@ -37,18 +37,18 @@ namespace WelroVia.Desktop
             }
             var data = Livestock;
             var shed = new LivestockHousing { Id = "pen-shed", Name = "Sheep shed", Kind = "open_shed",
-                Boundary = RectanglePoints(-60, 50, 12, 6) };
+                Boundary = RectRing(-60, 50, 12, 6) };
             // Starts at y 56, where the shed (y 50, height 6) ends, so yard and shed touch if the
             // last two arguments are width and height. The coop (y 50, height 3) and the run at y
             // 53 touch the same way.
             var side = new LivestockHousing { Id = "pen-yard", Name = "Sheep yard", Kind = "yard",
-                Boundary = RectanglePoints(-60, 56, 12, 14) };
+                Boundary = RectRing(-60, 56, 12, 14) };
             var olives = new LivestockHousing { Id = "pen-olives", Name = "Grazing under the olives", Kind = "pasture",
-                Boundary = RectanglePoints(-90, -40, 40, 40) };
+                Boundary = RectRing(-90, -40, 40, 40) };
             var coop = new LivestockHousing { Id = "pen-coop", Name = "Hen house", Kind = "coop",
-                Boundary = RectanglePoints(-40, 50, 4, 3) };
+                Boundary = RectRing(-40, 50, 4, 3) };
             var run = new LivestockHousing { Id = "pen-run", Name = "Hen run", Kind = "run",
-                Boundary = RectanglePoints(-40, 53, 12, 10) };
+                Boundary = RectRing(-40, 53, 12, 10) };
             data.Housings.AddRange(new[] { shed, side, olives, coop, run });
             // This ring closes by repeating its first point; the yard and run fences stop one
             // corner short and are left open. Each traces the edge of the pen with the same

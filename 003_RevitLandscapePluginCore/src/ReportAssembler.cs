@@ -45,5 +45,5 @@ using RevitLandscapePlugin.Core.Tolerance; namespace RevitLandscapePlugin.Core.R
                 var tbl=TableSheets(section,cols,tRows,"Why a nutrient is flagged","Nothing to explain","Every rating is adequate.",_a3?A3Reasons:A4Reasons);tbl[0]["tableNotes"]=InfoBars(new[]{("info","How to read it","Each row explains one rating that is not adequate in the table before it.")});
                 if(cont!=null)_continuations.Add((cont,tbl[0]));}
         }
-        private static (string,string) LevelBadge(ToleranceLevel level){switch(level){case ToleranceLevel.Green: return ("ok","OK");case ToleranceLevel.Yellow: return ("marginal","Marginal");case ToleranceLevel.Orange: return ("caution","Caution");case ToleranceLevel.Red: return ("problem","Problem");default: return ("nodata","No data");}}
+        private static (string Status, string Label) LevelBadge(ToleranceLevel level){switch(level){case ToleranceLevel.Green: return ("ok","OK");case ToleranceLevel.Yellow: return ("marginal","Marginal");case ToleranceLevel.Orange: return ("caution","Caution");case ToleranceLevel.Red: return ("problem","Problem");default: return ("nodata","No data");}}
     }}

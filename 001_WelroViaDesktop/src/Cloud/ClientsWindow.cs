@@ -230,7 +230,7 @@ public sealed class ClientsWindow : CzDialogWindow
         panel.Children.Add(actions);
 
         if (o.PausedAt != null)
-            panel.Children.Add(CzInfoBar.Create(CzInfoBarKind.Warning, "Service paused",
+            panel.Children.Add(CzInfoBar.Create(CzInfoBarKind.Warn, "Service paused",
                 "New reports are not shared and the client's phone stays at the pause date. They keep what they already had, your field team goes on recording, and they can still see their balance."));
 
         var contact = string.Join(" · ", new[] { o.Phone, o.Email, o.Address }.Where(x => !string.IsNullOrEmpty(x)));
@@ -287,7 +287,7 @@ public sealed class ClientsWindow : CzDialogWindow
         var owed = o.Balances.Any(b => b.Overdue > 0);
         if (!CzAsk.Confirm(this, "Stop managing",
             $"\"{farm.Name}\" moves to {o.FullName}'s own account, with its records, tasks, photos and shared reports. You keep an archived copy of the plan, and your invoices stay in your books. You and your team lose access to the farm.",
-            "Stop managing", "Keep", destructive: true)) return;
+            "Stop managing", "Keep", danger: true)) return;
         // Release is true without a question when nothing is overdue. Answering "Hold it back"
         // still moves the farm; it only withholds the plan.
         var release = !owed || CzAsk.Confirm(this, "Invoices are overdue",
@@ -415,7 +415,7 @@ public sealed class ClientsWindow : CzDialogWindow
         foreach (var report in o.Reports)
             panel.Children.Add(Row(report.Title, report.SiteName + " · " + report.CreatedAt + (report.ShareNote != null ? " · " + report.ShareNote : string.Empty),
                 report.SharedAt != null
-                    ? Small("Take back", () => Run(() => Cloud.ShareReportAsync(report.Id, false)))
+                    ? Small("Take back", () => Run(() => Cloud.ShareReportAsync(report.Id, false, null)))
                     : Small("Share with the client", () =>
                     {
                         var note = Prompt.Ask(this, "Share with the client", "A short note for them (optional)", string.Empty);
@@ -440,14 +440,14 @@ public sealed class ClientsWindow : CzDialogWindow
         var name = form.Text("Full name", o?.FullName);
         var phone = form.Text("Phone (with country code)", o?.Phone);
         var email = form.Text("Email", o?.Email);
-        var language = form.Choice("Language", new[] { ("ar", "العربية"), ("fr", "Français"), ("en", "English"), ("es", "Español") }, o?.Language ?? "ar", wide: false);
+        var language = form.Choice("Language", new[] { ("ar", "العربية"), ("fr", "Français"), ("en", "English"), ("es", "Español") }, o?.Language ?? "ar");
         var address = form.Text("Address or region", o?.Address);
         var taxId = form.Text("Tax or ID number (optional)", o?.TaxId);
         var notes = form.Notes("Notes", o?.Notes);
         form.Validate(() => string.IsNullOrWhiteSpace(name()) ? "Give the client's name." : string.IsNullOrWhiteSpace(phone()) ? "Give the phone number." : null);
         if (form.ShowDialog() != true) return;
         // Optional fields go out as empty strings, never null.
-        var body = (name(), phone(), email() ?? string.Empty, language(), address() ?? string.Empty, taxId() ?? string.Empty, notes() ?? string.Empty);
+        var body = new { full_name = name(), phone = phone(), email = email() ?? string.Empty, language = language(), address = address() ?? string.Empty, tax_id = taxId() ?? string.Empty, notes = notes() ?? string.Empty };
         // Selecting the saved id before Run reloads makes a new client the one shown.
         Run(async () => { var saved = await Cloud.SaveOwnerAsync(_farmId, o?.Id, body); _selected = saved.Id; });
     }
@@ -456,17 +456,17 @@ public sealed class ClientsWindow : CzDialogWindow
     {
         var form = new ManageForm(this, a == null ? "New agreement" : "Agreement",
             "Monthly, yearly and per-hectare agreements make their invoices by themselves. For the others, make the invoice when the work is done.", "Save");
-        var type = form.Choice("Kind", AgreementTypes, a?.Type ?? "monthly", wide: false);
+        var type = form.Choice("Kind", AgreementTypes, a?.Type ?? "monthly");
         var amount = form.Number("Amount", a?.Amount, min: 0.01);
         var currency = form.Text("Currency", a?.Currency ?? "TND");
         var start = form.Date("Start date", a?.StartDate ?? ManagementDates.Of(DateTime.Today));
-        var end = form.Date("End date", a?.EndDate, optional: true);
+        var end = form.Date("End date", a?.EndDate, allowEmpty: true);
         var day = form.Number("Billing day of the month", a?.BillingDay ?? 1, min: 1, max: 31);
         var services = form.Notes("Included services", a?.Services);
         var active = form.Check("Status", "In force", a?.Active ?? true);
         if (form.ShowDialog() != true) return;
         // An empty end date is sent as null, and an empty billing day as 1.
-        var body = (o.Id, type(), amount(), currency(), start(), end() is { Length: > 0 } e ? e : null, (double)(day() ?? 1), services() ?? string.Empty, active());
+        var body = new { owner_id = o.Id, type = type(), amount = amount(), currency = currency(), start_date = start(), end_date = end() is { Length: > 0 } e ? e : null, billing_day = (double)(day() ?? 1), services = services() ?? string.Empty, active = active() };
         Run(() => Cloud.SaveAgreementAsync(_farmId, a?.Id, body));
     }
 
@@ -484,7 +484,7 @@ public sealed class ClientsWindow : CzDialogWindow
         if (form.ShowDialog() != true) return;
         // Created as "sent" with one line. An empty quantity counts as 1 and an empty unit price
         // as 0.
-        var body = (o.Id, currency(), "sent", issued(), due(), new[] { (text(), qty() ?? 1, unit() ?? 0) });
+        var body = new { owner_id = o.Id, currency = currency(), status = "sent", issue_date = issued(), due_date = due(), lines = new[] { new { desc = text(), qty = qty() ?? 1, unit_price = unit() ?? 0 } } };
         Run(() => Cloud.CreateInvoiceAsync(_farmId, body));
     }
 
@@ -496,11 +496,11 @@ public sealed class ClientsWindow : CzDialogWindow
         var amount = form.Number("Amount received", debt?.Outstanding, null, true);
         var currency = form.Text("Currency", debt?.Currency ?? o.Agreements.FirstOrDefault()?.Currency ?? "TND");
         var date = form.Date("Date", ManagementDates.Of(DateTime.Today));
-        var how = form.Choice("How", new[] { ("cash", "Cash"), ("bank_transfer", "Bank transfer"), ("cheque", "Cheque"), ("mobile_money", "Mobile money"), ("other", "Other") }, "cash", wide: false);
+        var how = form.Choice("How", new[] { ("cash", "Cash"), ("bank_transfer", "Bank transfer"), ("cheque", "Cheque"), ("mobile_money", "Mobile money"), ("other", "Other") }, "cash");
         var reference = form.Text("Reference", string.Empty);
         var notes = form.Notes("Note", string.Empty);
         if (form.ShowDialog() != true) return;
-        var body = (o.Id, amount(), currency(), date(), how(), reference() ?? string.Empty, notes() ?? string.Empty);
+        var body = new { owner_id = o.Id, amount = amount(), currency = currency(), date = date(), method = how(), reference = reference() ?? string.Empty, note = notes() ?? string.Empty };
         Run(() => Cloud.AddPaymentAsync(_farmId, body));
     }
 
@@ -582,7 +582,7 @@ public sealed class ClientsWindow : CzDialogWindow
         var htmlPath = Path.ChangeExtension(dialog.FileName, ".html");
         File.WriteAllText(htmlPath, html, new UTF8Encoding(false));
         // A null result means the PDF was written.
-        var error = await ReportPdfExporter.ExportAsync(htmlPath, dialog.FileName);
+        var error = await ReportPdfExporter.ExportAsync(htmlPath, dialog.FileName, RevitLandscapePlugin.Core.Reporting.ReportPaper.A4);
         if (error != null)
         {
             CzToast.Show("PDF not made (" + error + "); the HTML page is beside it.", CzToastKind.Error);
@@ -631,7 +631,7 @@ public sealed class ClientsWindow : CzDialogWindow
         // Drop the cached branding so the next invoice or receipt fetches what was just saved
         // rather than the old name and logo.
         _brand = null;
-        await Run(() => Cloud.SaveBrandingAsync(_farmId, (name(), contact() ?? string.Empty, logo)));
+        await Run(() => Cloud.SaveBrandingAsync(_farmId, new { name = name(), contact = contact() ?? string.Empty, logo }));
     }
 
     private async Task ShowMoney()

@@ -235,8 +235,38 @@ public sealed class CloudClient
 
     public Task<CloudFarm> FarmAsync(string farmId) => Call<CloudFarm>(HttpMethod.Get, "/v1/farms/" + farmId);
 
-    public Task<CloudSite> CreateSiteAsync(string farmId, string name, double? lat, double? lon) =>
+    public Task<CloudSite> CreateSiteAsync(string farmId, string name, double? lat = null, double? lon = null) =>
         Call<CloudSite>(HttpMethod.Post, $"/v1/farms/{farmId}/sites", new { name, lat, lon });
+
+    /// <summary>A new site of the farm, placed nowhere yet; its id.</summary>
+    public async Task<string> AddSiteAsync(string farmId, string name) => (await CreateSiteAsync(farmId, name)).Id;
+
+    public Task<CloudSite> GetSiteAsync(string siteId) => Call<CloudSite>(HttpMethod.Get, "/v1/sites/" + siteId);
+
+    /// <summary>The sites of a farm the caller sees.</summary>
+    public async Task<List<CloudSite>> GetSitesAsync(string farmId) => (await FarmAsync(farmId)).Sites;
+
+    /// <summary>
+    /// Keeps the plan as the farm's template: the farm's new sites start from it. Sent as the
+    /// project file's own JSON, like PutProjectAsync.
+    /// </summary>
+    public async Task PutTemplateAsync(string farmId, RevitLandscapePlugin.Core.Project.WelroViaProject project)
+    {
+        var req = Request(HttpMethod.Put, $"/v1/farms/{farmId}/template");
+        req.Content = new StringContent(project.ToJson(), Encoding.UTF8, "application/json");
+        using var res = await Send(req);
+    }
+
+    /// <summary>
+    /// Lays the plan out on a new site: its zones and plants become the site's rows, which the
+    /// phones work on. The project itself is saved apart, with PutProjectAsync.
+    /// </summary>
+    public async Task EstablishAsync(CloudSite site, RevitLandscapePlugin.Core.Project.WelroViaProject project)
+    {
+        var req = Request(HttpMethod.Post, $"/v1/sites/{site.Id}/establish");
+        req.Content = new StringContent(project.ToJson(), Encoding.UTF8, "application/json");
+        using var res = await Send(req);
+    }
 
     /// <summary>
     /// A null sites list is left out of the body altogether, not sent as null.

@@ -136,7 +136,7 @@ public sealed class CloudOpenWindow : CzDialogWindow
                saveMode
                    ? $"\"{projectName}\" becomes a site of the farm you choose: your team sees it, every save keeps a version."
                    : "Your farms and their sites (zones far from each other are sites of one farm).",
-               CzDialogSize.Wide)
+               CzDialogSize.Large)
     {
         _saveMode = saveMode;
         var scroll = new ScrollViewer { Content = _list, MaxHeight = 420, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };

@@ -17,12 +17,12 @@ public sealed class HistoryPanel : StackPanel
 	private readonly bool _canWrite;
 	private readonly Window _owner;
 
-	public HistoryPanel(string siteId, int plantId, string plantLabel, bool canWrite, Window owner)
+	public HistoryPanel(string siteId, int plantId, string plantLabel, bool canEdit, Window owner)
 	{
 		_siteId = siteId;
 		_plantId = plantId;
 		_plantLabel = plantLabel;
-		_canWrite = canWrite;
+		_canWrite = canEdit;
 		_owner = owner;
 		Margin = new Thickness(0, 4, 0, 0);
 		// Loaded fires again each time the panel re-enters the visual tree, so Load can run more

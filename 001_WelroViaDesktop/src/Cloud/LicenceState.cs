@@ -2,7 +2,6 @@ using System.Text.Json;
 using System.Net.Http;
 using System.Net.Http.Json;
 using System.Text.Json.Serialization;
-using RevitLandscapePlugin.Core.Diagnostics;
 
 namespace WelroVia.Desktop.Cloud;
 

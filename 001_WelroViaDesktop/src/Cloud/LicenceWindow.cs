@@ -21,7 +21,7 @@ namespace WelroVia.Desktop.Cloud
         private readonly TextBlock _status = CzText.Hint(string.Empty);
 
         public LicenceWindow(Window owner, string farmId, string name, string role)
-            : base("Licence and seats", name, CzDialogSize.Wide)
+            : base("Licence and seats", name, CzDialogSize.Large)
         {
             Owner = owner;
             _farmId = farmId;

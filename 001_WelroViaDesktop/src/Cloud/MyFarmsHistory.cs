@@ -20,6 +20,8 @@ internal static class MyFarmsHistory
         public string FarmId { get; set; }
         public string FarmName { get; set; }
         public string Role { get; set; }
+        /// <summary>The folder on this PC the farm's project was kept in, when there is one.</summary>
+        public string Directory { get; set; }
     }
 
     private static string FilePath => Path.Combine(AppState.DataFolder, "recent-farms.json");
@@ -35,12 +37,14 @@ internal static class MyFarmsHistory
         return new List<Entry>();
     }
 
-    public static void Add(string id, string name, string farmId, string farmName, string role)
+    public static void Add(string id, string name, string farmId, string farmName, string role, string directory = null)
     {
         // Any older entry with the same Id is dropped, so reopening a farm moves it to the front
-        // instead of listing it twice.
-        var list = Recent().Where(e => e.Id != id).ToList();
-        list.Insert(0, new Entry { Id = id, Name = name, FarmId = farmId, FarmName = farmName, Role = role });
+        // instead of listing it twice. Its folder is kept unless a new one is given.
+        var recent = Recent();
+        directory ??= recent.FirstOrDefault(e => e.Id == id)?.Directory;
+        var list = recent.Where(e => e.Id != id).ToList();
+        list.Insert(0, new Entry { Id = id, Name = name, FarmId = farmId, FarmName = farmName, Role = role, Directory = directory });
         try
         {
             Directory.CreateDirectory(AppState.DataFolder);

@@ -31,7 +31,7 @@ public sealed class MyFarmsWindow : CzDialogWindow
 	private List<CloudOverview> _spaces = new();
 	private Microsoft.Web.WebView2.Wpf.WebView2 _map;
 
-	public MyFarmsWindow() : base("My Farms", "All the farms you manage. Choose one to open it.", CzDialogSize.Wide)
+	public MyFarmsWindow() : base("My Farms", "All the farms you manage. Choose one to open it.", CzDialogSize.Large)
 	{
 		Width = 1120;
 		Height = 760;
@@ -401,7 +401,7 @@ public sealed class MyFarmsWindow : CzDialogWindow
 				string who = Prompt.Ask(this, "Your workspace", "The name of your business or farm", CloudClient.Current.Me?.User?.Display ?? "My farms");
 				if (string.IsNullOrWhiteSpace(who)) return;
 				if (!TermsWindow.AcceptForWorkspace(this)) return;
-				CloudFarm space = await CloudClient.Current.CreateFarmAsync(who.Trim(), personal: true);
+				CloudFarm space = await CloudClient.Current.CreateFarmAsync(who.Trim(), true);
 				// Only Id is used below. Reload then loads the full workspace.
 				first = new CloudOverview { Id = space.Id, Name = space.Name, Role = "owner" };
 			}
@@ -479,7 +479,7 @@ public sealed class MyFarmsWindow : CzDialogWindow
 	/// </summary>
 	private sealed class Chooser : CzDialogWindow
 	{
-		public Chooser(string text) : base("Choose your active farms", text, CzDialogSize.Standard) { }
+		public Chooser(string text) : base("Choose your active farms", text, CzDialogSize.Medium) { }
 		public void AddBody(UIElement e) => AddBodySection(e);
 		public void SetFooter(Button b) => SetFooterButtons(b);
 	}

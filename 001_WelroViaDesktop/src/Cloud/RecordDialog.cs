@@ -182,17 +182,17 @@ namespace WelroVia.Desktop.Cloud
         private readonly bool _canWrite;
         private readonly StackPanel _list = new StackPanel();
 
-        public ParcelHistoryWindow(string siteId, string parcelId, string name, bool canWrite)
+        public ParcelHistoryWindow(string siteId, string parcelId, string name, bool canEdit)
             : base("History of " + name, "Work done on the parcel as a whole: sowing, soil work, irrigation, "
                    + "fertiliser, treatments, harvests and tests. The plants keep their own history.", CzDialogSize.Large)
         {
-            _siteId = siteId; _parcelId = parcelId; _name = name; _canWrite = canWrite;
+            _siteId = siteId; _parcelId = parcelId; _name = name; _canWrite = canEdit;
             AddBodySection(_list);
 
             var close = CzButtons.Secondary("Close");
             close.IsCancel = true;
             close.Click += (s, e) => Close();
-            if (canWrite)
+            if (canEdit)
             {
                 var add = CzButtons.Primary("+ Record");
                 add.Click += async (s, e) =>

@@ -13,15 +13,15 @@ namespace WelroVia.Desktop.Cloud
     public sealed class TeamWindow : CzDialogWindow
     {
         private readonly string _farmId;
-        private readonly StackPanel _list;
-        private readonly TextBlock _message;
+        private readonly StackPanel _list = new();
+        private readonly TextBlock _message = CzText.Hint(string.Empty);
         private CloudFarm _farm;
-        private readonly Button _leave;
+        private readonly Button _leave = CzButtons.Secondary("Leave this farm");
 
         public TeamWindow(string farmId, string farmName)
             : base("Team - " + farmName,
                 "Who works on this farm and what they can do. A person can be limited to some sites.",
-                CzDialogSize.Standard)
+                CzDialogSize.Medium)
         {
             _farmId = farmId;
 

@@ -127,8 +127,8 @@ namespace WelroVia.Desktop.Legal
                 var a = CzAsk.Choose(owner, Tr.T("Licence agreement"),
                     Tr.T("I am 18 or older and I accept the WelroVia licence agreement and the data processing terms for this workspace."),
                     "I accept", "Read it first");
-                if (a == CzAnswer.Primary) return true;
-                if (a != CzAnswer.Extra) return false;
+                if (a == CzAnswer.Yes) return true;
+                if (a != CzAnswer.No) return false;
                 ShowTerms(owner);
             }
         }
@@ -149,7 +149,7 @@ namespace WelroVia.Desktop.Legal
         }
 
         private TermsWindow(bool asking)
-            : base(Current().Title, Current().Updated, CzDialogSize.Wide)
+            : base(Current().Title, Current().Updated, CzDialogSize.Large)
         {
             Text t = Current();
             bool rtl = Tr.Language == "ar";

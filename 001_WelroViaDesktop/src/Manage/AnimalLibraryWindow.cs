@@ -26,7 +26,7 @@ public sealed class AnimalLibraryWindow : CzDialogWindow
     public AnimalLibraryWindow(Window owner, IEnumerable<string>? usedBreeds = null, System.Action? changed = null)
         : base("Animal library",
             "Species and breeds with their figures and sources. Your changes and your own breeds are kept on this computer and used in every project.",
-            CzDialogSize.Wide)
+            CzDialogSize.Large)
     {
         Owner = owner;
         // A null list becomes an empty set, so no breed counts as in use. The comparison is

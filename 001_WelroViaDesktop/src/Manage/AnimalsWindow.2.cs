@@ -186,7 +186,7 @@ public sealed partial class AnimalsWindow
             {
                 _climateBreed = (string?)item.Tag;
                 // Re-renders the whole tab so the assessment below uses the new breed.
-                Switch(Tab.Climate);
+                SelectTab("climate");
             }
         };
         var top = new DockPanel { Margin = new Thickness(0, 0, 0, 10) };

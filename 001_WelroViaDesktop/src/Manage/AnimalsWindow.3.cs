@@ -6,13 +6,9 @@ using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using WelroVia.Desktop.Connection;
-using WelroVia.Desktop.Map;
 using WelroVia.Desktop.Shell;
 using RevitLandscapePlugin.Core.Livestock;
 using RevitLandscapePlugin.Core.Management;
-using RevitLandscapePlugin.Core.Projects;
-using RevitLandscapePlugin.Core.Trees;
 using RevitLandscapePlugin.UI.Controls;
 
 namespace WelroVia.Desktop.Manage;
@@ -127,7 +123,7 @@ public sealed partial class AnimalsWindow : CzDialogWindow
         // Management data is created on first use, so tasks always have somewhere to go.
         ManagementData m = _state.Project.Management ?? (_state.Project.Management = new ManagementData());
         int added = LivestockBreeding.AddTasks(_data, m, DateTime.Today, 45, _lib, T);
-        CzToast.Show(added == 0 ? "No new task: the next 45 days are already in the tasks." : $"{added} task(s) added. They reach the phones at the next Sync with phones.", added == 0 ? CzToastKind.Info : CzToastKind.Ok);
+        CzToast.Show(added == 0 ? "No new task: the next 45 days are already in the tasks." : $"{added} task(s) added. They reach the phones at the next Sync with phones.", added == 0 ? CzToastKind.Info : CzToastKind.Done);
         // The project is marked changed only when tasks were added; otherwise the page is just
         // redrawn.
         if (added > 0) Changed(); else Render();

@@ -27,7 +27,7 @@ public sealed partial class AnimalsWindow : CzDialogWindow
             bool has = byId.TryGetValue(it.Id, out var cur);
             var on = new CheckBox { IsChecked = has, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 10, 0), ToolTip = "On the farm's list" };
             var price = new TextBox { Width = 70, Text = (has ? cur.Price : it.Price).ToString("0.###", CultureInfo.InvariantCulture), ToolTip = $"{Currency} / kg" };
-            var stock = new TextBox { Width = 80, Text = has && cur.KgPerMonth.HasValue ? cur.KgPerMonth.Value.ToString("0", CultureInfo.InvariantCulture) : string.Empty, ToolTip = "kg a month on hand (empty = no limit)", Margin = new Thickness(10, 0, 0, 0) };
+            var stock = new TextBox { Width = 80, Text = has && cur.DeliveryKg.HasValue ? cur.DeliveryKg.Value.ToString("0", CultureInfo.InvariantCulture) : string.Empty, ToolTip = "kg a month on hand (empty = no limit)", Margin = new Thickness(10, 0, 0, 0) };
             var line = new StackPanel { Orientation = Orientation.Horizontal };
             line.Children.Add(on);
             line.Children.Add(price);
@@ -45,15 +45,15 @@ public sealed partial class AnimalsWindow : CzDialogWindow
         // Only ticked feeds are checked, and only the first bad price is reported. Unticked rows
         // are never saved.
         form.Validate(() => rows.Where(r => r.On.IsChecked.GetValueOrDefault())
-            .Select(r => ParseNumber(r.Price.Text) is null ? r.Item.Name + ": the price is not a number." : null)
+            .Select(r => Num(r.Price.Text) is null ? r.Item.Name + ": the price is not a number." : null)
             .FirstOrDefault(x => x is not null));
         if (form.ShowDialog() != true) return;
         _data.Feeds = rows.Where(r => r.On.IsChecked.GetValueOrDefault())
             .Select(r => new FarmFeed
             {
                 FeedId = r.Item.Id,
-                Price = ParseNumber(r.Price.Text) ?? r.Item.Price,
-                KgPerMonth = ParseNumber(r.Stock.Text),
+                Price = Num(r.Price.Text) ?? r.Item.Price,
+                KgPerMonth = Num(r.Stock.Text),
             })
             .ToList();
         Changed();

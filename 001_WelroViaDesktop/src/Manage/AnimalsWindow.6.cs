@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using WelroVia.Desktop.Help;
 using WelroVia.Desktop.Shell;
 using RevitLandscapePlugin.Core.Livestock;
 using RevitLandscapePlugin.Core.Management;
@@ -70,7 +69,12 @@ public sealed partial class AnimalsWindow : CzDialogWindow
         var group = f.Choice("Group", GroupOptions(), ev.GroupId);
         var fields = new List<(string, Func<string?>)>();
 
-        void AddNumber(string key, string label, string? unit) => fields.Add((key, f.Number(label, ev.Number(key), unit)));
+        // Numbers are kept as invariant text, as the record's other values are.
+        void AddNumber(string key, string label, string? unit)
+        {
+            var read = f.Number(label, ev.Number(key), unit);
+            fields.Add((key, () => read()?.ToString(System.Globalization.CultureInfo.InvariantCulture)));
+        }
         void AddText(string key, string label, string? hint) => fields.Add((key, f.Text(label, ev.Text(key), hint)));
         void AddChoice(string key, string label, IEnumerable<(string, string)> options) => fields.Add((key, f.Choice(label, options, ev.Text(key))));
 
@@ -159,13 +163,19 @@ public sealed partial class AnimalsWindow : CzDialogWindow
         photoText.Margin = new Thickness(10, 0, 0, 0);
         photoText.VerticalAlignment = VerticalAlignment.Center;
         var photoRow = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
+        // The photos are copied beside the project file; the record takes them on Save.
+        void AddPhotos()
+        {
+            photos.AddRange(ManagementWindow.CopyPhotos(this, _state));
+            photoText.Text = PhotoCount(photos.Count + ev.CloudPhotos);
+        }
         photoRow.Children.Add(Small("Add photos", AddPhotos));
         var shown = ev;
         // Only a record that has been saved, with at least one local or cloud photo, offers the
         // viewer.
         if (!fresh && photos.Count + ev.CloudPhotos > 0)
         {
-            var seePhotos = Small("See the photos", () => ShowPhotos(ManageText.ForHerd(shown, _data), ev));
+            var seePhotos = Small("See the photos", () => ShowPhotos(shown));
             seePhotos.Margin = new Thickness(8, 0, 0, 0);
             photoRow.Children.Add(seePhotos);
         }
@@ -320,8 +330,8 @@ public sealed partial class AnimalsWindow : CzDialogWindow
 
     private UIElement NoteRow(LivestockNote n, List<string> suggestions)
     {
-        var chips = new List<UIElement> { Chip(NoteStatuses.Label(n.Status), n.Status == "rejected" ? "warn" : n.Status == "accepted" ? "ok" : "neutral") };
-        if (n.TaskId != null) chips.Add(Chip("task", "water"));
+        var chips = new List<UIElement> { ShellUi.Chip(NoteStatuses.Label(n.Status), n.Status == "rejected" ? "warn" : n.Status == "accepted" ? "ok" : "neutral") };
+        if (n.TaskId != null) chips.Add(ShellUi.Chip("task", "water"));
         var info = string.Join(" · ", new[] { n.Suggestion == null ? null : "On: " + n.Suggestion, n.Author + " · " + n.Date }.Where(x => x != null));
         return Row(n.Text ?? "(no text)", info, chips, () => EditNote(n, n.Target, suggestions));
     }

@@ -4,7 +4,6 @@ using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
 using WelroVia.Desktop.Shell;
-using RevitLandscapePlugin.Core.Company;
 using RevitLandscapePlugin.Core.Livestock;
 using RevitLandscapePlugin.Core.Management;
 using RevitLandscapePlugin.UI.Controls;

@@ -27,7 +27,7 @@ public sealed partial class AnimalsWindow : CzDialogWindow
     private static string _author;
     private bool _simRunning;
 
-    public AnimalsWindow(Window owner, AppState state, Action changed, Action openFarm, string startTab = "groups")
+    public AnimalsWindow(Window owner, AppState state, Action changed = null, Action openFarm = null, string startTab = "groups")
         : base("Animals", "Animals of " + state.Project.Name + ": groups, climate, housing, breeding, records and the engineer's recommendations.", CzDialogSize.Large)
     {
         Owner = owner;

@@ -37,10 +37,9 @@ internal static class CropsSelfTest
             new[] { x, y }, new[] { x + size, y },
             new[] { x + size, y + size }, new[] { x, y + size }
         };
-        // NoneCrop entries are dropped so that both fields get a real crop. Without a name match,
-        // wheat falls back to the first remaining entry and tomato to the second, so the catalog
-        // needs at least two.
-        var crops = CropCatalog.All.Where(c => c.Kind != CropKind.NoneCrop).ToList();
+        // Every catalog entry is a real crop. Without a name match, wheat falls back to the first
+        // entry and tomato to the second, so the catalog needs at least two.
+        var crops = CropCatalog.All.ToList();
         var wheat = crops.FirstOrDefault(c => c.Name.IndexOf("wheat", StringComparison.OrdinalIgnoreCase) >= 0) ?? crops[0];
         var tomato = crops.FirstOrDefault(c => c.Name.IndexOf("tomato", StringComparison.OrdinalIgnoreCase) >= 0) ?? crops[1];
         project.Crops.Add(new ProjectCrop

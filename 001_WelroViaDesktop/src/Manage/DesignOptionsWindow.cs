@@ -37,8 +37,8 @@ public sealed class DesignOptionsWindow : CzDialogWindow
     private readonly StackPanel _body = new();
     private readonly Button _save;
 
-    public DesignOptionsWindow(Window owner, AppState state, Action restored)
-        : base("Design options", "Save this design as an option, change it, save again, and compare them: trees, water, nitrogen, yield and cost. Open any option to carry on from it.", CzDialogSize.Wide)
+    public DesignOptionsWindow(Window owner, AppState state, Action restored = null)
+        : base("Design options", "Save this design as an option, change it, save again, and compare them: trees, water, nitrogen, yield and cost. Open any option to carry on from it.", CzDialogSize.Large)
     {
         Owner = owner;
         _state = state;
@@ -236,7 +236,7 @@ public sealed class DesignOptionsWindow : CzDialogWindow
 
         foreach (int years in DesignOptions.YearsAhead)
         {
-            var needs = ManagementWindow.ProjectNeeds(state, false, years, metrics.Notes, cache: null, production: site);
+            var needs = ManagementWindow.ProjectNeeds(state, false, years, metrics.Notes, planYields: site);
             double? Sum(Func<RevitLandscapePlugin.Core.Management.ZoneNeeds, double?> get)
             {
                 // Zones without a value are skipped. If no zone has one, the total is null, not 0:
@@ -346,7 +346,7 @@ public sealed class DesignOptionsWindow : CzDialogWindow
         string html = Path.ChangeExtension(dialog.FileName, ".html");
         string language = UiSettingsService.GetLanguage();
         // Arabic is laid out right to left. When no language is set, "en" is used.
-        File.WriteAllText(html, DesignOptions.Html(Options, _state.Project.Name, s => Tx(s), rtl: language == "ar", language: language ?? "en"), new UTF8Encoding(false));
+        File.WriteAllText(html, DesignOptions.Html(Options, _state.Project.Name, s => Tx(s), rtl: language == "ar", lang: language ?? "en"), new UTF8Encoding(false));
         var error = await ReportPdfExporter.ExportAsync(html, dialog.FileName, RevitLandscapePlugin.Core.Reporting.ReportPaper.A4);
         if (error == null)
         {

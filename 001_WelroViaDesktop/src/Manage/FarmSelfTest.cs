@@ -311,16 +311,17 @@ internal static class FarmSelfTest
 
     private static async Task ClientsPart(CloudClient cloud, string farmId, string farmName, string siteId, string folder, string report)
     {
-        var saved = await cloud.SaveOwnerAsync(farmId, null, "Salah Client", "+21622123456", "sync-client@example.test", "ar", "Sfax");
+        // The bodies carry the names the server reads, as the client forms send them (ClientsWindow).
+        var saved = await cloud.SaveOwnerAsync(farmId, null, new { full_name = "Salah Client", phone = "+21622123456", email = "sync-client@example.test", language = "ar", address = "Sfax" });
         await cloud.LinkOwnerAsync(siteId, saved.Id);
         var today = DateTime.Today;
         // The agreement starts three months back, so months before today are already due.
-        await cloud.SaveAgreementAsync(farmId, null, saved.Id, "monthly", 300, "TND",
-            ManagementDates.Of(today.AddMonths(-3)), 1, true);
+        await cloud.SaveAgreementAsync(farmId, null, new { owner_id = saved.Id, type = "monthly", amount = 300.0, currency = "TND",
+            start_date = ManagementDates.Of(today.AddMonths(-3)), billing_day = 1.0, active = true });
         // 420.5 is not a multiple of the 300 monthly amount, so if each month is billed 300, at
         // least one month stays part-paid.
-        await cloud.AddPaymentAsync(farmId, saved.Id, 420.5, "TND", "cash", ManagementDates.Of(DateTime.Today));
-        await cloud.SaveBrandingAsync(farmId, "Grove Consulting", "+216 71 000 000, Sfax", null);
+        await cloud.AddPaymentAsync(farmId, new { owner_id = saved.Id, amount = 420.5, currency = "TND", method = "cash", date = ManagementDates.Of(DateTime.Today) });
+        await cloud.SaveBrandingAsync(farmId, new { name = "Grove Consulting", contact = "+216 71 000 000, Sfax" });
         await cloud.InviteOwnerAsync(farmId, saved.Id);
 
         foreach (var tab in new[] { 0, 1 })   // Clients, then Billing with the overdue months
@@ -332,8 +333,8 @@ internal static class FarmSelfTest
         }
         var detail = await cloud.OwnerAsync(farmId, saved.Id);
         File.AppendAllText(report, $"client {detail.FullName} | {detail.InviteStatus} | farms {detail.Farms.Count} | {string.Join(", ", detail.Balances.ConvertAll(b => $"{b.Currency} invoiced {b.Invoiced} paid {b.Paid} due {b.Outstanding} overdue {b.Overdue}"))}" + Environment.NewLine);
-        foreach (var invoice in detail.Invoices)
-            File.AppendAllText(report, $"invoice {invoice.Number} {invoice.IssueDate} due {invoice.DueDate} {invoice.Total} {invoice.Currency} paid {invoice.Paid} {invoice.Status}" + Environment.NewLine);
+        foreach (var bill in detail.Invoices)
+            File.AppendAllText(report, $"invoice {bill.Number} {bill.IssueDate} due {bill.DueDate} {bill.Total} {bill.Currency} paid {bill.Paid} {bill.Status}" + Environment.NewLine);
         foreach (var payment in detail.Payments)
             File.AppendAllText(report, $"payment {payment.Number} {payment.Amount} credit {payment.Credit} on {string.Join(",", payment.Allocations.ConvertAll(a => $"{a.Number}={a.Amount}"))}" + Environment.NewLine);
         var billing = await cloud.BillingAsync(farmId);

@@ -218,6 +218,7 @@ public sealed partial class AnimalsWindow
         ];
 
         var grid = new System.Windows.Controls.Grid { Margin = new System.Windows.Thickness(0, 0, 0, 10) };
+        var cells = new TotalCellHost { grid = grid };
         grid.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition
         {
             Width = new System.Windows.GridLength(190)
@@ -233,7 +234,7 @@ public sealed partial class AnimalsWindow
         });
         // Row 0 holds the scenario names, and column 0 holds the measure labels.
         for (var c = 0; c < results.Count; c++)
-            Cell(0, c + 1, results[c].Scenario.Name, true, "CZ.Brush.Canopy700", grid);
+            Cell(0, c + 1, results[c].Scenario.Name, true, "CZ.Brush.Canopy700", ref cells);
 
         var row = 1;
         foreach (var (name, value, fmt) in rows)
@@ -246,7 +247,7 @@ public sealed partial class AnimalsWindow
             {
                 Height = System.Windows.GridLength.Auto
             });
-            Cell(row, 0, name, true, "CZ.Brush.Ink", grid);
+            Cell(row, 0, name, true, "CZ.Brush.Ink", ref cells);
             for (var c = 0; c < results.Count; c++)
             {
                 var v = vals[c];

@@ -179,8 +179,8 @@ public sealed partial class ManagementWindow {
     {
         body.Children.Add(Toolbar("What was picked, where, by whom, with the lot written on the crates. The production forecast learns from these records.",
             Small("Record a harvest", () => EditHarvest(null), primary: true),
-            Small("QR labels for a lot", () => PublishLot()),
-            Small("Stop a public page", () => UnpublishLot())));
+            Small("QR labels for a lot", () => PublishTrace()),
+            Small("Stop a public page", () => UnpublishAsync())));
         var harvests = _production.Harvests.OrderByDescending(h => h.Date).ToList();
         if (harvests.Count == 0) body.Children.Add(Empty("No harvest recorded."));
         // The year comes from the parsed date, else from ProductionEngine.YearOf, else 0. Groups

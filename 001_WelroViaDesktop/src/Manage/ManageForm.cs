@@ -49,7 +49,7 @@ namespace WelroVia.Desktop.Manage
             SetFooterButtons(cancel, save);
         }
 
-        public Func<string> Text(string label, string value, string unit = null)
+        public Func<string> Text(string label, string value = null, string unit = null)
         {
             var box = CzFormGrid.AddTextRow(_grid, label, value ?? string.Empty, unit);
             // Whitespace-only text yields null, and other text is returned trimmed.
@@ -57,15 +57,24 @@ namespace WelroVia.Desktop.Manage
         }
 
         /// <summary>Returns a getter for the number, or null when empty or not a number. Validation reports bad input.</summary>
-        public Func<double?> Number(string label, double? value, string unit = null, bool required = false, string hint = null)
+        public Func<double?> Number(string label, double? value, string unit = null, bool required = false, string hint = null,
+            string note = null, string help = null, double? min = null, double? max = null)
         {
+            // Callers name the line under the box hint, note or help; the named one wins.
+            hint = note ?? help ?? hint;
             // Written with the invariant culture and at most three decimals, so it parses back the
             // same way: 1.23456 shows as "1.235" and 2.0 as "2".
             var box = CzFormGrid.AddNumericRow(_grid, label, unit, value?.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture) ?? string.Empty, hint);
             _checks.Add(() =>
             {
                 if (string.IsNullOrWhiteSpace(box.Text)) return required ? label + ": enter a value." : null;
-                return TryParse(box.Text) == null ? label + ": not a number." : null;
+                var number = TryParse(box.Text);
+                if (number == null) return label + ": not a number.";
+                // The bounds are inclusive: with 1 and 31, both 1 and 31 pass.
+                string B(double? bound) => bound?.ToString(System.Globalization.CultureInfo.InvariantCulture);
+                if (number < min || number > max)
+                    return label + ": " + (max == null ? "at least " + B(min) : min == null ? "at most " + B(max) : "between " + B(min) + " and " + B(max)) + ".";
+                return null;
             });
             return () => TryParse(box.Text);
         }
@@ -80,10 +89,11 @@ namespace WelroVia.Desktop.Manage
                 : (double?)null;
         }
 
-        public Func<string> Date(string label, string value, bool allowEmpty = false)
+        /// <param name="required">Starts empty rather than on today's date, and must be filled in.</param>
+        public Func<string> Date(string label, string value = null, bool allowEmpty = false, bool required = false)
         {
             // Today's date is filled in only when value is null and an empty date is not allowed.
-            var box = CzFormGrid.AddTextRow(_grid, label, value ?? (allowEmpty ? string.Empty : ManagementDates.Of(DateTime.Today)), "yyyy-mm-dd");
+            var box = CzFormGrid.AddTextRow(_grid, label, value ?? (allowEmpty || required ? string.Empty : ManagementDates.Of(DateTime.Today)), "yyyy-mm-dd");
             _checks.Add(() =>
             {
                 if (string.IsNullOrWhiteSpace(box.Text)) return allowEmpty ? null : label + ": enter a date.";
@@ -95,12 +105,12 @@ namespace WelroVia.Desktop.Manage
         }
 
         /// <summary>A dropdown of label/value pairs; the getter returns the chosen value (or null).</summary>
-        public Func<string> Choice(string label, IEnumerable<(string value, string label)> options, string value, bool allowNone = false)
+        public Func<string> Choice(string label, IEnumerable<(string value, string label)> options, string value, bool allowEmpty = false)
         {
             var combo = new ComboBox { Height = 32, MinWidth = 260 };
-            if (allowNone) combo.Items.Add(new ComboBoxItem { Content = "-", Tag = null });
+            if (allowEmpty) combo.Items.Add(new ComboBoxItem { Content = "-", Tag = null });
             foreach (var (v, l) in options) combo.Items.Add(new ComboBoxItem { Content = l, Tag = v });
-            // If no tag equals value, the first item is selected, which is "-" when allowNone is
+            // If no tag equals value, the first item is selected, which is "-" when allowEmpty is
             // set. With no options and no "-", nothing is selected and the getter returns null.
             combo.SelectedItem = combo.Items.Cast<ComboBoxItem>().FirstOrDefault(i => (string)i.Tag == value) ?? (combo.Items.Count > 0 ? (object)combo.Items[0] : null);
             CzFormGrid.AddControlRow(_grid, label, combo);
@@ -127,7 +137,7 @@ namespace WelroVia.Desktop.Manage
             return () => boxes.Where(b => b.box.IsChecked == true).Select(b => b.value).ToList();
         }
 
-        public Func<bool> Check(string label, string text, bool value)
+        public Func<bool> Check(string label, string text, bool value = false)
         {
             var box = new CheckBox { Content = text, IsChecked = value, Margin = new Thickness(0, 4, 0, 4) };
             CzFormGrid.AddControlRow(_grid, label, box);

@@ -15,10 +15,8 @@ using RevitLandscapePlugin.Core.Management;
 using RevitLandscapePlugin.Core.Project;
 using RevitLandscapePlugin.Core.Production;
 using RevitLandscapePlugin.Core.Reporting;
-using RevitLandscapePlugin.Core.Settings;
 using RevitLandscapePlugin.Services;
 using RevitLandscapePlugin.UI.Controls;
-using RevitLandscapePlugin.UI.Design;
 
 namespace WelroVia.Desktop.Manage
 {
@@ -63,7 +61,9 @@ namespace WelroVia.Desktop.Manage
                 UnitLabels.TryGetValue(s.PieceUnit, out string u) ? u : UnitLabels[s.PieceUnit = "meter"]);
             unit.SelectionChanged += (_, _) =>
             {
-                s.PieceUnit = (string)((ComboBoxItem)unit.SelectedItem).Tag;
+                // The row's items are the labels; the key behind the chosen label is stored.
+                string label = (string)((ComboBoxItem)unit.SelectedItem).Tag;
+                s.PieceUnit = UnitLabels.First(kv => kv.Value == label).Key;
                 _state.Dirty = true;
             };
             // A box weighs at least 1 kg, so 0.4 is stored as 1.
@@ -94,8 +94,8 @@ namespace WelroVia.Desktop.Manage
                 audits.Children.Add(box);
             }
             ManageForm form = new(this, "Settings", "Figures the farm works with: they sit on this computer, and go up with the project.",
-                Tx("Done"), 540, 640);
-            form.Body(new StackPanel { Children = { grid, audits } });
+                Tx("Done"));
+            form.Wide(new StackPanel { Children = { grid, audits } });
             form.ShowDialog();
         }
 
@@ -252,7 +252,7 @@ namespace WelroVia.Desktop.Manage
             if (dialog.ShowDialog(this) != true)
             {
                 Clipboard.SetText(link);
-                CzToast.Show(Tx("Published. The link was copied."), CzToastKind.Success);
+                CzToast.Show(Tx("Published. The link was copied."), CzToastKind.Done);
                 return;
             }
             // The HTML is written beside the chosen PDF under the same name. It stays there if the

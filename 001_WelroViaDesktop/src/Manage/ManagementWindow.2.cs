@@ -68,7 +68,7 @@ public sealed partial class ManagementWindow : CzDialogWindow
                     ShellUi.Chip(Money(total), total > 0 ? "ok" : "neutral"),
                     Small("Log a day", () => EditTime(new TimeEntry { WorkerId = worker.Id, Date = ManagementDates.Of(DateTime.Today) }))
                 },
-                click: () => EditWorker(worker)));
+                edit: () => EditWorker(worker)));
         }
         // The month total line appears only when someone earned something this month.
         if (month > 0)
@@ -148,7 +148,7 @@ public sealed partial class ManagementWindow : CzDialogWindow
         var crates = dialog.Number("Crates", e.Crates, "crates");
         // Closed tasks are hidden, except the one this entry already points to, so an old entry
         // keeps its task.
-        var task = dialog.Choice("Task", _data.Tasks.Where(t => t.Status == "open" || t.Id == e.TaskId).Select(t => (t.Id, t.Title)).ToArray(), value: e.TaskId, allowBlank: true);
+        var task = dialog.Choice("Task", _data.Tasks.Where(t => t.Status == "open" || t.Id == e.TaskId).Select(t => (t.Id, t.Title)).ToArray(), value: e.TaskId, allowEmpty: true);
         if (dialog.ShowDialog() != true) return;
         // Empty hours default to 8.
         e.WorkerId = who(); e.Date = when(); e.Hours = hours() ?? 8; e.PayMode = mode(); e.Kg = kg(); e.Crates = crates(); e.TaskId = task();
@@ -220,7 +220,7 @@ public sealed partial class ManagementWindow : CzDialogWindow
                 // Only findings with severity 2 or more mark the row.
                 var problem = ProcessingEngine.Check(chain, batch).Any(w => w.Severity >= 2);
                 var label = main != null && batch.Outputs.TryGetValue(main.Id, out var made) ? $"{N(made, "#,0.#")} {main.Unit} {main.Name.ToLowerInvariant()}" : chain?.Name ?? "Batch";
-                body.Children.Add(Row(label, detail, chips, click: () => EditBatch(batch, chains), warning: problem ? 2 : 0));
+                body.Children.Add(Row(label, detail, chips, edit: () => EditBatch(batch, chains), severity: problem ? 2 : 0));
             }
         }
     }

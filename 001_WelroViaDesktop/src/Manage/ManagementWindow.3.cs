@@ -48,7 +48,7 @@ public sealed partial class ManagementWindow : CzDialogWindow
             SeasonReport.Html(Season(year), _data, _site, Translator(), language == "ar", language), new System.Text.UTF8Encoding(false));
         try
         {
-            var error = await ReportPdfExporter.ExportAsync(htmlPath, pdfPath);
+            var error = await ReportPdfExporter.ExportAsync(htmlPath, pdfPath, RevitLandscapePlugin.Core.Reporting.ReportPaper.A4);
             if (error != null)
             {
                 CzToast.Show("PDF not made: " + error, CzToastKind.Error);
@@ -56,7 +56,7 @@ public sealed partial class ManagementWindow : CzDialogWindow
             }
             await cloud.UploadReportAsync(cloudLink.SiteId, pdfPath, _state.Project.Name + " - season " + year, "season");
             CzToast.Show("Season report sent to " + cloudLink.FarmName + ": open it on the phone under Reports.",
-                CzToastKind.Success);
+                CzToastKind.Done);
         }
         catch (CloudException ex)
         {
@@ -85,13 +85,13 @@ public sealed partial class ManagementWindow : CzDialogWindow
         System.IO.File.WriteAllText(htmlPath, html, new System.Text.UTF8Encoding(false));
         try
         {
-            var error = await ReportPdfExporter.ExportAsync(htmlPath, dialog.FileName);
+            var error = await ReportPdfExporter.ExportAsync(htmlPath, dialog.FileName, RevitLandscapePlugin.Core.Reporting.ReportPaper.A4);
             if (error != null)
             {
                 CzToast.Show("PDF not made (" + error + "); the HTML page is beside it.", CzToastKind.Error);
                 return;
             }
-            CzToast.Show("Season report saved: " + System.IO.Path.GetFileName(dialog.FileName), CzToastKind.Success);
+            CzToast.Show("Season report saved: " + System.IO.Path.GetFileName(dialog.FileName), CzToastKind.Done);
             // UseShellExecute must be true to open the PDF with its associated viewer rather than
             // start it as a program.
             System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(dialog.FileName) { UseShellExecute = true });
@@ -156,6 +156,19 @@ public sealed partial class ManagementWindow : CzDialogWindow
 
         body.Children.Add(ShellUi.Section("Pay and spraying settings", null));
         var grid = CzFormGrid.Create();
+        // One number row, saved when the box loses focus; text that does not read as a number
+        // leaves the setting as it was. A comma reads as the decimal point.
+        void Money(string label, string unit, double value, Action<double> set)
+        {
+            var box = CzFormGrid.AddNumericRow(grid, label, unit, value.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture));
+            box.LostFocus += (_, _) =>
+            {
+                if (!double.TryParse(box.Text.Replace(',', '.'), System.Globalization.NumberStyles.Float,
+                        System.Globalization.CultureInfo.InvariantCulture, out var v)) return;
+                set(v);
+                Changed();
+            };
+        }
         var currency = CzFormGrid.AddTextRow(grid, "Currency", s.Currency);
         // Currency is trimmed and saved when the box loses focus, not on each keystroke.
         currency.LostFocus += (_, _) => { s.Currency = currency.Text.Trim(); Changed(); };
@@ -172,7 +185,7 @@ public sealed partial class ManagementWindow : CzDialogWindow
         Money("Minimum day, piece work", s.Currency, s.MinimumDailyWage, v => s.MinimumDailyWage = v);
         Money("No spraying above", "m/s", s.SprayMaxWindMs, v => s.SprayMaxWindMs = v);
         Money("or above", "°C", s.SprayMaxTempC, v => s.SprayMaxTempC = v);
-        Money("Expiry warning", "days ahead", s.ExpiryWarningDays, v => s.ExpiryWarningDays = v);
+        Money("Expiry warning", "days ahead", s.ExpiryWarningDays, v => s.ExpiryWarningDays = (int)Math.Round(v));
         body.Children.Add(grid);
     }
 
@@ -190,7 +203,7 @@ public sealed partial class ManagementWindow : CzDialogWindow
         if (dialog.ShowDialog(this) != true) return;
         // The UTF-8 byte order mark lets Excel read non-ASCII text in the CSV correctly.
         System.IO.File.WriteAllText(dialog.FileName, csv, new System.Text.UTF8Encoding(true));
-        CzToast.Show("Saved " + System.IO.Path.GetFileName(dialog.FileName), CzToastKind.Success);
+        CzToast.Show("Saved " + System.IO.Path.GetFileName(dialog.FileName), CzToastKind.Done);
     }
 
     private static string Csv(string? s)

@@ -34,7 +34,7 @@ public sealed partial class ManagementWindow : CzDialogWindow
             host.Children.Add(CzInfoBar.Create(CzInfoBarKind.Info, Tx("Reading the images"),
                 Tx("This takes a few minutes the first time. Choose Check again in a while.")));
         if (health.Failed)
-            host.Children.Add(CzInfoBar.Create(CzInfoBarKind.Warning, Tx("The last reading failed"),
+            host.Children.Add(CzInfoBar.Create(CzInfoBarKind.Warn, Tx("The last reading failed"),
                 Tx("The satellite service could not be read. Try again later.")));
         if (health.Zones.Count == 0)
         {
@@ -67,7 +67,7 @@ public sealed partial class ManagementWindow : CzDialogWindow
         }
 
         foreach (var flag in health.Flags.Where(x => x.Severity == "info"))
-            host.Children.Add(Row(new ReviewMessage { Template = flag.Template, Args = flag.Args }.Text(Tx), flag.Zone, new()
+            host.Children.Add(Row(new ReviewMessage { Template = flag.Template, Args = flag.Args }.Text(Tx), flag.Zone, new List<UIElement>
             {
                 Chip(Tx("Check"))
             }, null, 0));
@@ -89,9 +89,9 @@ public sealed partial class ManagementWindow : CzDialogWindow
 
         void Draw()
         {
-            string key = CropHealthPanel.IndexKeys[index.SelectedIndex];
+            string key = CropHealthPanel.Indices[index.SelectedIndex];
             name.Text = Tx(CropHealthPanel.IndexNames[index.SelectedIndex]);
-            chart.Set(health.Zones, months, selected, key);
+            chart.Show(health.Zones, months, key, selected);
             rows.Children.Clear();
             bool mean = months.Count <= 12;
             var cells = months.Select(m => CropHealthScale.Mean(health.Zones, m, key));
@@ -110,7 +110,7 @@ public sealed partial class ManagementWindow : CzDialogWindow
                 if (flag?.Direction == "down") parts.Add(Tx("falling"));
                 if (kind != "clear") parts.Add(Tx(CropHealthPanel.Markers[kind]));
                 if (flag?.Kind == "season") parts.Add(Tx("for the season"));
-                rows.Children.Add(Row(zone.Zone, string.Join(" · ", parts), new() { Chip(Tx(CropHealthPanel.Badges[kind]), kind == "clear" ? "neutral" : kind == "up" ? "ok" : "warn", Tx(CropHealthPanel.Markers[kind])) }, null, 0));
+                rows.Children.Add(Row(zone.Zone, string.Join(" · ", parts), new List<UIElement> { Chip(Tx(CropHealthPanel.Badges[kind]), kind == "clear" ? "neutral" : kind == "up" ? "ok" : "warn", Tx(CropHealthPanel.Markers[kind])) }, null, 0));
             }
         }
 
@@ -205,7 +205,7 @@ public sealed partial class ManagementWindow : CzDialogWindow
         var all = MeasurementTrends.All(_data).OrderByDescending(m => m.Date, StringComparer.Ordinal).ToList();
         // Diary sprays whose nutrients are not counted.
         foreach (string line in MeasurementTrends.Uncounted(_data, DateTime.Today.Year))
-            body.Children.Add(CzInfoBar.Create(CzInfoBarKind.Warning, line,
+            body.Children.Add(CzInfoBar.Create(CzInfoBarKind.Warn, line,
                 Tx("In the spray diary, but not counted as nutrients: give its N, P and K in the Inventory, and it must be sold in kg.")));
         if (all.Count == 0)
         {
@@ -262,13 +262,14 @@ public sealed partial class ManagementWindow : CzDialogWindow
         Func<string>? fromStock = stock.Count > 0 ? form.Choice("From the stock", stock.Select(i => (i.Id, i.Name + " (" + i.Unit + ")")), null, true) : null;
         Func<string>? text = MeasurementKinds.HasText(kind) ? form.Text(kind == "nutrients" ? "Product" : "Laboratory", m.Text) : null;
         var fields = MeasurementKinds.Fields(kind);
-        var values = fields.Select(f => (Field: f, Get: form.Number(f.Label + " (" + Units.Short(f.Unit) + ")", m.Values.TryGetValue(f.Key, out double v) ? v : null, f.DecimalHint, f.Minimum))).ToList();
+        var values = fields.Select(f => (Field: f, Get: form.Number(f.Label + " (" + Units.Label(f.Unit) + ")", m.Values.TryGetValue(f.Key, out double v) ? v : null))).ToList();
         var notes = form.Notes("Notes", m.Note);
         form.Validate(() =>
         {
-            var low = values.FirstOrDefault(v => v.Get() is double x && x < v.Field.Minimum);
-            return low.Field != null
-                ? FormatText(Tx(low.Field.Message), low.Field.Label, low.Field.Minimum) : null;
+            // A value over the field's ceiling is most often a unit mistake (a diameter in mm).
+            var high = values.FirstOrDefault(v => v.Get() is double x && x > v.Field.Max);
+            return high.Field != null
+                ? Tr.F("{0}: at most {1}. Check the unit.", Tx(high.Field.Label), high.Field.Max) : null;
         });
         if (!isNew)
         {
@@ -303,8 +304,8 @@ public sealed partial class ManagementWindow : CzDialogWindow
         if (SoilWaterTests.IsTest(m) && m.Values.Count > 0)
         {
             var applyTo = SoilWaterTests.ZonesOf(_state.Project, m);
-            foreach (var age in applyTo.Where(_state.Project.AppliesTo)) SoilWaterTests.ApplyToZone(age, m);
-            var others = applyTo.Where(z => z.CchLabTestRead != m.Id).ToList();
+            foreach (var age in applyTo.Where(z => TestIdOf(z, m) == m.Id)) SoilWaterTests.ApplyToZone(age, m);
+            var others = applyTo.Where(z => TestIdOf(z, m) != m.Id).ToList();
             if (isNew && others.Count > 0 && CzAsk.Confirm(this, Tx("Use this test for the analyses?"),
                     Tr.F("The analyses of {0} will use this test from now on. Their current values stay in the history (Field data).", string.Join(", ", others.Select(z => z.Name))),
                     Tx("Use it"), Tx("Not now"), false))
@@ -312,6 +313,10 @@ public sealed partial class ManagementWindow : CzDialogWindow
         }
         Changed();
     }
+
+    /// <summary>The id of the test of this kind the zone's values come from, or null.</summary>
+    private static string TestIdOf(ProjectZone zone, FarmMeasurement test) =>
+        test.Kind == "soil_test" ? zone.Soil?.TestId : zone.Water?.TestId;
 
     /// <summary>Make a soil, water or tissue test the current one of its zones; the analyses below then use it.</summary>
     private void UseTest(FarmMeasurement test, List<ProjectZone> zones, bool refresh = true)

@@ -67,11 +67,11 @@ public sealed partial class ManagementWindow : CzDialogWindow
                     color: "CZ.Brush.InkMuted"));
 
         if (_data.Baseline != null)
-            body.Children.Add(CzInfoBar.Create(CzInfoBarKind.Success,
+            body.Children.Add(CzInfoBar.Create(CzInfoBarKind.Ok,
                 Tx("Plan saved on {0}").Replace("{0}", _data.Baseline.SavedOn) + ".",
                 Tx("The years are compared with this plan, whatever changes later in the library or the calculations.")));
         else
-            body.Children.Add(CzInfoBar.Create(CzInfoBarKind.Warning, Tx("No plan saved"),
+            body.Children.Add(CzInfoBar.Create(CzInfoBarKind.Warn, Tx("No plan saved"),
                 Tx("Save the plan before planting, or now, so the years keep being compared with the same plan. " +
                 "Until then, the plan is worked out again with today's library.")));
 
@@ -119,7 +119,7 @@ public sealed partial class ManagementWindow : CzDialogWindow
         {
             body.Children.Add(Ui.Section(Tx(z.Name)));
             body.Children.Add(Table(new[] { Tx("Measure"), Tx("Expected"), Tx("Actual") },
-                YearReviews.Lines(z).Select(l => new[] { Tx(l.Measure), Value(l.Expected, l.Unit), Value(l.Actual, l.Unit) })));
+                YearReviews.Lines(z).Select(l => new[] { Tx(l.Name), Value(l.Plan, l.Unit), Value(l.Actual, l.Unit) })));
         }
 
         // Several years side by side, to see a trend rather than a single year out of context.
@@ -201,7 +201,7 @@ public sealed partial class ManagementWindow : CzDialogWindow
         TestScene.SceneState.Current = scene;
         // A duplicate instance id throws here, outside the per-measure try blocks, so the whole
         // call fails.
-        var zoneById = scene.Instances.ToDictionary(i => i.Id, i => ZoneFor(scene, i.Id));
+        var zoneById = scene.Instances.ToDictionary(i => i.Id, i => scene.GetZoneForInstance(i)?.Id ?? string.Empty);
 
         void Drift(string item, Exception ex) =>
             notes.Add(new ReviewMessage { Severity = "info", Template = "{0} was not worked out: {1}",
@@ -211,7 +211,7 @@ public sealed partial class ManagementWindow : CzDialogWindow
         // measures filled.
         try
         {
-            var weekly = Services.WaterAnalysisService.ComputeFullYear(offset).weekly;
+            var weekly = Services.WaterAnalysisService.ComputeFullYear(offset, 0.75).Weeks;
             foreach (var wk in weekly)
                 foreach (var w in wk.PerInstance)
                     ZoneNeedsAt(result, zoneById, w.InstanceId).WaterM3 =
@@ -243,7 +243,7 @@ public sealed partial class ManagementWindow : CzDialogWindow
             // 2026, 2027] and year 2026, idx is 1 and Kg[1] is read. Otherwise the quick forecast
             // is read at slice 0.
             int idx = planYields == null ? -1 : Array.IndexOf(planYields.Years, year);
-            var yields = idx >= 0 ? planYields : Services.ProductionService.QuickForecast(offset);
+            var yields = idx >= 0 ? planYields : Services.ProductionService.QuickForecast(offset, 1);
             int slice = Math.Max(idx, 0);
             if (yields != null)
                 foreach (var p in yields.Plants.Where(x => x.Kg != null && x.Kg.Length > slice))
@@ -258,7 +258,7 @@ public sealed partial class ManagementWindow : CzDialogWindow
     {
         try
         {
-            var scene = TestScene.SceneProject.ToScene(state.Project, state.Library, measured: false);
+            var scene = TestScene.SceneProject.ToScene(state.Project, state.Library, useMeasured: false);
             TestScene.SceneState.Current = scene;
             var salt = Services.SalinitySimulationService.LastRun;
             // The last salinity run is discarded when an instance without an area boundary has no
@@ -269,7 +269,7 @@ public sealed partial class ManagementWindow : CzDialogWindow
             // Takes the medium-range scenario with no system override and no cultivar swap. It
             // returns null if no scenario matches.
             return Services.ProductionService.RunAll(
-                Services.ProductionService.Gather(null)).FirstOrDefault(f => f.Scenario.Pick == RevitLandscapePlugin.Core.Production.RangePick.Medio
+                Services.ProductionService.Gather(null)).FirstOrDefault(f => f.Scenario.Pick == RevitLandscapePlugin.Core.Production.RangePick.Typ
                 && f.Scenario.SystemOverride == null && f.Scenario.CultivarSwap.Count == 0);
         }
         catch (Exception ex)

@@ -60,7 +60,7 @@ namespace WelroVia.Desktop.Manage
             // current here before any of them run.
             SceneState.Current = scene;
             var analysis = p.CurrentAnalysisYearOffset;
-            var weeklyNeeds = WaterAnalysisService.ComputeFullYear(analysis).Item1;
+            var weeklyNeeds = WaterAnalysisService.ComputeFullYear(analysis, 0.75).Item1;
             var schedule = ClimateService.RequireSchedule();
             // Instances outside every zone map to an empty zone id. ToDictionary throws if two
             // instances share an id.
@@ -156,7 +156,7 @@ namespace WelroVia.Desktop.Manage
 
         internal async Task SaveBaseline()
         {
-            await Busy(Tx("Working out the plan for the next years..."), async () =>
+            await BackgroundWork(Tx("Working out the plan for the next years..."), async () =>
             {
                 var thisYear = DateTime.Today.Year;
                 var notes = new List<ReviewMessage>();
@@ -171,7 +171,7 @@ namespace WelroVia.Desktop.Manage
                     // + BaselineYears − 1.
                     for (var k = 0; k < BaselineYears; k++)
                         result.AddRange(YearReviews.PlanRows(_state.Project, _state.Species, thisYear + k, thisYear,
-                            Needs(false, k, notes, forecast: forecast)));
+                            Needs(false, k, notes, planYields: forecast)));
                     return result;
                 });
                 _data.Baseline = new PlanBaseline
@@ -212,43 +212,11 @@ namespace WelroVia.Desktop.Manage
         /// </summary>
         internal async Task RunReview(int year)
         {
-            await Busy(Tx("Running the analyses for the year..."), async () =>
-            {
-                var thisYear = DateTime.Today.Year;
-                var notes = new List<ReviewMessage>();
-                // The weather actually recorded for the year, where the farm recorded it (core:
-                // ManagementEngine.YearReviews.Analyse) — a season it did not record compares nothing.
-                var weather = await WeatherOf(year);
-                // The offset passed to Needs is zero or negative. For example, reviewing 2022 in
-                // 2024 gives −2.
-                var rows = await Task.Run(() => YearReviews.Analyse(_state.Project, _state.Species,
-                    year, thisYear, Needs(false, year - thisYear, notes), YearHistory(year), notes, weather,
-                    PrepareSiteLimits(_state, notes, year)));
-                var review = new YearReview { Year = year, ReviewedOn = ManagementDates.Of(DateTime.Today) };
-                review.Zones.AddRange(rows);
-                foreach (var z in review.Zones)
-                {
-                    var pz = _state.Project.Zones.FirstOrDefault(x => x.Id == z.ZoneId);
-                    z.ZoneName = pz?.Name;
-                }
-                review.Notes = notes;
-                // Site limits are prepared again here with no note list, so nothing from this call
-                // reaches review.Notes.
-                review.Services = ManageServices.Review(_data, _state.Project, AppVersion, _production,
-                    PrepareSiteLimits(_state, null));
-                // Only one review is kept per year, so re-running a year replaces its earlier
-                // review.
-                _data.Reviews.RemoveAll(r => r.Year == year);
-                _data.Reviews.Add(review);
-                // No plan is ever lost by re-running a year (core: ManagementEngine.CheckpointPlans):
-                // the plan the year just finished against is set aside under its year, removed from
-                // the running plan. The years after that plan was written for keep it as their
-                // checkpoint — re-running an earlier year must not rewrite the years after it.
-                YearReviews.CheckpointPlans(_data, review, AppVersion,
-                    AppVersion + " · review " + year);
-                Changed();
-                CzToast.Show(Tx("Review done."));
-            });
+            // The review itself is worked out by ReviewRun (ManagementWindow.9.cs): the year's
+            // weather, the measured needs and, without a saved plan, today's plan, built into one
+            // YearReview that replaces any earlier review of the year.
+            await BackgroundWork(Tx("Running the analyses for the year..."),
+                () => new ReviewRun { year = year, owner = this }.Run());
         }
 
         /// <summary>
@@ -317,7 +285,7 @@ namespace WelroVia.Desktop.Manage
             var page = Path.ChangeExtension(dialog.FileName, ".html");
             // Written as UTF-8 without a byte order mark.
             File.WriteAllText(page, ReviewHtml(review), new UTF8Encoding(false));
-            var error = await RevitLandscapePlugin.Services.ReportPdfExporter.ExportAsync(page, dialog.FileName);
+            var error = await RevitLandscapePlugin.Services.ReportPdfExporter.ExportAsync(page, dialog.FileName, ReportPaper.A4);
             if (error != null)
             {
                 CzToast.Show("PDF not made (" + error + "); the HTML page is beside it.", CzToastKind.Error);
@@ -353,7 +321,7 @@ namespace WelroVia.Desktop.Manage
             File.WriteAllText(page, ReviewHtml(review), new UTF8Encoding(false));
             try
             {
-                var error = await RevitLandscapePlugin.Services.ReportPdfExporter.ExportAsync(page, pdf);
+                var error = await RevitLandscapePlugin.Services.ReportPdfExporter.ExportAsync(page, pdf, ReportPaper.A4);
                 if (error != null)
                 {
                     CzToast.Show("PDF not made: " + error, CzToastKind.Error);

@@ -259,7 +259,7 @@ namespace WelroVia.Desktop.Manage
                 if (error != null) notes.Add("Not saved to the farm: " + error);
             }
             // Only the first note is shown. Any note turns the toast into a warning.
-            CzToast.Show(msg + (notes.Count > 0 ? " " + notes[0] : string.Empty), notes.Count > 0 ? CzToastKind.Warning : CzToastKind.Success);
+            CzToast.Show(msg + (notes.Count > 0 ? " " + notes[0] : string.Empty), notes.Count > 0 ? CzToastKind.Warning : CzToastKind.Done);
             Changed();
         }
 

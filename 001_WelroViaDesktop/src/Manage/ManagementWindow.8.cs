@@ -8,14 +8,12 @@ using Microsoft.Win32;
 using WelroVia.Desktop.Cloud;
 using WelroVia.Desktop.Shell;
 using RevitLandscapePlugin.Core;
-using RevitLandscapePlugin.Core.Ids;
 using RevitLandscapePlugin.Core.Livestock;
 using RevitLandscapePlugin.Core.Management;
 using RevitLandscapePlugin.Core.Project;
 using RevitLandscapePlugin.Core.Reporting;
 using RevitLandscapePlugin.Core.Water;
 using RevitLandscapePlugin.Services;
-using RevitLandscapePlugin.Theme;
 using RevitLandscapePlugin.UI.Controls;
 
 namespace WelroVia.Desktop.Manage
@@ -75,7 +73,7 @@ namespace WelroVia.Desktop.Manage
                 if (link?.SiteId == null || !CloudClient.Current.SignedIn)
                 {
                     CzToast.Show("Sign in and save the project to the cloud first (project menu): the phones work on that farm site.",
-                        CzToastKind.Warn);
+                        CzToastKind.Warning);
                     return;
                 }
                 // Each send gets its own folder, named by a GUID as 32 hex digits, so two sends
@@ -92,7 +90,7 @@ namespace WelroVia.Desktop.Manage
                     if (err != null) { CzToast.Show("PDF not made: " + err, CzToastKind.Error); return; }
                     await CloudClient.Current.UploadReportAsync(link.SiteId, pdf,
                         _state.Project.Name + " - " + Tx("Owner's summary") + " " + review.Year, "season");
-                    CzToast.Show(Tx("Review sent to the farm: open it on the phone under Reports."), CzToastKind.Success);
+                    CzToast.Show(Tx("Review sent to the farm: open it on the phone under Reports."), CzToastKind.Done);
                 }
                 catch (CloudException ex)
                 {
@@ -103,7 +101,7 @@ namespace WelroVia.Desktop.Manage
 
         /// <summary>The sections, by a stable key, grouped for navigation, each with the stable
         /// keys (<see cref="TabItem.Tag"/>) of the tabs it holds.</summary>
-        internal static readonly (string Key, string Name, string[] Tabs)[] Groups =
+        internal static readonly (string Key, string Label, string[] Pages)[] Groups =
         {
             ("today", "Today", new[] { "today", "tasks" }),
             ("field", "Field work", new[] { "spray", "harvest", "visits", "process" }),

@@ -5,7 +5,6 @@ using RevitLandscapePlugin.Core.Project;
 using RevitLandscapePlugin.Core.Tolerance;
 using RevitLandscapePlugin.TestScene;
 using RevitLandscapePlugin.UI.Controls;
-using RevitLandscapePlugin.UI.Viewer.Panels;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -188,9 +187,9 @@ public sealed partial class ManagementWindow : CzDialogWindow
             // Advice is worked out only when there is no baseline plan for this year. Without
             // weather it serves as the fallback plan to compare against.
             bool planMissing = run!.owner!._data.Baseline == null || !run.owner._data.Baseline.Rows.Any(run.rowOfYear ??= run.IsRowOfYear);
-            Dictionary<string, ZoneNeeds>? advice = (planMissing ? run.owner.Needs(showWeather: false, offset, notes, null, ManagementWindow.PrepareSiteLimits(run.owner._state, notes)) : null);
+            Dictionary<string, ZoneNeeds>? advice = (planMissing ? run.owner.Needs(measured: false, offset, notes, null, ManagementWindow.PrepareSiteLimits(run.owner._state, notes)) : null);
             // Measured needs are always computed with the season's weather.
-            Dictionary<string, ZoneNeeds> measured = run.owner.Needs(showWeather: true, offset, notes, weather, null);
+            Dictionary<string, ZoneNeeds> measured = run.owner.Needs(measured: true, offset, notes, weather, null);
             return YearReviews.Build(run.owner._state.Project, run.owner._state.Species, run.year, DateTime.Today, measured, advice, ManagementWindow.AppVersion);
         }
     }
@@ -229,7 +228,7 @@ public sealed partial class ManagementWindow : CzDialogWindow
             // Measurements whose date does not parse are dropped. Every remaining one must carry
             // an ec_ds_m value, because it is dereferenced unchecked below.
             List<(FarmMeasurement M, DateTime? D)> points = (from m in list
-                select (M: m, D: ManagementWindow.axr(m.Date)))
+                select (M: m, D: ManagementWindow.ParseDate(m.Date)))
                 .Where(q => q.D.HasValue).ToList();
             Polyline polyline = new Polyline
             {
@@ -530,7 +529,7 @@ public sealed partial class ManagementWindow : CzDialogWindow
             double? current = b!.Outputs.TryGetValue(o.Id, out double value) ? value : null;
             // Ratio holds fractions. Entries 0 and 2 give the hint range, so 0.12 and 0.18 read
             // "usually 12-18 % of the input". Fewer than three entries give no hint.
-            return (o, f!.Number(o.Name, current, o.Unit, integer: false, (o.Ratio != null && o.Ratio!.Length >= 3) ? ("usually " + ManagementWindow.N((double?)(o.Ratio![0] * 100.0), "0.#") + "-" + ManagementWindow.N((double?)(o.Ratio![2] * 100.0), "0.#") + " % of the input") : null));
+            return (o, f!.Number(o.Name, current, o.Unit, false, (o.Ratio != null && o.Ratio!.Length >= 3) ? ("usually " + ManagementWindow.N((double?)(o.Ratio![0] * 100.0), "0.#") + "-" + ManagementWindow.N((double?)(o.Ratio![2] * 100.0), "0.#") + " % of the input") : null));
         }
 
         internal (ProcessingMeasure, Func<double?>) MeasureField(ProcessingMeasure m)
@@ -610,7 +609,7 @@ public sealed partial class ManagementWindow : CzDialogWindow
 
         internal void AddObservation()
         {
-            owner!.EditObservation(null, add: false);
+            owner!.EditObservation(null, issue: false);
         }
     }
 }

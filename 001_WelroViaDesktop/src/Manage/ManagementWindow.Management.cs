@@ -56,7 +56,7 @@ public sealed partial class ManagementWindow
         var zones = form.Several("Zones", ZoneOptions(), batch.ZoneIds);
         // Zero or less shows as an empty field, so a new batch is not prefilled with 0.
         var input = form.Number(chain.Input, batch.InputQuantity > 0 ? batch.InputQuantity : null,
-            chain.InputUnit, allowDecimal: true);
+            chain.InputUnit);
         var outputs = chain.Outputs.Select(o => (o, form.Number("Output " + o.Name.ToLowerInvariant(),
             batch.Outputs.TryGetValue(o.Id, out var v) ? v : null,
             o.Unit))).ToList();
@@ -257,7 +257,7 @@ public sealed partial class ManagementWindow
                 var season = Season(year);
                 var translate = Translator();
                 System.Windows.Clipboard.SetText(SeasonReport.OwnerText(season, translate));
-                CzToast.Show("Owner summary copied: paste it in WhatsApp or an email.", CzToastKind.Success);
+                CzToast.Show("Owner summary copied: paste it in WhatsApp or an email.", CzToastKind.Done);
             };
             menu.Items.Add(wordItem);
         }

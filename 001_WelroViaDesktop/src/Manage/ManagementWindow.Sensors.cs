@@ -12,7 +12,6 @@ using WelroVia.Desktop.Shell;
 using RevitLandscapePlugin.Core.Management;
 using RevitLandscapePlugin.Services;
 using RevitLandscapePlugin.UI.Controls;
-using static RevitLandscapePlugin.UI.Controls.CzControls;
 using static WelroVia.Desktop.Shell.ShellUi;
 
 namespace WelroVia.Desktop.Manage;

@@ -61,7 +61,7 @@ namespace WelroVia.Desktop.Manage
                     string text = Tr.F("Lab test of {0}: soil salinity {1} dS/m. The simulation of {2} expected {3} dS/m by then (range {4} to {5}): {6}.",
                         SoilWaterTests.Source(c.Test.Date, c.Test.Text), N(c.Measured), c.Prediction.MadeOn,
                         N(c.P50), N(c.P10), N(c.P90), verdict);
-                    panel.Children.Add(CzInfoBar.Create(c.Verdict > 0 ? CzInfoBarKind.Warning : c.Verdict < 0 ? CzInfoBarKind.Success : CzInfoBarKind.Info, text, null));
+                    panel.Children.Add(CzInfoBar.Create(c.Verdict > 0 ? CzInfoBarKind.Warn : c.Verdict < 0 ? CzInfoBarKind.Ok : CzInfoBarKind.Info, text, null));
                 }
                 // The outlook is written only when no check already compares a test against this
                 // newest prediction.
@@ -73,7 +73,7 @@ namespace WelroVia.Desktop.Manage
                     var at3 = SalinityHistory.At(pred, Math.Min(3, pred.Years.Count));
                     if (at1 != null)
                         panel.Children.Add(ShellUi.Text(Tr.F("The simulation of {0} expects {1} dS/m in a year and {2} dS/m in {3} years. A soil test then will show whether the plan works.",
-                            pred.MadeOn, N(at1.Value.p50), N(at3?.p50 ?? at1.Value.p50), Math.Min(3, pred.Years.Count)), 12.5, null, "CZ.Brush.InkMuted"));
+                            pred.MadeOn, N(at1.Value.P50), N(at3?.P50 ?? at1.Value.P50), Math.Min(3, pred.Years.Count)), 12.5, null, "CZ.Brush.InkMuted"));
                 }
                 body.Children.Add(panel);
             }
@@ -90,8 +90,8 @@ namespace WelroVia.Desktop.Manage
         {
             var dates = new List<DateTime>();
             void ConsiderDate(DateTime? d) { if (d.HasValue) dates.Add(d.Value); }
-            foreach (var m in soil.Concat(water)) ConsiderDate(ParseMeasurementDate(m.Date));
-            DateTime? madeOn = pred == null ? null : ParseMeasurementDate(pred.MadeOn);
+            foreach (var m in soil.Concat(water)) ConsiderDate(ParseDate(m.Date));
+            DateTime? madeOn = pred == null ? null : ParseDate(pred.MadeOn);
             // madeOn must be in the list before the axis end below is computed, because Max on an
             // empty list throws.
             ConsiderDate(madeOn);
@@ -186,9 +186,9 @@ namespace WelroVia.Desktop.Manage
                     if (at == null) continue;
                     double x = X(madeOn.Value.AddDays(365.25 * y));
                     if (x > 628) break;
-                    top.Add(new System.Windows.Point(x, Y(at.Value.p90)));
-                    bottom.Add(new System.Windows.Point(x, Y(at.Value.p10)));
-                    p50.Points.Add(new System.Windows.Point(x, Y(at.Value.p50)));
+                    top.Add(new System.Windows.Point(x, Y(at.Value.P90)));
+                    bottom.Add(new System.Windows.Point(x, Y(at.Value.P10)));
+                    p50.Points.Add(new System.Windows.Point(x, Y(at.Value.P50)));
                 }
                 // The band is traced along P90 left to right and back along P10 right to left, so
                 // the polygon closes.
@@ -206,7 +206,7 @@ namespace WelroVia.Desktop.Manage
                 {
                     // Tests with an unparsable date or no value are skipped here too. Their dates
                     // were not part of the axis range either.
-                    if (ParseMeasurementDate(m.Date) is not { } d || m.Value("ec_ds_m") is not { } v) continue;
+                    if (ParseDate(m.Date) is not { } d || m.Value("ec_ds_m") is not { } v) continue;
                     var dot = new System.Windows.Shapes.Ellipse { Width = 8, Height = 8,
                         Fill = new System.Windows.Media.SolidColorBrush(color) };
                     System.Windows.Controls.Canvas.SetLeft(dot, X(d) - 4);
@@ -296,7 +296,7 @@ namespace WelroVia.Desktop.Manage
                 if (pulled > 0) { Changed(); await RefreshAdvice(); }
                 CzToast.Show(pulled == 0 ? Tx("No new readings from the connected apps.")
                                          : Tr.F("{0} readings received from the connected apps.", pulled),
-                             CzToastKind.Success);
+                             CzToastKind.Done);
             }
             catch (Exception e) { CzToast.Show("No connection to the cloud: " + e.Message, CzToastKind.Error); }
         }

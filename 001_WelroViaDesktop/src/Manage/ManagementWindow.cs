@@ -201,7 +201,7 @@ public sealed partial class ManagementWindow
         }
         catch (Exception ex)
         {
-            CzToast.Show("Could not read the analyses: " + ex.Message, CzToastKind.Warn);
+            CzToast.Show("Could not read the analyses: " + ex.Message, CzToastKind.Warning);
             return;
         }
 
@@ -382,7 +382,7 @@ public sealed partial class ManagementWindow
                 string? itemId = item();
                 if (!string.IsNullOrEmpty(itemId))
                 {
-                    built.Products.Add(new TreatmentProduct { ItemId = itemId, DosePerHa = dose(), Quantity = quantity(), LotNo = lot() });
+                    built.Products.Add(new TreatmentProduct { ItemId = itemId, DosePerHa = dose(), Quantity = quantity() ?? 0, LotNo = lot() });
                 }
             }
 
@@ -395,7 +395,7 @@ public sealed partial class ManagementWindow
         {
             List<ManagementWarning> warnings = SafeCheck(build);
             check!.Content = warnings.Count == 0 ? "No warning" : warnings.Count + " warning(s)";
-            ManageForm.Note(form, warnings);
+            form.ShowWarnings(warnings);
         });
         form.Row(string.Empty, check);
         // Always passes, so warnings never prevent saving.
@@ -427,7 +427,7 @@ public sealed partial class ManagementWindow
         ManagementEngine.SaveTreatment(_data, saved);
         if (problems.Count > 0)
         {
-            CzToast.Show("Saved with problems: " + problems[0].Text, CzToastKind.Warn);
+            CzToast.Show("Saved with problems: " + problems[0].Text, CzToastKind.Warning);
         }
 
         Changed();

@@ -16,8 +16,6 @@ using RevitLandscapePlugin.Services;
 using RevitLandscapePlugin.UI.Controls;
 using WelroVia.Desktop.Cloud;
 using WelroVia.Desktop.Shell;
-using UiScales = RevitLandscapePlugin.UI.DesignSystem.Scales;
-using UiTokens = RevitLandscapePlugin.UI.DesignSystem.Tokens;
 
 namespace WelroVia.Desktop.Manage;
 
@@ -146,7 +144,7 @@ public sealed partial class ManagementWindow : CzDialogWindow
             }
             var row = Row(Tx(SensorKinds.Label(s.Kind)) + ": " + total,
                 $"{Zone(s.ZoneId)} · {s.Source} · {from:yyyy-MM-dd} → {to:yyyy-MM-dd}",
-                new() { ShellUi.Chip("Measured", "ok") });
+                new List<UIElement> { ShellUi.Chip("Measured", "ok") });
             body.Children.Add(row);
         }
     }

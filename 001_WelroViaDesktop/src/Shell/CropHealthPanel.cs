@@ -44,6 +44,20 @@ namespace WelroVia.Desktop.Shell
         public static readonly string[] Indices = { "ndvi", "ndre", "ndmi" };
         public static readonly string[] IndexNames = { "Greenness (NDVI)", "Leaf vigour (NDRE)", "Canopy moisture (NDMI)" };
 
+        /// <summary>
+        /// What a zone's month reads as, by kind: clear (no change flagged), up or down (a change
+        /// against the other zones or the year before). Markers are the symbols written beside
+        /// the value, Badges the word on its chip.
+        /// </summary>
+        public static readonly IReadOnlyDictionary<string, string> Markers = new Dictionary<string, string>
+        {
+            ["clear"] = "●", ["up"] = "▲", ["down"] = "▼",
+        };
+        public static readonly IReadOnlyDictionary<string, string> Badges = new Dictionary<string, string>
+        {
+            ["clear"] = "Steady", ["up"] = "Greener", ["down"] = "Check it",
+        };
+
         public CropHealthPanel()
         {
             _on = new CheckBox { Content = "Crop health (satellite)", ToolTip = "Colours the zones by what the satellite images show. Needs the project saved to a farm." };

@@ -24,6 +24,45 @@ public sealed class CropPicker : Popup
     private readonly Button _start;
     private string _mode = "draw";
 
+    public CropPicker()
+    {
+        AllowsTransparency = true;
+        // The field is drawn on the map while the picker waits, so only Cancel or Start closes it.
+        StaysOpen = true;
+        Placement = PlacementMode.Right;
+        HorizontalOffset = 10;
+        PopupAnimation = PopupAnimation.Fade;
+
+        var body = new StackPanel { Width = 420, Margin = new Thickness(16) };
+        body.Children.Add(ShellUi.Text("Crop field", 18, FontWeights.SemiBold, "CZ.Brush.Ink"));
+        _groups = new CzSegmented(CropCatalog.Groups.ToArray()) { Margin = new Thickness(0, 10, 0, 8) };
+        _groups.SelectionChanged += ChangedGroup;
+        body.Children.Add(_groups);
+        _tiles = new WrapPanel();
+        body.Children.Add(_tiles);
+        _settings = new StackPanel();
+        body.Children.Add(_settings);
+        _summary = ShellUi.Text(string.Empty, 12, null, "CZ.Brush.InkMuted", true);
+        _summary.Margin = new Thickness(0, 8, 0, 0);
+        body.Children.Add(_summary);
+
+        var actions = new DockPanel { Margin = new Thickness(0, 12, 0, 0) };
+        _start = new Button { Height = 40, MinWidth = 200, Padding = new Thickness(14, 0, 14, 0) };
+        _start.SetResourceReference(StyleProperty, "CZ.Button.App.Primary");
+        _start.Click += Accept;
+        DockPanel.SetDock(_start, Dock.Right);
+        actions.Children.Add(_start);
+        var cancel = CzButtons.AppGhost("Cancel");
+        cancel.HorizontalAlignment = HorizontalAlignment.Left;
+        cancel.Click += Cancel;
+        actions.Children.Add(cancel);
+        body.Children.Add(actions);
+
+        var shell = ShellUi.Float(body);
+        shell.Margin = new Thickness(12);
+        Child = shell;
+    }
+
     /// <summary>The choice, after the field is outlined.</summary>
     public ProjectCrop Choice { get; private set; } = new();
 
@@ -32,7 +71,7 @@ public sealed class CropPicker : Popup
 
     public event Action<string>? Started;
 
-    public void Show(UIElement target, ProjectCrop? edit)
+    public void Show(UIElement target, ProjectCrop? edit = null)
     {
         // A new field keeps the previous Choice, so the last crop and settings carry over into the
         // next drawing.

@@ -2,8 +2,6 @@ using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Win32;
-using RevitLandscapePlugin.Core.Data;
-using RevitLandscapePlugin.Core.Diagnostics;
 using RevitLandscapePlugin.UI.Controls;
 
 namespace WelroVia.Desktop.Shell;

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using RevitLandscapePlugin.Core.Agronomy;
 using RevitLandscapePlugin.Core.Project;
 using RevitLandscapePlugin.Core.Site;
 using RevitLandscapePlugin.Core.Wind;

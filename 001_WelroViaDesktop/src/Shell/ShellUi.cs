@@ -75,8 +75,11 @@ public static class ShellUi
     }
 
     public static TextBlock Text(string text, double size = 14,
-        FontWeight? weight = null, string brush = "CZ.Brush.Ink", bool wrap = false)
+        FontWeight? weight = null, string brush = "CZ.Brush.Ink", bool wrap = false,
+        string? color = null, string? foreground = null, string? tone = null, string? brushKey = null)
     {
+        // Callers name the brush key brush, color, foreground, tone or brushKey; the named one wins.
+        brush = color ?? foreground ?? tone ?? brushKey ?? brush;
         var t = new TextBlock
         {
             Text = text,

@@ -78,7 +78,7 @@ public static class AnimationService
             }
             case AnimationKind.Pollination:
             {
-                var run = PollinationService.Run(withWind: true);
+                var run = PollinationService.Run(true);
                 // Fails before any work is returned if no wind-pollinated receiving species
                 // exists.
                 var species = PollinationService.MainReceiverSpecies(run)
@@ -245,7 +245,7 @@ public static class AnimationService
             Legend = Enum.GetValues(typeof(WindRiskClass)).Cast<WindRiskClass>()
                 .Select(c => new SceneLegendItem(Rgb.Hex(WindRiskClasses.Hex(c)), WindRiskClasses.Label(c))).ToList(),
             ChartTitle = "Trees at risk",
-            ChartColor = Rgb.Hex(WindRiskClasses.Hex(WindRiskClass.AtRiskFallen))
+            ChartColor = Rgb.Hex(WindRiskClasses.Hex(WindRiskClass.Red))
         };
         var steps = new List<PlantValueStep>();
         for (var i = 0; i < years.Count; i++)
@@ -270,7 +270,7 @@ public static class AnimationService
             foreach (var tree in trees) step.Radius[tree.Id] = Math.Max(0.4, tree.CrownWidth / 2.0);
             // Counts AtRisk and every class with a higher value, so the enum must run from least
             // to most severe.
-            var atRisk = result.Rows.Count(r => r.Class >= WindRiskClass.AtRisk);
+            var atRisk = result.Rows.Count(r => r.Class >= WindRiskClass.Orange);
             step.ChartValue = atRisk;
             step.Note = $"{atRisk} of {result.Rows.Count} trees at risk or likely damaged.";
             steps.Add(step);

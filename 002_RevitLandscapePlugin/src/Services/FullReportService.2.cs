@@ -152,13 +152,13 @@ namespace RevitLandscapePlugin.Services
 			{
 				foreach (var pair in collisions.Where(c => c.CollidesAtSelectedYear))
 				{
-					// TrueCollision pairs mark root collisions. Every other collision type is
+					// Root pairs mark root collisions. Every other collision type is
 					// drawn as a canopy collision.
-					var set = pair.Type == CollisionType.TrueCollision ? rootColliding : foliageColliding;
+					var set = pair.Type == CollisionType.Root ? rootColliding : foliageColliding;
 					set.Add(pair.InstanceAId); set.Add(pair.InstanceBId);
-					scene.CollisionPairs.Add((pair.InstanceAId, pair.InstanceBId, pair.Type == CollisionType.TrueCollision));
+					scene.CollisionPairs.Add((pair.InstanceAId, pair.InstanceBId, pair.Type == CollisionType.Root));
 					// Root pairs carry the colour of their overlap rating.
-					if (pair.Type == CollisionType.TrueCollision)
+					if (pair.Type == CollisionType.Root)
 						scene.RootPairHex[(pair.InstanceAId, pair.InstanceBId)] = RootOverlap.ColorHex(pair.Rating);
 				}
 			}
@@ -605,10 +605,10 @@ namespace RevitLandscapePlugin.Services
 						ScaleText = "plan view",
 						LegendItems = new System.Collections.Generic.List<(string, string, string)>
 						{
-							("Safe", WindRiskClasses.Hex(WindRiskClass.Safe), "#1f2328"),
-							("Watch", WindRiskClasses.Hex(WindRiskClass.Watch), "#1f2328"),
-							("At risk", WindRiskClasses.Hex(WindRiskClass.AtRisk), "#1f2328"),
-							("Likely damage", WindRiskClasses.Hex(WindRiskClass.Damage), "#1f2328")
+							("Safe", WindRiskClasses.Hex(WindRiskClass.Green), "#1f2328"),
+							("Watch", WindRiskClasses.Hex(WindRiskClass.Yellow), "#1f2328"),
+							("At risk", WindRiskClasses.Hex(WindRiskClass.Orange), "#1f2328"),
+							("Likely damage", WindRiskClasses.Hex(WindRiskClass.Red), "#1f2328")
 						}
 					};
 				});

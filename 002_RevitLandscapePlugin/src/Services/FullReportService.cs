@@ -93,7 +93,7 @@ public sealed class FullReportOptions
     /// <summary>Emprise du rapport portée (world ft, maxX,maxY,minX,minY),
     /// résolue depuis le mode de la pièce (selection ∪ viewport ∪ none ∪
     /// screen — IComparisonService.ResolveCrop).</summary>
-    public (double, double, double, double)? ScopeCrop { get; set; }
+    public (double minX, double minY, double maxX, double maxY)? ScopeCrop { get; set; }
     /// <summary>Libellé de la vue (scope=viewport) ou du crop (scope=selection)
     /// du rapport portée.</summary>
     public string? ScopeViewName { get; set; }

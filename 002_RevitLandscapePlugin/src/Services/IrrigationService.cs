@@ -83,7 +83,7 @@ public static class IrrigationService
                 // 0..100.
                 var noon = new DateTime(DateTime.Now.Year, runtime.CurrentAnalysisMonth, 21);
                 foreach (var result in ShadowAnalysisService.Analyze(yearOffset, noon, out _, out _,
-                             includeUnderstory: true))
+                             includeStructures: true))
                     light[result.InstanceId] = Math.Max(0, Math.Min(100, result.PaclPercent));
             }
             catch (Exception ex)

@@ -221,8 +221,8 @@ namespace RevitLandscapePlugin.Services
                     overlays,
                     intensityPath,
                     options: SpatialHeatMapRenderer.SceneOptions(IntensityCaption, null, "intensity_all"),
-                    clampMin: 0.01,
-                    clampMax: 10);
+                    logScaleMin: 0.01,
+                    logScaleMax: 10);
                 paths.Add(intensityPath);
 
                 // Same folder and base name as the PNG; only the extension changes.
@@ -240,8 +240,8 @@ namespace RevitLandscapePlugin.Services
                     MapPalette.HeatScale,
                     overlays,
                     intensitySvgPath,
-                    clampMin: 0.01,
-                    clampMax: 10,
+                    logScaleMin: 0.01,
+                    logScaleMax: 10,
                     options: SpatialHeatMapRenderer.SceneOptions(IntensityCaption, null, "intensity_all"));
                 paths.Add(intensitySvgPath);
             }
@@ -263,8 +263,8 @@ namespace RevitLandscapePlugin.Services
                     overlays,
                     treeIntervPath,
                     options: SpatialHeatMapRenderer.SceneOptions(IntensityCaption, null, "intensity_tree"),
-                    clampMin: 0.01,
-                    clampMax: 10);
+                    logScaleMin: 0.01,
+                    logScaleMax: 10);
                 paths.Add(treeIntervPath);
 
                 string treeIntervSvgPath = System.IO.Path.ChangeExtension(treeIntervPath, ".svg");
@@ -281,8 +281,8 @@ namespace RevitLandscapePlugin.Services
                     MapPalette.HeatScale,
                     overlays,
                     treeIntervSvgPath,
-                    clampMin: 0.01,
-                    clampMax: 10,
+                    logScaleMin: 0.01,
+                    logScaleMax: 10,
                     options: SpatialHeatMapRenderer.SceneOptions(IntensityCaption, null, "intensity_tree"));
                 paths.Add(treeIntervSvgPath);
             }

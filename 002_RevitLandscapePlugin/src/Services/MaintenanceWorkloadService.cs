@@ -40,7 +40,7 @@ public static class MaintenanceWorkloadService
         ProductionForecast? production;
         // Any failure in the forecast skips only the harvest step, and the rest of the schedule is
         // still built. A null forecast is handled the same way.
-        try { production = ProductionService.QuickForecast(offset); }
+        try { production = ProductionService.QuickForecast(offset, 1); }
         catch (Exception) { return; }
         if (production is null) return;
 

@@ -57,7 +57,7 @@ public static class NutrientAnalysisService
         // Only AnnualNitrogenAppliedKgByInstanceId is read from this result, so zero ET0 and
         // rainfall are passed.
         SpatialDemandService.SpatialOverrides spatial = SpatialDemandService.ComputeOverrides(
-            yearOffset, currentMonth, et0Mm: 0, rainfallMm: 0);
+            yearOffset, currentMonth, et0Amount: 0, rainfallEffectiveAmount: 0);
 
         return NutrientNeedAnalyzer.Analyze(
             instances,
@@ -104,16 +104,16 @@ public static class NutrientAnalysisService
         IReadOnlyList<WaterNeedResult> waterResults = WaterNeedAnalyzer.AnalyzeWeek(
             instances,
             species,
-            currentYear: analysisYearOffset,
-            month: month,
-            et0Mm: et0,
-            rainfallMm: rainfall,
+            analysisYearOffset: analysisYearOffset,
+            analysisMonth: month,
+            weeklyEt0Mm: et0,
+            weeklyRainfallMm: rainfall,
             irrigationEfficiency: 0.75,
-            ecResolver: EcResolver,
-            rootingDepthSafetyFactor: 0.8,
+            irrigationWaterEcResolver: EcResolver,
+            effectiveRainfallFraction: 0.8,
             rootAreaOverridesSqM,
-            grossEtcLitersByInstanceId: spatial.GrossEtcLitersByInstanceId,
-            netIrrigationLitersByInstanceId: spatial.NetIrrigationLitersByInstanceId);
+            spatialGrossEtcLitersOverrides: spatial.GrossEtcLitersByInstanceId,
+            spatialNetIrrigationLitersOverrides: spatial.NetIrrigationLitersByInstanceId);
 
         // ToDictionary throws on a repeated InstanceId, so each plant must appear at most once in
         // the water results.
@@ -144,10 +144,10 @@ public static class NutrientAnalysisService
     /// scale so the nutrient map reads like the other maps.</summary>
     public static ToleranceLevel LevelOf(MineralStatus status) => status switch
     {
-        MineralStatus.Optimal => ToleranceLevel.Optimal,
-        MineralStatus.Sufficient => ToleranceLevel.Med,
-        MineralStatus.Deficient => ToleranceLevel.Bad,
-        _ => ToleranceLevel.Absent
+        MineralStatus.Optimal => ToleranceLevel.Green,
+        MineralStatus.Sufficient => ToleranceLevel.Yellow,
+        MineralStatus.Deficient => ToleranceLevel.Orange,
+        _ => ToleranceLevel.NoData
     };
 
     /// <summary>
@@ -222,7 +222,7 @@ public static class NutrientAnalysisService
         double yearOffset = SceneState.Current.CurrentAnalysisYearOffset;
         int currentMonth = SceneState.Current.CurrentAnalysisMonth;
         SpatialDemandService.SpatialOverrides spatial = SpatialDemandService.ComputeOverrides(
-            yearOffset, currentMonth, et0Mm: 0, rainfallMm: 0);
+            yearOffset, currentMonth, et0Amount: 0, rainfallEffectiveAmount: 0);
 
         // Both scale maxima are taken over every region before any map is drawn, so each map of a
         // given type uses the same colour scale.
@@ -249,14 +249,14 @@ public static class NutrientAnalysisService
             string nitrogenPath = System.IO.Path.Combine(outputDirectory, $"field{fieldNumber}_nitrogen.png");
             SpatialHeatMapRenderer.RenderMap(result, result.NitrogenMapE, nitrogenTitle,
                 "kg/sqm/yr", MapPalette.HeatScale, overlays, nitrogenPath,
-                sharedMaxValue: sharedMaxNitrogen, sceneOptions: SpatialHeatMapRenderer.SceneOptions(
+                fixedMax: sharedMaxNitrogen, options: SpatialHeatMapRenderer.SceneOptions(
                     NitrogenCaption, null, $"nitrogen_{fieldNumber}"));
             paths.Add(nitrogenPath);
             // The SVG sits beside its PNG with the same base name.
             string nitrogenSvgPath = System.IO.Path.ChangeExtension(nitrogenPath, ".svg");
             SpatialHeatMapRenderer.RenderMapSvg(result, result.NitrogenMapE, nitrogenTitle,
                 "kg/sqm/yr", MapPalette.HeatScale, overlays, nitrogenSvgPath,
-                sharedMaxValue: sharedMaxNitrogen, sceneOptions: SpatialHeatMapRenderer.SceneOptions(
+                fixedMax: sharedMaxNitrogen, options: SpatialHeatMapRenderer.SceneOptions(
                     NitrogenCaption, null, $"nitrogen_{fieldNumber}"));
             paths.Add(nitrogenSvgPath);
 
@@ -265,13 +265,13 @@ public static class NutrientAnalysisService
             // Competition is a count of root systems, so it has no unit label.
             SpatialHeatMapRenderer.RenderMap(result, result.CompetitionMapC, competitionTitle,
                 "", MapPalette.HeatScale, overlays, competitionPath,
-                sharedMaxValue: sharedMaxCompetition, sceneOptions: SpatialHeatMapRenderer.SceneOptions(
+                fixedMax: sharedMaxCompetition, options: SpatialHeatMapRenderer.SceneOptions(
                     CompetitionCaption, null, $"competition_{fieldNumber}"));
             paths.Add(competitionPath);
             string competitionSvgPath = System.IO.Path.ChangeExtension(competitionPath, ".svg");
             SpatialHeatMapRenderer.RenderMapSvg(result, result.CompetitionMapC, competitionTitle,
                 "", MapPalette.HeatScale, overlays, competitionSvgPath,
-                sharedMaxValue: sharedMaxCompetition, sceneOptions: SpatialHeatMapRenderer.SceneOptions(
+                fixedMax: sharedMaxCompetition, options: SpatialHeatMapRenderer.SceneOptions(
                     CompetitionCaption, null, $"competition_{fieldNumber}"));
             paths.Add(competitionSvgPath);
         }
@@ -291,13 +291,13 @@ public static class NutrientAnalysisService
             // numbering match the field maps.
             SpatialHeatMapRenderer.RenderMap(result, result.NitrogenMapE, nitrogenTitle,
                 "kg/sqm/yr", MapPalette.HeatScale, overlays, nitrogenPath,
-                sharedMaxValue: sharedMaxNitrogen, sceneOptions: SpatialHeatMapRenderer.SceneOptions(
+                fixedMax: sharedMaxNitrogen, options: SpatialHeatMapRenderer.SceneOptions(
                     NitrogenCaption + OpenGroundNote, null, $"nitrogen_{fieldNumber}"));
             paths.Add(nitrogenPath);
             string nitrogenSvgPath = System.IO.Path.ChangeExtension(nitrogenPath, ".svg");
             SpatialHeatMapRenderer.RenderMapSvg(result, result.NitrogenMapE, nitrogenTitle,
                 "kg/sqm/yr", MapPalette.HeatScale, overlays, nitrogenSvgPath,
-                sharedMaxValue: sharedMaxNitrogen, sceneOptions: SpatialHeatMapRenderer.SceneOptions(
+                fixedMax: sharedMaxNitrogen, options: SpatialHeatMapRenderer.SceneOptions(
                     NitrogenCaption + OpenGroundNote, null, $"nitrogen_{fieldNumber}"));
             paths.Add(nitrogenSvgPath);
 
@@ -305,13 +305,13 @@ public static class NutrientAnalysisService
             string competitionPath = System.IO.Path.Combine(outputDirectory, $"ground{groundNumber}_competition.png");
             SpatialHeatMapRenderer.RenderMap(result, result.CompetitionMapC, competitionTitle,
                 "", MapPalette.HeatScale, overlays, competitionPath,
-                sharedMaxValue: sharedMaxCompetition, sceneOptions: SpatialHeatMapRenderer.SceneOptions(
+                fixedMax: sharedMaxCompetition, options: SpatialHeatMapRenderer.SceneOptions(
                     CompetitionCaption + OpenGroundNote, null, $"competition_{fieldNumber}"));
             paths.Add(competitionPath);
             string competitionSvgPath = System.IO.Path.ChangeExtension(competitionPath, ".svg");
             SpatialHeatMapRenderer.RenderMapSvg(result, result.CompetitionMapC, competitionTitle,
                 "", MapPalette.HeatScale, overlays, competitionSvgPath,
-                sharedMaxValue: sharedMaxCompetition, sceneOptions: SpatialHeatMapRenderer.SceneOptions(
+                fixedMax: sharedMaxCompetition, options: SpatialHeatMapRenderer.SceneOptions(
                     CompetitionCaption + OpenGroundNote, null, $"competition_{fieldNumber}"));
             paths.Add(competitionSvgPath);
         }

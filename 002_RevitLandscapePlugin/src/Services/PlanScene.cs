@@ -17,8 +17,8 @@ public sealed class PlanScene
     public List<PlanPlant> Plants { get; } = new();
     public List<IReadOnlyList<PointXY>> Fields { get; } = new();
     public List<IReadOnlyList<PointXY>> Structures { get; } = new();
-    /// <summary>cx, cy, length, thickness, rotationDegrees.</summary>
-    public List<(double X, double Y, double Length, double Thickness, double RotationDegrees)> Hedges { get; } = new();
+    /// <summary>Centre line start x, y, end x, y, and width.</summary>
+    public List<(double X0, double Y0, double X1, double Y1, double Width)> Hedges { get; } = new();
     /// <summary>Both trees' own ids plus whether their root zones
     /// overlap.</summary>
     public List<(int IdA, int IdB, bool RootOverlap)> CollisionPairs { get; } = new();

@@ -83,14 +83,14 @@ namespace RevitLandscapePlugin.Services
                     // Every row here comes from a plant that passed InGreenhouse, which is what
                     // the null-forgiving operator relies on.
                     var gh = WindAnalysisService.GreenhouseAt(r.X, r.Y)!;
-                    if (r.Role == PollinationRole.Rated || r.Role == PollinationRole.Uncovered)
+                    if (r.Role == PollinationRole.Receiver || r.Role == PollinationRole.Both)
                     {
                         // Only "bees" and "hand" count as pollinated; any other mode gives 0.
                         // "vents" never reaches this point because InGreenhouse leaves those
                         // plants outdoors.
                         bool pollinated = gh.PollinationMode == "bees" || gh.PollinationMode == "hand";
                         r.CoverageIndex = pollinated ? 1.0 : 0.0;
-                        r.Class = pollinated ? CoverageClass.Full : CoverageClass.Uncovered;
+                        r.Class = pollinated ? CoverageClass.Green : CoverageClass.Red;
                         r.Note = $"Inside {gh.Name}: {Core.Site.GreenhousePollination.Label(gh.PollinationMode).ToLowerInvariant()}";
                     }
                     run.Rows.Add(r);
@@ -106,13 +106,13 @@ namespace RevitLandscapePlugin.Services
         }
 
         /// <summary>Flag colour for a row — the validated four plus the pollinizer's own colour.</summary>
-        public static string HexOf(PollinationRow row) => row.Role == PollinationRole.Pollinizer ? "#1e6fd9" : CoverageClasses.Hex(row.Class);
+        public static string HexOf(PollinationRow row) => row.Role == PollinationRole.Source ? "#1e6fd9" : CoverageClasses.Hex(row.Class);
 
         /// <summary>One-line service-point description — "Full - CI ..., main source #12 at 6.4 m".</summary>
         public static string Describe(PollinationRow r)
         {
-            if (r.Role == PollinationRole.Pollinizer) return "pollen source";
-            if (r.Role == PollinationRole.NotRated) return $"not rated - {r.Note}";
+            if (r.Role == PollinationRole.Source) return "pollen source";
+            if (r.Role == PollinationRole.Skipped) return $"not rated - {r.Note}";
             string src = r.NearestSourceId != null ? $", main source #{r.NearestSourceId} at {r.NearestSourceDistance:0.#} m" : ", no source in reach";
             return $"{CoverageClasses.Label(r.Class)} - coverage {r.CoverageIndex:0.00}{src}";
         }
@@ -120,7 +120,7 @@ namespace RevitLandscapePlugin.Services
         /// <summary>The orchard's own species — the one most rated plants belong to — the default
         /// map target and the row the visit schedule scores sources for.</summary>
         public static string? MainReceiverSpecies(PollinationRun run) =>
-            run.Rows.Where(r => r.Role == PollinationRole.Rated || r.Role == PollinationRole.Uncovered)
+            run.Rows.Where(r => r.Role == PollinationRole.Receiver || r.Role == PollinationRole.Both)
                 .GroupBy(r => r.SpeciesId).OrderByDescending(g => g.Count()).Select(g => g.Key).FirstOrDefault();
 
         /// <summary>Renders the per-plant pollen coverage of the main species over the site and
@@ -147,7 +147,7 @@ namespace RevitLandscapePlugin.Services
                 .Select(p => PollinationAnalyzer.Plume(p, run.SourceOutput[(p.Id, speciesId)], model))
                 .Where(o => o.Count >= 3).ToList();
             // Not-rated rows and fully covered receivers get no flag.
-            var flags = run.Rows.Where(r => r.Role == PollinationRole.Pollinizer || ((r.Role == PollinationRole.Rated || r.Role == PollinationRole.Uncovered) && r.Class != CoverageClass.Full))
+            var flags = run.Rows.Where(r => r.Role == PollinationRole.Source || ((r.Role == PollinationRole.Receiver || r.Role == PollinationRole.Both) && r.Class != CoverageClass.Green))
                 .Select(r => { var h = HexOf(r).TrimStart('#'); return new SpatialHeatMapRenderer.PlantFlag(r.X, r.Y, Convert.ToByte(h[..2], 16), Convert.ToByte(h[2..4], 16), Convert.ToByte(h[4..6], 16)); }).ToList();
             var o2 = SpatialHeatMapRenderer.SceneOptions(CoverageCaption, flags, "pollen_coverage");
             // Every pollinizer's own CI = 1 plume, outlined — so the dashed plumes on the map are
@@ -176,10 +176,10 @@ namespace RevitLandscapePlugin.Services
             // False sorts before true, so rated and uncovered rows come first, ordered by
             // ascending coverage with the worst first. Pollinizers follow, and not-rated rows come
             // last.
-            foreach (var r in run.Rows.OrderBy(r => r.Role == PollinationRole.NotRated).ThenBy(r => r.Role == PollinationRole.Pollinizer).ThenBy(r => r.CoverageIndex))
+            foreach (var r in run.Rows.OrderBy(r => r.Role == PollinationRole.Skipped).ThenBy(r => r.Role == PollinationRole.Source).ThenBy(r => r.CoverageIndex))
             {
                 // Coverage and source count stay blank for pollinizers and not-rated rows.
-                bool isRated = r.Role == PollinationRole.Rated || r.Role == PollinationRole.Uncovered;
+                bool isRated = r.Role == PollinationRole.Receiver || r.Role == PollinationRole.Both;
                 rows.Append(WindAnalysisService.Csv(r.Label)).Append(',').Append(WindAnalysisService.Csv(r.SpeciesName)).Append(',')
                     .Append(r.Role).Append(',')
                     .Append(isRated ? WindAnalysisService.F(r.CoverageIndex, "0.00") : string.Empty).Append(',')

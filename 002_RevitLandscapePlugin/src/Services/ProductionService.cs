@@ -125,13 +125,13 @@ namespace RevitLandscapePlugin.Services
                 progress?.Report("Tolerance (soil, climate, light, chilling)...");
                 try
                 {
-                    foreach (var row in ToleranceAnalysisService.Run(silent: true).Rows)
+                    foreach (var row in ToleranceAnalysisService.Run(true).Rows)
                     {
                         if (!siteById.TryGetValue(row.InstanceId, out var p)) continue;
                         // NotApplicable factors are left out, and level names are stored in lower
                         // case.
                         foreach (var f in row.Result.PerFactor)
-                            if (f.Value != Core.Tolerance.ToleranceLevel.NotApplicable)
+                            if (f.Value != Core.Tolerance.ToleranceLevel.NoData)
                                 p.Site.Tolerance[f.Key] = f.Value.ToString().ToLowerInvariant();
                         p.Site.SoilDepthM = row.Site?.UsableDepthM;
                         p.Site.ChillWeeksBelow12C = row.Site?.WeeksBelow12C;
@@ -197,11 +197,11 @@ namespace RevitLandscapePlugin.Services
                 {
                     // Only receptors and self-fertile plants get a coverage index. Pollinators and
                     // NotRelevant rows leave it unset.
-                    foreach (var row in PollinationService.Run(silent: true).Rows.Where(r =>
-                             r.Role == Core.Pollination.PollinationRole.Receptor
-                          || r.Role == Core.Pollination.PollinationRole.SelfFertile))
+                    foreach (var row in PollinationService.Run(true).Rows.Where(r =>
+                             r.Role == Core.Pollination.PollinationRole.Receiver
+                          || r.Role == Core.Pollination.PollinationRole.Both))
                     {
-                        if (!siteById.TryGetValue(row.Id, out var p) || row.Class == Core.Pollination.CoverageClass.NotRelevant) continue;
+                        if (!siteById.TryGetValue(row.Id, out var p) || row.Class == Core.Pollination.CoverageClass.NotRated) continue;
                         p.Site.PollinationCoverage = row.CoverageIndex;
                     }
                     g.Analyses.Add("pollination");
@@ -221,7 +221,7 @@ namespace RevitLandscapePlugin.Services
                         // above ground what collides is the canopies; below ground, the
                         // roots -- which collide wherever the crowns do, so the floor is
                         // that of the crown overlap, never less
-                        double overlap = c.Type == Core.Collision.CollisionType.Canopy
+                        double overlap = c.Type == Core.Collision.CollisionType.Foliage
                             ? c.OverlapPercent / 100.0 : 0.25;
                         // Both partners in a collision get the overlap.
                         foreach (var id in new[] { c.InstanceAId, c.InstanceBId })
@@ -293,7 +293,7 @@ namespace RevitLandscapePlugin.Services
             // Falls back to a bare typical scenario when the project has no central one without
             // overrides.
             var typical = data.Scenarios.FirstOrDefault(sc =>
-                sc.Pick == RangePick.Central && sc.SystemOverride == null && sc.CultivarSwap.Count == 0)
+                sc.Pick == RangePick.Typ && sc.SystemOverride == null && sc.CultivarSwap.Count == 0)
                 ?? new ProductionScenario { Id = "typical", Name = "Typical" };
 
             var ctx = Context();

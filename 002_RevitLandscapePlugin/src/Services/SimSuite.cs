@@ -28,7 +28,7 @@ public sealed class SimRun
 {
     public SimKind Kind { get; set; }
     public SimulationMeta Meta { get; set; }
-    public PlanScene Map { get; set; }
+    public Core.Animation.PlanScene Map { get; set; }
     public string MapTitle { get; set; }
     public string Csv { get; set; }
     public Func<List<AnimationFrame>> Frames { get; set; }

@@ -14,7 +14,6 @@ using RevitLandscapePlugin.Core.Site;
 using RevitLandscapePlugin.Core.Water;
 using RevitLandscapePlugin.Core.Wind;
 using RevitLandscapePlugin.TestScene;
-using RevitLandscapePlugin.Ui.Views;
 
 namespace RevitLandscapePlugin.Services;
 
@@ -72,7 +71,7 @@ public static class SiteSimulationService
                 Adjust = measured == null && pruning.Count == 0
                     ? null
                     : (Func<GrowthState, GrowthState>)(s =>
-                        TreeOverrides.Apply(s, measured, pruning).State)
+                        TreeOverrides.Apply(s, measured, pruning).state)
             });
         }
         return list;
@@ -181,10 +180,10 @@ public static class SiteSimulationService
 
     // ------------------------------------------------ shared presentation
 
-    private static PlanScene Base(IReadOnlyList<SimPlant> plants, double year = 0,
+    private static Core.Animation.PlanScene Base(IReadOnlyList<SimPlant> plants, double year = 0,
                                   IEnumerable<SimZone>? zones = null)
     {
-        var scene = new PlanScene();
+        var scene = new Core.Animation.PlanScene();
         var zs = (zones ?? Enumerable.Empty<SimZone>()).ToList();
         // The bounds cover each crown at its radius for the shown year, at least 0.5 m, plus every
         // zone vertex.
@@ -382,7 +381,7 @@ public static class SiteSimulationService
         }
         run.Meta.Notes.Add("Crowns are the age model's cylinders (lowest branch to top); a cone counts as blocked when more than 10 % of its rays are hidden.");
 
-        Func<double, PlanScene> frame = year =>
+        Func<double, Core.Animation.PlanScene> frame = year =>
         {
             var scene = Base(plants, year);
             // Drawn and scene.Crowns are zipped below. That pairs each plant with its own crown
@@ -452,7 +451,7 @@ public static class SiteSimulationService
             var st = GrowthModel.Compute(sp, inst.AgeAt(runtime.CurrentAnalysisYearOffset));
             // Crew hours are half of the species' full pruning estimate at the current analysis
             // age. The same value goes to the action and to the task.
-            double h = TreeOverrides.PruningHours(sp, st).Hours;
+            double h = TreeOverrides.PruningHours(sp, st).hours;
             hours[kv.Key.ToString(CultureInfo.InvariantCulture)] = h * 0.5;
             // GetOrAdd creates the field record of a tree that has none. The lift is rounded to
             // 0.1 m, e.g. 2.34 becomes 2.3.
@@ -570,7 +569,7 @@ public static class SiteSimulationService
 
         var grid = new SimGrid { OriginX = dem.OriginX, OriginY = dem.OriginY,
             Cell = dem.Cell, Rows = dem.Rows, Cols = dem.Cols };
-        Func<double, PlanScene> frame = fill =>
+        Func<double, Core.Animation.PlanScene> frame = fill =>
         {
             var scene = Base(plants);
             // The bounds are widened so the whole terrain grid shows, not just the plants.
@@ -738,7 +737,7 @@ public static class SiteSimulationService
                           (t.MessyTrees.Count > 0 ? "; messy fruit over it: " +
                            string.Join(", ", t.MessyTrees) : string.Empty));
 
-        Func<int, PlanScene> frame = month =>
+        Func<int, Core.Animation.PlanScene> frame = month =>
         {
             var scene = Base(plants);
             // The annual view scales by the largest yearly total. All monthly views share the
@@ -832,7 +831,7 @@ public static class SiteSimulationService
         foreach (var f in result.Flags.OrderBy(f => f.FirstYear).Take(40))
             run.Lines.Add("   " + f.Text);
 
-        Func<double, PlanScene> frame = year =>
+        Func<double, Core.Animation.PlanScene> frame = year =>
         {
             var scene = Base(plants, year, buildings);
             // A plant is tinted and listed once the frame year reaches its first flagged year.
@@ -903,7 +902,7 @@ public static class SiteSimulationService
         {
             // coverage index of the pollinator plants from the pollination model
             pollination = PollinationService.Run(false).Rows
-                .Where(r => r.Role == PollinationRole.Pollinator || r.Role == PollinationRole.Both)
+                .Where(r => r.Role == PollinationRole.Source || r.Role == PollinationRole.Both)
                 .ToDictionary(r => r.Id, r => r.CoverageIndex);
         }
         catch (Exception) { /* no pollination data */ }

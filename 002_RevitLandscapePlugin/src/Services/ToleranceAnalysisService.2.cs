@@ -167,7 +167,7 @@ namespace RevitLandscapePlugin.Services
             // The empty key stands for the overall map and is always first.
             var keys = new List<string> { string.Empty };
             foreach (var factor in run.Factors)
-                if (run.Rows.Any(r => r.Result.LevelOf(factor.Key) >= ToleranceLevel.High)) keys.Add(factor.Key);
+                if (run.Rows.Any(r => r.Result.LevelOf(factor.Key) >= ToleranceLevel.Yellow)) keys.Add(factor.Key);
             return keys;
         }
 
@@ -223,7 +223,7 @@ namespace RevitLandscapePlugin.Services
         {
             Directory.CreateDirectory(outputDirectory);
             string path = Path.Combine(outputDirectory, "tolerance-report.html");
-            var levelOrder = new[] { ToleranceLevel.Optimal, ToleranceLevel.High, ToleranceLevel.Minimum, ToleranceLevel.Unsuitable, ToleranceLevel.NoData };
+            var levelOrder = new[] { ToleranceLevel.Green, ToleranceLevel.Yellow, ToleranceLevel.Orange, ToleranceLevel.Red, ToleranceLevel.NoData };
             var b = new StringBuilder();
             b.AppendLine("<!DOCTYPE html><html><head><meta charset=\"utf-8\"><title>Tolerance analysis</title><style>");
             b.AppendLine("body{font-family:Segoe UI,Arial,sans-serif;margin:24px;color:#222;background:#fafafa}\nh1{margin-bottom:4px}h2{margin-top:28px}.meta{color:#666;margin-bottom:16px}\ntable{border-collapse:collapse;background:#fff;margin-bottom:12px}th,td{border:1px solid #ddd;padding:5px 9px;text-align:left;vertical-align:top;font-size:13px}\nth{background:#2c3e50;color:#fff}.chip{display:inline-block;min-width:64px;padding:2px 8px;border-radius:3px;color:#fff;text-align:center;font-weight:600}\n.dark{color:#222}.note{color:#555;margin:2px 0}.maps img{max-width:720px;border:1px solid #ccc;margin:6px 12px 12px 0}\n.problem{background:#fff6f0}");
@@ -261,7 +261,7 @@ namespace RevitLandscapePlugin.Services
             foreach (var row in run.Rows.OrderByDescending(r => r.Result.Overall).ThenBy(r => r.Label))
             {
                 // Rows rated Minimum or worse get the highlighted background.
-                string rowClass = (row.Result.Overall >= ToleranceLevel.Minimum) ? " class=\"problem\"" : string.Empty;
+                string rowClass = (row.Result.Overall >= ToleranceLevel.Orange) ? " class=\"problem\"" : string.Empty;
                 b.Append($"<tr{rowClass}><td>{Html(row.Label)}</td><td>{Html(row.SpeciesName)}</td><td>{Html(row.Site.ZoneName)}</td><td>{Chip(row, null)}</td>");
                 foreach (var f in run.Factors) b.Append($"<td>{Chip(row, f.Key)}</td>");
                 b.AppendLine($"<td>{Html(row.Result.ReasonSummary())}</td></tr>");
@@ -275,7 +275,7 @@ namespace RevitLandscapePlugin.Services
         {
             var level = LevelFor(row, factorKey);
             // High chips use the dark text class instead of white.
-            string darkText = level == ToleranceLevel.High ? " dark" : string.Empty;
+            string darkText = level == ToleranceLevel.Yellow ? " dark" : string.Empty;
             return $"<span class=\"chip{darkText}\" style=\"background:{ColorHex(level)}\">{Html(LevelText(row, factorKey))}</span>";
         }
 

@@ -118,7 +118,7 @@ public static class TreeDetectionService
         // Trees outside the outline are dropped before row fitting, so they cannot shape the grid.
         if (raster.Outline != null) result.Trees.RemoveAll(t => !raster.Inside(t.X, t.Y));
         string? note = null;
-        var orchard = regularRows ? OrchardGrid.Apply(result, raster.MetersPerPixel, ref note) : null;
+        var orchard = regularRows ? OrchardGrid.Apply(result, raster.MetersPerPixel, out note) : null;
         // The row fit can add missing or grid-made positions. Only those are filtered a second
         // time.
         if (raster.Outline != null) result.Trees.RemoveAll(t => (t.Missing || t.FromGrid) && !raster.Inside(t.X, t.Y));

@@ -334,23 +334,23 @@ public static class WaterAnalysisService
             // The map title and file name both carry the week index, so maps exported for
             // different weeks can be told apart.
             SpatialHeatMapRenderer.RenderMap(result, result.DemandMapA, demandTitle,
-                "mm/wk", MapPalette.WaterScale, overlays, demandPath, sharedMax: sharedMax, scene: SpatialHeatMapRenderer.SceneOptions(DemandCaption + StructureNote(), null, $"water_demand_{fieldIndex}"));
+                "mm/wk", MapPalette.WaterScale, overlays, demandPath, fixedMax: sharedMax, options: SpatialHeatMapRenderer.SceneOptions(DemandCaption + StructureNote(), null, $"water_demand_{fieldIndex}"));
             paths.Add(demandPath);
             // The SVG takes the PNG's path with only the extension changed, so the pair sit side
             // by side.
             var demandSvgPath = System.IO.Path.ChangeExtension(demandPath, ".svg");
             SpatialHeatMapRenderer.RenderMapSvg(result, result.DemandMapA, demandTitle,
-                "mm/wk", MapPalette.WaterScale, overlays, demandSvgPath, sharedMax: sharedMax, scene: SpatialHeatMapRenderer.SceneOptions(DemandCaption + StructureNote(), null, $"water_demand_{fieldIndex}"));
+                "mm/wk", MapPalette.WaterScale, overlays, demandSvgPath, fixedMax: sharedMax, options: SpatialHeatMapRenderer.SceneOptions(DemandCaption + StructureNote(), null, $"water_demand_{fieldIndex}"));
             paths.Add(demandSvgPath);
 
             var uptakeTitle = $"Water Uptake (soil depletion) - field {fieldIndex} (week {weekIndex}, mm/week)";
             var uptakePath = System.IO.Path.Combine(folder, $"field{fieldIndex}_water_uptake.png");
             SpatialHeatMapRenderer.RenderMap(result, result.UptakeMapB, uptakeTitle,
-                "mm/wk", MapPalette.WaterScale, overlays, uptakePath, sharedMax: sharedUptakeMax, scene: SpatialHeatMapRenderer.SceneOptions(UptakeCaption + StructureNote(), null, $"water_uptake_{fieldIndex}"));
+                "mm/wk", MapPalette.WaterScale, overlays, uptakePath, fixedMax: sharedUptakeMax, options: SpatialHeatMapRenderer.SceneOptions(UptakeCaption + StructureNote(), null, $"water_uptake_{fieldIndex}"));
             paths.Add(uptakePath);
             var uptakeSvgPath = System.IO.Path.ChangeExtension(uptakePath, ".svg");
             SpatialHeatMapRenderer.RenderMapSvg(result, result.UptakeMapB, uptakeTitle,
-                "mm/wk", MapPalette.WaterScale, overlays, uptakeSvgPath, sharedMax: sharedUptakeMax, scene: SpatialHeatMapRenderer.SceneOptions(UptakeCaption + StructureNote(), null, $"water_uptake_{fieldIndex}"));
+                "mm/wk", MapPalette.WaterScale, overlays, uptakeSvgPath, fixedMax: sharedUptakeMax, options: SpatialHeatMapRenderer.SceneOptions(UptakeCaption + StructureNote(), null, $"water_uptake_{fieldIndex}"));
             paths.Add(uptakeSvgPath);
         }
 
@@ -369,21 +369,21 @@ public static class WaterAnalysisService
             var demandTitle = $"Water Demand - open ground {groundIndex} (week {weekIndex}, mm/week)";
             var demandPath = System.IO.Path.Combine(folder, $"ground{groundIndex}_water_demand.png");
             SpatialHeatMapRenderer.RenderMap(result, result.DemandMapA, demandTitle,
-                "mm/wk", MapPalette.WaterScale, overlays, demandPath, sharedMax: sharedMax, scene: SpatialHeatMapRenderer.SceneOptions(DemandCaption + OpenGroundNote + StructureNote(), null, $"water_demand_{fieldIndex}"));
+                "mm/wk", MapPalette.WaterScale, overlays, demandPath, fixedMax: sharedMax, options: SpatialHeatMapRenderer.SceneOptions(DemandCaption + OpenGroundNote + StructureNote(), null, $"water_demand_{fieldIndex}"));
             paths.Add(demandPath);
             var demandSvgPath = System.IO.Path.ChangeExtension(demandPath, ".svg");
             SpatialHeatMapRenderer.RenderMapSvg(result, result.DemandMapA, demandTitle,
-                "mm/wk", MapPalette.WaterScale, overlays, demandSvgPath, sharedMax: sharedMax, scene: SpatialHeatMapRenderer.SceneOptions(DemandCaption + OpenGroundNote + StructureNote(), null, $"water_demand_{fieldIndex}"));
+                "mm/wk", MapPalette.WaterScale, overlays, demandSvgPath, fixedMax: sharedMax, options: SpatialHeatMapRenderer.SceneOptions(DemandCaption + OpenGroundNote + StructureNote(), null, $"water_demand_{fieldIndex}"));
             paths.Add(demandSvgPath);
 
             var uptakeTitle = $"Water Uptake (soil depletion) - open ground {groundIndex} (week {weekIndex}, mm/week)";
             var uptakePath = System.IO.Path.Combine(folder, $"ground{groundIndex}_water_uptake.png");
             SpatialHeatMapRenderer.RenderMap(result, result.UptakeMapB, uptakeTitle,
-                "mm/wk", MapPalette.WaterScale, overlays, uptakePath, sharedMax: sharedUptakeMax, scene: SpatialHeatMapRenderer.SceneOptions(UptakeCaption + OpenGroundNote + StructureNote(), null, $"water_uptake_{fieldIndex}"));
+                "mm/wk", MapPalette.WaterScale, overlays, uptakePath, fixedMax: sharedUptakeMax, options: SpatialHeatMapRenderer.SceneOptions(UptakeCaption + OpenGroundNote + StructureNote(), null, $"water_uptake_{fieldIndex}"));
             paths.Add(uptakePath);
             var uptakeSvgPath = System.IO.Path.ChangeExtension(uptakePath, ".svg");
             SpatialHeatMapRenderer.RenderMapSvg(result, result.UptakeMapB, uptakeTitle,
-                "mm/wk", MapPalette.WaterScale, overlays, uptakeSvgPath, sharedMax: sharedUptakeMax, scene: SpatialHeatMapRenderer.SceneOptions(UptakeCaption + OpenGroundNote + StructureNote(), null, $"water_uptake_{fieldIndex}"));
+                "mm/wk", MapPalette.WaterScale, overlays, uptakeSvgPath, fixedMax: sharedUptakeMax, options: SpatialHeatMapRenderer.SceneOptions(UptakeCaption + OpenGroundNote + StructureNote(), null, $"water_uptake_{fieldIndex}"));
             paths.Add(uptakeSvgPath);
         }
 

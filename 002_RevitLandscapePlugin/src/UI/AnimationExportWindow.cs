@@ -102,7 +102,7 @@ namespace RevitLandscapePlugin.UI
             _format = new ComboBox();
             _format.Items.Add(new ComboBoxItem { Content = "GIF", Tag = AnimationFormat.Gif });
             _format.Items.Add(new ComboBoxItem { Content = "MP4 (FFmpeg)", Tag = AnimationFormat.Mp4 });
-            _format.Items.Add(new ComboBoxItem { Content = "WebP (FFmpeg)", Tag = AnimationFormat.Webp });
+            _format.Items.Add(new ComboBoxItem { Content = "WebP (FFmpeg)", Tag = AnimationFormat.WebP });
             _format.SelectedIndex = 0;
             CzFormGrid.AddControlRow(output, "Format", _format);
             _size = new ComboBox();

@@ -29,7 +29,7 @@ public sealed class BloomCalendarWindow : CzAnalysisResultsWindow
             .Take(12).ToArray();
 
     private BloomCalendarWindow(BloomCalendarData data)
-        : base("Bloom calendar", width: 240, height: 200, CzDialogSize.Large)
+        : base("Bloom calendar", left: 240, top: 200, CzDialogSize.Large)
     {
         AddSection(CzText.Hint(
             "Blue = male sheds pollen, pink = female flowers receptive, green = receptive while a "

@@ -657,7 +657,7 @@ public sealed class BudgetWindow : CzAnalysisResultsWindow
         /// price get the amber one.
         /// </summary>
         public Brush Background =>
-            Line.Priced ? Line.Source == CostSource.Costed ? new SolidColorBrush(Color.FromRgb(0xFC, 0xE4, 0xD6)) : Brushes.Transparent
+            Line.Priced ? Line.Source == CostSource.Estimate ? new SolidColorBrush(Color.FromRgb(0xFC, 0xE4, 0xD6)) : Brushes.Transparent
                         : new SolidColorBrush(Color.FromRgb(0xFF, 0xF2, 0xCC));
 
         // Filled by the running grid per computed year; unset for the establishment grid.

@@ -39,6 +39,9 @@ internal static class ClassTable
         return Controls.CzResultsTable.TextColumn(header, "[" + key + "]", numeric: true);
     }
 
+    public static FrameworkElement Legend(params (string Hex, string Label)[] items) =>
+        Legend((IEnumerable<(string Hex, string Label)>)items);
+
     /// <summary>A wrapping row of colour swatches and labels, for the legend under a verdict.</summary>
     public static FrameworkElement Legend(IEnumerable<(string Hex, string Label)> items)
     {

@@ -84,12 +84,12 @@ namespace RevitLandscapePlugin.UI
 
             AddBodySection(_rows);
 
-            _summary = CzText.Body(string.Empty, secondary: true);
+            _summary = CzText.Body(string.Empty, muted: true);
             AddBodySection(_summary);
             if (!string.IsNullOrWhiteSpace(readNote))
                 AddBodySection(CzText.Hint(readNote));
 
-            _error = CzText.Hint(string.Empty, secondary: true);
+            _error = CzText.Hint(string.Empty, muted: true);
             AddBodySection(_error);
 
             var rules = CzButtons.Subtle("Layer rules...");
@@ -162,7 +162,7 @@ namespace RevitLandscapePlugin.UI
                 row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(210) });
                 row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
 
-                var name = CzText.Body(layer.Layer, secondary: false);
+                var name = CzText.Body(layer.Layer, muted: false);
                 name.FontWeight = FontWeights.SemiBold;
                 name.TextTrimming = TextTrimming.CharacterEllipsis;
                 name.ToolTip = layer.Layer;
@@ -209,12 +209,12 @@ namespace RevitLandscapePlugin.UI
                 }
 
                 // For example, Plant becomes "plant layer".
-                string kindText = layer.Info.Kind == CadLayerKind.Ignored ? "ignored" : layer.Info.Kind.ToString().ToLowerInvariant() + " layer";
-                string counts = layer.Info.Kind == CadLayerKind.Ignored
+                string kindText = layer.Info.Kind == CadLayerKind.Unknown ? "ignored" : layer.Info.Kind.ToString().ToLowerInvariant() + " layer";
+                string counts = layer.Info.Kind == CadLayerKind.Unknown
                     ? $"{layer.Items} item(s) not converted"
                     : $"{layer.ToCreate} to create"
                       + (layer.AlreadyThere > 0 ? $", {layer.AlreadyThere} already in the model" : string.Empty)
-                      + (layer.Ignored > 0 && layer.Info.Kind != CadLayerKind.Ignored ? $", {layer.Ignored} skipped" : string.Empty);
+                      + (layer.Ignored > 0 && layer.Info.Kind != CadLayerKind.Unknown ? $", {layer.Ignored} skipped" : string.Empty);
 
                 var line = CzText.Hint($"{kindText}: {counts}. {layer.Note}");
                 // Layers still waiting for a species are drawn in the danger colour.
@@ -231,7 +231,7 @@ namespace RevitLandscapePlugin.UI
 
             // Only the first five warnings are listed. The rest are not shown.
             foreach (var w in Plan.Warnings.Take(5))
-                _rows.Children.Add(CzText.Hint(w, secondary: true));
+                _rows.Children.Add(CzText.Hint(w, muted: true));
 
             // Convert is enabled only when the plan will create at least one plant, field or zone.
             _convert.IsEnabled = plants + fields + zones > 0;

@@ -156,19 +156,19 @@ namespace RevitLandscapePlugin.UI
             int blockers = 0, warnings = 0;
             foreach (var g in groups)
             {
-                if (g.Severity == IssueSeverity.Blocker) blockers++;
+                if (g.Severity == IssueSeverity.Red) blockers++;
                 else if (g.Severity == IssueSeverity.Warning) warnings++;
             }
             // Blockers take precedence over warnings, and info groups count toward neither. For
             // example, 1 blocker gives "1 problem" and 3 give "3 problems". PeakDayLiters is shown
             // in m³, so 12,345 L shows as "12.3".
             SetVerdict(blockers > 0
-                ? new Controls.CzVerdictInfo(Controls.CzVerdictKind.Changed,
+                ? new Controls.CzVerdictInfo(Controls.CzVerdictKind.Bad,
                     "The design does not work yet - " + blockers + " problem" + (blockers == 1 ? "" : "s") +
                         " to solve",
                     "See the red cards: change the method, the emitters or the watering window.")
                 : warnings > 0
-                    ? new Controls.CzVerdictInfo(Controls.CzVerdictKind.Alert,
+                    ? new Controls.CzVerdictInfo(Controls.CzVerdictKind.Warn,
                         "Brief ready - " + warnings + " thing" + (warnings == 1 ? "" : "s") +
                             " to check before you buy",
                         "Design brief only: a qualified irrigation engineer must do the hydraulic design.")
@@ -203,7 +203,7 @@ namespace RevitLandscapePlugin.UI
                 notices.Add(new Controls.CzNotice
                 {
                     Code = (group.Species ?? string.Empty) + "|" + group.Detail,
-                    Severity = group.Severity == IssueSeverity.Blocker ? Controls.CzNoticeSeverity.Error
+                    Severity = group.Severity == IssueSeverity.Red ? Controls.CzNoticeSeverity.Error
                         : group.Severity == IssueSeverity.Warning ? Controls.CzNoticeSeverity.Warning
                         : Controls.CzNoticeSeverity.Info,
                     Title = group.PlantIds.Count > 1 ? group.Detail : group.Text,

@@ -36,7 +36,7 @@ public sealed class IrrigationSettingsDialog : CzDialogWindow
         var pref = CzFormGrid.Create();
         // Only these three kinds get a row, so preferences stored for any other kind are left as
         // they are on Save.
-        foreach (var kind in new[] { PlantingKind.Tree, PlantingKind.Shrub, PlantingKind.Groundcover })
+        foreach (var kind in new[] { PlantingKind.Tree, PlantingKind.Shrub, PlantingKind.AreaFill })
         {
             var combo = new ComboBox();
             foreach (var method in IrrigationMethods.All)

@@ -48,7 +48,7 @@ public sealed class NutrientAnalysisResultsWindow : CzResultsSheet
         var deficient = plants.Count(IsShort);
 
         SetVerdict(new CzVerdictInfo(
-            deficient > 0 ? CzVerdictKind.Warn : CzVerdictKind.Success,
+            deficient > 0 ? CzVerdictKind.Warn : CzVerdictKind.Ok,
             $"Your plants need {total / 1000.0 * 52:#,##0.#} kg of nitrogen a year ({total:#,##0} g this week)",
             deficient > 0
                 ? $"{deficient} plants are likely short of phosphorus, potassium or iron - see their columns."
@@ -137,10 +137,10 @@ public sealed class NutrientAnalysisResultsWindow : CzResultsSheet
         grid.MaxHeight = 240;
         grid.ItemsSource = rows;
         grid.Columns.Add(new DataGridTextColumn { Header = "Plant", Binding = new Binding("Plant") });
-        grid.Columns.Add(CzResultsTable.TextColumn("Net N (g/wk)", "NetGPerWeek", isNumeric: true));
-        grid.Columns.Add(CzResultsTable.TextColumn("Gross N (g/wk)", "GrossGPerWeek", isNumeric: true));
-        grid.Columns.Add(CzResultsTable.TextColumn("Soil credit (g/wk)", "SoilCredit", isNumeric: true));
-        grid.Columns.Add(CzResultsTable.TextColumn("Water credit (g/wk)", "WaterCredit", isNumeric: true));
+        grid.Columns.Add(CzResultsTable.TextColumn("Net N (g/wk)", "NetGPerWeek", numeric: true));
+        grid.Columns.Add(CzResultsTable.TextColumn("Gross N (g/wk)", "GrossGPerWeek", numeric: true));
+        grid.Columns.Add(CzResultsTable.TextColumn("Soil credit (g/wk)", "SoilCredit", numeric: true));
+        grid.Columns.Add(CzResultsTable.TextColumn("Water credit (g/wk)", "WaterCredit", numeric: true));
         // Phosphorus / potassium / iron are qualitative ratings, shown to the right of
         // the quantitative nitrogen columns.
         grid.Columns.Add(new DataGridTextColumn { Header = "Phosphorus", Binding = new Binding("Phosphorus") });

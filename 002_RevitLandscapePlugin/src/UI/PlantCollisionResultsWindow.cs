@@ -138,7 +138,7 @@ namespace RevitLandscapePlugin.UI
 
             // All actions write to this one label, so the most recent message replaces earlier
             // ones.
-            _statusLabel = CzText.Hint(string.Empty, erroryTint: false);
+            _statusLabel = CzText.Hint(string.Empty, isError: false);
             _statusLabel.Margin = new Thickness(0, 8, 0, 0);
             body.Children.Add(_statusLabel);
 

@@ -305,7 +305,7 @@ public sealed class PlantFinderWindow : CzAnalysisResultsWindow
         // With no condition set, every species in the library is counted as listed.
         _summary.Text = criteria.IsEmpty
             ? $"No condition set: all {_results.Count} plants listed."
-            : $"{accepted.Count} of {_results.Count} plants fit ({accepted.Count(r => r.Overall == ToleranceLevel.Green)} OK, {accepted.Count(r => r.Overall == ToleranceLevel.Yellow)} marginal, {accepted.Count(r => r.Overall == ToleranceLevel.Orange)} stressed, {accepted.Count(r => r.Overall == ToleranceLevel.Unknown)} without data). A range is rated at both ends.";
+            : $"{accepted.Count} of {_results.Count} plants fit ({accepted.Count(r => r.Overall == ToleranceLevel.Green)} OK, {accepted.Count(r => r.Overall == ToleranceLevel.Yellow)} marginal, {accepted.Count(r => r.Overall == ToleranceLevel.Orange)} stressed, {accepted.Count(r => r.Overall == ToleranceLevel.NoData)} without data). A range is rated at both ends.";
     }
 
     private static string Label(ToleranceLevel l) => l switch

@@ -58,9 +58,9 @@ namespace RevitLandscapePlugin.UI
             _stats = CzText.Body(string.Empty, bold: true);
             AddSection(_stats, 12);
 
-            AddSection(ClassTable.Legend((CoverageClasses.Hex(CoverageClass.Covered), "Covered (CI 1 or more)"),
-                (CoverageClasses.Hex(CoverageClass.Partial), "0.5-1"), (CoverageClasses.Hex(CoverageClass.Weak), "0.25-0.5"),
-                (CoverageClasses.Hex(CoverageClass.None), "below 0.25"), ("#1e6fd9", "Pollen source (male / pollinizer)"),
+            AddSection(ClassTable.Legend((CoverageClasses.Hex(CoverageClass.Green), "Covered (CI 1 or more)"),
+                (CoverageClasses.Hex(CoverageClass.Yellow), "0.5-1"), (CoverageClasses.Hex(CoverageClass.Orange), "0.25-0.5"),
+                (CoverageClasses.Hex(CoverageClass.Red), "below 0.25"), ("#1e6fd9", "Pollen source (male / pollinizer)"),
                 (CoverageClasses.Hex(CoverageClass.NotRated), "Not rated")), 8);
             // With no notes this defaults to rating at maturity; otherwise it follows whether the
             // first note says the run was rated at maturity.
@@ -87,9 +87,9 @@ namespace RevitLandscapePlugin.UI
             _table.Columns.Add(ClassTable.Text("Plant", "Plant"));
             _table.Columns.Add(ClassTable.Text("Species", "Species"));
             _table.Columns.Add(ClassTable.Colored("Coverage", "Class", "Hex"));
-            _table.Columns.Add(ClassTable.Text("CI", "Ci", right: true));
+            _table.Columns.Add(ClassTable.Text("CI", "Ci", numeric: true));
             _table.Columns.Add(ClassTable.Text("Main source", "Source"));
-            _table.Columns.Add(ClassTable.Text("Sources within r_max", "InRange", right: true));
+            _table.Columns.Add(ClassTable.Text("Sources within r_max", "InRange", numeric: true));
             _table.Columns.Add(ClassTable.Text("Note", "Note"));
             AddSection(_table, 12);
 
@@ -118,11 +118,11 @@ namespace RevitLandscapePlugin.UI
             _presetTable.SelectionMode = DataGridSelectionMode.Single;
             _presetTable.Columns.Add(ClassTable.Text(string.Empty, "Best"));
             _presetTable.Columns.Add(ClassTable.Text("Scenario", "Name"));
-            _presetTable.Columns.Add(ClassTable.Text("Pollinizers", "Males", right: true));
+            _presetTable.Columns.Add(ClassTable.Text("Pollinizers", "Males", numeric: true));
             _presetTable.Columns.Add(ClassTable.Text("Ratio", "Ratio"));
-            _presetTable.Columns.Add(ClassTable.Text("Trees covered (CI >= 1)", "Covered", right: true));
-            _presetTable.Columns.Add(ClassTable.Text("Lowest CI", "Min", right: true));
-            _presetTable.Columns.Add(ClassTable.Text("Trees to change", "Changes", right: true));
+            _presetTable.Columns.Add(ClassTable.Text("Trees covered (CI >= 1)", "Covered", numeric: true));
+            _presetTable.Columns.Add(ClassTable.Text("Lowest CI", "Min", numeric: true));
+            _presetTable.Columns.Add(ClassTable.Text("Trees to change", "Changes", numeric: true));
             _presetTable.SelectionChanged += (s, e) => ShowPreset();
             _presetText = CzText.Hint(string.Empty);
             _presetText.TextWrapping = TextWrapping.Wrap;
@@ -337,8 +337,8 @@ namespace RevitLandscapePlugin.UI
             var host = WelroViaHost.Current;
             // Trees marked ToMale become the chosen pollinizer; every other change turns a tree
             // back into the receiving variety.
-            var toMale = preset.Changes.Where(c => c.ToMale).Select(c => c.Index).ToList();
-            var toReceiver = preset.Changes.Where(c => !c.ToMale).Select(c => c.Index).ToList();
+            var toMale = preset.Changes.Where(c => c.convertToMale).Select(c => c.id).ToList();
+            var toReceiver = preset.Changes.Where(c => !c.convertToMale).Select(c => c.id).ToList();
             var changed = 0;
             var failures = new List<string>();
             Action<Exception> fail = ex => Dispatcher.Invoke(() => StatusLabel.Text = "Applying failed: " + ex.Message);

@@ -452,8 +452,8 @@ public sealed partial class ProductionWindow : CzResultsSheet
         {
             // Index 0 is the table and index 1 the charts. Both are set on every switch, so
             // exactly one is visible.
-            _table.Visibility = view.Index == 0 ? Visibility.Visible : Visibility.Collapsed;
-            chartPanel.Visibility = view.Index == 1 ? Visibility.Visible : Visibility.Collapsed;
+            _table.Visibility = view.SelectedIndex == 0 ? Visibility.Visible : Visibility.Collapsed;
+            chartPanel.Visibility = view.SelectedIndex == 1 ? Visibility.Visible : Visibility.Collapsed;
             // Charts are redrawn each time they come into view, since they may have been hidden
             // while the results changed.
             if (chartPanel.Visibility == Visibility.Visible)

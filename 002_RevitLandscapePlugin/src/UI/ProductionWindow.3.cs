@@ -196,7 +196,7 @@ public sealed partial class ProductionWindow : CzResultsSheet
         // Scenarios are replaced wholesale, in row order.
         data.Scenarios = _scenarioRows.Select(r => r.Scenario).ToList();
         // The starred scenario (or else the first) supplies the remembered product prices.
-        if ((data.Scenarios.FirstOrDefault(s => s.Pick == RangePick.Star) ?? data.Scenarios.FirstOrDefault())
+        if ((data.Scenarios.FirstOrDefault(s => s.Pick == RangePick.Typ) ?? data.Scenarios.FirstOrDefault())
             is { } chosen)
         {
             // Only prices that have a value are remembered, filed under the current currency.
@@ -298,7 +298,7 @@ public sealed partial class ProductionWindow : CzResultsSheet
         // Cached maps belong to the previous forecasts, so they go to a fresh directory.
         _mapCache.Clear();
         _mapDir = WelroViaHost.Current.NewOutputDirectory("ProductionMaps");
-        var star = forecasts.FirstOrDefault(f => f.Scenario.Pick == RangePick.Star) ?? forecasts.FirstOrDefault();
+        var star = forecasts.FirstOrDefault(f => f.Scenario.Pick == RangePick.Typ) ?? forecasts.FirstOrDefault();
         // One scale across all scenarios keeps their maps comparable. It is 1 when there are no
         // forecasts.
         _mapMax = forecasts.Count > 0 ? forecasts.Max(f => ProductionShared.MaxTha(f, gather)) : 1;

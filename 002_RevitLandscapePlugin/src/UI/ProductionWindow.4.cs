@@ -50,12 +50,12 @@ public sealed partial class ProductionWindow : Controls.CzResultsSheet
         else if (summary.Count > 1)
             facts.Add($"{summary.Count} things hold it back - see below.");
 
-        var basisPhrase = forecast.Scenario.Pick == Core.Production.RangePick.Low   ? "in dry years with low care"
-                        : forecast.Scenario.Pick == Core.Production.RangePick.High  ? "in good years with full care"
+        var basisPhrase = forecast.Scenario.Pick == Core.Production.RangePick.Min   ? "in dry years with low care"
+                        : forecast.Scenario.Pick == Core.Production.RangePick.Max  ? "in good years with full care"
                         : "in a typical year-to-year climate";
 
         SetVerdict(new Controls.CzVerdictInfo(
-            summary.Count > 0 ? Controls.CzVerdictKind.NeedsAttention : Controls.CzVerdictKind.NeedsAttention,
+            summary.Count > 0 ? Controls.CzVerdictKind.Warn : Controls.CzVerdictKind.Warn,
             $"About {Tons(forecast.SiteKg.Sum())} t of harvest over {forecast.Horizon} years {basisPhrase}",
             string.Join(" ", facts)));
 
@@ -121,8 +121,8 @@ public sealed partial class ProductionWindow : Controls.CzResultsSheet
             // The selected card says where it is shown instead of describing its pick.
             var meaning = new TextBlock { FontSize = 12, TextWrapping = System.Windows.TextWrapping.Wrap,
                 Text = selected ? "shown on the chart and map"
-                     : item.Scenario.Pick == Core.Production.RangePick.Low  ? "dry years, low prices"
-                     : item.Scenario.Pick == Core.Production.RangePick.High ? "good years, full care"
+                     : item.Scenario.Pick == Core.Production.RangePick.Min  ? "dry years, low prices"
+                     : item.Scenario.Pick == Core.Production.RangePick.Max ? "good years, full care"
                      : "typical years" };
             meaning.SetResourceReference(TextBlock.ForegroundProperty, "CZ.Brush.InkMuted");
             stack.Children.Add(meaning);
@@ -165,8 +165,8 @@ public sealed partial class ProductionWindow : Controls.CzResultsSheet
         }
 
         AddKey(forecast.Scenario.Name, null);
-        var worst = ByPick(Core.Production.RangePick.High);
-        var best  = ByPick(Core.Production.RangePick.Low);
+        var worst = ByPick(Core.Production.RangePick.Max);
+        var best  = ByPick(Core.Production.RangePick.Min);
         // The High pick gets a 4-3 dash and the Low pick a 1-2 dot. Each is keyed only when it is
         // not the selected forecast, which already has the solid key.
         if (worst != null && !ReferenceEquals(worst, forecast)) AddKey(worst.Scenario.Name, new System.Windows.Media.DoubleCollection { 4, 3 });
@@ -178,7 +178,7 @@ public sealed partial class ProductionWindow : Controls.CzResultsSheet
 
         // Right-hand column: what holds the harvest back.
         var right = new StackPanel();
-        Grid.SetColumn(right, 2);
+        System.Windows.Controls.Grid.SetColumn(right, 2);
         grid.Children.Add(right);
 
         var factsHead = new TextBlock { Text = "WHAT HOLDS THE HARVEST BACK", FontSize = 11, FontWeight = System.Windows.FontWeights.SemiBold,
@@ -217,8 +217,8 @@ public sealed partial class ProductionWindow : Controls.CzResultsSheet
         grid.SizeChanged += (_, _) =>
         {
             bool wide = grid.ActualWidth >= 820;
-            Grid.SetColumn(right, wide ? 2 : 0);
-            Grid.SetRow(right, wide ? 0 : 1);
+            System.Windows.Controls.Grid.SetColumn(right, wide ? 2 : 0);
+            System.Windows.Controls.Grid.SetRow(right, wide ? 0 : 1);
             grid.ColumnDefinitions[2].Width = new System.Windows.GridLength(wide ? 360 : 0);
         };
         Body.Children.Add(grid);

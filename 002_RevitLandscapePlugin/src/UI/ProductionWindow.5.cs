@@ -114,8 +114,8 @@ public sealed partial class ProductionWindow : CzResultsSheet
             : y.SiteKg;
 
         c.Children.Clear();
-        var good  = ByPick(RangePick.Optimistic);
-        var worst = ByPick(RangePick.Pessimistic);
+        var good  = ByPick(RangePick.Max);
+        var worst = ByPick(RangePick.Min);
         var kgNow = Trend(f);
         var allKg = new List<double[]> { kgNow };
         // A range series joins the scale only when its horizon matches, because X and the drawing

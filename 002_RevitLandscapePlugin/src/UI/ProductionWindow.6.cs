@@ -32,9 +32,9 @@ namespace RevitLandscapePlugin.UI
             // Only the plain range scenarios count here, with no system override and no cultivar
             // swap. Variant scenarios never supply the envelope lines.
             var opt = _forecasts.FirstOrDefault(x =>
-                x.Scenario.Pick == RangePick.Optimistic && x.Scenario.SystemOverride == null && x.Scenario.CultivarSwap.Count == 0);
+                x.Scenario.Pick == RangePick.Max && x.Scenario.SystemOverride == null && x.Scenario.CultivarSwap.Count == 0);
             var pess = _forecasts.FirstOrDefault(x =>
-                x.Scenario.Pick == RangePick.Pessimistic && x.Scenario.SystemOverride == null && x.Scenario.CultivarSwap.Count == 0);
+                x.Scenario.Pick == RangePick.Min && x.Scenario.SystemOverride == null && x.Scenario.CultivarSwap.Count == 0);
 
             Func<PlantForecast, string> seriesKey = ((int)_chartBy.SelectedIndex) == 1
                 ? (p => Name(p.SpeciesId))

@@ -37,6 +37,23 @@ public sealed partial class ProductionWindow : CzResultsSheet
         public string Harvest { get; set; }
         public string LastHarvest { get; set; }
         public string PrevHarvest { get; set; }
+
+        /// <summary>A zone's row: the choices saved for it, or the placeholder that inherits, and
+        /// its whole-zone harvests of the two years before year 1.</summary>
+        public static ZoneRow From(SiteZone zone)
+        {
+            var data = WelroViaHost.Current.ProductionData;
+            return new ZoneRow
+            {
+                Id = zone.Id,
+                Name = zone.Name,
+                System = data.ZoneSystems.TryGetValue(zone.Id, out var system) ? system : "(species default)",
+                Level = data.ZoneManagementLevels.TryGetValue(zone.Id, out var level) ? level : "(project)",
+                Harvest = data.ZoneHarvestMethods.TryGetValue(zone.Id, out var harvest) ? harvest : "(project)",
+                LastHarvest = ZoneHarvest(data, zone.Id, data.StartYear - 1),
+                PrevHarvest = ZoneHarvest(data, zone.Id, data.StartYear - 2),
+            };
+        }
     }
 
     public sealed class PlantRow
@@ -62,10 +79,10 @@ public sealed partial class ProductionWindow : CzResultsSheet
         public string Name { get => Scenario.Name; set => Scenario.Name = value; }
         public string Values
         {
-            get => Scenario.Pick == RangePick.Pessimistic ? "Pessimistic (min)" : Scenario.Pick == RangePick.Optimistic ? "Optimistic (max)" : "Typical";
+            get => Scenario.Pick == RangePick.Min ? "Pessimistic (min)" : Scenario.Pick == RangePick.Max ? "Optimistic (max)" : "Typical";
             // Matched by prefix only. Any other text, or null, falls back to Typical.
-            set => Scenario.Pick = value != null && value.StartsWith("Pess") ? RangePick.Pessimistic
-                : value != null && value.StartsWith("Opt") ? RangePick.Optimistic : RangePick.Typical;
+            set => Scenario.Pick = value != null && value.StartsWith("Pess") ? RangePick.Min
+                : value != null && value.StartsWith("Opt") ? RangePick.Max : RangePick.Typ;
         }
         public string System
         {
@@ -151,6 +168,32 @@ public sealed partial class ProductionWindow : CzResultsSheet
             set => Price.Date = string.IsNullOrWhiteSpace(value) ? null : value.Trim();
         }
     }
+
+    /// <summary>How a tree was raised, as the forecast engine reads it: the key is stored in the
+    /// plant's record, the value is shown.</summary>
+    private static class Propagation
+    {
+        public static readonly KeyValuePair<string, string>[] Options =
+        {
+            new("default", "As the library says"),
+            new("seedling", "Seedling (from seed)"),
+            new("ungrafted", "Ungrafted (own roots)"),
+            new("sucker", "Root piece / sucker"),
+        };
+    }
+
+    /// <summary>The analyses the forecast's questions open, through the host's Analyze tools.</summary>
+    private QueryOpener AnalysisQueries => new(this);
+
+    private readonly struct QueryOpener
+    {
+        private readonly ProductionWindow _window;
+        public QueryOpener(ProductionWindow window) => _window = window;
+        public void Open(string button, string label, string pulldown) => _window.OpenTool(pulldown, button, label);
+    }
+
+    /// <summary>Shows the scenario of that card: the picker's change redraws the results.</summary>
+    private void SelectScenario(int index) => _scenarioPick.SelectedIndex = index;
 
     private static readonly string[] SystemKeys = ManagementSystems.All;
     private static readonly string[] Levels = { "low", "medium", "high" };

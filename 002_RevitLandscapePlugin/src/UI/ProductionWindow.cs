@@ -7,7 +7,6 @@ using System.Windows.Media.Imaging;
 using Microsoft.Win32;
 using RevitLandscapePlugin.Core.Production;
 using RevitLandscapePlugin.Services;
-using RevitLandscapePlugin.Ui.Primitives;
 
 namespace RevitLandscapePlugin.UI;
 
@@ -61,7 +60,7 @@ public sealed partial class ProductionWindow : Controls.CzResultsSheet
 
     // sheets / year-map tab state
     private TabControl _tabs;
-    internal TabControl ResultTabs => _tabs;
+    internal TabControl ResultTabs { get => _tabs; private set => _tabs = value; }
     private ProductionGather _gather;
     /// <summary>
     /// Starts empty rather than null, so reads before any forecast see no rows.

@@ -44,9 +44,9 @@ namespace RevitLandscapePlugin.UI {
             _table.Columns.Add(ClassTable.Text("Plant", "Plant"));
             _table.Columns.Add(ClassTable.Colored("Before", "Before", "BeforeHex"));
             _table.Columns.Add(ClassTable.Colored("After", "After", "AfterHex"));
-            _table.Columns.Add(ClassTable.Text("Critical wind before (m/s)", "CwsBefore", right: true));
-            _table.Columns.Add(ClassTable.Text("after (m/s)", "CwsAfter", right: true));
-            _table.Columns.Add(ClassTable.Text("Crew-hours", "Hours", right: true));
+            _table.Columns.Add(ClassTable.Text("Critical wind before (m/s)", "CwsBefore", numeric: true));
+            _table.Columns.Add(ClassTable.Text("after (m/s)", "CwsAfter", numeric: true));
+            _table.Columns.Add(ClassTable.Text("Crew-hours", "Hours", numeric: true));
             _table.Columns.Add(ClassTable.Text("Hours from", "Basis"));
             AddSection(_table);
             _summary = CzText.Body(string.Empty);

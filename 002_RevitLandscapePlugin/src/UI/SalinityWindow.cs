@@ -10,7 +10,6 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
-using RevitLandscapePlugin.Core.Catalogs;
 using RevitLandscapePlugin.Core.Crops;
 using RevitLandscapePlugin.Core.Salinity;
 using RevitLandscapePlugin.Services;

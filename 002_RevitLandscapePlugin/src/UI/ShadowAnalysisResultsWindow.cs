@@ -85,7 +85,7 @@ public sealed class ShadowAnalysisResultsWindow : CzResultsSheet
                 var bar = CzInfoBar.Create(CzInfoBarKind.Warn,
                     $"{label} under-shaded",
                     $"needs {r.RequiredSunHours:0.#} h, received {r.ReceivedSunHours:0.#} h — shaded by {shadedBy}.");
-                AddSection(bar, below: 8);
+                AddSection(bar, bottomMargin: 8);
             }
         }
 
@@ -139,7 +139,7 @@ public sealed class ShadowAnalysisResultsWindow : CzResultsSheet
 
         // The headline verdict counts LightVerdict values. The banners above count IsUnderShaded,
         // so the two summaries can give different numbers.
-        int deficient = results.Count(r => r.Verdict == LightVerdict.Deficient);
+        int deficient = results.Count(r => r.Verdict == LightVerdict.Unsuitable);
         int marginal = results.Count(r => r.Verdict == LightVerdict.Marginal);
         AddYearChip(analysisYearOffset);
         // Invariant culture keeps the chip's month name in English whatever the machine's locale.

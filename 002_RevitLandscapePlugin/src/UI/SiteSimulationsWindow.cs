@@ -452,7 +452,7 @@ namespace RevitLandscapePlugin.UI
                 return;
             }
             string path = Path.Combine(Folder(), _run.Kind.ToString().ToLowerInvariant() + "_map.png");
-            PngWriter.Write(path, PlanRenderer.Render(_run.Map, _run.MapTitle + " - " + _run.Meta.Mode, string.Empty, 1400, true));
+            PngWriter.Write(path, Core.Animation.PlanRenderer.Render(_run.Map, _run.MapTitle + " - " + _run.Meta.Mode, string.Empty, 1400, true));
             ClassTable.Open(path);
             StatusLabel.Text = "Saved: " + path;
         }

@@ -22,6 +22,19 @@ namespace RevitLandscapePlugin.UI
         private readonly List<(int Column, ComboBox Pick)> _picks = new List<(int, ComboBox)>();
         private readonly TextBlock _result;
 
+        /// <summary>Reads the table at <paramref name="path"/> (CSV or XLSX); its first row holds
+        /// the headers.</summary>
+        public SpeciesTableImportWindow(Window owner, PlantLibrary library, PlantSpeciesData example, string path)
+            : this(path, Core.Management.SensorImport.ReadTable(path), example, library)
+        {
+            Owner = owner;
+        }
+
+        private SpeciesTableImportWindow(string path, List<string[]> table, PlantSpeciesData example, PlantLibrary library)
+            : this(path, table.Count > 0 ? table[0] : new string[0], table, 0, new List<string>(), example, library)
+        {
+        }
+
         public SpeciesTableImportWindow(string path, string[] headers, List<string[]> rows, int header,
                                         List<string> warnings, PlantSpeciesData example, PlantLibrary library)
             : base("Import species from a table",
@@ -39,6 +52,7 @@ namespace RevitLandscapePlugin.UI
             var catalogue = new Grid();
             CzFormGrid.AddSection(catalogue, "Map your columns to the submission fields");
             catalogue.Children.Add(CzText.Hint("Only the name and the common name are required. Leave a column on (do not import) when it has nothing useful.", true));
+            CzPick.Fields = SpeciesTableImport.Fields(example);
             for (int i = 0; i < headers.Length; i++)
             {
                 int column = i;                              // captured per field

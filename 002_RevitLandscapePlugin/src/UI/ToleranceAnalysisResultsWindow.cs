@@ -55,7 +55,7 @@ public sealed class ToleranceAnalysisResultsWindow : CzResultsSheet
 
     /// <summary>A plant's worst-rated factor key (highest level, stable name order), for the verdict.</summary>
     private static string WorstFactor(ToleranceResult r) =>
-        r.PerFactor.Where(kv => kv.Value != ToleranceLevel.None)
+        r.PerFactor.Where(kv => kv.Value != ToleranceLevel.NoData)
             .OrderByDescending(kv => (int)kv.Value).Select(kv => kv.Key).FirstOrDefault();
     /// <summary>The verdict at the top of the sheet: what to do with this site, in one sentence</summary>
     public static CzVerdictInfo Summarise(ToleranceRun run)
@@ -66,7 +66,7 @@ public sealed class ToleranceAnalysisResultsWindow : CzResultsSheet
         int okOrBetter = run.Rows.Count(r => r.Result.Overall is ToleranceLevel.Green or ToleranceLevel.Yellow);
         // The Rows.Count > 0 guard matters because All() is true on an empty sequence. Without it,
         // an empty run would list every factor as unrated.
-        var why = run.Factors.Where(f => run.Rows.Count > 0 && run.Rows.All(r => r.Result.LevelOf(f.Key) == ToleranceLevel.None))
+        var why = run.Factors.Where(f => run.Rows.Count > 0 && run.Rows.All(r => r.Result.LevelOf(f.Key) == ToleranceLevel.NoData))
             .Select(f => ToleranceExplainer.NeedOf(f.Key)).Distinct().ToList();
         // Lowercases "No " so each need reads mid-sentence. For example, two needs become " Some
         // factors can't be rated yet: no X and no Y."
@@ -141,12 +141,12 @@ public sealed class ToleranceAnalysisResultsWindow : CzResultsSheet
 
         _outdatedBanner = CzText.Hint(
             "Results outdated - plants, zones, climate or structures changed since this run. Click Re-run.",
-            wrapHere: true);
+            wrap: true);
         _outdatedBanner.Visibility = Visibility.Collapsed;
 
         _mapCombo = new ComboBox { MinWidth = 220, Margin = new Thickness(8, 0, 0, 0) };
 
-        _shockText = CzText.Body(string.Empty, wrapHere: true);
+        _shockText = CzText.Body(string.Empty, wrap: true);
         _shockText.TextWrapping = TextWrapping.Wrap;
         _shockPanel.Children.Add(_shockText);
         _shockPanel.Children.Add(CzText.Hint(
@@ -213,7 +213,7 @@ public sealed class ToleranceAnalysisResultsWindow : CzResultsSheet
 
         // Counts factors that at least one plant has a rating for. For example, 13 factors with 11
         // rated gives "of 13" and "2 need data".
-        int planted = _run.Factors.Count(f => _run.Rows.Any(r => r.Result.LevelOf(f.Key) != ToleranceLevel.None));
+        int planted = _run.Factors.Count(f => _run.Rows.Any(r => r.Result.LevelOf(f.Key) != ToleranceLevel.NoData));
         SetStats(
             new CzStatV2(ClassCount(ToleranceLevel.Green).ToString(CultureInfo.InvariantCulture), "Green · optimal"),
             new CzStatV2(ClassCount(ToleranceLevel.Yellow).ToString(CultureInfo.InvariantCulture), "Yellow · tolerated"),
@@ -276,7 +276,7 @@ public sealed class ToleranceAnalysisResultsWindow : CzResultsSheet
 
     private UIElement RowsOnly() => CzText.Hint(
         "The Summary tab shows the plants grouped by species with the reason of the selected one. "
-        + "Export CSV for every value.", wrapHere: false);
+        + "Export CSV for every value.", wrap: false);
 
     private void PopulateMapCombo()
     {
@@ -428,8 +428,8 @@ public sealed class ToleranceAnalysisResultsWindow : CzResultsSheet
     {
         // Only the column's keys that are rated for this plant count; if none are, the cell is "No
         // data".
-        var levels = keys.Where(k => r.Result.LevelOf(k) != ToleranceLevel.None).ToList();
-        if (levels.Count == 0) { return CzClassChip.Create(ToleranceLevel.None, "No data"); }
+        var levels = keys.Where(k => r.Result.LevelOf(k) != ToleranceLevel.NoData).ToList();
+        if (levels.Count == 0) { return CzClassChip.Create(ToleranceLevel.NoData, "No data"); }
         // On a tie in level, the first key in column order is picked as the worst.
         var worstKey = levels.OrderByDescending(k => (int)r.Result.LevelOf(k)).First();
         var worst = r.Result.LevelOf(worstKey);
@@ -544,8 +544,8 @@ public sealed class ToleranceAnalysisResultsWindow : CzResultsSheet
             // The group chip shows the worst level among the species' plants and how many plants
             // have it. For example, Red, Orange, Red gives a Red chip reading "2".
             var levels = list.Select(levelOf).ToList();
-            var seen = levels.Where(l => l != ToleranceLevel.None).ToList();
-            if (seen.Count == 0) { return CzClassChip.Create(ToleranceLevel.None, "—"); }
+            var seen = levels.Where(l => l != ToleranceLevel.NoData).ToList();
+            if (seen.Count == 0) { return CzClassChip.Create(ToleranceLevel.NoData, "—"); }
             var worst = seen.Max();
             return CzClassChip.Create(worst, seen.Count(l => l == worst).ToString(CultureInfo.InvariantCulture));
         };
@@ -555,7 +555,7 @@ public sealed class ToleranceAnalysisResultsWindow : CzResultsSheet
             var keys = cols[i].Keys;
             // For each plant, this takes the worst rated key in the column, or None when none is
             // rated.
-            Put(g, cell(r => keys.Select(k => r.Result.LevelOf(k)).Where(l => l != ToleranceLevel.None).DefaultIfEmpty(ToleranceLevel.None).Max()), i + 2);
+            Put(g, cell(r => keys.Select(k => r.Result.LevelOf(k)).Where(l => l != ToleranceLevel.NoData).DefaultIfEmpty(ToleranceLevel.NoData).Max()), i + 2);
         }
         // Clicking the species row toggles its collapse, and the collapse persists across
         // refreshes.
@@ -582,7 +582,7 @@ public sealed class ToleranceAnalysisResultsWindow : CzResultsSheet
         // The dotted mark only shows on a rated overall; an unrated plant never shows as
         // estimated.
         Put(g, CzClassChip.Create(r.Result.Overall, ToleranceExplainer.Word(r.Result.Overall),
-            r.Result.UncertainFactors.Count > 0 && r.Result.Overall != ToleranceLevel.None), 1);
+            r.Result.UncertainFactors.Count > 0 && r.Result.Overall != ToleranceLevel.NoData), 1);
 
         for (int i = 0; i < cols.Count; i++) { Put(g, Cell(r, cols[i].Keys), i + 2); }
 
@@ -646,12 +646,12 @@ public sealed class ToleranceAnalysisResultsWindow : CzResultsSheet
             var known = keys.Where(k => _run.Factors.Any(f => f.Key == k)).ToArray();
             if (known.Length == 0) { continue; }
             var row = new DockPanel { Margin = new Thickness(0, 3, 0, 3) };
-            var seen = known.Where(k => p.Result.LevelOf(k) != ToleranceLevel.None).ToList();
+            var seen = known.Where(k => p.Result.LevelOf(k) != ToleranceLevel.NoData).ToList();
             Border cb;
             if (seen.Count == 0) // a factor the plant shows nothing for
             {
                 // With nothing rated in the row, it shows what the first present factor needs.
-                cb = CzClassChip.Create(ToleranceLevel.None, ToleranceExplainer.NeedOf(known[0]));
+                cb = CzClassChip.Create(ToleranceLevel.NoData, ToleranceExplainer.NeedOf(known[0]));
             }
             else
             {
@@ -716,7 +716,7 @@ public sealed class ToleranceAnalysisResultsWindow : CzResultsSheet
                 counts.Children.Add(chip);
             }
             // A factor with no plant in any class shows what it needs instead.
-            if (counts.Children.Count == 0) { counts.Children.Add(CzClassChip.Create(ToleranceLevel.None, ToleranceExplainer.NeedOf(f.Key))); }
+            if (counts.Children.Count == 0) { counts.Children.Add(CzClassChip.Create(ToleranceLevel.NoData, ToleranceExplainer.NeedOf(f.Key))); }
             counts.Width = 420;
             DockPanel.SetDock(counts, Dock.Right);
             row.Children.Add(counts);
@@ -763,7 +763,7 @@ public sealed class ToleranceAnalysisResultsWindow : CzResultsSheet
         // Plants whose day/night swing goes over their limit, one line per species;
         // when no plant goes over, a count of the rated plants is the whole story.
         var withShock = _run.Rows.Where(r => r.Result.ThermalShock != null && r.Result.ThermalShock.OverLimit.Any()).ToList();
-        int rated = _run.Rows.Count(r => r.Result.LevelOf("thermal_shock") != ToleranceLevel.None);
+        int rated = _run.Rows.Count(r => r.Result.LevelOf("thermal_shock") != ToleranceLevel.NoData);
         // With no plant rated for thermal shock, the group is left out of the Notes tab.
         if (rated == 0) { _shockPanel.Visibility = Visibility.Collapsed; return; }
         _shockPanel.Visibility = Visibility.Visible;

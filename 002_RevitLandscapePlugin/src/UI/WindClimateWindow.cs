@@ -88,8 +88,8 @@ namespace RevitLandscapePlugin.UI
             // Fallback: a typed simple rose (approximate, labelled as such everywhere it appears)
             Grid formGrid = CzFormGrid.Create();
             _simpleDirection = new ComboBox();
-            for (int s = 0; s < WindClimate.Sectors; s++) _simpleDirection.Items.Add(WindClimate.SectorName(s));
-            // The default sector index; it assumes WindClimate.Sectors is at least 15.
+            for (int s = 0; s < WindClimate.SectorCount; s++) _simpleDirection.Items.Add(WindClimate.SectorName(s));
+            // The default sector index; it assumes WindClimate.SectorCount is at least 15.
             _simpleDirection.SelectedIndex = 14;
             CzFormGrid.AddControlRow(formGrid, "Dominant wind from", _simpleDirection);
             _simpleMean = CzFormGrid.AddNumericRow(formGrid, "Mean wind speed", "m/s", "4");
@@ -179,7 +179,7 @@ namespace RevitLandscapePlugin.UI
             _content.Children.Add(Spaced(columns));
 
             // The sector table
-            var rows = Enumerable.Range(0, WindClimate.Sectors).Select(s => new
+            var rows = Enumerable.Range(0, WindClimate.SectorCount).Select(s => new
             {
                 Sector = WindClimate.SectorName(s),
                 Share = (c.SectorFrequency[s] * 100).ToString("0.0", CultureInfo.InvariantCulture),
@@ -196,11 +196,11 @@ namespace RevitLandscapePlugin.UI
             grid.MaxHeight = 220;
             grid.ItemsSource = rows;
             grid.Columns.Add(new DataGridTextColumn { Header = "From", Binding = new Binding("Sector") });
-            grid.Columns.Add(CzResultsTable.TextColumn("Hours (%)", "Share", right: true));
-            grid.Columns.Add(CzResultsTable.TextColumn("Mean (m/s)", "Mean", right: true));
-            grid.Columns.Add(CzResultsTable.TextColumn("Weibull k", "K", right: true));
-            grid.Columns.Add(CzResultsTable.TextColumn("Weibull c (m/s)", "C", right: true));
-            grid.Columns.Add(CzResultsTable.TextColumn("h/yr above 15 m/s", "Above15", right: true));
+            grid.Columns.Add(CzResultsTable.TextColumn("Hours (%)", "Share", numeric: true));
+            grid.Columns.Add(CzResultsTable.TextColumn("Mean (m/s)", "Mean", numeric: true));
+            grid.Columns.Add(CzResultsTable.TextColumn("Weibull k", "K", numeric: true));
+            grid.Columns.Add(CzResultsTable.TextColumn("Weibull c (m/s)", "C", numeric: true));
+            grid.Columns.Add(CzResultsTable.TextColumn("h/yr above 15 m/s", "Above15", numeric: true));
             _content.Children.Add(grid);
         }
 
@@ -227,7 +227,7 @@ namespace RevitLandscapePlugin.UI
             // The floors avoid dividing by zero when every sector frequency or mean speed is 0.
             double top = Math.Max(1e-6, c.SectorFrequency.Max());
             double topSpeed = Math.Max(1e-6, c.SectorMeanSpeed.Max());
-            for (int s = 0; s < WindClimate.Sectors; s++)
+            for (int s = 0; s < WindClimate.SectorCount; s++)
             {
                 // The most frequent sector reaches maxLength and the others scale to it. For
                 // example, 0.12 against a top of 0.24 gives 44 px.

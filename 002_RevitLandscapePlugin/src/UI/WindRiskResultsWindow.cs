@@ -39,7 +39,7 @@ public sealed class WindRiskResultsWindow : CzResultsSheet
         }
         if (orange > 0)
         {
-            return new CzVerdictInfo(CzVerdictKind.Watch, $"{orange} tree{(orange == 1 ? " is" : "s are")} at risk in a strong wind{dominant}", "Shelter them or thin their crowns before they grow bigger.");
+            return new CzVerdictInfo(CzVerdictKind.Warn, $"{orange} tree{(orange == 1 ? " is" : "s are")} at risk in a strong wind{dominant}", "Shelter them or thin their crowns before they grow bigger.");
         }
         return new CzVerdictInfo(CzVerdictKind.Ok, "Your trees stand the site's wind", "None is expected to break or fall in the design wind.");
     }
@@ -58,8 +58,8 @@ public sealed class WindRiskResultsWindow : CzResultsSheet
 
         AddSection(ClassTable.Legend(new[]
         {
-            (WindRiskClasses.Hex(WindRiskClass.Safe), "Safe (critical wind 1.3 x the design wind or more)"),
-            (WindRiskClasses.Hex(WindRiskClass.Watch), "Watch (1.1-1.3)"),
+            (WindRiskClasses.Hex(WindRiskClass.Green), "Safe (critical wind 1.3 x the design wind or more)"),
+            (WindRiskClasses.Hex(WindRiskClass.Yellow), "Watch (1.1-1.3)"),
             (WindRiskClasses.Hex(WindRiskClass.Orange), "At risk (0.9-1.1)"),
             (WindRiskClasses.Hex(WindRiskClass.Red), "Likely damage (below 0.9, or hours above it)"),
         }), 8);

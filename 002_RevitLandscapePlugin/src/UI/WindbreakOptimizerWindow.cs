@@ -139,7 +139,7 @@ namespace RevitLandscapePlugin.UI
 
             UpdateSettingsLine();
             SetVerdict(new CzVerdictInfo(
-                _atRisk > 0 ? CzVerdictKind.Warning : CzVerdictKind.Ok,
+                _atRisk > 0 ? CzVerdictKind.Warn : CzVerdictKind.Ok,
                 _atRisk > 0
                     ? $"{_atRisk} trees are at risk today: find the windbreak that saves most"
                     : "No tree is at risk: a windbreak is optional",
@@ -499,7 +499,7 @@ namespace RevitLandscapePlugin.UI
                 SpacingMeters = o.SpacingM,
                 Rows = 1,
                 RowSpacingMeters = 1,
-                Fit = HedgeFitMode.ShortenSpacing,
+                Fit = HedgeFitMode.FitEvenly,
                 ZMeters = TestScene.SceneState.Current.Instances.Select(i => i.ZMeters).DefaultIfEmpty(0).Average()
             };
             // The layout is computed here so the plant count reported afterwards matches what is

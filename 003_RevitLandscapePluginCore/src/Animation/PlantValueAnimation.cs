@@ -45,7 +45,7 @@ namespace RevitLandscapePlugin.Core.Animation
             template.FitBounds(
                 setup.Plants.Select(p => (p.X, p.Y, Math.Max(0.5, maxRadius[p.Id])))
                     .Concat(setup.SiteOutlines.SelectMany(o => o.Select(pt => (pt.X, pt.Y, 0.0)))),
-                paddingFeet: 3);
+                margin: 3);
             // value range: 0 floor unless Min is given, observed maximum unless Max is given
             double min = setup.Min ?? 0;
             // With no values at all the observed maximum defaults to 1; the 1e-9 floor keeps an

@@ -190,7 +190,7 @@ namespace RevitLandscapePlugin.Core.Animation
             // A null climate or one with no hours in the bloom months between 07 and 18 falls
             // through to rose sampling.
             var measured = (climate?.SampleHours() ?? new List<(int, int, int, double, double)>())
-                .Where(h => months.Contains(h.month) && h.hour >= 7 && h.hour <= 18).ToList();
+                .Where(h => months.Contains(h.Item1) && h.Item3 >= 7 && h.Item3 <= 18).ToList();
             if (measured.Count > 0) return (measured, false);
 
             var wind = model.Wind;

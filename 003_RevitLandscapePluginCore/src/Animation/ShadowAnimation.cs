@@ -168,13 +168,13 @@ namespace RevitLandscapePlugin.Core.Animation
             {
                 cancel.ThrowIfCancellationRequested();
                 var byMonth = LightAnalyzer.AnalyzePoints(input.Points, input.Crowns, input.Site,
-                    new List<int> { month }, sampleDay: 21, slabs: input.Slabs);
+                    new List<int> { month }, dayOfMonth: 21, slabs: input.Slabs);
                 var mms = byMonth[month];
                 // Indexed in Plants order, because minPts is built from Plants in order. With no
                 // plants, the second analysis is skipped.
                 var mmsMin = minPts.Count == 0 ? new LightMonthMetrics[0]
                     : LightAnalyzer.AnalyzePoints(minPts, input.Crowns, input.Site,
-                        new List<int> { month }, sampleDay: 21, slabs: input.Slabs)[month];
+                        new List<int> { month }, dayOfMonth: 21, slabs: input.Slabs)[month];
                 var red = new HashSet<int>();
                 for (int i = 0; i < input.Plants.Count; i++)
                     if (input.Plants[i].MinSunHours > 0 && mmsMin[i].SunHours < input.Plants[i].MinSunHours - 1e-9)

@@ -334,7 +334,7 @@ namespace RevitLandscapePlugin.Core.Budget
             {
                 // Legend entries are 20 px apart. Colours repeat after ten series.
                 img.FillRect(width - legendW, top + s * 20, width - legendW + 14, top + s * 20 + 14, Palette[s % Palette.Length]);
-                img.Text(Animation.PlanRenderer.Fit(series[s].name, legendW - 24), width - legendW + 20, top + s * 20 + 4, Animation.Rgb.Black, 1);
+                img.Text(Animation.PlanRenderer.Fit(series[s].name, legendW - 24, 1), width - legendW + 20, top + s * 20 + 4, Animation.Rgb.Black, 1);
             }
             return img;
         }

@@ -33,7 +33,7 @@ namespace RevitLandscapePlugin.Core.Budget
             // Invariant culture keeps the decimal point and "0.##" drops trailing zeros, so 1.50
             // prints as "1.5 m".
             return s?.Trunk?.HeightAtPlantingM > 0
-                ? s.Trunk.HeightAtPlantingM.Value.ToString("0.##", CultureInfo.InvariantCulture) + " m"
+                ? s.Trunk.HeightAtPlantingM.ToString("0.##", CultureInfo.InvariantCulture) + " m"
                 : "nursery size";
         }
 
@@ -119,8 +119,8 @@ namespace RevitLandscapePlugin.Core.Budget
             PlantingGrid grid = PlantingGrid.Detect(plants.Select(p => new PollinationPlant { Id = p.Id, X = p.X, Y = p.Y }).ToList());
             // One run per occupied row: the span of its columns, counted inclusively,
             // times the tree spacing.
-            return grid.Cells.GroupBy(c => c.Value.Row).Sum(r =>
-                (r.Max(c => c.Value.Col) - r.Min(c => c.Value.Col) + 1) * grid.TreeSpacingM);
+            return grid.Cells.GroupBy(c => c.Value.row).Sum(r =>
+                (r.Max(c => c.Value.col) - r.Min(c => c.Value.col) + 1) * grid.TreeSpacingM);
         }
 
         /// <summary>Yearly operating quantities: labour and machinery by task and month,

@@ -7,5 +7,5 @@ namespace RevitLandscapePlugin.Core.Cad
     /// <summary>
     /// Unknown is 0, the default of an unset value.
     /// </summary>
-    public enum CadLayerKind { Unknown, Plant, Field, Zone }
+    public enum CadLayerKind { Unknown, Plant, Field, Zone, None = Unknown }
 }

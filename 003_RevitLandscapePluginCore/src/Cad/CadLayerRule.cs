@@ -6,8 +6,6 @@ using System.Text.RegularExpressions;
 
 namespace RevitLandscapePlugin.Core.Cad
 {
-    public enum CadLayerKind { Unknown, Plant, Field, Zone }
-
     /// <summary>What a CAD layer NAME says it holds. This is the drawing-side contract:
     /// one side of the relationship (the user names a layer) is owned here once.</summary>
     public sealed class CadLayerInfo

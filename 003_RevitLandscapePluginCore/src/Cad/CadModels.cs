@@ -1,15 +1,6 @@
 namespace RevitLandscapePlugin.Core.Cad;
 
 /// <summary>
-/// The two shapes a layer item can have: a circle or a closed polygon.
-/// </summary>
-public enum CadShape
-{
-    Circle,
-    ClosedPolyline
-}
-
-/// <summary>
 /// One named region coming out of the CAD loader, already in metres, before anyone has
 /// decided what it means.
 /// </summary>

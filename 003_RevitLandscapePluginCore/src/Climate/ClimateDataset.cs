@@ -34,9 +34,6 @@ namespace RevitLandscapePlugin.Core.Climate
         public double? ClearnessIndex { get; set; }    // 0-1; null where no daily radiation is available
     }
 
-    // Where a dataset came from. It is always one place for the whole project.
-    public enum ClimateSourceKind { Online, Csv, Demo }
-
     /// <summary>
     /// One site's monthly climate plus where it came from. Derived values are marked JsonIgnore so
     /// they are never written out.
@@ -160,7 +157,8 @@ namespace RevitLandscapePlugin.Core.Climate
         {
             switch (Kind)
             {
-                case ClimateSourceKind.Online: return "Downloaded for the site coordinates";
+                case ClimateSourceKind.Online:
+                case ClimateSourceKind.OpenMeteoHistorical: return "Downloaded for the site coordinates";
                 case ClimateSourceKind.Csv: return "Imported from CSV";
                 default: return "Demo placeholder";
             }
@@ -225,7 +223,7 @@ namespace RevitLandscapePlugin.Core.Climate
                                         + "degrees of latitude from the site - likely another climate zone.");
             }
             // Added whatever the other checks found.
-            if (dataset.Kind == ClimateSourceKind.Demo)
+            if (dataset.Kind == ClimateSourceKind.Demo || dataset.Kind == ClimateSourceKind.Sample)
                 result.Warnings.Add("This is the built-in demonstration dataset, not data for the site.");
             return result;
         }

@@ -82,7 +82,7 @@ namespace RevitLandscapePlugin.Core.Collision
             IEnumerable<CollisionPairResult> results)
         {
             var worst = new Dictionary<int, RootCollisionRating>();
-            foreach (CollisionPairResult r in results.Where(x => x.Type == CollisionResultType.PlantVsPlant
+            foreach (CollisionPairResult r in results.Where(x => x.Type == CollisionType.Root
                                                                  && x.CollidesAtSelectedYear))
             {
                 foreach (int id in new[] { r.InstanceAId, r.InstanceBId })

@@ -3,12 +3,6 @@ using System.Linq;
 namespace RevitLandscapePlugin.Core.Crops
 {
     /// <summary>
-    /// How a crop lives. This drives how its planting area becomes square metres:
-    /// a field crop is sown in solid, a row crop is planted along lines, a perennial stays in the ground.
-    /// </summary>
-    public enum CropKind { Field, Row, Perennial }
-
-    /// <summary>
     /// Everything known about one crop, as FAO-56 style values.
     /// </summary>
     public sealed class CropProfile
@@ -39,6 +33,8 @@ namespace RevitLandscapePlugin.Core.Crops
 
         /// <summary>Days spent at each FAO-56 growth stage: initial, development, mid-season, late season.</summary>
         public int[] StageDays { get; set; }
+        /// <summary>The season's length: the four stages added up, 0 without stage data.</summary>
+        public int SeasonDays => StageDays?.Sum() ?? 0;
         public double MaxHeightM { get; set; }
         public double RootDepthM { get; set; }
 

@@ -162,7 +162,7 @@ namespace RevitLandscapePlugin.Core.Irrigation
                 for (int m = 1; m <= 12; m++)
                     if (daysCount[m] > 0) { etcMonth[m] /= daysCount[m]; netMonth[m] /= daysCount[m]; }
 
-                var sched = new ZoneSchedule { ZoneId = zone.Id };
+                var sched = new ZoneSchedule { ZoneId = zone.Id, Method = zone.Method };
                 bool emitters = IrrigationMethods.IsEmitterBased(zone.Method);
                 // Emitter zones store water only in the wetted share of the root zone; other
                 // methods wet all of it.
@@ -195,6 +195,8 @@ namespace RevitLandscapePlugin.Core.Irrigation
                     // with no event depth, run time or nitrogen, and later loops skip it.
                     int? days = IrrigationInterval.Days(readilyMm, netOut, emitters ? defaults.Schedule.DripIntervalCapDays : (int?)null);
 
+                    // Gross litres of the month over the zone's watered area.
+                    sched.MonthlyLiters[m - 1] = netOut / WaterNeedAnalyzer.DeliveryShare(zone.Efficiency, zone.LeachingRequirement) * totalArea * DateTime.DaysInMonth(2001, m);
                     var prog = new MonthlyProgram
                     {
                         Month = m, EtcMmPerDay = etc, NetMmPerDay = netOut,

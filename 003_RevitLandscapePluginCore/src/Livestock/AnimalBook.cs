@@ -75,6 +75,18 @@ namespace RevitLandscapePlugin.Core.Livestock
 
         // Mature body weight by stage (kg).
         [JsonPropertyName("adult_kg")] public Dictionary<string, double> AdultKg { get; set; } = new Dictionary<string, double>();
+        /// <summary>Country the breed comes from, ISO 3166 code (<see cref="LivestockCatalog.GetOrigin"/> names it).</summary>
+        [JsonPropertyName("origin")] public string Origin { get; set; }
+        /// <summary>The breeding plan the breed is usually kept on.</summary>
+        [JsonPropertyName("scenario")] public BreedScenario Scenario { get; set; } = new BreedScenario();
+    }
+
+    /// <summary>A breed's usual breeding plan: its name, births per female a year and drinking water.</summary>
+    public sealed class BreedScenario
+    {
+        [JsonPropertyName("name")] public string Name { get; set; }
+        [JsonPropertyName("birth_rate_per_female_year")] public double BirthRatePerFemaleYear { get; set; }
+        [JsonPropertyName("drink_l_head_day")] public double DrinkLitersPerHeadDay { get; set; }
     }
 
     public sealed class HerdFigures

@@ -69,7 +69,7 @@ namespace RevitLandscapePlugin.Core.Livestock
         public AnimalSpecies SpeciesById(string id) => Species.FirstOrDefault(s => s.Id == id);
         /// <summary>Breeds do not carry their species id, so a breed is found by scanning every species
         /// until one claims it. Returns both, or nulls.</summary>
-        public (AnimalSpecies species, AnimalBreed breed) Breed(string breedId)
+        public (AnimalSpecies Species, AnimalBreed Breed) Breed(string breedId)
         {
             // If two species list the same breed id, the first in list order wins.
             foreach (var s in Species)

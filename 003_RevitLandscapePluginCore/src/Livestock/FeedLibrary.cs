@@ -13,7 +13,7 @@ namespace RevitLandscapePlugin.Core.Livestock
         [JsonPropertyName("id")] public string Id { get; set; }
         [JsonPropertyName("name")] public string Name { get; set; }
         [JsonPropertyName("dm")] public double Dm { get; set; }
-        // Metabolisable energy, Mcal/kg DM; null where not fed to ruminants.
+        // Metabolisable energy, MJ/kg DM; null where not fed to ruminants.
         [JsonPropertyName("me")] public double? Me { get; set; }
         [JsonPropertyName("cp")] public double Cp { get; set; }
         [JsonPropertyName("ca")] public double Ca { get; set; }

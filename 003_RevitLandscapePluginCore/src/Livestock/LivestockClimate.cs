@@ -26,6 +26,26 @@ namespace RevitLandscapePlugin.Core.Livestock
         public List<int> BestMatingMonths { get; } = new List<int>();
         public string Confidence { get; set; }
         public List<string> Notes { get; } = new List<string>();
+
+        /// <summary>The worst heat stress class reached on at least half a day in some month:
+        /// 0 none, 1 mild, 2 moderate, 3 severe, 4 dangerous.</summary>
+        public int HeatLevel => Months.Select(ClassOf).DefaultIfEmpty(0).Max();
+
+        /// <summary>The worst heat stress and the months it comes in.</summary>
+        public string HeatText
+        {
+            get
+            {
+                if (!HasClimate) return "No climate data yet";
+                int level = HeatLevel;
+                if (level == 0) return "No heat stress";
+                string word = level == 4 ? "Dangerous" : level == 3 ? "Severe" : level == 2 ? "Moderate" : "Mild";
+                return word + " heat stress in " + LivestockClimate.Months(Months.Where(m => ClassOf(m) == level).Select(m => m.Month));
+            }
+        }
+
+        static int ClassOf(LivestockMonth m) =>
+            m.DaysDanger >= 0.5 ? 4 : m.DaysSevere >= 0.5 ? 3 : m.DaysModerate >= 0.5 ? 2 : m.DaysMild >= 0.5 ? 1 : 0;
     }
 
     public static class LivestockClimate

@@ -81,6 +81,8 @@ namespace RevitLandscapePlugin.Core.Livestock
         public AnimalBreed Breed { get; set; }
         /// <summary>The needs.</summary>
         public GroupNeeds Needs { get; set; }
+        /// <summary>The group's first linked housing, or null.</summary>
+        public LivestockHousing Housing { get; set; }
         /// <summary>Roofed space linked (m2).</summary>
         public double RoofedM2 { get; set; }
         /// <summary>Yard or run linked (m2).</summary>
@@ -95,6 +97,16 @@ namespace RevitLandscapePlugin.Core.Livestock
         /// <summary>What to fix.</summary>
         public System.Collections.Generic.List<LivestockFinding> Findings { get; }
             = new System.Collections.Generic.List<LivestockFinding>();
+
+        /// <summary>Built space under a roof linked to the group (m2).</summary>
+        public double Finished => RoofedM2;
+        /// <summary>Space the group needs under a roof (m2).</summary>
+        public double Required => Needs?.InsideM2 ?? 0;
+        /// <summary>The most urgent finding: 0 OK, 1 note, 2 warning, 3 serious.</summary>
+        public int Level => Findings.Select(f => f.Severity).DefaultIfEmpty(0).Max();
+        /// <summary>The most urgent finding, or the room it has when all is well.</summary>
+        public string Text => Findings.Where(f => f.Severity > 0).OrderByDescending(f => f.Severity).FirstOrDefault()?.Text
+            ?? $"Enough room: {RoofedM2:0.#} m2 under a roof for {Required:0.#} m2 needed";
     }
 
     /// <summary>Checks that each group's housings give every head enough room; recommendations by species and uses.</summary>
@@ -191,7 +203,8 @@ namespace RevitLandscapePlugin.Core.Livestock
             var result = data.Groups.Select(g =>
             {
                 var (sp, br) = library.Breed(g.BreedId);
-                return new GroupHousing { Group = g, Species = sp, Breed = br, Needs = Needs(data, g, day, library) };
+                return new GroupHousing { Group = g, Species = sp, Breed = br, Needs = Needs(data, g, day, library),
+                    Housing = g.HousingIds.Select(id => data.Housings.FirstOrDefault(x => x.Id == id)).FirstOrDefault(x => x != null) };
             }).ToList();
             // Annual rain is the sum of the monthly figures.
             double rain = project.ClimateDataset?.Monthly?.Sum(m => m.RainfallMm) ?? 0;

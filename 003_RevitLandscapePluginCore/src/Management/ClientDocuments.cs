@@ -110,6 +110,20 @@ namespace RevitLandscapePlugin.Core.Management
         };
 
         /// <summary>
+        /// A label or a payment/status code in the document's language: French and Arabic from
+        /// Words, Spanish from Spanish. English, and a key the tables lack, shows the key itself
+        /// with underscores as spaces and a capital first letter ("bank_transfer" → "Bank transfer").
+        /// </summary>
+        public static string Word(string key, string lang)
+        {
+            if (string.IsNullOrEmpty(key)) return string.Empty;
+            if ((lang == "fr" || lang == "ar") && Words.TryGetValue(key, out var pair)) return pair[lang == "fr" ? 0 : 1];
+            if (lang == "es" && Spanish.TryGetValue(key, out var es)) return es;
+            string text = key.Replace('_', ' ');
+            return char.ToUpperInvariant(text[0]) + text.Substring(1);
+        }
+
+        /// <summary>
         /// Only "ar" turns the page right to left. The styles use start, end and inline-start, so
         /// the same rules mirror with the direction.
         /// </summary>

@@ -10,7 +10,7 @@ namespace RevitLandscapePlugin.Core.Management
         /// <summary>
         /// The default Max of double.MaxValue puts no upper limit on the field.
         /// </summary>
-        public MeasureField(string key, string label, string unit, double max = double.MaxValue)
+        public MeasureField(string key, string label, string unit = "", double max = double.MaxValue)
         {
             Key = key;
             Label = label;

@@ -67,5 +67,15 @@ namespace RevitLandscapePlugin.Core.Management
         {
             return Workers.FirstOrDefault(w => w.Id == id);
         }
+
+        /// <summary>
+        /// Deletes a measurement. One the cloud already holds is kept in
+        /// Settings.CloudMeasurementsDeleted, so the next sync retracts it there too.
+        /// </summary>
+        public void RemoveMeasurement(FarmMeasurement m)
+        {
+            if (m == null || !Measurements.Remove(m)) return;
+            if (m.OnCloud) Settings.CloudMeasurementsDeleted.Add(m);
+        }
     }
 }

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using RevitLandscapePlugin.Core.Health;
 
 namespace RevitLandscapePlugin.Core.Management
 {
@@ -91,7 +90,7 @@ namespace RevitLandscapePlugin.Core.Management
         public List<(InventoryItem Item, double Qty, double Cost)> Inputs { get; }
             = new List<(InventoryItem, double, double)>();
 
-        public List<(Worker Worker, int Tasks, double Hours, double Cost)> Labour { get; }
+        public List<(Worker Worker, int Days, double Kg, double Cost)> Labour { get; }
             = new List<(Worker, int, double, double)>();
 
         /// <summary>Production over the year, per product.</summary>

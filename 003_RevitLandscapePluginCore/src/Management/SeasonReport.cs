@@ -266,7 +266,7 @@ namespace RevitLandscapePlugin.Core.Management
             {
                 h.Append($"<section><h2>{Escape(T(t, "Inputs used"))}</h2>");
                 Table(new[] { "Item", "Category", "Quantity", "Cost" },
-                      s.Inputs.OrderByDescending(i => i.Cost).Select(i => new[] { i.Item.Name, T(t, InventoryCategories.Label(i.Item.Category)), N(i.Quantity, "#,0.##") + " " + i.Item.Unit, Money(i.Cost, cur) }),
+                      s.Inputs.OrderByDescending(i => i.Cost).Select(i => new[] { i.Item.Name, T(t, InventoryCategories.Label(i.Item.Category)), N(i.Qty, "#,0.##") + " " + i.Item.Unit, Money(i.Cost, cur) }),
                       new[] { false, false, true, true });
                 h.Append("</section>");
             }
@@ -299,7 +299,7 @@ namespace RevitLandscapePlugin.Core.Management
             {
                 h.Append($"<section><h2>{Escape(T(t, "Labour and pay"))}</h2>");
                 Table(new[] { "Worker", "Days", "Kg picked", "Pay" },
-                      s.Labour.OrderByDescending(l => l.Pay).Select(l => new[] { l.Worker.Name, l.Days.ToString(CultureInfo.InvariantCulture), N(l.Kg, "#,0"), Money(l.Pay, cur) }),
+                      s.Labour.OrderByDescending(l => l.Cost).Select(l => new[] { l.Worker.Name, l.Days.ToString(CultureInfo.InvariantCulture), N(l.Kg, "#,0"), Money(l.Cost, cur) }),
                       new[] { false, true, true, true });
                 h.Append("</section>");
             }
@@ -348,7 +348,7 @@ namespace RevitLandscapePlugin.Core.Management
             var c = ProcessingEngine.Chain(data, b.ChainId);
             var main = c?.Main;
             double? y = ProcessingEngine.Yield(c, b);
-            string g = string.Join(", ", ProcessingEngine.Grades(c, b).Select(x => T(t, x.Label)));
+            string g = string.Join(", ", ProcessingEngine.Grades(c, b).Select(x => T(t, x.Grade)));
             // When the chain is not found its id is shown and the input unit is left blank.
             return new[] { b.Date, T(t, c?.Name ?? b.ChainId),
                 N(b.InputQuantity, "#,0") + " " + c?.InputUnit,

@@ -97,7 +97,7 @@ public static class SpeciesTableImport
                 result.Add(line);
                 continue;
             }
-            line.Species = LibraryImport.FromServiceJson(json, null, "new").species;
+            line.Species = LibraryImport.FromServiceJson(json, null, "new").Row;
             result.Add(line);
         }
         return result;

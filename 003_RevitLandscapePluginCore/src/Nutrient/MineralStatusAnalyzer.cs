@@ -167,6 +167,7 @@ namespace RevitLandscapePlugin.Core.Nutrient
                 case MineralStatus.Adequate: return "Adequate";
                 case MineralStatus.Watch: return "Watch";
                 case MineralStatus.LikelyShort: return "Likely short";
+                case MineralStatus.Excess: return "Excess";
                 default: return "No data";
             }
         }

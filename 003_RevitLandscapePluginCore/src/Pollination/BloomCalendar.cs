@@ -29,7 +29,7 @@ namespace RevitLandscapePlugin.Core.Pollination
                 var role = PollinationAnalyzer.RoleOf(species).Role;
                 // A species with no pollination role still gets a bar when it has pollination data
                 // or a flowering period; otherwise it is skipped.
-                bool pollinating = role != PollinationRole.NotPollinating ||
+                bool pollinating = role != PollinationRole.Skipped ||
                                    (species.Pollination != null && !species.Pollination.IsEmpty) ||
                                    !string.IsNullOrWhiteSpace(species.FloweringPeriod);
                 if (!pollinating) continue;

@@ -307,7 +307,7 @@ namespace RevitLandscapePlugin.Core.Pollination
 
             // propose pollinizers from scratch on the board with none placed
             var upwindProposal = PollinationAnalyzer.ProposeMales(PollinationAnalyzer.Analyze(WithMales(plants, gridIds, new HashSet<int>(), receiver, male), climate),
-                receiverSpeciesId, male, ratioLimit, convertCurrentMales: true, fillToRecommended);
+                receiverSpeciesId, male, ratioLimit, upwindRow: true, fillToRecommended);
             var attempt = new HashSet<int>(upwindProposal.Proposals
                 .Where(p => p.ConvertInstanceId.HasValue).Select(p => p.ConvertInstanceId.Value));
             var upwind = Evaluate(PollinizerPreset.UpwindBorder, NameOf(PollinizerPreset.UpwindBorder, n, m, period, shift), plants, gridIds, attempt, receiver, male, climate);
@@ -319,7 +319,7 @@ namespace RevitLandscapePlugin.Core.Pollination
             // "keep current pollinizers, add the missing ones" - only when some pollinizers are placed
             if (currentMales.Count > 0)
             {
-                var addProposal = PollinationAnalyzer.ProposeMales(current, receiverSpeciesId, male, ratioLimit, convertCurrentMales: false, fillToRecommended);
+                var addProposal = PollinationAnalyzer.ProposeMales(current, receiverSpeciesId, male, ratioLimit, upwindRow: false, fillToRecommended);
                 var add = new HashSet<int>(currentMales.Concat(addProposal.Proposals.Where(p => p.ConvertInstanceId.HasValue).Select(p => p.ConvertInstanceId.Value)));
                 // Listed only when the proposal adds at least one tree.
                 if (add.Count > currentMales.Count)

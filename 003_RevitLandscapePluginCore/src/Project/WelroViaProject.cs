@@ -217,6 +217,14 @@ public sealed class ProjectCrop
     /// Used when the file does not carry the field.
     /// </summary>
     public string Irrigation { get; set; } = "drip";
+    /// <summary>The field's own map colour (hex), instead of the crop's.</summary>
+    public string? Color { get; set; }
+    /// <summary>Ids of the project's plants that now stand on the field: once planted over, the crop is gone.</summary>
+    public List<int> Plants { get; set; } = new();
+    /// <summary>Crop plants counted in the field at the last count; 0 when not counted.</summary>
+    public double Population { get; set; }
+    /// <summary>The crop was lost (hail, frost, pests) before its harvest.</summary>
+    public bool Destroyed { get; set; }
 }
 
 public sealed class ProjectGuide

@@ -21,6 +21,9 @@ namespace RevitLandscapePlugin.Core.Reporting
         public bool Flagged { get; set; }
     }
 
+    /// <summary>What a placed label names: one plant, or a block of plants of one group.</summary>
+    public enum PlanLabelKind { Plant, Block }
+
     /// <summary>One placed label. Dimensions in millimeters; the optional
     /// leader point links the label box back to its anchor.</summary>
     public sealed class PlanLabel

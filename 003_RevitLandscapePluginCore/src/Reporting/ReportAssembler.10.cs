@@ -46,8 +46,8 @@ namespace RevitLandscapePlugin.Core.Reporting
 
             // key figures
             var stats = Stats(
-                (StatValue(f.Milestones.FirstHarvestYear), null, "First harvest", null),
-                (StatValue(f.Milestones.FullProductionYear), null, "Full production (all trees)", null),
+                (YearText(f.Milestones.FirstHarvestYear), null, "First harvest", null),
+                (YearText(f.Milestones.FullProductionYear), null, "Full production (all trees)", null),
                 (Tonnes(f.SiteKg[year10]), "t", $"Harvest in year {year10+1}", null),
                 (Tonnes(f.SiteKg.Sum()), "t", $"Total over {f.Horizon} years", null),
                 (priced ? Group(f.CumulativeRevenue.LastOrDefault()) : "—", priced ? cur : null, "Gross revenue, total", null));
@@ -58,7 +58,7 @@ namespace RevitLandscapePlugin.Core.Reporting
             // puts the largest group first, so it takes the first colour. Colours repeat once the
             // palette runs out.
             var groups = f.Plants.GroupBy(p => p.Label)
-                .Select(g => (Label: g.Key, Values: Enumerable.Range(0, f.Horizon).Select(i => g.Sum(x => x.AnnualKg[i]) / 1000.0).ToArray()))
+                .Select(g => (Label: g.Key, Values: Enumerable.Range(0, f.Horizon).Select(i => g.Sum(x => x.Kg[i]) / 1000.0).ToArray()))
                 .OrderByDescending(g => g.Values.Sum()).ToList();
             var series = groups.Select(g => g.Values).ToList();
             var barKey = groups.Select((g, i) => D(("color", ProductionColors[i % ProductionColors.Length]), ("label", g.Label))).ToList();
@@ -121,7 +121,7 @@ namespace RevitLandscapePlugin.Core.Reporting
                 foreach (var p in shownProducts)
                 {
                     var s = f.Products.FirstOrDefault(x => x.ProductId == p.ProductId);
-                    cells.Add(Cell(s != null ? Num(s.Kg[i]) : "—", false, "right"));
+                    cells.Add(Cell(s != null ? Num(s.Quantity[i]) : "—", false, "right"));
                 }
                 cells.Add(Cell(Num(f.HarvestHours[i]), false, "right"));
                 if (priced) { cells.Add(Cell(Group(f.Revenue[i]), false, "right")); cells.Add(Cell(Group(f.CumulativeRevenue[i]), false, "right")); }
@@ -143,8 +143,8 @@ namespace RevitLandscapePlugin.Core.Reporting
                 }
                 var scols = new List<Dictionary<string, object>> { Col("") };
                 scols.AddRange(input.Forecasts.Select(x => Col(x.Scenario.Name, true)));
-                Srow("First harvest", x => StatValue(x.Milestones.FirstHarvestYear));
-                Srow("Full production (all trees)", x => StatValue(x.Milestones.FullProductionYear));
+                Srow("First harvest", x => YearText(x.Milestones.FirstHarvestYear));
+                Srow("Full production (all trees)", x => YearText(x.Milestones.FullProductionYear));
                 // A year row appears only if at least one forecast reaches it. Forecasts that stop
                 // earlier show "—".
                 foreach (var n in new[] { 5, 10, 20, 30 }.Where(n => input.Forecasts.Any(x => n <= x.Horizon)))
@@ -176,11 +176,8 @@ namespace RevitLandscapePlugin.Core.Reporting
                 Col("Limiting factor"), Col("Trees limited by it", true),
                 Col($"Harvest lost over {f.Horizon} years (t)", true), Col("Typical cause"), Col("What helps")
             };
-            var lrows = limiting.Select(kv => D(("cells", new List<Dictionary<string, object>>
-            {
-                Cell(FactorLabel(kv.Key)), Cell(f.Plants.Count(p => p.LimitingFactor == kv.Key).ToString(CultureInfo.InvariantCulture), false, "right"),
-                Cell(Tonnes(kv.Value)), Cell(FactorCause(kv.Key), false, "", "small"), Cell(FactorAdvice(kv.Key), false, "", "small")
-            }))).ToList();
+            var rowsOf = new ProductionRows { f = f, input = input };
+            var lrows = limiting.Select(rowsOf.FactorRow).ToList();
             var notesSheet = TableSheets(sec, lcols, lrows, "Limiting factors and what helps",
                 "Nothing limits the yield", "No site factor lowers the forecast below the library values.");
             if (f.Warnings.Count > 0)
@@ -191,13 +188,7 @@ namespace RevitLandscapePlugin.Core.Reporting
             {
                 Col("Plant"), Col("System"), Col("Value"), Col("min / typ / max"), Col("Source"), Col("Confidence")
             };
-            var arows = f.Assumptions.Select(a => D(("cells", new List<Dictionary<string, object>>
-            {
-                Cell(a.Plant.Label), Cell(a.SystemName), Cell(FactorLabel(a.Factor)),
-                Cell(Num(a.Min, "0.##") + " / " + Num(a.Typical, "0.##") + " / " + Num(a.Max, "0.##")),
-                Cell(a.SourceTitle ?? "—"),
-                Cell(a.Confidence == "low" ? "needs review" : a.Confidence)
-            }))).ToList();
+            var arows = f.Assumptions.Select(rowsOf.AssumptionRow).ToList();
             // scenario settings, inserted above the library values
             var scenNotes = new List<(string Name, string Val)>
             {
@@ -231,6 +222,12 @@ namespace RevitLandscapePlugin.Core.Reporting
                 TableSheets(sec, scols, srows, "Sources of the production values", "No source", "No cited source.");
             }
         }
+
+        /// <summary>"1.20–1.85": a pessimistic to optimistic range in tonnes.</summary>
+        static string RangeText(double low, double high) => Num(low, "0.00") + "–" + Num(high, "0.00");
+
+        /// <summary>The harvest a factor takes away, in tonnes.</summary>
+        static string FormatFactorShare(double kgLost) => Tonnes(kgLost);
 
         /// <summary>
         /// Keys starting with "tolerance:" get site-tolerance labels, and unknown suffixes get

@@ -157,8 +157,8 @@ namespace RevitLandscapePlugin.Core.Reporting
                     // The first map sheet keeps the plain title and later ones are numbered; each
                     // sheet holds up to two images.
                     var s = Sheet(section, "map", false, n == 1 ? "Where the salt builds up" : $"Where the salt builds up ({n})");
-                    if (part.Count > 0) s["image"] = ImageOf(part[0]);
-                    if (part.Count > 1) s["image2"] = ImageOf(part[1]);
+                    if (part.Count > 0) s["image"] = MapDict(part[0]);
+                    if (part.Count > 1) s["image2"] = MapDict(part[1]);
                     return s;
                 });
             }
@@ -175,7 +175,7 @@ namespace RevitLandscapePlugin.Core.Reporting
             {
                 var band = u.Result.Ece[last];
                 // Bands look 1-based: Year 1 is reported as StartYear itself.
-                var first = u.Result.Ece.FirstOrDefault(b => b.Median >= u.Response.EceThreshold);
+                var first = u.Result.Ece.FirstOrDefault(b => b.P50 >= u.Response.EceThreshold);
                 var alert = u.Alerts.OrderByDescending(a => a.Severity).FirstOrDefault();
                 // Above full stress is a problem and above threshold a caution; the crossing-year
                 // badge shows this final-year status.

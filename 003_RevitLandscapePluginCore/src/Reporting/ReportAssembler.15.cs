@@ -39,10 +39,11 @@ namespace RevitLandscapePlugin.Core.Reporting
         /// <summary>
         /// A cell value; a missing entry is flagged as missing and reads "Not provided".
         /// </summary>
+        /// <summary>level is another name for status.</summary>
         private static Dictionary<string, object> Value(string text, string unit = null,
-                                                        string status = null, string note = null) =>
+                                                        string status = null, string note = null, string level = null) =>
             text == null ? D(("missing", true), ("text", NotProvided))
-                         : D(("text", text), ("unit", unit), ("status", status), ("note", note));
+                         : D(("text", text), ("unit", unit), ("status", status ?? level), ("note", note));
 
         /// <summary>The worst (highest) level any of a group's plants carries on a factor.</summary>
         private ToleranceLevel WorstLevel(string factor, Func<ReportToleranceRow, bool> which)
@@ -73,6 +74,9 @@ namespace RevitLandscapePlugin.Core.Reporting
             // when no label is present.
             var compaction = soil?.Compaction != null ? Cap(soil.Compaction) : null;
             var bulk = soil?.BulkDensityGPerCm3;
+            // A soil value is flagged by the worst level of the zone's own plants on its factor.
+            var tolerance = new ZoneToleranceView { zone = zone, owner = this };
+            string SoilFlag(string factor) => tolerance.ZoneFlag(factor);
             return D(
                 ("name", zone.Name),
                 ("plants", Plural(zone.PlantIds.Count, "plant")),

@@ -38,7 +38,7 @@ public sealed partial class ReportAssembler
             if (!ec.HasValue && water.TdsMgPerL > 0)
             {
                 var range = SalinityUnits.EcRangeFromTds(water.TdsMgPerL.Value);
-                ec = range.Typical;
+                ec = range.Central;
                 ecNote = "from TDS: " + N(range.Low, "0.0#") + "-" + N(range.High, "0.0#") + ", measure EC directly";
             }
             double? sar = null;
@@ -258,11 +258,10 @@ public sealed partial class ReportAssembler
                 sb.Append("<circle cx=\"").Append(S(p.X - minX)).Append("\" cy=\"").Append(S(maxY - p.Y))
                   .Append("\" r=\"").Append(S(dot)).Append("\" fill=\"").Append(colour).Append("\"/>");
         }
-        // Other plants are drawn first, so the zone's own dots sit on top. Plants without an Id
-        // never count as the zone's.
-        Dots(_in.Instances.Where(i => i.Id == null || !mineIds.Contains(i.Id.Value))
+        // Other plants are drawn first, so the zone's own dots sit on top.
+        Dots(_in.Instances.Where(i => !mineIds.Contains(i.Id))
             .Select(i => new PointXY(i.XMeters, i.YMeters)), "#b8c0c7");
-        Dots(_in.Instances.Where(i => i.Id != null && mineIds.Contains(i.Id.Value))
+        Dots(_in.Instances.Where(i => mineIds.Contains(i.Id))
             .Select(i => new PointXY(i.XMeters, i.YMeters)), "#1b5e20");
         sb.Append("</svg>");
         return sb.ToString();

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using RevitLandscapePlugin.Core.Irrigation;
-using RevitLandscapePlugin.Core.Library;
 using RevitLandscapePlugin.Core.Maintenance;
 using RevitLandscapePlugin.Core.Models;
 using RevitLandscapePlugin.Core.Nutrient;

@@ -35,10 +35,10 @@ namespace RevitLandscapePlugin.Core.Reporting
             // Trees with the Both role count as receivers too.
             List<PollinationRow> receivers = pr.Rows
                 .Where(r => r.Role == PollinationRole.Receiver || r.Role == PollinationRole.Both).ToList();
-            List<PollinationRow> withData = receivers.Where(r => r.Class != CoverageClass.Unrated).ToList();
+            List<PollinationRow> withData = receivers.Where(r => r.Class != CoverageClass.NotRated).ToList();
             int covered = withData.Count(r => r.Class == CoverageClass.Green);
-            int sources = receivers.Count(r => r.Role == PollinationRole.Male || r.Role == PollinationRole.Both);
-            int unrated = receivers.Count(r => r.Class == CoverageClass.Unrated);
+            int sources = receivers.Count(r => r.Role == PollinationRole.Source || r.Role == PollinationRole.Both);
+            int unrated = receivers.Count(r => r.Class == CoverageClass.NotRated);
 
             // Percent covered counts only rated receivers, so unrated trees never lower it: 6
             // Green out of 8 rated gives "75" "%". With no rated receivers the value is a dash
@@ -83,10 +83,11 @@ namespace RevitLandscapePlugin.Core.Reporting
                 "Hand-pollinated (date palm), insect-pollinated and self-fertile trees are listed but not rated."
             };
 
+            // The map sheet carries the stats, the first four notes and the explanation.
+            var view = new PollinationView { owner = this, stats = stats, notes = notes, explain = explain };
             List<ReportImage> imgs = Present("pollen_coverage");
             if (imgs.Count > 0)
-                MapSheets(def, imgs, "Pollen coverage", (page, pageImgs) =>
-                    D(F("explain", explain), F("map", new Dictionary<string, object> { { "full", Img(pageImgs[0]) } })));
+                MapSheets(def, imgs, "Pollen coverage", view.PageModel);
 
             BuildBloomCalendar();
 
@@ -97,31 +98,17 @@ namespace RevitLandscapePlugin.Core.Reporting
             };
             // False sorts before true, so rated trees come before unrated ones and problem classes
             // before Green. Within each, the lowest CI comes first, and a missing CI counts as 0.
-            // Each group's header comes from its first row's class.
+            // Combined rows share species, age, role, class and note.
             List<Dictionary<string, object>> groups = GroupedRows(
-                receivers.OrderBy(r => r.Class == CoverageClass.Unrated).ThenBy(r => r.Class == CoverageClass.Green)
-                    .ThenBy(r => r.Ci ?? 0),
-                r => r.Class.ToString(),
-                list => new List<Dictionary<string, object>>
-                {
-                    D(F("label", PollenText(list[0].Class)), F("status", PollenStatus(list[0].Class)),
-                          F("rows", list.Select(row => new object[]
-                          {
-                              Keep(ReportText.Pollination.Key, LabelOf(row.Id), SpeciesChip(row.Id)),
-                              Stack(PollenText(row.Class), Sub(row.Note)),
-                              row.Ci.HasValue ? Num(row.Ci.Value, "0.00") : "—",
-                              Keep(ReportText.Pollination.Key,
-                                  row.NearestSourceDistance < double.MaxValue ? Dist(row.NearestSourceDistance) : "—",
-                                  row.NearestSourceDistance < double.MaxValue ? Dir(row.DirectionToNearestSource) : null),
-                              row.SourcesInRange.ToString(CultureInfo.InvariantCulture)
-                          })))
-                });
+                receivers.OrderBy(r => r.Class == CoverageClass.NotRated).ThenBy(r => r.Class == CoverageClass.Green)
+                    .ThenBy(r => r.CoverageIndex),
+                view.GroupKey, view.GroupCells);
             // Without a map, the stats and notes go on the first table sheet, so room is reserved
             // there: 4 plus 3 per note, capped at 4 notes. For example, 2 notes reserve 10. The
             // cap matches the four notes taken below.
             List<Dictionary<string, object>> sheets = TableSheets(def, columns, groups,
                 "Per-tree pollen coverage", "No trees", "There are no trees to rate.",
-                extra: imgs.Count == 0 ? 4 + 3 * Math.Min(4, notes.Count) : 0);
+                firstSheetExtraRows: imgs.Count == 0 ? 4 + 3 * Math.Min(4, notes.Count) : 0);
             NoteCombined(sheets);
             if (imgs.Count == 0 && sheets.Count > 0)
             {

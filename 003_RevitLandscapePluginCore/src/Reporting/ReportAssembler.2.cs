@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using RevitLandscapePlugin.Core.Models;
-using RevitLandscapePlugin.Core.Plants;
 using RevitLandscapePlugin.Core.Solar;
 
 namespace RevitLandscapePlugin.Core.Reporting
@@ -150,15 +149,9 @@ namespace RevitLandscapePlugin.Core.Reporting
             Col("Plant"), Col("Sun (h)", true), Col("Shade (h)", true), Col("Needs (h)", true),
             Col("DLI (got / needed)", true), Col("PACL (%)", true), Col("Verdict"), Col("Status")
         };
-        var records = GroupedRows(judged, r => CompactIds(new List<int> { r.InstanceId }, 4),
-            chunk => chunk.Select(r =>
-            {
-                var (v, l) = LightStatus(r);
-                return plantRow(LabelOf(r.InstanceId),
-                    Num(r.ReceivedSunHours), Num(r.ReceivedShadeHours), Num(r.RequiredSunHours),
-                    Num(r.ReceivedDliMolPerM2Day, "0.#") + "\u2009/\u2009" + Num(r.RequiredDliMolPerM2Day, "0.#"),
-                    double.IsNaN(r.ImperviousFractionPercent) ? "" : Num(r.ImperviousFractionPercent), l, v);
-            }).ToList());
+        // Plants of one species, age and verdict share a row when rows are combined.
+        var view = new ShadingView { owner = this };
+        var records = GroupedRows(judged, view.GroupKey, view.GroupCells);
         var tables = TableSheets(s, plantCols, records, "Per-plant light results", "No plants", "There are no plants to rate.");
         NoteCombined(tables);
         // With no map sheets at all, the stats go on the first table sheet so they still appear.

@@ -18,6 +18,9 @@ namespace RevitLandscapePlugin.Core.Reporting
     {
         sealed partial class ProductionRows
         {
+            public ProductionForecast f;
+            public ReportProductionInput input;
+
             /// <summary>
             /// One limiting factor: how many plants it limits, its share, the most common detail
             /// among those plants and the advice for it.
@@ -248,6 +251,17 @@ namespace RevitLandscapePlugin.Core.Reporting
                     Cell(first.Note ?? string.Empty, false)
                 };
             }
+
+            // The measures of a row: its coverage index, the distance to its main source when it
+            // has one, and the sources within the species' maximum distance.
+            private static double FirstMeasure(PollinationRow r) => r.CoverageIndex;
+            private static string FormatFirstMeasure(double v) => Num(v, "0.00");
+            private static bool HasOptionalMeasure(PollinationRow r) => r.NearestSourceDistance.HasValue;
+            private static double OptionalMeasure(PollinationRow r) => r.NearestSourceDistance.Value;
+            private static string FormatOptionalMeasure(double v) => Num(v, "0.#");
+            private static double SecondMeasure(PollinationRow r) => r.SourcesInRange;
+            private static string FormatSecondMeasure(double v) => Num(v, "0");
+            private static int RowInstanceId(PollinationRow r) => r.Id;
         }
 
         sealed class CollisionView
@@ -302,7 +316,7 @@ namespace RevitLandscapePlugin.Core.Reporting
                     Badge(root ? "problem" : "caution", root ? "Root" : "Foliage"),
                     Cell(Range(g.Select(x => x.DistanceMeters), v => Num(v, "0.#")), true),
                     root
-                        ? Badge(first.Rating >= RootOverlapRating.Severe ? "problem" : first.Rating >= RootOverlapRating.Moderate ? "caution" : "attention",
+                        ? Badge(first.Rating >= RootCollisionRating.Red ? "problem" : first.Rating >= RootCollisionRating.Orange ? "caution" : "attention",
                             Range(g.Select(x => x.OverlapPercent), v => Num(v, "0")) + " % - " + RootOverlap.Label(first.Rating))
                         : Cell("-", true),
                     first.CollidesAtSelectedYear

@@ -25,7 +25,7 @@ namespace RevitLandscapePlugin.Core.Reporting
 {
     public sealed partial class ReportAssembler
     {
-        private sealed partial class ll
+        private sealed partial class BudgetView
         {
             /// <summary>
             /// Builds one row per group: the key, one summed cell per probe entry, then the
@@ -70,9 +70,9 @@ namespace RevitLandscapePlugin.Core.Reporting
                     l.NeedsPrice && l.UnitPrice == null
                         ? Badge("caution", "Price not entered")
                         : Cell(l.UnitPrice.HasValue ? Num(l.UnitPrice.Value, "0.##") : "—", true),
-                    Cell(setup ? dil.Money(l.Total) : "—", true),
-                    Cell(!setup && years > 0 ? dil.Money(l.TotalInYear(0)) : "—", true),
-                    Cell(!setup && years > 0 ? dil.Money(l.TotalInYear(years - 1)) : "—", true),
+                    Cell(setup ? owner.Money(l.Total) : "—", true),
+                    Cell(!setup && years > 0 ? owner.Money(l.TotalInYear(0)) : "—", true),
+                    Cell(!setup && years > 0 ? owner.Money(l.TotalInYear(years - 1)) : "—", true),
                     Cell(BudgetLine.SourceLabel(l.Source) is "AUTO" ? "Model"
                          : BudgetLine.SourceLabel(l.Source) is "ESTIMATE" ? "Estimate" : "To fill", false)
                 }));
@@ -176,9 +176,16 @@ namespace RevitLandscapePlugin.Core.Reporting
 
         public List<string> Ticks { get; set; } = new();
 
-        public List<(string Tone, string Text, string Hex)> LegendItems { get; set; } = new();
+        /// <summary>Legend entries: the label, the fill colour and the ring colour.</summary>
+        public List<(string label, string fill, string ring)> LegendItems { get; set; } = new();
 
         public string? ScaleText { get; set; }
+
+        /// <summary>
+        /// Metres of pipe and drip line drawn as placed in the model on this map; 0 when the map
+        /// only shows the suggested layout.
+        /// </summary>
+        public double PlacedMeters { get; set; }
     }
 
     public sealed class ReportSpecies
@@ -249,10 +256,9 @@ namespace RevitLandscapePlugin.Core.Reporting
         public double YearOffset { get; set; }
 
         /// <summary>
-        /// Starts as null despite the non-nullable type, so it has to be assigned before it is
-        /// read.
+        /// Starts as A4, the zero value, until it is set.
         /// </summary>
-        public ReportPaper Paper { get; set; } = null!;
+        public ReportPaper Paper { get; set; }
 
         public bool? CombineIdenticalRows { get; set; }
 

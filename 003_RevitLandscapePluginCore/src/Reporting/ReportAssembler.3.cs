@@ -139,8 +139,8 @@ namespace RevitLandscapePlugin.Core.Reporting
                 var sr = a.Simulations.Select(s => D(("cells", (object)new List<Dictionary<string, object>>
                 {
                     Cell(s.Scenario.Name + " (" + Plural(s.Scenario.Years, "year") + ")", false),
-                    s.Margin.P50 < 0 ? Badge("problem", FormatRange(s.Margin, "#,##0")) : Cell(FormatRange(s.Margin, "#,##0"), true),
-                    Cell(FormatRange(s.Revenue, "#,##0"), true), Cell(FormatRange(s.Costs, "#,##0"), true), Cell(FormatRange(s.Deaths, "#,##0"), true),
+                    s.Margin.P50 < 0 ? Badge("problem", SimRangeText(s.Margin, "#,##0")) : Cell(SimRangeText(s.Margin, "#,##0"), true),
+                    Cell(SimRangeText(s.Revenue, "#,##0"), true), Cell(SimRangeText(s.Costs, "#,##0"), true), Cell(SimRangeText(s.Deaths, "#,##0"), true),
                     Cell(Num(s.MonthHeads != null ? s.MonthHeads.LastOrDefault() : 0, "#,##0"), true)
                 }))).ToList();
                 var hr = TableSheets(info, sc, sr, "Herd simulation", "No scenario");

@@ -47,16 +47,19 @@ namespace RevitLandscapePlugin.Core.Reporting
                 (investment?.IrrPct is double r ? Num(r, "0.#") : "—", "%", "Yearly return", null),
                 (Num(plan.CompletenessPercent, "0"), "%", "Prices entered", noPrice > 0 ? "problem" : null));
 
-            // Columns for the run cost over time: setup, year 1, year 5 and the last year.
+            // Columns for the run cost over time: setup, year 1, year 5 and the last year. Each
+            // column reads only the lines of its own section.
+            var view = new BudgetView { plan = plan, years = years, cur = cur, owner = this };
             var probe = new List<(string Name, Func<BudgetLine, double?> Value)>
             {
-                ("Setup", _ => _.Cost),
+                ("Setup", view.EstablishmentTotal),
             };
-            if (years > 0) probe.Add(("Year 1", l => l.CostAt(0)));
-            // The guard keeps index 5 within the year list.
-            if (years > 5) probe.Add(("Year 5", l => l.CostAt(5)));
+            if (years > 0) probe.Add(("Year 1", view.FirstYearRunning));
+            // The guard keeps year 5 within the year list and apart from the last year.
+            if (years > 5) probe.Add(("Year 5", view.FifthYearRunning));
             // Added only past one year, so a one-year plan does not show year 1 twice.
-            if (years > 1) probe.Add((string.Format("Year {0}", years), l => l.CostAt(years - 1)));
+            if (years > 1) probe.Add((string.Format("Year {0}", years), view.FinalYearRunning));
+            view.probe = probe;
 
             var header = new List<Dictionary<string, object>> { Col("Category") };
             header.AddRange(probe.Select(p => Col(p.Name, true)));
@@ -155,11 +158,7 @@ namespace RevitLandscapePlugin.Core.Reporting
             };
             // Establishment lines fill the Setup column from their cost; running lines show a dash
             // there.
-            var detail = plan.Establishment.Select(l => D(
-                ("cells", (IEnumerable<Dictionary<string, object>>)new[] { Cell(l.Category ?? "—"), Cell(l.Name), Cell(Num(l.Quantity, "0.##")), Cell(l.Unit), Cell(l.UnitPrice.HasValue ? Num(l.UnitPrice.Value, "0.00") : "—"), Cell(l.Cost.HasValue ? Num(l.Cost.Value, "0.00") : "—"), Cell(l.CostAt(0).HasValue ? Num(l.CostAt(0).Value, "0.00") : "—"), Cell(l.CostAt(years - 1).HasValue ? Num(l.CostAt(years - 1).Value, "0.00") : "—"), Cell(PriceKind(l.PriceKind)) })))
-                .Concat(plan.Running.Select(l => D(
-                    ("cells", (IEnumerable<Dictionary<string, object>>)new[] { Cell(l.Category ?? "—"), Cell(l.Name), Cell(Num(l.Quantity, "0.##")), Cell(l.Unit), Cell(l.UnitPrice.HasValue ? Num(l.UnitPrice.Value, "0.00") : "—"), Cell("—"), Cell(l.CostAt(0).HasValue ? Num(l.CostAt(0).Value, "0.00") : "—"), Cell(l.CostAt(years - 1).HasValue ? Num(l.CostAt(years - 1).Value, "0.00") : "—"), Cell(PriceKind(l.PriceKind)) }))))
-                .ToList();
+            var detail = plan.Establishment.Select(view.SetupRow).Concat(plan.Running.Select(view.RecurringRow)).ToList();
 
             TableSheets(sec, detailHeader, detail, "Cost lines", "No cost line", "The budget has no line.", null);
         }

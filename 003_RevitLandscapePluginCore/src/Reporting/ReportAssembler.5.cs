@@ -14,7 +14,7 @@ namespace RevitLandscapePlugin.Core.Reporting
     public sealed partial class ReportAssembler
     {
         private readonly List<Dictionary<string, object>> _sheets = new List<Dictionary<string, object>>();
-        private readonly List<(Dictionary<string, object> Then, string FirstLabel)> _statusPages = new List<(Dictionary<string, object> Then, string FirstLabel)>();
+        private readonly List<(Dictionary<string, object> Row, string Section)> _statusPages = new List<(Dictionary<string, object> Row, string Section)>();
         private readonly List<(Dictionary<string, object> Then, Dictionary<string, object> Continued)> _continuations = new List<(Dictionary<string, object> Then, Dictionary<string, object> Continued)>();
         private readonly List<Issue> _issues = new List<Issue>();
         private readonly List<Dictionary<string, object>> _contentsMore = new List<Dictionary<string, object>>();
@@ -47,12 +47,22 @@ namespace RevitLandscapePlugin.Core.Reporting
         /// book; nothing is lost, and the keys and map place each instance anyway.
         /// </summary>
         private List<Dictionary<string, object>> GroupedRows<T>(IEnumerable<T> items,
+            Func<T, string> species, Func<T, string> key, Func<List<T>, List<Dictionary<string, object>>> cells)
+            // Rows of different species never share a group, whatever the rest of the key says.
+            => GroupedRows(items, i => species(i) + "\u0001" + key(i), cells);
+
+        private List<Dictionary<string, object>> GroupedRows<T>(IEnumerable<T> items,
             Func<T, string> key, Func<List<T>, List<Dictionary<string, object>>> cells)
+            => GroupedRows(items, key, g => D(("cells", cells(g))));
+
+        /// <summary>The same grouping, with row building the whole row of a group rather than its cells.</summary>
+        private List<Dictionary<string, object>> GroupedRows<T>(IEnumerable<T> items,
+            Func<T, string> key, Func<List<T>, Dictionary<string, object>> row)
         {
             var list = items.ToList();
-            // With combining off, every item is its own row, and cells still receives a
-            // one-element list so both paths share one cell builder.
-            if (!_combine) return list.Select(i => D(("cells", cells(new List<T> { i })))).ToList();
+            // With combining off, every item is its own row, and row still receives a
+            // one-element list so both paths share one row builder.
+            if (!_combine) return list.Select(i => row(new List<T> { i })).ToList();
 
             var result = new List<Dictionary<string, object>>();
             var byKey = new Dictionary<string, List<T>>(StringComparer.Ordinal);
@@ -68,7 +78,7 @@ namespace RevitLandscapePlugin.Core.Reporting
                 bucket.Add(item);
             }
             foreach (var g in groups)
-                result.Add(D(("cells", cells(g))));
+                result.Add(row(g));
             return result;
         }
 
@@ -105,7 +115,7 @@ namespace RevitLandscapePlugin.Core.Reporting
             // The constructor is private, so Build is the only way to produce a report.
             var report = new ReportAssembler(inputs).Assemble();
             // The translator for the chosen language, if there is one, rewrites the finished tree.
-            ReportTranslator.For(inputs.Language)?.TranslateTree(report);
+            ReportTranslator.For(inputs.Language ?? ReportLanguage.English)?.TranslateTree(report);
             // Translation runs after assembly so that it reaches every string the assembler has
             // placed in the tree; a language without a translator leaves the English text.
             return report;
@@ -124,6 +134,18 @@ namespace RevitLandscapePlugin.Core.Reporting
             foreach (var (k, v) in pairs) d[k] = v;
             return d;
         }
+
+        /// <summary>The same dictionary from keys and values in turn: D("k1", v1, "k2", v2).</summary>
+        private static Dictionary<string, object> D(params object[] keysAndValues)
+        {
+            var d = new Dictionary<string, object>();
+            // A key without a value after it is left out.
+            for (int i = 0; i + 1 < keysAndValues.Length; i += 2) d[(string)keysAndValues[i]] = keysAndValues[i + 1];
+            return d;
+        }
+
+        /// <summary>One key and value, for D.</summary>
+        private static (string Key, object Value) F(string key, object value) => (key, value);
 
         /// <summary>
         /// The invariant culture keeps a decimal point whatever the machine's locale.
@@ -243,7 +265,7 @@ namespace RevitLandscapePlugin.Core.Reporting
             var rows = fields.Select(f => D(
                 ("cells", new List<Dictionary<string, object>>
                 {
-                    Cell(f.Name), Cell(f.Crop.Name), Cell(Num(f.AreaM2 / 10000.0, "0.##"), true), Cell(IrrigationMethodName(f.Irrigation)), Cell(Num(f.GrossM3, "#,##0"), true),
+                    Cell(f.Name), Cell(f.Crop.Name), Cell(Num(f.AreaM2 / 10000.0, "0.##"), true), Cell(IrrigationMethodText(f.Irrigation)), Cell(Num(f.GrossM3, "#,##0"), true),
                     Cell(Num(f.YieldT, "#,##0.#"), true), Cell(Num(f.RootZoneEce, "0.#"), true),
                     f.SaltFactor < .999 ? Badge(f.SaltFactor < .75 ? "problem" : "caution", Num((1 - f.SaltFactor) * 100, "0") + " %")
                                         : Badge("ok", "none"),
@@ -306,7 +328,7 @@ namespace RevitLandscapePlugin.Core.Reporting
                 };
                 var zRows = zones.Select(c => D(("cells", new List<Dictionary<string, object>>
                 {
-                    Cell(c.Id), Cell(c.Name), Cell(IrrigationMethodName(c.Method)),
+                    Cell(c.Id), Cell(c.Name), Cell(IrrigationMethodText(c.Method)),
                     Cell(Num(c.FlowM3h, "0.##"), true), Cell(Num(c.PeakDayLiters / 1000.0, "0.#"), true),
                     Cell(Num(c.RunHoursOnPeakDay, "0.#"), true), Cell(Num(c.AnnualM3, "#,##0"), true),
                 }))).ToList();

@@ -5,10 +5,7 @@ using System.Globalization;
 using System.Linq;
 using System.Text.Json;
 using RevitLandscapePlugin.Core.Geometry;
-using RevitLandscapePlugin.Core.Ecology;
-using RevitLandscapePlugin.Core.Estimation;
 using RevitLandscapePlugin.Core.Irrigation;
-using RevitLandscapePlugin.Core.Materials;
 using RevitLandscapePlugin.Core.Models;
 
 namespace RevitLandscapePlugin.Core.Reporting
@@ -68,12 +65,17 @@ namespace RevitLandscapePlugin.Core.Reporting
             return idx < 0 ? section.Num : (idx + 1).ToString(CultureInfo.InvariantCulture);
         }
 
+        /// <summary>
+        /// A new sheet of the section. heading is another name for the subtitle; wide sheets use the
+        /// full page width, and the first sheet of the report is marked as such.
+        /// </summary>
         private Dictionary<string, object> Sheet(ReportText.SectionDef section, string kind,
-            bool showTitle = true, string subtitle = null)
+            bool showTitle = true, string subtitle = null, bool wide = false, string heading = null, bool first = false)
         {
             // "_sec" is internal and lets sheets be found again by section key when pages are
             // numbered.
-            var s = D(("kind", kind), ("a3", _a3), ("showTitle", showTitle), ("subtitle", subtitle),
+            var s = D(("kind", kind), ("a3", _a3), ("showTitle", showTitle), ("subtitle", subtitle ?? heading),
+                ("wide", wide), ("first", first),
                 ("section", D(("num", NumberOf(section)), ("title", section.Title), ("short", section.Short),
                               ("contents", section.Contents.ToList()))), ("_sec", section.Key));
             _sheets.Add(s);
@@ -92,17 +94,51 @@ namespace RevitLandscapePlugin.Core.Reporting
             => items.Select(i => D(("value", i.value), ("unit", i.unit), ("label", i.label), ("tone", i.tone ?? ""),
                                    ("long", (i.value ?? "").Length > 6))).ToList();
 
-        private static Dictionary<string, object> Cell(string text, bool num = false)
-            => D(("text", text), ("num", num));
+        /// <summary>
+        /// A table cell. A right-aligned cell (num, right, rightAlign or align "right") is a figure;
+        /// css names extra classes for the template, such as "fw-semibold" or "small".
+        /// </summary>
+        private static Dictionary<string, object> Cell(string text, bool num = false, string align = null, string css = null,
+            bool right = false, bool rightAlign = false)
+            => D(("text", text), ("num", num || right || rightAlign || align == "right"), ("css", css));
+
+        /// <summary>
+        /// A cell tagged with what it shows (a key such as "sites.distance", also its class in
+        /// the template) and, for a figure, the unit printed after it.
+        /// </summary>
+        private static Dictionary<string, object> Cell(string text, string key, string unit = null)
+            => D(("text", text), ("num", unit != null), ("key", key), ("css", Slug(key)), ("unit", unit));
+
+        /// <summary>A cell showing the range of the values in the format, with its key and unit.</summary>
+        private static Dictionary<string, object> RangeCell(List<double> values, string format, string key, string unit = null)
+            => Cell(Range(values, v => Num(v, format)), key, unit);
+
+        /// <summary>"3 × " before a group's plants; nothing for a single one.</summary>
+        private static string Count(int count) => count > 1 ? count.ToString(CultureInfo.InvariantCulture) + " × " : string.Empty;
+
+        /// <summary>The plants of the ids: one plant's label, or the species and the compact id list.</summary>
+        private string Numbers(IEnumerable<int> ids) => GroupName(ids.Distinct().ToList());
+
+        /// <summary>Lower case, with every run of other characters than letters and digits made one "-".</summary>
+        private static string Slug(string text)
+            => System.Text.RegularExpressions.Regex.Replace((text ?? string.Empty).ToLowerInvariant(), "[^a-z0-9]+", "-").Trim('-');
 
         private static Dictionary<string, object> Badge(string status, string label)
             => D(("badge", D(("status", status), ("label", label))));
 
-        private static Dictionary<string, object> Col(string label, bool num = false)
-            => D(("label", label), ("num", num));
+        /// <summary>A column head; numeric, right and rightAlign are other names for num.</summary>
+        private static Dictionary<string, object> Col(string label, bool num = false, bool numeric = false,
+            bool right = false, bool rightAlign = false)
+            => D(("label", label), ("num", num || numeric || right || rightAlign));
 
         private static List<Dictionary<string, object>> InfoBars(IEnumerable<(string kind, string title, string text)> bars)
             => bars.Select(b => D(("kind", b.kind), ("title", b.title), ("text", b.text))).ToList();
+
+        private static List<Dictionary<string, object>> InfoBars(params (string kind, string title, string text)[] bars)
+            => InfoBars((IEnumerable<(string kind, string title, string text)>)bars);
+
+        /// <summary>The maps of a sheet, as the template reads them.</summary>
+        private List<Dictionary<string, object>> ViewMaps(List<ReportImage> maps) => maps.Select(MapDict).ToList();
 
         private Dictionary<string, object> MapDict(ReportImage image) => D(
             ("title", image.Title), ("unit", image.Unit), ("src", image.Src), ("ramp", image.Ramp),
@@ -201,7 +237,7 @@ namespace RevitLandscapePlugin.Core.Reporting
 
             // pageTotal counts the cover as well. For example, 12 sheets print as "of 13".
             var result = D(
-                ("report", D(("lang", ReportLanguages.Code(_in.Language)), ("dir", ReportLanguages.Direction(_in.Language)), ("a3", _a3),
+                ("report", D(("lang", ReportLanguages.Code(_in.Language ?? ReportLanguage.English)), ("dir", ReportLanguages.Direction(_in.Language ?? ReportLanguage.English)), ("a3", _a3),
                               ("dateText", Date(_in.ReportDate)), ("author", _in.AuthorName),
                               ("scope", _in.Scope != null && _in.Scope.IsPartial ? _in.Scope.Label : null))),
                 ("project", D(("name", _in.ProjectName), ("description", _in.ProjectDescription), ("revitTitle", _in.RevitTitle ?? "—"))),

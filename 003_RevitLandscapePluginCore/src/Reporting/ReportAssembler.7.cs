@@ -257,8 +257,8 @@ namespace RevitLandscapePlugin.Core.Reporting
         {
             // Sections the status page covers carry their status, label and reason;
             // sections without one get their standard description.
-            var reasons = _statusPages.GroupBy(p => p.context)
-                .ToDictionary(g => g.Key, g => g.First().sheet);
+            var reasons = _statusPages.GroupBy(p => p.Section)
+                .ToDictionary(g => g.Key, g => g.First().Row);
             var cards = new List<Dictionary<string, object>>();
             Dictionary<string, object> current = null;
             string curKey = null;

@@ -69,7 +69,7 @@ namespace RevitLandscapePlugin.Core.Reporting
             // ---- Plan sheets ----
             var zImg = Image("irrigation_zones");
             if (zImg != null)
-                MapSheets(def, new List<ReportImage> { zImg }, "Hydrozone map", (i, c) => I(
+                MapSheets(def, new List<ReportImage> { zImg }, "Hydrozone map", (i, c) => D(
                     ("image", zImg),
                     ("figure", ReportText.Caption(true, zImg.PlacedMeters > 0, ZE(d))),
                     ("standfirst", def.LeadIn),
@@ -229,6 +229,25 @@ namespace RevitLandscapePlugin.Core.Reporting
                     })))
                 .ToList();
             TableSheets(def, wCols, wRows, "Warnings and notes", "No warnings", "Nothing to flag.");
+        }
+
+        /// <summary>"4 hydrozones, 310 emitters": what the hydrozone map shows.</summary>
+        private static string ZE(IrrigationDesign d)
+            => Plural(d.Zones.Count, "hydrozone") + ", " + Plural(d.Zones.Sum(z => z.EmittersTotal), "emitter");
+
+        /// <summary>The plant a row is about, by its label in the plan.</summary>
+        private string PlantLink(int plantId) => LabelOf(plantId);
+
+        /// <summary>
+        /// One month of a zone's controller program: days between irrigations · minutes per event,
+        /// × cycles for cycle-and-soak; "none" when rain and soil water cover the month.
+        /// </summary>
+        private static string ScheduleCell(ZoneSchedule z, int month)
+        {
+            var m = z.Months.FirstOrDefault(p => p.Month == month);
+            if (m == null || m.IntervalDays == null) return "none";
+            return m.IntervalDays.Value.ToString(CultureInfo.InvariantCulture) + " d · " + Num(m.MinutesPerEvent, "0") + " min"
+                   + (m.Cycles > 1 ? " × " + m.Cycles.ToString(CultureInfo.InvariantCulture) : string.Empty);
         }
 
         /// <summary>Orchard treatment: either a real orchard build from the schedule (≥100 plants,

@@ -3,20 +3,12 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using HandlebarsDotNet;
-using RevitLandscapePlugin.Core.Biodiversity;
-using RevitLandscapePlugin.Core.Carbon;
 using RevitLandscapePlugin.Core.Climate;
-using RevitLandscapePlugin.Core.Economics;
-using RevitLandscapePlugin.Core.Energy;
 using RevitLandscapePlugin.Core.Maintenance;
 using RevitLandscapePlugin.Core.Models;
 using RevitLandscapePlugin.Core.Nutrient;
-using RevitLandscapePlugin.Core.Reporting.Resources;
-using RevitLandscapePlugin.Core.Runoff;
-using RevitLandscapePlugin.Core.Shading;
 using RevitLandscapePlugin.Core.Site;
 using RevitLandscapePlugin.Core.Solar;
-using RevitLandscapePlugin.Core.Structure;
 using RevitLandscapePlugin.Core.Water;
 
 namespace RevitLandscapePlugin.Core.Reporting

@@ -110,7 +110,7 @@ namespace RevitLandscapePlugin.Core.Reporting
             List<Dict> rows,
             string subtitle,
             string emptyTitle,
-            string emptyText,
+            string emptyText = null,
             int? budget = null,
             int firstSheetExtraRows = 0)
         {
@@ -337,9 +337,9 @@ namespace RevitLandscapePlugin.Core.Reporting
 
                 _issues.Add(new Issue
                 {
-                    Priority = isRoot && r.Rating <= RootOverlapRating.Caution ? A3Rows : A4Reasons,
+                    Priority = isRoot && r.Rating <= RootCollisionRating.Yellow ? A3Rows : A4Reasons,
                     Plant = a + " / " + bLabel,
-                    Status = isRoot && r.Rating >= RootOverlapRating.Problem ? "problem" : "caution",
+                    Status = isRoot && r.Rating >= RootCollisionRating.Red ? "problem" : "caution",
                     Label = isRoot ? "Root collision" : "Foliage collision",
                     Why = isRoot
                         ? "Their root zones overlap underground: " + Num(r.OverlapPercent, "0")
@@ -349,7 +349,7 @@ namespace RevitLandscapePlugin.Core.Reporting
                     Todo = isRoot
                         ? "Increase the spacing or change one of the two species, then re-run the collision check."
                         : "Increase the spacing, plan regular pruning, or choose a narrower species.",
-                    Mark = isRoot && r.Rating >= RootOverlapRating.Problem ? MarkProblem : MarkCaution,
+                    Mark = isRoot && r.Rating >= RootCollisionRating.Red ? MarkProblem : MarkCaution,
                 });
             }
 
@@ -417,7 +417,7 @@ namespace RevitLandscapePlugin.Core.Reporting
                                 "collision" + Slug(members.Any(m => m.CollidesAtSelectedYear) ? "now" : "future")),
                         },
                         ["status"] = members.Any(m => m.CollidesAtSelectedYear)
-                            ? members.Any(m => m.Rating >= RootOverlapRating.Problem) ? "bad" : "caution"
+                            ? members.Any(m => m.Rating >= RootCollisionRating.Red) ? "bad" : "caution"
                             : "later",
                     };
                 });

@@ -1,5 +1,21 @@
 namespace RevitLandscapePlugin.Core.Reporting
 {
+    /// <summary>
+    /// The language a report is written in. The two-letter names are the same values under the
+    /// language codes, so either spelling picks the same language.
+    /// </summary>
+    public enum ReportLanguage
+    {
+        English,
+        French,
+        Arabic,
+        Spanish,
+        En = English,
+        Fr = French,
+        Ar = Arabic,
+        Es = Spanish,
+    }
+
     public static class ReportLanguages
     {
         public static string Code(ReportLanguage language)

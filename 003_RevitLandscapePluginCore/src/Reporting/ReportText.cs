@@ -35,6 +35,22 @@ namespace RevitLandscapePlugin.Core.Reporting
             Collision, Light, Water, Irrigation, Salinity, Nutrients, Tolerance, Maintenance, Wind, Pollination, Production, Budget
         };
 
+        /// <summary>How to read the collision plan and table.</summary>
+        public static List<string> CollisionExplain => new List<string>
+        {
+            "Roots collide when two root zones overlap underground. The overlap is the shared root volume as a share of the smaller one: under 10 % is fine (green), then yellow, orange from 25 % and red from 50 %. Foliage collides when two canopies overlap above ground.",
+            "Both grow with age, so the check is also run forward in time. \"Colliding now\" is true at the analysis year; \"Colliding after 2.5 y\" is the first year it will happen."
+        };
+
+        /// <summary>
+        /// The caption under an irrigation map: what is coloured, whether the emitters and lines are
+        /// the ones placed in the model or the suggested layout, and what the map holds.
+        /// </summary>
+        public static string Caption(bool zones, bool placed, string holds)
+            => (zones ? "Hydrozones coloured one by one" : "Plants coloured by irrigation method")
+               + (placed ? "; emitters and lines as placed in the model" : "; emitters at the suggested positions, none placed in the model yet")
+               + (string.IsNullOrWhiteSpace(holds) ? "." : " - " + holds + ".");
+
         // Methods shown in the appendix.
         public static List<Dictionary<string, object>> Methods()
         {
@@ -285,6 +301,9 @@ namespace RevitLandscapePlugin.Core.Reporting
             public string Title { get; }
             public string Short { get; }
             public string[] Contents { get; }
+
+            /// <summary>The standfirst under the section title: its sub-headings in one line, or null without any.</summary>
+            public string LeadIn => Contents == null || Contents.Length == 0 ? null : string.Join(" · ", Contents) + ".";
         }
     }
 }

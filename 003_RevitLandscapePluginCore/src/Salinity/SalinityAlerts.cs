@@ -136,8 +136,8 @@ public static class SalinityAlerts
         }
 
         // Foliar risk is assessed once per run, after the year loop, and is filed under year 1.
-        if (run.Foliar != null && run.Foliar.Level >= FoliarLevel.Caution)
-            Once("foliar", run.Foliar.Level == FoliarLevel.Severe ? 3 : 2, 1,
+        if (run.Foliar != null && run.Foliar.Level >= FoliarLevel.Moderate)
+            Once("foliar", run.Foliar.Level == FoliarLevel.Critical ? 3 : 2, 1,
                 T("foliar", lang!, N(run.Foliar.DoseMeqPerL), N(run.Foliar.LimitMeqPerL, "0")));
 
         // Alerts are ordered severest first, then earliest. LINQ ordering is stable, so ties keep

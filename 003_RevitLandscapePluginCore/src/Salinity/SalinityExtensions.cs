@@ -74,7 +74,7 @@ namespace RevitLandscapePlugin.Core.Salinity
                 // or below EcSevereBelow gives Severe, and anything between gives Slight.
                 var band = d.Infiltration.BandFor(sar.Value);
                 result.Infiltration = water.EcwDsPerM >= band.EcNoneAbove ? Restriction.None
-                    : water.EcwDsPerM <= band.EcSevereBelow ? Restriction.Severe : Restriction.Slight;
+                    : water.EcwDsPerM <= band.EcSevereBelow ? Restriction.Severe : Restriction.SlightToModerate;
             }
             return result;
         }
@@ -86,7 +86,7 @@ namespace RevitLandscapePlugin.Core.Salinity
             // Both limits fall into Slight. With NoneBelow 3 and SevereAbove 9, a value of 3 is
             // Slight, 9 is Slight, and 9.1 is Severe.
             if (value < limits.NoneBelow) return Restriction.None;
-            return value > limits.SevereAbove ? Restriction.Severe : Restriction.Slight;
+            return value > limits.SevereAbove ? Restriction.Severe : Restriction.SlightToModerate;
         }
     }
 

@@ -196,6 +196,8 @@ namespace RevitLandscapePlugin.Core.Salinity
         public string ZoneName { get; set; }
         public string SpeciesId { get; set; }
         public string SpeciesName { get; set; }
+        /// <summary>The species' variety (cultivar), when the library names one.</summary>
+        public string VarietyName { get; set; }
         public double MeanAge { get; set; }
         public double GroundAreaPerPlantM2 { get; set; }
         public string Method { get; set; }
@@ -207,6 +209,8 @@ namespace RevitLandscapePlugin.Core.Salinity
         public List<SalinityAlert> Alerts { get; } = new();
         public string Skipped { get; set; }
         public string Name => SpeciesName + " - " + ZoneName;
+        /// <summary>True when no plant stands in the unit, so there is nothing to report.</summary>
+        public bool IsEmpty => PlantIds.Count == 0;
     }
 
     /// <summary>Many treatments under one scenario; units that were skipped or have no result are left out of the simulated set.</summary>

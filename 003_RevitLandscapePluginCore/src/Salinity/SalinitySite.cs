@@ -69,7 +69,7 @@ namespace RevitLandscapePlugin.Core.Salinity
                 var unit = new SalinityUnit
                 {
                     ZoneId = zone?.Id, ZoneName = zone?.Name ?? "Site",
-                    SpeciesId = spec.Id, SpeciesName = spec.CommonName ?? spec.Id,
+                    SpeciesId = spec.Id, SpeciesName = spec.CommonName ?? spec.Id, VarietyName = spec.Variety,
                     MeanAge = group.Average(p => p.AgeYears),
                     GroundAreaPerPlantM2 = GroundArea(group, plants)
                 };

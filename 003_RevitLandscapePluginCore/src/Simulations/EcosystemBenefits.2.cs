@@ -169,7 +169,7 @@ namespace RevitLandscapePlugin.Core.Simulations
             var dir = LightAnalyzer.SunDirection(sun.ElevationDegrees, sun.AzimuthDegrees);
             // share of points whose sun ray is blocked by the tree crowns
             double Frac(IReadOnlyList<(double x, double y, double z)> pts) => pts.Count(pt =>
-              LightAnalyzer.Transmittance(pt.x, pt.y, pt.z, dir.dx, dir.dy, dir.dz,
+              LightAnalyzer.Transmittance(pt.x, pt.y, pt.z, dir.X, dir.Y, dir.Z,
                 crowns, site, m, -1, out _) < site.SunTransmittanceThreshold) / (double)Math.Max(1, pts.Count);
             wallSum += Frac(wallPts) * stepHours;
             double rf = Frac(roofPts);

@@ -101,8 +101,8 @@ public static class HeatComfort
                 double px = grid.X(c), py = grid.Y(r);
                 // The beam through the crowns (the shading field beside it) and the
                 // beam under strips of cloth.
-                double direct = el > 0 ? LightAnalyzer.Transmittance(px, py, 1.1, sx, sy, sz, crowns, site, weather.Month, excludeTreeId: -1, out _, slabs) : 0;
-                double skyTransmittance = sky.Sum(s => s.Item2 * LightAnalyzer.Transmittance(px, py, 1.1, s.Item1.Item1, s.Item1.Item2, s.Item1.Item3, crowns, site, weather.Month, excludeTreeId: -1, out _, slabs));
+                double direct = el > 0 ? LightAnalyzer.Transmittance(px, py, 1.1, sx, sy, sz, crowns, site, weather.Month, excludeInstanceId: -1, out _, slabs) : 0;
+                double skyTransmittance = sky.Sum(s => s.Item2 * LightAnalyzer.Transmittance(px, py, 1.1, s.Item1.Item1, s.Item1.Item2, s.Item1.Item3, crowns, site, weather.Month, excludeInstanceId: -1, out _, slabs));
                 // Shelter can cut the wind to no less than a tenth of its 10 m value.
                 double wind = weather.Wind10Ms * (sector >= 0 && shelter != null ? Math.Max(0.1, shelter.Ratio(px, py, 1.1, sector, 0, -1).Item1) : 1.0);
 
@@ -112,7 +112,7 @@ public static class HeatComfort
                 result.Tmrt[r, c] = Tmrt(weather.AirTempC, weather.RhPercent, el, beamNormal * direct, diffuse, ghi, skyTransmittance, !result.Shaded[r, c]);
                 // The UTCI polynomial holds only from 0.5 m/s of wind, so slower wind is raised to
                 // that.
-                result.Utci[r, c] = Utci.Compute(weather.AirTempC, result.Tmrt[r, c], Math.Max(0.5, wind), weather.RhPercent, veryMoved: true);
+                result.Utci[r, c] = Utci.Compute(weather.AirTempC, result.Tmrt[r, c], Math.Max(0.5, wind), weather.RhPercent, limitInputs: true);
 
                 // Without the trees: blue sky, beam through the cloth only.
                 double directNoTree = el > 0 ? LightAnalyzer.SlabTransmittance(px, py, 1.1, sx, sy, sz, slabs) : 0;
@@ -123,7 +123,7 @@ public static class HeatComfort
                 double tmrtNoTree = Tmrt(weather.AirTempC, weather.RhPercent, el, beamNormal * directNoTree, diffuse, ghi, skyNoTree,
                     sunlitGround: directNoTree >= site.SunTransmittanceThreshold);
                 // Without trees there is no shelter either, so the open 10 m wind is used.
-                result.UtciWithoutTrees[r, c] = Utci.Compute(weather.AirTempC, tmrtNoTree, Math.Max(0.5, weather.Wind10Ms), weather.RhPercent, veryMoved: true);
+                result.UtciWithoutTrees[r, c] = Utci.Compute(weather.AirTempC, tmrtNoTree, Math.Max(0.5, weather.Wind10Ms), weather.RhPercent, limitInputs: true);
             }
 
         result.Meta.Notes.Add("Simplified, no CFD: radiant temperature from the sun / shade method, wind from the shelter curves; for detailed studies use ENVI-met or SOLWEIG.");

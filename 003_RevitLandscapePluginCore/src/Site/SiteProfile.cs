@@ -65,6 +65,8 @@ namespace RevitLandscapePlugin.Core.Site
         public double? CecCmolPerKg { get; set; }
         public bool? HasGypsum { get; set; }
         public bool? HasCarbonate { get; set; }
+        /// <summary>A gypsiferous layer: salinity thresholds on it are read 2 dS/m higher.</summary>
+        public bool IsGypsumSoil => HasGypsum == true;
     }
 
     /// <summary>

@@ -95,5 +95,24 @@ namespace RevitLandscapePlugin.Core.Solar
         /// instead of dividing by zero.
         /// </summary>
         public double SunFraction => TotalDaylightSamplesHours > 0 ? ReceivedSunHours / TotalDaylightSamplesHours : 1.0;
+
+        /// <summary>
+        /// The light problem in one word. With no usable daylight samples nothing can be judged
+        /// (NoData). Over-exposure is checked before the three under-light signals.
+        /// </summary>
+        public UnderShadedIssue Issue =>
+            TotalDaylightSamplesHours <= 0 ? UnderShadedIssue.NoData
+            : IsOverExposed ? UnderShadedIssue.OverExposed
+            : IsUnderShaded || IsLightDeficientByDli || Verdict == LightVerdict.Unsuitable ? UnderShadedIssue.UnderShaded
+            : UnderShadedIssue.None;
+    }
+
+    /// <summary>What, if anything, is wrong with a plant's light.</summary>
+    public enum UnderShadedIssue
+    {
+        NoData,
+        None,
+        UnderShaded,
+        OverExposed,
     }
 }

@@ -90,10 +90,10 @@ namespace RevitLandscapePlugin.Core.Tolerance
                     {
                         Key = "wind", Label = "Wind",
                         Level = lim <= 0 ? ToleranceLevel.NoData
-                              : lim >= c.WindKmh ? ToleranceLevel.Suitable
-                              : lim >= c.WindKmh * 0.85 ? ToleranceLevel.Marginal
-                              : lim >= c.WindKmh * 0.7 ? ToleranceLevel.Poor
-                              : ToleranceLevel.NotSuitable,
+                              : lim >= c.WindKmh ? ToleranceLevel.Green
+                              : lim >= c.WindKmh * 0.85 ? ToleranceLevel.Yellow
+                              : lim >= c.WindKmh * 0.7 ? ToleranceLevel.Orange
+                              : ToleranceLevel.Red,
                         Reason = lim > 0 ? $"Stands winds up to {lim:0} km/h" : "No wind resistance in the library"
                     });
                 }
@@ -107,10 +107,10 @@ namespace RevitLandscapePlugin.Core.Tolerance
                     {
                         Key = "water_need", Label = "Water need",
                         Level = w <= 0 ? ToleranceLevel.NoData
-                              : w <= c.MaxWaterLitersWeek ? ToleranceLevel.Suitable
-                              : w <= c.MaxWaterLitersWeek * 1.25 ? ToleranceLevel.Marginal
-                              : w <= c.MaxWaterLitersWeek * 1.5 ? ToleranceLevel.Poor
-                              : ToleranceLevel.NotSuitable,
+                              : w <= c.MaxWaterLitersWeek ? ToleranceLevel.Green
+                              : w <= c.MaxWaterLitersWeek * 1.25 ? ToleranceLevel.Yellow
+                              : w <= c.MaxWaterLitersWeek * 1.5 ? ToleranceLevel.Orange
+                              : ToleranceLevel.Red,
                         Reason = w > 0 ? $"Needs about {w:0} L a week when mature" : "No water need in the library"
                     });
                 }

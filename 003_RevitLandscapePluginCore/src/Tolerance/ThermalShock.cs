@@ -114,14 +114,14 @@ namespace RevitLandscapePlugin.Core.Tolerance
                 // Excess bands: 0 or below is Optimal, up to 3 °C is Tolerable, up to 6 °C is
                 // Poor, and anything above is Lethal. With a 10 °C limit, a 14 °C swing has an
                 // excess of 4 and is Poor.
-                ToleranceLevel level = excess <= 0   ? ToleranceLevel.Optimal
-                                     : excess <= 3   ? ToleranceLevel.Tolerable
-                                     : excess <= 6   ? ToleranceLevel.Poor
-                                     :                 ToleranceLevel.Lethal;
+                ToleranceLevel level = excess <= 0   ? ToleranceLevel.Green
+                                     : excess <= 3   ? ToleranceLevel.Yellow
+                                     : excess <= 6   ? ToleranceLevel.Orange
+                                     :                 ToleranceLevel.Red;
                 // Only an over-limit month in a sensitive stage moves up one step, and never past
                 // Lethal. The 14 °C example above in a flowering month becomes Lethal. Adding 1
                 // assumes the levels are consecutive enum values in this order.
-                if (excess > 0 && stage != null && level < ToleranceLevel.Lethal)
+                if (excess > 0 && stage != null && level < ToleranceLevel.Red)
                     level += 1;
                 assessment.Months.Add(new ThermalShockMonth
                 {
@@ -177,7 +177,7 @@ namespace RevitLandscapePlugin.Core.Tolerance
             string limitText = a.LimitC.ToString("0.#", CultureInfo.InvariantCulture) + " °C"
                 + (a.LimitFromClass ? " (from its class)" : "");
             string msg;
-            if (level == ToleranceLevel.Optimal)
+            if (level == ToleranceLevel.Green)
             {
                 // Optimal can only come from a non-empty month list, so Max has input here.
                 double maxSwing = a.Months.Max(m => m.SwingC);

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using RevitLandscapePlugin.Core.Geometry;
 using RevitLandscapePlugin.Core.Roots;
-using RevitLandscapePlugin.Core.Settings;
 using RevitLandscapePlugin.Core.Site;
 
 namespace RevitLandscapePlugin.Core.Tolerance

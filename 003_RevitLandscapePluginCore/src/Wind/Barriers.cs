@@ -188,7 +188,7 @@ namespace RevitLandscapePlugin.Core.Wind
         /// Lowest wind speed ratio any barrier upwind of the point gives, and that
         /// barrier - 1 and null when no barrier helps.
         /// </summary>
-        public (double ratio, WindBarrier barrier) Ratio(double x, double y, double pointHeight,
+        public (double Ratio, WindBarrier Barrier) Ratio(double x, double y, double pointHeight,
                                                          int sector, int month = 0, int excludeId = -1)
         {
             double best = 1.0;

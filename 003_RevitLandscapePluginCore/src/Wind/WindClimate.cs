@@ -73,18 +73,17 @@ namespace RevitLandscapePlugin.Core.Wind
         public double? Gust50Year { get; set; }
 
         /// <summary>
-        /// A sample year of hourly data, packed as base64 (day, hour, wind direction,
-        /// mean, and peak gust - 6 bytes per hour). Null when the climate did not come
-        /// from such data.
+        /// A sample year of hourly data, packed as base64 (month, day, hour, mean speed and
+        /// wind direction - 6 bytes per hour). Null when the climate did not come from such data.
         /// </summary>
         public string SampleYear { get; set; }
 
         /// <summary>
         /// The sample wind year (<see cref="SampleYear"/>) decoded back into
-        /// (day, hour, direction-from, mean m/s, gust m/s) rows — (day-of-year, hour,
-        /// direction, mean speed, gust). Empty when there is no sample year.
+        /// (month, day, hour, mean m/s, direction-from in degrees) rows, as WindClimateBuilder
+        /// packs them; a calm hour has a NaN direction. Empty when there is no sample year.
         /// </summary>
-        public List<(int Day, int Hour, int Dir, double Mean, double Gust)> SampleHours()
+        public List<(int Month, int Day, int Hour, double Speed, double Deg)> SampleHours()
         {
             // Callers always get a list, never null.
             var rows = new List<(int, int, int, double, double)>();
@@ -101,16 +100,16 @@ namespace RevitLandscapePlugin.Core.Wind
                 // This reads the two-byte mean back, low byte first, and divides by 10, so 0x01,
                 // 0x01 gives 25.7 m/s.
                 double mean = (bytes[i + 3] | (bytes[i + 4] << 8)) / 10.0;
-                // Byte 255 is the missing-gust marker written by PackSample. Any other value
-                // counts 2 m/s steps.
-                double gust = bytes[i + 5] == 255 ? double.NaN : bytes[i + 5] * 2.0;
-                rows.Add((bytes[i], bytes[i + 1], bytes[i + 2], mean, gust));
+                // Byte 255 is the calm (no direction) marker written by PackSample. Any other value
+                // counts 2-degree steps.
+                double deg = bytes[i + 5] == 255 ? double.NaN : bytes[i + 5] * 2.0;
+                rows.Add((bytes[i], bytes[i + 1], bytes[i + 2], mean, deg));
             }
             return rows;
         }
 
         /// <summary>Packs hourly rows back into the 6-bytes-per-hour base64 form.</summary>
-        public static string PackSample(IEnumerable<(int Day, int Hour, int Dir, double Mean, double Gust)> hours)
+        public static string PackSample(IEnumerable<(int Month, int Day, int Hour, double Speed, double Deg)> hours)
         {
             var bytes = new List<byte>();
             foreach (var h in hours)
@@ -118,17 +117,17 @@ namespace RevitLandscapePlugin.Core.Wind
                 // The mean is stored in tenths of a m/s, clamped to 0..6553 so it fits in two
                 // bytes. For example, 25.7 m/s becomes 257 and is written low byte first as 0x01,
                 // 0x01.
-                int mean = (int)Math.Round(Math.Max(0, Math.Min(6553, h.Mean * 10)));
-                // Day, hour and direction must each lie in 0..255 to survive the trip, because the
-                // byte cast keeps only the low 8 bits.
+                int mean = (int)Math.Round(Math.Max(0, Math.Min(6553, h.Speed * 10)));
+                // Month, day and hour each lie in 0..255 and survive the trip, because the byte
+                // cast keeps only the low 8 bits.
+                bytes.Add((byte)h.Month);
                 bytes.Add((byte)h.Day);
                 bytes.Add((byte)h.Hour);
-                bytes.Add((byte)h.Dir);
                 bytes.Add((byte)(mean & 0xFF));
                 bytes.Add((byte)(mean >> 8));
-                // Gusts are stored in 2 m/s steps, and 255 marks a missing gust (NaN, negative or
-                // over 360). For example, 24.6 m/s becomes byte 12 and unpacks as 24 m/s.
-                bytes.Add(double.IsNaN(h.Gust) || h.Gust < 0 || h.Gust > 360 ? (byte)255 : (byte)(Math.Round(h.Gust / 2) % 180));
+                // Directions are stored in 2-degree steps, and 255 marks a missing direction (NaN,
+                // negative or over 360). For example, 24.6 degrees becomes byte 12 and unpacks as 24.
+                bytes.Add(double.IsNaN(h.Deg) || h.Deg < 0 || h.Deg > 360 ? (byte)255 : (byte)(Math.Round(h.Deg / 2) % 180));
             }
             return Convert.ToBase64String(bytes.ToArray());
         }

@@ -174,7 +174,7 @@ namespace RevitLandscapePlugin.Core.Wind
                 Y = p.Y,
                 AgeYears = option.AgeYears,
                 Species = option.Species,
-                State = Wind.GrowthModel.Compute(option.Species, option.AgeYears),
+                State = GrowthModel.Compute(option.Species, option.AgeYears),
             }).ToList();
 
         /// <summary>

@@ -97,9 +97,9 @@ public abstract class CzAnalysisResultsWindow : Window
             row.Children.Add(buttons[i]);
         }
         AddSection(row, 8);
-        // StatusLabel is a single element, so calling this twice would give it a second parent,
-        // which WPF rejects.
-        AddSection(StatusLabel, 0);
+        // StatusLabel is a single element: it is placed once, and stays where it is (a results
+        // sheet keeps it in its footer).
+        if (StatusLabel.Parent == null) AddSection(StatusLabel, 0);
     }
 }
 

@@ -88,6 +88,10 @@ public sealed class CzAsk : CzDialogWindow
     public static CzAnswer Choose(Window? owner, string title, string text, string yes, string no)
         => Run(owner, title, text, yes, no, cancel: true);
 
+    /// <summary>Yes or No; closing the dialog from the title bar answers Cancel.</summary>
+    public static CzAnswer YesNo(Window? owner, string title, string text)
+        => Run(owner, title, text, "Yes", "No", cancel: false);
+
     public static void Tell(Window? owner, string title, string text)
         => Run(owner, title, text, "OK", null, cancel: false);
 

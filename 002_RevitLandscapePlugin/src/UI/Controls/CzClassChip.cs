@@ -54,16 +54,16 @@ public static class CzClassChip
     }
 
     /// <summary>
-    /// Level2 and Level3 share fill and ink and differ only in the dot colour; any other level
+    /// Yellow and Orange share fill and ink and differ only in the dot colour; any other level
     /// value falls to the neutral set.
     /// </summary>
     public static (string Bg, string Fg, string Dot) Brushes(ToleranceLevel level) =>
         level switch
         {
-            ToleranceLevel.Level1 => ("CZ.Brush.Canopy50", "CZ.Brush.Canopy700", "CZ.Brush.ClassGreen"),
-            ToleranceLevel.Level2 => ("CZ.Brush.Warning100", "CZ.Brush.Warning700", "CZ.Brush.ClassYellow"),
-            ToleranceLevel.Level3 => ("CZ.Brush.Warning100", "CZ.Brush.Warning700", "CZ.Brush.ClassOrange"),
-            ToleranceLevel.Level4 => ("CZ.Brush.Danger100", "CZ.Brush.Danger600", "CZ.Brush.ClassRed"),
+            ToleranceLevel.Green  => ("CZ.Brush.Canopy50", "CZ.Brush.Canopy700", "CZ.Brush.ClassGreen"),
+            ToleranceLevel.Yellow => ("CZ.Brush.Warning100", "CZ.Brush.Warning700", "CZ.Brush.ClassYellow"),
+            ToleranceLevel.Orange => ("CZ.Brush.Warning100", "CZ.Brush.Warning700", "CZ.Brush.ClassOrange"),
+            ToleranceLevel.Red    => ("CZ.Brush.Danger100", "CZ.Brush.Danger600", "CZ.Brush.ClassRed"),
             _ => ("CZ.Brush.SurfaceSunken", "CZ.Brush.InkMuted", "CZ.Brush.ClassNone"),
         };
 }

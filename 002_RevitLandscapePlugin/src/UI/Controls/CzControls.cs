@@ -144,7 +144,7 @@ public static class CzSpeciesListItem
 /// <summary>
 /// Toast notifications - bottom-left, shown in the optional shared <see cref="Host"/> panel,
 /// with a topmost overlay window as the standalone fallback. Errors do not auto-dismiss.
-/// Card styling is theme-aware: error = Danger-600, info/success = Ink.
+/// Card styling is theme-aware: error = Danger-600, warning = Warning-700, info/success = Ink.
 /// </summary>
 public static class CzToast
 {
@@ -171,7 +171,8 @@ public static class CzToast
             MaxWidth = 460,
             HorizontalAlignment = HorizontalAlignment.Left,
         };
-        card.SetResourceReference(Border.BackgroundProperty, kind == CzToastKind.Error ? "CZ.Brush.Danger600" : "CZ.Brush.Ink");
+        card.SetResourceReference(Border.BackgroundProperty, kind == CzToastKind.Error ? "CZ.Brush.Danger600"
+            : kind == CzToastKind.Warning ? "CZ.Brush.Warning700" : "CZ.Brush.Ink");
         // When the shadow resource is missing this is null and the card has no shadow.
         card.Effect = Application.Current.TryFindResource("CZ.Shadow.Float") as Effect;
         var grid = new DockPanel();
@@ -188,7 +189,7 @@ public static class CzToast
             DockPanel.SetDock(retry, Dock.Right);
             grid.Children.Add(retry);
         }
-        var icon = CzIcons.Create(kind == CzToastKind.Error ? "warning" : kind == CzToastKind.Info ? "info" : "check", 16);
+        var icon = CzIcons.Create(kind is CzToastKind.Error or CzToastKind.Warning ? "warning" : kind == CzToastKind.Info ? "info" : "check", 16);
         icon.Margin = new Thickness(0, 0, 10, 0);
         icon.VerticalAlignment = VerticalAlignment.Center;
         TextElement.SetForeground(icon, Brushes.White);
@@ -235,7 +236,7 @@ public static class CzToast
             remove = () => window.Close();
         }
         dismiss.Click += (_, _) => remove();
-        // Errors stay until dismissed. Info and done toasts close after 6 seconds.
+        // Errors stay until dismissed. Info, done and warning toasts close after 6 seconds.
         if (kind != CzToastKind.Error)
         {
             var timer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(6) };

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
 
@@ -18,7 +19,7 @@ public static class CzFormGrid
     }
 
     /// <param name="unit">Stored in the input's Tag.</param>
-    public static TextBox AddNumericRow(Grid grid, string label, string unit, string initialValue, string? hint = null)
+    public static TextBox AddNumericRow(Grid grid, string label, string? unit = null, string initialValue = "", string? hint = null)
     {
         // Rows are appended: the new row index is the current row count, so fields appear in call
         // order.
@@ -52,13 +53,69 @@ public static class CzFormGrid
         return box;
     }
 
-    public static TextBox AddTextRow(Grid grid, string label, string initialValue, string? unit = null)
+    public static TextBox AddTextRow(Grid grid, string label, string initialValue = "", string? unit = null)
     {
         // Reuses the numeric row and then left-aligns the text; the box still carries the
         // CZ.TextBox.Numeric style, and a null unit leaves Tag null.
         var box = AddNumericRow(grid, label, unit!, initialValue);
         box.TextAlignment = TextAlignment.Left;
         return box;
+    }
+
+    /// <summary>A row with a drop-down of the given choices; each item shows its text and carries
+    /// its value in Tag. Nothing is selected until the caller sets SelectedIndex.</summary>
+    public static ComboBox AddSelectRow(Grid grid, string label, IEnumerable<(string Text, object Value)> choices)
+    {
+        var combo = new ComboBox();
+        foreach (var (text, value) in choices)
+            combo.Items.Add(new ComboBoxItem { Content = text, Tag = value });
+        AddControlRow(grid, label, combo);
+        return combo;
+    }
+
+    /// <summary>A row with a drop-down of text options, the given one selected; each item carries
+    /// its text in Tag. A unit, when given, stands after the drop-down.</summary>
+    public static ComboBox AddChoiceRow(Grid grid, string label, string? unit, IList<string> options, string? selected)
+    {
+        var combo = new ComboBox { MinWidth = 120 };
+        foreach (var option in options)
+        {
+            var item = new ComboBoxItem { Content = option, Tag = option };
+            combo.Items.Add(item);
+            if (option == selected) combo.SelectedItem = item;
+        }
+        if (string.IsNullOrEmpty(unit))
+        {
+            AddControlRow(grid, label, combo);
+            return combo;
+        }
+        var row = new DockPanel();
+        var caption = CzText.Caption(unit!);
+        caption.Margin = new Thickness(6, 0, 0, 0);
+        caption.VerticalAlignment = VerticalAlignment.Center;
+        DockPanel.SetDock(caption, Dock.Right);
+        row.Children.Add(caption);
+        row.Children.Add(combo);
+        AddControlRow(grid, label, row);
+        return combo;
+    }
+
+    /// <summary>A section title across both columns; a plain grid gets the form's two columns
+    /// first.</summary>
+    public static void AddSection(Grid grid, string title)
+    {
+        if (grid.ColumnDefinitions.Count == 0)
+        {
+            grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star), MinWidth = 160 });
+            grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(180) });
+        }
+        int row = grid.RowDefinitions.Count;
+        grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        var header = CzText.Section(title);
+        header.Margin = new Thickness(0, row == 0 ? 0 : 8, 0, 8);
+        Grid.SetRow(header, row);
+        Grid.SetColumnSpan(header, 2);
+        grid.Children.Add(header);
     }
 
     /// <summary>Row whose value cell holds an arbitrary control (ComboBox, checkbox stack...).</summary>

@@ -48,6 +48,7 @@ public enum CzToastKind
     Done = 0,
     Info = 1,
     Error = 2,
+    Warning = 3,
 }
 
 public enum CzVerdictKind

@@ -2,8 +2,8 @@ using System.Collections.Generic;
 
 namespace RevitLandscapePlugin.UI.Controls;
 
-// The feedback model expressed as one typed object: an ambient notice with a severity tier.
-public enum CzNoticeSeverity { Advisory, Warning, Error }
+// The feedback model expressed as one typed object: an ambient notice with a severity tier
+// (CzNoticeSeverity, in CzKinds.cs).
 
 /// <summary>
 /// A typed, severity-tiered ambient notice. Data only, no WPF types.

@@ -34,12 +34,12 @@ public static class CzVerdict
 {
     public static FrameworkElement Create(CzVerdictInfo v)
     {
-        // Any kind other than Warn or Danger falls through to the green check look, including
+        // Any kind other than Warn or Bad falls through to the green check look, including
         // values outside the enum.
         var (bgKey, borderKey, glyphKey, icon) = v.Kind switch
         {
             CzVerdictKind.Warn   => ("CZ.Brush.Warning100", "CZ.Brush.Warning700", "CZ.Brush.Warning700", "warning"),
-            CzVerdictKind.Danger => ("CZ.Brush.Danger100", "CZ.Brush.Danger600", "CZ.Brush.Danger600", "warning"),
+            CzVerdictKind.Bad    => ("CZ.Brush.Danger100", "CZ.Brush.Danger600", "CZ.Brush.Danger600", "warning"),
             _                    => ("CZ.Brush.Canopy50",  "CZ.Brush.Canopy100", "CZ.Brush.Canopy600",  "check"),
         };
 

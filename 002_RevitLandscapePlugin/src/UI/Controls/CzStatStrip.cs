@@ -31,6 +31,8 @@ public static class CzStatStrip
     /// <summary>
     /// One equal-width column in a single row per stat.
     /// </summary>
+    public static UniformGrid Create(params CzStat[] stats) => Create((IReadOnlyList<CzStat>)stats);
+
     public static UniformGrid Create(IReadOnlyList<CzStat> stats)
     {
         var grid = new UniformGrid { Rows = 1, Columns = stats.Count };
