@@ -177,7 +177,7 @@ namespace RevitLandscapePlugin.Core
         public double TrunkDiameterM { get; }
         public double TrunkHeightM { get; }
         public double FoliageHeightM { get; }
-        public double FoliageWidthM { get; }
+        public double FoliageWidthM { get; init; }
         public double FoliageDensity { get; }
         public double RootRadiusM { get; }
         public double RootDepthM { get; }

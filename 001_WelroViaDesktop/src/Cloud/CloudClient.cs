@@ -231,7 +231,7 @@ public sealed class CloudClient
     public Task<CloudMe> RenameMeAsync(string name) => Call<CloudMe>(new HttpMethod("PATCH"), "/v1/me", new { name });
 
     public Task<CloudFarm> CreateFarmAsync(string name, bool acceptTerms) =>
-        Call<CloudFarm>(HttpMethod.Post, "/v1/farms", new { name, accept_terms = acceptTerms, terms_version = Legal.TermsWindow.Version });
+        Call<CloudFarm>(HttpMethod.Post, "/v1/farms", new { name, accept_terms = acceptTerms, terms_version = Legal.TermsDocument.Version });
 
     public Task<CloudFarm> FarmAsync(string farmId) => Call<CloudFarm>(HttpMethod.Get, "/v1/farms/" + farmId);
 
@@ -423,7 +423,7 @@ public sealed class CloudClient
     public async Task<string> CheckoutAsync(string farmId, string item)
     {
         var j = await Call<JsonElement>(HttpMethod.Post, $"/v1/farms/{farmId}/checkout",
-            new { item, accept_terms = true, terms_version = Legal.TermsWindow.Version });
+            new { item, accept_terms = true, terms_version = Legal.TermsDocument.Version });
         return j.GetProperty("url").GetString()!;
     }
 

@@ -7,18 +7,19 @@ using System.Windows.Controls;
 using WelroVia.Desktop.Shell;
 using RevitLandscapePlugin.Services;
 using RevitLandscapePlugin.UI.Controls;
+using static WelroVia.Desktop.Legal.TermsDocument;
 
 namespace WelroVia.Desktop.Legal
 {
     /// <summary>
-    /// The licence agreement: 18 or older, and the terms. The wording is one embedded document
-    /// with a version, shown in English, French or Arabic, right to left for Arabic.
+    /// The terms' embedded document and its version, apart from the window so that the cloud
+    /// calls that send the version don't need the window.
     /// </summary>
-    internal sealed class TermsWindow : CzDialogWindow
+    internal static class TermsDocument
     {
         // ---- The document -----------------------------------------------------------
 
-        private sealed class Doc
+        internal sealed class Doc
         {
             [System.Text.Json.Serialization.JsonPropertyName("version")]
             public string Version { get; set; }
@@ -33,7 +34,7 @@ namespace WelroVia.Desktop.Legal
             public Text Ar { get; set; }
         }
 
-        private sealed class Text
+        internal sealed class Text
         {
             [System.Text.Json.Serialization.JsonPropertyName("title")]
             public string Title { get; set; }
@@ -57,7 +58,7 @@ namespace WelroVia.Desktop.Legal
             public List<Section> Sections { get; set; } = new();
         }
 
-        private sealed class Section
+        internal sealed class Section
         {
             [System.Text.Json.Serialization.JsonPropertyName("h")]
             public string H { get; set; }
@@ -68,16 +69,25 @@ namespace WelroVia.Desktop.Legal
 
         private static Doc _doc;
 
-        private static Doc Load()
+        internal static Doc Load()
         {
             // The embedded document is read once and kept for the rest of the process.
             if (_doc != null) return _doc;
-            using Stream s = typeof(TermsWindow).Assembly.GetManifestResourceStream("welrovia-terms.json");
+            using Stream s = typeof(TermsDocument).Assembly.GetManifestResourceStream("welrovia-terms.json");
             using StreamReader r = new(s);
             _doc = System.Text.Json.JsonSerializer.Deserialize<Doc>(r.ReadToEnd());
             return _doc;
         }
 
+        public static string Version => Load().Version;
+    }
+
+    /// <summary>
+    /// The licence agreement: 18 or older, and the terms. The wording is one embedded document
+    /// with a version, shown in English, French or Arabic, right to left for Arabic.
+    /// </summary>
+    internal sealed class TermsWindow : CzDialogWindow
+    {
         private static string AcceptedFile => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "WelroVia", "terms-accepted.txt");
 
         public static bool Accepted()
@@ -114,8 +124,6 @@ namespace WelroVia.Desktop.Legal
             // Has no owner and a fixed position.
             return new TermsWindow(asking: true) { Left = 0, Top = 0, WindowStartupLocation = WindowStartupLocation.Manual };
         }
-
-        public static string Version => Load().Version;
 
         /// <summary>The 18+ and the agreements for a workspace. True once accepted; reading the terms asks again.</summary>
         public static bool AcceptForWorkspace(Window owner)

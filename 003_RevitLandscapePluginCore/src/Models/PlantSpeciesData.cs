@@ -5,7 +5,7 @@ using RevitLandscapePlugin.Core.Tolerance;
 
 namespace RevitLandscapePlugin.Core.Models;
 
-public sealed class PlantSpeciesData
+public class PlantSpeciesData
 {
     /// <summary>
     /// These snake_case keys are the library file format. C# property names can change freely, but

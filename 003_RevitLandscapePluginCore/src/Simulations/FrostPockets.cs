@@ -14,6 +14,18 @@ namespace RevitLandscapePlugin.Core.Simulations
     public int Rows { get; set; }
     public int Cols { get; set; }
     public double[,] Z { get; set; }
+
+    public DemGrid() { }
+    /// <summary>A grid over the given heights, Z[row, column], with 1 m cells from the origin.</summary>
+    public DemGrid(double[,] z) { Z = z; Rows = z.GetLength(0); Cols = z.GetLength(1); }
+    /// <summary>Heights z(x, y) taken at every cell centre of a rows × cols grid.</summary>
+    public static DemGrid FromFunction(int rows, int cols, double cell, Func<double, double, double> z)
+    {
+      var g = new DemGrid(new double[rows, cols]) { Cell = cell };
+      for (int r = 0; r < rows; r++)
+        for (int c = 0; c < cols; c++) g.Z[r, c] = z(g.X(c), g.Y(r));
+      return g;
+    }
     /// <summary>
     /// No-data (NaN) cells count as outside, just like out-of-range indices.
     /// </summary>
@@ -102,11 +114,11 @@ namespace RevitLandscapePlugin.Core.Simulations
       double rhPercent = double.NaN, double ghiWm2 = double.NaN)
     { Month = month; Day = day; Hour = hour; TempC = tempC; WindMs = windMs;
       RhPercent = rhPercent; GhiWm2 = ghiWm2; }
-    public int Month { get; }
+    public int Month { get; init; }
     public int Day { get; }
     public int Hour { get; }
-    public double TempC { get; }
-    public double WindMs { get; }
+    public double TempC { get; init; }
+    public double WindMs { get; init; }
     public double RhPercent { get; }
     public double GhiWm2 { get; }
     public static List<WeatherHour> ParseEpw(string text)

@@ -54,8 +54,12 @@ namespace RevitLandscapePlugin.Core.Simulations
             var state = GrowthModel.Compute(Species, Math.Max(0, age));
             return Adjust != null ? Adjust(state) : state;
         }
-        public GrowthState State => StateAt(AgeYears);
-        public string Name => Species?.CommonName ?? Species?.Id ?? "plant";
+        /// <summary>The size at AgeYears; a state set here (a given size) stands instead.</summary>
+        public GrowthState State { get => _state ?? StateAt(AgeYears); set => _state = value; }
+        private GrowthState? _state;
+        /// <summary>The species' name unless a name is set here.</summary>
+        public string Name { get => _name ?? Species?.CommonName ?? Species?.Id ?? "plant"; set => _name = value; }
+        private string _name;
     }
 
     /// <summary>A tree as the view tester sees it: a vertical cylinder of crown over a vertical
@@ -96,11 +100,15 @@ namespace RevitLandscapePlugin.Core.Simulations
     /// <summary>A designer zone of land: name, type, polygon and height.</summary>
     public sealed class SimZone
     {
-        public string Id { get; set; } = Guid.NewGuid().ToString("N");
+        /// <summary>A text or a number: drawn zones carry a GUID, greenhouses "gh" and their id.</summary>
+        public object Id { get; set; } = Guid.NewGuid().ToString("N");
         public string Name { get; set; }
         public string Type { get; set; }
         public List<PointXY> Polygon { get; set; } = new List<PointXY>();
         public double HeightM { get; set; }
+        /// <summary>Whether litter on the zone counts (paving, pool, ...); by default a zone of one of the target types.</summary>
+        public bool IsTarget { get => _isTarget ?? SimulationInputs.TargetTypes.Contains(Type); set => _isTarget = value; }
+        private bool? _isTarget;
 
         /// <summary>
         /// Fewer than three points have no area, so one or two points fall back to their average
@@ -176,7 +184,7 @@ namespace RevitLandscapePlugin.Core.Simulations
 
         public static SimZoneRecord From(SimZone z) => new SimZoneRecord
         {
-            Id = z.Id, Name = z.Name, Type = z.Type, HeightM = z.HeightM,
+            Id = z.Id?.ToString(), Name = z.Name, Type = z.Type, HeightM = z.HeightM,
             Points = z.Polygon.Select(p => new[] { p.X, p.Y }).ToList()
         };
     }
