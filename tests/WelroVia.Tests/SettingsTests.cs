@@ -1,0 +1,71 @@
+using RevitLandscapePlugin.Core.Livestock;
+using RevitLandscapePlugin.Core.Management;
+using RevitLandscapePlugin.Core.Project;
+using RevitLandscapePlugin.Services;
+
+namespace WelroVia.Tests;
+
+/// <summary>
+/// Settings (MainWindow.ThemeMenu): language (Tr.SetLanguage → LocalizationService), units
+/// (UiSettingsService → Core Units, as App and SetUnits apply them), the theme mode kept by
+/// UiSettingsService, and the farm's uses (Core FarmUses). The user's settings file is put back after.
+/// </summary>
+[Collection("Scene")]
+public class SettingsTests
+{
+    private static void KeepingSettings(Action test)
+    {
+        var file = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "RevitLandscapePlugin", "ui-settings.json");
+        var before = File.Exists(file) ? File.ReadAllBytes(file) : null;
+        var (system, area) = (Units.System, Units.Area);
+        var language = LocalizationService.CurrentLanguageCode;
+        try { test(); }
+        finally
+        {
+            LocalizationService.SetLanguage(language);
+            (Units.System, Units.Area) = (system, area);
+            if (before != null) File.WriteAllBytes(file, before); else File.Delete(file);
+        }
+    }
+
+    [Fact]
+    public void Chosen_units_language_and_theme_are_kept_and_applied() => KeepingSettings(() =>
+    {
+        UiSettingsService.SetUnits("imperial", "acre");
+        (Units.System, Units.Area) = UiSettingsService.GetUnits();
+        Assert.Equal("4.41 lb", Units.Text(2, "kg"));
+        Assert.Equal("2.47 acre", Units.Text(1, "ha"));
+        Assert.Equal("68 °F", Units.Text(20, "°C"));
+        Assert.Equal(2, Units.ToMetric(Units.Show(2, "m³"), "m³")!.Value, 9);
+
+        LocalizationService.SetLanguage("ar");
+        Assert.Equal("ar", UiSettingsService.GetLanguage());
+        Assert.True(LocalizationService.CurrentIsRtl);
+        LocalizationService.SetLanguage("fr");
+        Assert.False(LocalizationService.CurrentIsRtl);
+
+        UiSettingsService.SetAppTheme("Dark");
+        Assert.Equal("dark", UiSettingsService.GetAppTheme());
+        UiSettingsService.SetAppTheme("blue");
+        Assert.Equal("system", UiSettingsService.GetAppTheme());
+    });
+
+    [Fact]
+    public void Tools_for_uses_the_farm_does_not_have_are_hidden_unless_they_hold_data()
+    {
+        var p = new WelroViaProject();
+        Assert.True(FarmUses.Shows(p, "tool.animal", false));            // a farm that never chose sees everything
+        p.Uses = new FarmUses { HasCrops = true };
+        Assert.False(FarmUses.Shows(p, "tool.animal", false));
+        Assert.True(FarmUses.Shows(p, "tool.animal", true));             // show every tool
+        Assert.True(FarmUses.Shows(p, "tool.crop", false));
+        Assert.True(FarmUses.Shows(p, "tool.tree", false));              // trees are always shown
+        p.Livestock = new LivestockData { Groups = { new LivestockGroup() } };
+        Assert.True(FarmUses.Shows(p, "check.animals", false));          // a use with data stays shown
+
+        var guessed = FarmUses.Guess(p);
+        Assert.Equal(new[] { "animals" }, FarmUses.All.Where(guessed.Get));
+        // the farm's choice is saved with the project
+        Assert.True(WelroViaProject.FromJson(p.ToJson()).Uses!.HasCrops);
+    }
+}
