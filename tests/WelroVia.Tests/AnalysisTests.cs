@@ -9,8 +9,6 @@ using RevitLandscapePlugin.TestScene;
 
 namespace WelroVia.Tests;
 
-[CollectionDefinition("Scene")] public sealed class SceneCollection { }
-
 /// <summary>
 /// The analyses of the rail's "Check" picker (MainWindow CheckLight, CheckWater, CheckNutrients,
 /// CheckTolerance, CheckCollision, CheckMaintenance), each through the service call its handler
