@@ -44,6 +44,7 @@ namespace WelroVia.Desktop
             var tmax = new[] { 16.4, 17.8, 20.4, 23.0, 26.6, 30.6, 33.2, 33.6, 30.9, 26.6, 21.4, 17.5 };
             _state.Project.ClimateDataset = new()
             {
+                Kind = ClimateSourceKind.Sample,
                 Name = "Sample normals (Sfax-like) - replace with your site's data",
                 Monthly = Enumerable.Range(1, 12).Select(m => new MonthlyClimate
                 {
