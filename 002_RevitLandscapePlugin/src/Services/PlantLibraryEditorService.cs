@@ -182,6 +182,17 @@ public static class PlantLibraryEditorService
         else
             obj.Remove("impacts");
 
+        // The salinity and production pages leave null when they are cleared.
+        if (s.Salinity is not null)
+            obj["salinity"] = JsonSerializer.SerializeToNode(s.Salinity);
+        else
+            obj.Remove("salinity");
+
+        if (s.Production is not null)
+            obj["production"] = JsonSerializer.SerializeToNode(s.Production);
+        else
+            obj.Remove("production");
+
         // s.Trunk, s.Foliage and s.Root are read without null checks, so all three must be
         // non-null.
         SetOrCreateObject(obj, "trunk", trunk =>
