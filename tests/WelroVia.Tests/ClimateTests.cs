@@ -18,7 +18,7 @@ public class ClimateTests
     {
         var path = Path.Combine(Directory.CreateTempSubdirectory("welrovia-climate-").FullName, "station.csv");
         File.WriteAllText(path, "# name: Sfax airport\n# latitude: 34.72\n# longitude: 10.69\n# period: 1991-2020\n"
-            + Csv("month,et0_mm_per_day,rainfall_mm,tmin_c,tmax_c", m => $"{m},{m * 0.5},{10 * m},{m},{m + 10}"));
+            + Csv("month,et0_mm_per_day,rainfall_mm,tmin_c,tmax_c", m => FormattableString.Invariant($"{m},{m * 0.5},{10 * m},{m},{m + 10}")));
 
         var data = ClimateService.ImportCsv(path);
 
@@ -113,7 +113,7 @@ public class ClimateTests
     [Fact]
     public void Typed_monthly_temperatures_replace_the_dataset_for_their_month_only()
     {
-        var s = new Sample(p =>
+        _ = new Sample(p =>
         {
             foreach (var m in p.ClimateDataset.Monthly) (m.TminC, m.TmaxC) = (5, 15);
             p.Climate = new ProjectClimate { MonthlyTemperatures = new() { new MonthlyTemperature { Month = 1, TminC = -2, TmaxC = 12 } } };
@@ -132,7 +132,7 @@ public class ClimateTests
     [Fact]
     public void Sample_normals_feed_the_weekly_schedule_and_a_partial_year_is_refused()
     {
-        var s = new Sample();
+        _ = new Sample();
 
         var schedule = ClimateService.RequireSchedule();
         Assert.Equal(6.9 * 7, schedule.GetWeeklyEt0Mm(28), 9);         // week 28 holds day 193, in July
