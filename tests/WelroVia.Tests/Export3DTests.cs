@@ -6,9 +6,6 @@ using RevitLandscapePlugin.Core.Viewer3D;
 
 namespace WelroVia.Tests;
 
-[CollectionDefinition("Scene")]
-public sealed class SceneCollection { }
-
 [Collection("Scene")]
 public class Export3DTests
 {
