@@ -341,4 +341,77 @@ public class ManagementTests
             .TrimEnd().Split(Environment.NewLine);
         Assert.Equal("2025-06-01,L1,Old grove,,80,kg,,,\"2025-05-10 Copper, 50% ; 2025-05-10 Dimethoate 1.25\",2025-06-07,YES", buyer[1]);
     }
+    [Fact]
+    public void A_sensor_export_is_read_as_described_and_a_second_import_replaces_instead_of_adding()
+    {
+        var file = Path.Combine(Directory.CreateTempSubdirectory("welrovia-sensors-").FullName, "logger.csv");
+        File.WriteAllLines(file, new[]
+        {
+            "Farm logger export;;;",
+            "Date;Heure;Soil moisture 30 cm;Rain (mm);Air temp",
+            "01/05/2026;06:00;23,5;0;14,2",
+            "01/05/2026;18:00;21,0;2,4;25,8",
+            "02/05/2026;06:00;150;0,6;13,0",
+            "not a date;06:00;20;0;12",
+        });
+        var table = SensorImport.ReadTable(file);
+        var (header, profile) = SensorImport.Guess(table);
+        Assert.Equal((1, 0, 1, false), (header, profile.TimeColumn, profile.TimeOfDayColumn, profile.MonthFirst));
+        Assert.Equal(new[] { ("soil_moisture", (double?)30), ("rain", null), ("air_temp", null) }, profile.Columns.Select(c => (c.Kind, c.DepthCm)));
+
+        var farm = new List<SensorSeries>();
+        var result = SensorImport.Run(farm, table, header, profile, "Logger", "old", new DateTime(2026, 5, 3));
+        // The 150 % soil moisture is a fault of the probe, and the last row has no date.
+        Assert.Equal((8, 0, 1, 1), (result.Added, result.Replaced, result.Rejected, result.RowsWithoutTime));
+        Assert.Equal((new DateTime(2026, 5, 1, 6, 0, 0), new DateTime(2026, 5, 2, 6, 0, 0)), (result.From!.Value, result.To!.Value));
+        var rain = SensorImport.Daily(farm.Single(x => x.Kind == "rain"), new DateTime(2026, 5, 1), new DateTime(2026, 5, 2));
+        var air = SensorImport.Daily(farm.Single(x => x.Kind == "air_temp"), new DateTime(2026, 5, 1), new DateTime(2026, 5, 1)).Single();
+        Assert.Equal(new[] { 2.4, 0.6 }, rain.Select(d => Math.Round(d.Value, 9)));
+        Assert.Equal((20.0, 14.2, 25.8, 2), (Math.Round(air.Value, 9), air.Min, air.Max, air.Count));
+
+        var again = SensorImport.Run(farm, table, header, profile, "Logger", "old", new DateTime(2026, 5, 4));
+        Assert.Equal((0, 8), (again.Added, again.Replaced));
+        Assert.Equal(3, farm.Count);
+        Assert.Equal(new[] { 23.5, 21.0 }, farm.Single(x => x.Kind == "soil_moisture").V);
+    }
+
+    [Theory]
+    [InlineData("03/05/2026 10:00", null, false, "2026-05-03 10:00")]
+    [InlineData("03/05/2026 10:00", null, true, "2026-03-05 10:00")]
+    [InlineData("45000.5", null, false, "2023-03-15 12:00")]
+    [InlineData("2026-05-03", "0,75", false, "2026-05-03 18:00")]
+    [InlineData("12", null, false, null)]
+    [InlineData("13/31/2026", null, false, null)]
+    public void Sensor_times_are_day_first_unless_told_and_take_excel_serials_and_a_time_apart(string date, string? time, bool monthFirst, string? expected)
+        => Assert.Equal(expected, SensorImport.Time(date, time, monthFirst)?.ToString("yyyy-MM-dd HH:mm", System.Globalization.CultureInfo.InvariantCulture));
+
+    [Fact]
+    public void Readings_sent_one_by_one_join_their_series_and_impossible_ones_are_turned_away()
+    {
+        var farm = new List<SensorSeries>();
+        var at = new DateTime(2026, 5, 1, 6, 0, 30);
+        var result = SensorImport.Merge(farm, new[]
+        {
+            new SensorReading { Source = "Gateway", Device = "probe-1", Kind = "soil_moisture", DepthCm = 30, Time = at, Value = 22 },
+            new SensorReading { Source = "Gateway", Device = "probe-1", Kind = "soil_moisture", DepthCm = 30, Time = at.AddSeconds(20), Value = 24 },
+            new SensorReading { Source = "Gateway", Device = "", Kind = "rain", DepthCm = 10, Time = at, Value = 1.2 },
+            new SensorReading { Source = "Gateway", Device = "probe-1", Kind = "leaf_wetness", Time = at, Value = 3 },
+            new SensorReading { Source = "Gateway", Device = "probe-1", Kind = "air_rh", Time = at, Value = 130 },
+            null!,
+        }, new DateTime(2026, 5, 1));
+        Assert.Equal((2, 1, 3), (result.Added, result.Replaced, result.Rejected));
+        Assert.Equal(new[] { ("probe-1", (double?)30, 24.0), ("Sensor", null, 1.2) }, farm.Select(x => (x.Name, x.DepthCm, x.V.Single())));
+    }
+
+    [Fact]
+    public void The_crop_health_ramp_stretches_a_narrow_spread_and_keeps_values_outside_it_on_its_ends()
+    {
+        Assert.Null(CropHealthScale.Range(Array.Empty<double>()));
+        var range = CropHealthScale.Range(new[] { 0.45, 0.55 })!.Value;
+        Assert.Equal((0.4, 0.6), (Math.Round(range.low, 9), Math.Round(range.high, 9)));
+        Assert.Equal(new[] { 0, 0, 2, 4, 4 }, new[] { 0.1, 0.41, 0.5, 0.59, 0.9 }.Select(v => CropHealthScale.Step(v, range)));
+        Assert.Equal((0.2, 0.8), CropHealthScale.Range(new[] { 0.8, 0.2, 0.5 })!.Value);
+        Assert.Equal("0.00", CropHealthScale.Format(-0.001));
+        Assert.Equal(new[] { "2025-03", "2025-04" }, CropHealthScale.Months(new[] { "2025-04-03", "2025-03-30", null, "2025", "2025-04-20" }));
+    }
 }
