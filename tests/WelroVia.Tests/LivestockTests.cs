@@ -57,6 +57,23 @@ public class LivestockTests
     }
 
     [Fact]
+    public void Ewes_are_fed_by_the_stage_their_mating_season_puts_them_in()
+    {
+        var p = Farm(new LivestockGroup
+        {
+            Name = "Ewes", SpeciesId = "sheep", BreedId = "barbarine", Females = 40,
+            Plan = new BreedingPlan { MatingStart = "2025-06-01" },
+        });
+        var months = LivestockFeeding.Plan(p, new DateTime(2025, 5, 1), Lib).Groups.Single().Months;
+        Dictionary<string, double> Heads(int i) => months[i].Heads.ToDictionary(kv => kv.Key, kv => Math.Round(kv.Value, 6));
+        // Flushing the 21 days before mating; births due mid-mating plus 150 days, 23 Nov at noon,
+        // after 42 days of late pregnancy, then 100 days of lactation: nine ewes in ten, the rest dry.
+        Assert.Equal(new Dictionary<string, double> { ["maintenance"] = Math.Round(40 * 10 / 31.0, 6), ["flushing"] = Math.Round(40 * 21 / 31.0, 6) }, Heads(0));
+        Assert.Equal(new Dictionary<string, double> { ["late_pregnancy"] = 27.6, ["maintenance"] = 4, ["lactation"] = 8.4 }, Heads(6));
+        Assert.Equal(new Dictionary<string, double> { ["lactation"] = 36, ["maintenance"] = 4 }, Heads(7));
+    }
+
+    [Fact]
     public void The_solver_finds_the_cheapest_corner_and_returns_null_when_there_is_none()
     {
         // Minimise 2x + 3y with x + y ≥ 10 and x ≤ 4: all the cheap x, the rest y.

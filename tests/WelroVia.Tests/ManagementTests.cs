@@ -273,6 +273,14 @@ public class ManagementTests
         Assert.Equal(11, y2025.TreesMeasured);
         Assert.Equal((36.0, 23.0, 2.6), (y2025.WaterM3!.Value, y2025.NKg!.Value, y2025.SoilEc!.Value));
         Assert.Equal(new[] { "Foliar feed" }, MeasurementTrends.Uncounted(data, 2025));
+
+        // A deleted reading the cloud already holds is kept aside, for the next sync to retract.
+        var synced = data.Measurements[0];
+        synced.OnCloud = true;
+        data.RemoveMeasurement(synced);
+        data.RemoveMeasurement(data.Measurements[0]);
+        Assert.Equal(new[] { synced }, data.Settings.CloudMeasurementsDeleted);
+        Assert.Equal(5, data.Measurements.Count);
     }
 
     [Fact]
