@@ -76,6 +76,36 @@ public class CloudTests
     }
 
     [Fact]
+    public async Task Publishing_a_report_puts_the_project_on_a_farm_of_its_name_and_links_it()
+    {
+        // FarmPublish is internal to the program: reached as the self test's export reaches it.
+        var publish = typeof(CloudClient).Assembly.GetType("WelroVia.Desktop.Cloud.FarmPublish")!.GetMethod("Run")!;
+        Task Publish(params string[] args) => (Task)publish.Invoke(null, args)!;
+        var folder = Directory.CreateTempSubdirectory("welrovia-publish-").FullName;
+        string file = Path.Combine(folder, "study.welrovia"), pdf = Path.Combine(folder, "report.pdf"), log = Path.Combine(folder, "publish.txt");
+        var name = "Publish farm " + Guid.NewGuid().ToString("N")[..6];
+        var project = AppState.NewProject(name);
+        project.Site = new ProjectSite { Latitude = 36.8, Longitude = 10.2 };
+        project.Save(file);
+        File.WriteAllBytes(pdf, new byte[250_000]);
+
+        await Client.SignOutAsync();
+        await Publish(file, pdf, "Full report", log);
+        Assert.Equal(new[] { "not signed in: sign in in the Windows app first" }, File.ReadAllLines(log));
+
+        await _cloud.SignInAsync(NewEmail("publisher"), "Publisher");
+        await Publish(file, pdf, "Full report", log);
+        Assert.Equal(new[]
+        {
+            "account: Publisher on " + Client.Server, "farm created: " + name, "site created: " + name,
+            "project saved to the farm: version 1", "report sent: Full report (0.3 MB)",
+        }, File.ReadAllLines(log));
+        var link = WelroViaProject.Load(file).Cloud!;
+        var site = Assert.Single(await Client.GetSitesAsync(link.FarmId!));
+        Assert.Equal((name, name, site.Id, 1, 1), (link.FarmName, link.SiteName, link.SiteId, link.Version, site.ProjectVersion));
+    }
+
+    [Fact]
     public async Task Records_go_to_their_parcel_and_tree_histories_and_a_deleted_one_leaves_them()
     {
         await _cloud.SignInAsync(NewEmail("keeper"), "Keeper");
