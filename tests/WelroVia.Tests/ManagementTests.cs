@@ -6,9 +6,6 @@ using WelroVia.Desktop;
 
 namespace WelroVia.Tests;
 
-[CollectionDefinition("Scene")]
-public sealed class SceneCollection { }
-
 /// <summary>
 /// Farm management (J32): the Core calls behind ManagementWindow's pages. The window itself is
 /// WPF, so its resolver (ManagementWindow.SiteOf) is built here the same way from the open project.
