@@ -1,0 +1,79 @@
+using System.Globalization;
+using System.Net;
+using System.Text.RegularExpressions;
+using RevitLandscapePlugin.Core.Reporting;
+using RevitLandscapePlugin.Services;
+using RevitLandscapePlugin.TestScene;
+
+namespace WelroVia.Tests;
+
+/// <summary>J31: FullReportService.Generate gathers the analyses into ReportInputs, then renders them
+/// with Core ReportAssembler and ReportTemplateEngine (the embedded full-report-template.html).
+/// Generate itself asks the WPF base map for its colour image (BaseMapUnderlay.Colour returns a
+/// BitmapSource), so it can't load here: the inputs are gathered as it gathers them, then rendered.</summary>
+[Collection("Scene")]
+public class FullReportTests
+{
+    /// <summary>The design, site zones, climate summary and water year, as GenerateReport fills them.</summary>
+    private static ReportInputs Inputs()
+    {
+        var scene = SceneState.Current;
+        var inputs = new ReportInputs
+        {
+            ProjectName = "Test orchard", AuthorName = "Amel Tester", ClientName = "Ben Salah farm",
+            ReportDate = new DateTime(2025, 3, 1), Library = scene.Library,
+            Instances = scene.Instances.ToList(), ZoneNameOf = i => scene.GetZoneForInstance(i)?.Name,
+        };
+        inputs.WaterYear = WaterAnalysisService.ComputeFullYear(0, inputs.IrrigationEfficiency).Item1;
+        var members = ReportScopeService.Members();
+        inputs.SiteZones = scene.Zones.Select(z => new ReportSiteZone
+        {
+            Id = z.Id, Name = z.Name, Soil = z.Soil, Water = z.Water, Boundary = z.Boundary.ToList(),
+            PlantIds = members.TryGetValue(z.Id, out var ids) ? ids.ToList() : new List<int>(),
+        }).ToList();
+        var climate = ClimateService.Current;
+        inputs.ClimateSummary = new ReportClimateSummary { Source = climate.Name, AnnualRainfallMm = climate.AnnualRainfallMm, AnnualEt0Mm = climate.AnnualEt0Mm };
+        return inputs;
+    }
+
+    /// <summary>The rendered page's text, tags and styles removed.</summary>
+    private static string Text(string html) => Regex.Replace(WebUtility.HtmlDecode(Regex.Replace(
+        Regex.Replace(html, "<(script|style)[^>]*>.*?</\\1>", " ", RegexOptions.Singleline), "<[^>]+>", " ")), "\\s+", " ");
+
+    [Fact]
+    public void Report_shows_the_orchard_its_zones_water_and_climate()
+    {
+        new Sample();
+        var inputs = Inputs();
+
+        var text = Text(ReportTemplateEngine.Render(ReportAssembler.Build(inputs)));
+
+        Assert.Contains("Test orchard Ben Salah farm", text);
+        Assert.Contains("Report date 1 Mar 2025 · Amel Tester", text);
+        Assert.Contains("46 plants · 2 species", text);
+        Assert.Contains("Apple 'Gala' Malus domestica 'Gala' × 30 Olive 'Chemlali' Olea europaea 'Chemlali' × 16", text);
+        Assert.Contains("Old grove 16 plants Sandy loam 7.0 2.0 dS/m", text);
+        // TDS from EC: 640 mg/L per dS/m up to 5 dS/m, 800 above.
+        Assert.Contains("6.0 dS/m ≈ 4,800 mg/L", text);
+        Assert.Contains("1.5 dS/m ≈ 960 mg/L", text);
+        // The sample's monthly normals: 349 mm of rain, ET0 of 1521.6 mm.
+        Assert.Contains("Annual rainfall 349 mm Annual reference evapotranspiration (ET0) 1522 mm", text);
+        var peak = inputs.WaterYear!.Max(w => w.SiteTotalAppliedWaterLiters);
+        Assert.Contains($"Peak week {peak.ToString("#,##0", CultureInfo.InvariantCulture)} L", text);
+    }
+
+    [Fact]
+    public void Report_leaves_out_excluded_sections_and_speaks_the_chosen_language()
+    {
+        new Sample();
+        var inputs = Inputs();
+        inputs.ExcludedSections = new() { ReportText.Water.Key };
+        inputs.Language = ReportLanguage.French;
+
+        var text = Text(ReportTemplateEngine.Render(ReportAssembler.Build(inputs)));
+
+        Assert.Contains("Rapport de site", text);
+        Assert.DoesNotContain("Site report", text);
+        Assert.DoesNotContain("Peak week", text);
+    }
+}
