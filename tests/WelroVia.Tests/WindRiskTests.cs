@@ -71,4 +71,28 @@ public class WindRiskTests
         Assert.Contains("crown reduction 40 %", string.Join(";", notes));
         Assert.True(after.Ratio > before.Ratio);
     }
+
+    [Fact]
+    public void Windbreak_optimizer_proposes_a_hedge_upwind_of_the_trees_at_risk()
+    {
+        // A month of wind from the west only, 30 m/s gusting to 45: the olives of the west edge and
+        // the apples in the gaps between the olive rows (y = 1 and 9) stand it unsheltered.
+        var hours = Enumerable.Range(0, 24 * 31).Select(h => new WindHour(2024, 1, h % 24, 30, 270, 45)).ToList();
+        var s = new Sample(p => p.WindClimate = WindClimateBuilder.FromHours(hours, "Gale", "test"));
+        var before = WindAnalysisService.Run();
+        var search = new WindbreakSearch { Species = new() { s.State.Library.Get("casuarina") }, AgeYears = 5 };
+
+        var options = WindbreakOptimizer.Optimize(WindAnalysisService.BuildTrees(), WindAnalysisService.BuildBarriers(),
+            WindAnalysisService.Current!, before, search);
+
+        Assert.Equal(WindRiskClass.Red, before.Rows.Single(r => r.Id == 19).Class);
+        var best = options.First();
+        Assert.Equal((1, WindClimate.SectorOf(270)), (best.Rank, best.Sector));
+        // The line stands west of the edge crowns (x = -55 - 3.5) by the 3 m set-back.
+        Assert.All(best.Path, pt => Assert.Equal(-55 - 3.5 - 3, pt.X, 6));
+        Assert.Equal(before.Rows.Count(r => r.Class == WindRiskClass.Red), best.RedBefore);
+        Assert.True(best.ClassesAfter[19] < WindRiskClass.Orange);
+        Assert.Equal(best.RedBefore - best.RedAfter, best.AtRiskRemoved);
+        Assert.Equal(0, best.Worsened);
+    }
 }
