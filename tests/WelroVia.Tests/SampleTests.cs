@@ -2,6 +2,7 @@ using RevitLandscapePlugin.TestScene;
 
 namespace WelroVia.Tests;
 
+[Collection("Scene")]
 public class SampleTests
 {
     [Fact]
