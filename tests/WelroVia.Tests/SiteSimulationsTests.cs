@@ -80,4 +80,27 @@ public class SiteSimulationsTests
 
         Assert.Equal(new[] { "1 flag(s):", "   Year 0 - Olive #16 (medium flammability) reaches the immediate zone of House (0.5 m from the wall)" }, run.Lines);
     }
+
+    [Fact]
+    public void Heat_comfort_takes_the_hottest_afternoon_hour_of_the_weather_file()
+    {
+        // Three July days at 30 C; 2 July 15:00-16:00 reaches 44 C, and a 46 C night hour is not an afternoon.
+        var epw = new System.Text.StringBuilder(string.Concat(Enumerable.Range(1, 8).Select(i => $"HEADER {i}\n")));
+        for (int day = 1; day <= 3; day++)
+            for (int hour = 1; hour <= 24; hour++)
+            {
+                var f = Enumerable.Repeat("0", 35).ToArray();
+                (f[0], f[1], f[2], f[3]) = ("2020", "7", day.ToString(), hour.ToString());
+                (f[6], f[8], f[13], f[21]) = (day == 2 && hour == 16 ? "44" : day == 3 && hour == 3 ? "46" : "30", "20", "850", "1.5");
+                epw.Append(string.Join(",", f)).Append('\n');
+            }
+        var s = Site();
+        var path = Path.Combine(s.Folder, "july.epw");
+        File.WriteAllText(path, epw.ToString());
+        SceneState.Current.SimulationInputs.EpwPath = path;
+
+        var run = SiteSimulationService.Run(SimKind.HeatComfort, new SimOptions());
+
+        Assert.Equal("2 Jul 15.5 h: air 44 C, RH 20 %, wind 1.5 m/s (hottest afternoon of the EPW)", run.Lines[0]);
+    }
 }
