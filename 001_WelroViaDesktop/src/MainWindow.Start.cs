@@ -327,18 +327,6 @@ public sealed partial class MainWindow : Window, IPlantEditor
 
     // ------------------------------------------------------------------ projects on a farm
 
-    /// <summary>A site of my farms to open, after signing in and leaving the open project; null when cancelled.</summary>
-    private async Task<(CloudFarm Farm, CloudSite Site)?> PickFarmProject()
-    {
-        if (!_cloud.SignedIn && !await SignIn()) return null;
-        if (!ConfirmDiscard()) return null;
-        var pick = new CloudOpenWindow(false, _state.Project.Name) { Owner = this };
-        if (pick.ShowDialog() != true || pick.Farm == null || pick.Site == null) return null;
-        return (pick.Farm, pick.Site);
-    }
-
-    private async void LoadProject((CloudFarm Farm, CloudSite Site) picked) => await OpenSite(picked.Farm, picked.Site);
-
     /// <summary>The first site of a farm just made, named after the project and placed at its origin; the project is linked to it.</summary>
     private async Task AddFirstSiteAsync(CloudFarm farm)
     {
