@@ -230,6 +230,9 @@ public class LivestockTests
         Assert.Equal(shipped.RootElement.GetProperty("species").GetArrayLength(), AnimalLibrary.Bundled.Species.Count);
         var (sheep, barbarine) = AnimalLibrary.Bundled.Breed("barbarine");
         Assert.Equal(("sheep", 45.0), (sheep.Id, barbarine.AdultKg["female"]));
+        // The library window names the confidences H, M and L; any other shows as "Your figure".
+        Assert.All(AnimalLibrary.Bundled.Species.SelectMany(sp => sp.Breeds.Select(b => b.Confidence).Append(sp.Reproduction.Confidence)),
+            c => Assert.Contains(c, new[] { "H", "M", "L" }));
         Assert.Equal(12.8, FeedLibrary.Default.Feed("barley").Me);
         Assert.Contains(DiseaseLibrary.Default.For("sheep"), d => d.Id == "enterotoxaemia");
         Assert.Empty(DiseaseLibrary.Default.For("camel"));

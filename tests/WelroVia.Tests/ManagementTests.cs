@@ -70,6 +70,18 @@ public class ManagementTests
     }
 
     [Fact]
+    public void Today_names_the_planted_crops_in_their_harvest_season()
+    {
+        var s = new Sample();
+        // The steps of ManagementWindow.HarvestWindowsNow, for a month given here.
+        string[] InSeason(int month) => s.Project.Plants.Select(p => s.State.Species(p.SpeciesId)).Distinct()
+            .Where(sp => sp?.Production?.HarvestMonths?.Contains(month) == true).Select(sp => sp!.CommonName).ToArray();
+        Assert.Equal(new[] { "Apple 'Gala'" }, InSeason(9));
+        Assert.Equal(new[] { "Olive 'Chemlali'" }, InSeason(12));
+        Assert.Empty(InSeason(4));
+    }
+
+    [Fact]
     public void A_spray_is_checked_against_its_label_the_season_the_lot_and_the_harvests()
     {
         var data = new ManagementData { Settings = { Audits = { AuditStandards.OrganicEu } } };

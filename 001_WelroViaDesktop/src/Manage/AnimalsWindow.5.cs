@@ -235,8 +235,6 @@ namespace WelroVia.Desktop.Manage
         /// <summary>What happened to the animals, newest first.</summary>
         private void RenderRecords(StackPanel body)
         {
-            // The button does nothing on its own; the handler below opens the type menu on it.
-            var add = Small("Record", () => { }, true);
             var menu = new ContextMenu();
             foreach (string type in RecordMenu)
             {
@@ -245,7 +243,9 @@ namespace WelroVia.Desktop.Manage
                 item.Click += (s, e) => EditEvent(null, kind);
                 menu.Items.Add(item);
             }
-            add.Click += (s, e) => { menu.PlacementTarget = add; menu.IsOpen = true; };
+            // The button's own action opens the type menu on it.
+            Button? add = null;
+            add = Small("Record", () => { menu.PlacementTarget = add; menu.IsOpen = true; }, true);
             body.Children.Add(Toolbar("What happened to the animals, from here and from the workers' phones (brought in by Sync with phones). Births, deaths, sales and purchases change the counts.", new[] { add }));
             if (_data.Events.Count == 0) { body.Children.Add(Empty("Nothing recorded yet.")); return; }
 

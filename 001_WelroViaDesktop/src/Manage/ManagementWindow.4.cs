@@ -283,9 +283,9 @@ public sealed partial class ManagementWindow : CzDialogWindow
         {
             // A stock product: the diary spray with its concentration filled in, so the spray recommendation can count N, P and K.
             var stockItem = _data.Item(fromStock.Invoke())!;
-            stockItem.NPct = values.FirstOrDefault(v => v.Field.Key == "nPct").Get() is double n ? n : stockItem.NPct;
-            stockItem.PPct = values.FirstOrDefault(v => v.Field.Key == "pPct").Get() is double p ? p : stockItem.PPct;
-            stockItem.KPct = values.FirstOrDefault(v => v.Field.Key == "kPct").Get() is double c ? c : stockItem.KPct;
+            stockItem.NPct = values.FirstOrDefault(v => v.Field.Key == "n_pct").Get() is double n ? n : stockItem.NPct;
+            stockItem.PPct = values.FirstOrDefault(v => v.Field.Key == "p_pct").Get() is double p ? p : stockItem.PPct;
+            stockItem.KPct = values.FirstOrDefault(v => v.Field.Key == "k_pct").Get() is double c ? c : stockItem.KPct;
             var diary = new Treatment { Date = date(), Time = "00:00", Note = notes() };
             if (!string.IsNullOrEmpty(zone())) diary.ZoneIds.Add(zone());
             diary.Products.Add(new TreatmentProduct { ItemId = stockItem.Id, Quantity = values.FirstOrDefault(v => v.Field.Key == "quantity_kg").Get()!.Value });

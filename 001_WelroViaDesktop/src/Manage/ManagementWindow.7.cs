@@ -33,6 +33,8 @@ namespace WelroVia.Desktop.Manage
             PhoneTaskResult fromTasks = new PhoneTaskResult();
             var fromMoves = 0;
             var fromPeople = 0;
+            // The ids of the records this sync sends, which the second read skips as its own.
+            var sent = new HashSet<string>();
 
             PhoneImportResult result;
             string serverTime;
@@ -174,6 +176,7 @@ namespace WelroVia.Desktop.Manage
                 var visits = _data.Visits.Where(v => !v.OnCloud).ToList();
                 if (visits.Count > 0)
                 {
+                    sent.UnionWith(visits.Select(v => v.Id));
                     await cloud.SaveRecordsAsync(link.SiteId, visits.Select(v => new
                     {
                         id = v.Id, type = "visit", date = v.Date, zone_id = v.ZoneId,
@@ -199,6 +202,7 @@ namespace WelroVia.Desktop.Manage
                     data = PhoneSync.MeasurementData(m)
                 }).Concat(retracted.Select(m => (object)new { id = m.Id, type = "measurement", date = m.Date, deleted = true }));
                 var sendList = sending.ToList();
+                sent.UnionWith(measured.Concat(retracted).Select(m => m.Id));
                 for (var offset = 0; offset < sendList.Count; offset += 200)
                     await cloud.SaveRecordsAsync(link.SiteId, sendList.Skip(offset).Take(200));
                 foreach (var item in measured)
@@ -218,11 +222,12 @@ namespace WelroVia.Desktop.Manage
                 CzToast.Show("No connection to the cloud: " + e.Message, CzToastKind.Error);
                 return;
             }
-            // A phone record may have arrived between the two reads.
+            // A phone record may have arrived between the two reads; the records sent above come
+            // back too, and are left out.
             try
             {
                 // A failure here is ignored, and serverTime keeps the first read's time.
-                var (more, time) = await ReadPhoneRecords(link.SiteId, serverTime);
+                var (more, time) = await ReadPhoneRecords(link.SiteId, serverTime, sent);
                 result.Harvests += more.Harvests; result.Treatments += more.Treatments;
                 result.Observations += more.Observations; result.Visits += more.Visits;
                 result.Attendance += more.Attendance; result.Measurements += more.Measurements;
@@ -263,10 +268,10 @@ namespace WelroVia.Desktop.Manage
             Changed();
         }
 
-        private async System.Threading.Tasks.Task<(PhoneImportResult, string)> ReadPhoneRecords(string siteId, string since)
+        private async System.Threading.Tasks.Task<(PhoneImportResult, string)> ReadPhoneRecords(string siteId, string since, ISet<string>? mine = null)
         {
             var (records, serverTime) = await WelroVia.Desktop.Cloud.CloudClient.Current.RecordsSinceAsync(siteId, since);
-            var list = records.Select(r => new PhoneRecord
+            var list = records.Where(r => mine?.Contains(r.Id) != true).Select(r => new PhoneRecord
             {
                 Id = r.Id, PlantId = r.PlantId, ZoneId = r.ZoneId, Type = r.Type, Date = r.Date,
                 Author = r.Author, AuthorId = r.AuthorId, Deleted = r.Deleted,

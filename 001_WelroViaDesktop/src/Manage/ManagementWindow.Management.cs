@@ -73,7 +73,7 @@ public sealed partial class ManagementWindow
         {
             // The check reads the current field values into a draft and leaves the stored batch
             // untouched; only the first finding is shown.
-            var draft = DraftOf(chain, date, processor, lots, zones, input, outputs, measures, price, fee, note);
+            var draft = DraftOf(chain, date, processor, lots, zones, input, outputs, litres, measures, price, fee, note);
             CzToast.Show(ProcessingEngine.Check(chain, draft).FirstOrDefault()?.Text ?? "Nothing odd",
                 CzToastKind.Info);
         }));
@@ -91,7 +91,7 @@ public sealed partial class ManagementWindow
         if (form.ShowDialog() != true) return;
         // Input and outputs come from the same draft the check uses, so what is saved matches what
         // was checked.
-        var saved = DraftOf(chain, date, processor, lots, zones, input, outputs, measures, price, fee, note);
+        var saved = DraftOf(chain, date, processor, lots, zones, input, outputs, litres, measures, price, fee, note);
         batch.Date = date();
         batch.Processor = processor() ?? chain.Processor;
         // Blank entries are dropped: "A1, , B2" gives ["A1", "B2"].

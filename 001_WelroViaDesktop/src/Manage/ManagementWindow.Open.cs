@@ -42,6 +42,8 @@ public sealed partial class ManagementWindow : CzDialogWindow
         _changed = changed;
         // The farm's records live on the project, made on first use.
         _data = state.Project.Management ??= new ManagementData();
+        // An older project's mill deliveries become processing batches.
+        ProcessingEngine.Migrate(_data);
         _production = state.Project.Production ??= new ProjectProductionData();
         _site = SiteOf(state);
         _payMonth = new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1);
@@ -71,12 +73,16 @@ public sealed partial class ManagementWindow : CzDialogWindow
         refresh.Click += Refresh_Click;
         var season = CzButtons.Secondary("Season report");
         season.Click += (_, _) => SeasonReportMenu(season);
+        var settings = CzButtons.Secondary("Settings");
+        settings.Click += (_, _) => SettingsMenu(settings);
+        var advice = CzButtons.Secondary("Advice");
+        advice.Click += (_, _) => AdviceMenu(advice);
         var sync = CzButtons.Primary("Sync with phones");
         sync.ToolTip = "Brings the phones' records in, and sends the workers, tasks and stock out to them";
         sync.Click += async (_, _) => await SyncPhones();
         var close = CzButtons.Secondary("Close");
         close.IsCancel = true;
-        SetFooterButtons(refresh, season, sync, close);
+        SetFooterButtons(refresh, settings, advice, season, sync, close);
 
         _tabs.SelectedItem = (_pages.TryGetValue(tab ?? "today", out var start) ? start : _pages["today"]).Tab;
         // Hooked after the first page is chosen, which is then drawn once here.
@@ -121,11 +127,11 @@ public sealed partial class ManagementWindow : CzDialogWindow
 
     /// <summary>
     /// A batch read from the batch form's fields as they stand, for the check and the save.
-    /// Empty outputs are left out rather than stored as 0.
+    /// Empty outputs are left out rather than stored as 0; litres fill an empty main output.
     /// </summary>
     private static ProcessingBatch DraftOf(ProcessingChain chain, Func<string> date, Func<string> processor,
         Func<string> lots, Func<List<string>> zones, Func<double?> input,
-        List<(ProcessingOutput, Func<double?>)> outputs, List<(ProcessingMeasure, Func<double?>)> measures,
+        List<(ProcessingOutput, Func<double?>)> outputs, Func<double?>? litres, List<(ProcessingMeasure, Func<double?>)> measures,
         Func<double?> price, Func<double?> fee, Func<string> note)
     {
         var draft = new ProcessingBatch
@@ -142,6 +148,8 @@ public sealed partial class ManagementWindow : CzDialogWindow
         };
         foreach (var (output, read) in outputs)
             if (read() is double amount) draft.Outputs[output.Id] = amount;
+        if (litres?.Invoke() is double l && !draft.Outputs.ContainsKey(chain.Main!.Id))
+            draft.Outputs[chain.Main.Id] = l * chain.Main.LitreKg!.Value;
         foreach (var (measure, read) in measures)
             if (read() is double value) draft.Measures[measure.Key] = value;
         return draft;

@@ -358,13 +358,15 @@ public sealed partial class ManagementWindow
         var temp = form.Number("Temperature", t.TempC, "°C");
         var notes = form.Notes("Notes", t.Note);
 
-        // Each call reads the current field values into a new Treatment, so Check and the final
-        // save both use what is on screen. A row with no product chosen is dropped, along with its
-        // dose, quantity and lot.
+        // Each call reads the current field values into a new Treatment with the record's Id and
+        // plants, so Check and the final save both use what is on screen and an edit replaces the
+        // record. A row with no product chosen is dropped, along with its dose, quantity and lot.
         Treatment build()
         {
             var built = new Treatment
             {
+                Id = t.Id,
+                PlantIds = t.PlantIds,
                 Date = date(),
                 Time = time(),
                 Target = target(),
