@@ -190,6 +190,19 @@ public sealed class AppState
     }
 
     /// <summary>
+    /// Writes a copy of the project elsewhere (a farm site's phone copy): the project keeps its
+    /// own file, its unsaved or saved state and its base map reference, unless that file is the copy.
+    /// </summary>
+    public void SaveCopy(string path)
+    {
+        var (own, dirty, map) = (Path, Dirty, Project.BaseMap?.ImageFile);
+        Save(path);
+        if (own == path) return;
+        (Path, Dirty) = (own, dirty);
+        if (Project.BaseMap is { } bg) bg.ImageFile = map;
+    }
+
+    /// <summary>
     /// A base map image elsewhere on disk is copied beside the project
     /// file, so a project that moves between computers keeps its map.
     /// The project then references only the file name.

@@ -492,11 +492,11 @@ public sealed partial class MainWindow : Window, IPlantEditor
     string file = CacheFile(link.SiteId);
     try
     {
-      // The project is saved twice. The first save produces the bytes to upload. The second
-      // records the version the server returned in the local copy.
-      _state.Save(file);
+      // The copy is written twice. The first write produces the bytes to upload. The second
+      // records the version the server returned in the local copy. The project keeps its own file.
+      _state.SaveCopy(file);
       link.Version = await _cloud.PutProjectAsync(link.SiteId, link.Version, File.ReadAllText(file));
-      _state.Save(file); // keep the recorded version in the local copy too
+      _state.SaveCopy(file); // keep the recorded version in the local copy too
       UpdateTitle();
       return null;
     }
@@ -576,6 +576,7 @@ public sealed partial class MainWindow : Window, IPlantEditor
           if (save.WantNewSite)
           {
             var siteId = await _cloud.AddSiteAsync(save.ChosenFarm.Id, save.NewSiteName);
+            await _cloud.RefreshAsync(); // the new site and its role are in the account, as for a first site
             // The site is read back so its server fields are used. When it is not listed, it is
             // built from the id and the typed name.
             var site = (await _cloud.GetSitesAsync(save.ChosenFarm.Id)).FirstOrDefault(s => s.Id == siteId)
@@ -611,14 +612,14 @@ public sealed partial class MainWindow : Window, IPlantEditor
 
     try
     {
+      // The phone copy is a copy: the project keeps its own file and its unsaved or saved state.
       string file = CacheFile(link.SiteId);
-      _state.Save(file);
+      _state.SaveCopy(file);
       // The put sends the version this copy was based on. A newer version on the server comes back
       // as 409.
       int version = await _cloud.PutProjectAsync(link.SiteId, link.Version, File.ReadAllText(file));
       link.Version = version;
-      _state.Save(file); // keep the version recorded in the local copy too
-      _state.Dirty = false;
+      _state.SaveCopy(file); // keep the version recorded in the local copy too
       UpdateTitle();
       RefreshPanels();
       _status.Text = $"Saved to {link.FarmName}: {link.SiteName} (version {version}).";

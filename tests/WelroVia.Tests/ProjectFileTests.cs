@@ -33,6 +33,15 @@ public class ProjectFileTests
         Assert.Equal(17, s.Project.Plants.Count);
         // the saved species are the library's for the ids plants use; an id the library lacks is left out
         Assert.Equal("olive_chemlali", Assert.Single(s.Project.Species).Id);
+
+        // the farm's phone copy (SaveAfterSync) is a copy: the project keeps its own file and its unsaved state
+        s.Project.Name = "Changed";
+        s.State.Dirty = true;
+        var phone = Path.Combine(s.Folder, "site-1.welrovia");
+        s.State.SaveCopy(phone);
+        Assert.Equal(copy, s.State.Path);
+        Assert.True(s.State.Dirty);
+        Assert.Equal("Changed", WelroViaProject.Load(phone).Name);
     }
 
     [Fact]
