@@ -193,7 +193,7 @@ public sealed partial class MainWindow : Window, IPlantEditor
         A("My Farms...", null, () => _ = OpenMyFarms());
         // Only the five most recent farms whose folders still exist are listed.
         foreach (var e in MyFarmsHistory.Recent().Where(e => !string.IsNullOrEmpty(e.Directory) && Directory.Exists(e.Directory)).Take(5))
-            A(e.Name, null, () => OpenFarmProject(e.Directory!, e.Name));
+            A(e.Name, null, () => OpenFarmProject(e.Directory!, e.Name, e.Id));
         A("Open from my farms...", null, () => _ = OpenFromCloud());
         A(_state.Project.Cloud is { } cc ? "Save to " + cc.FarmName + " / " + cc.SiteName : "Save to a farm...", null,
             async () => await SaveToCloud(false));

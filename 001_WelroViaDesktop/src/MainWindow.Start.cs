@@ -231,12 +231,14 @@ public sealed partial class MainWindow : Window, IPlantEditor
         _status.Text = "Opened " + Path.GetFileName(path) + ".";
     }
 
-    /// <summary>A farm kept in its own folder: the project named after it, else the newest one there.</summary>
-    private void OpenFarmProject(string directory, string name)
+    /// <summary>
+    /// A farm kept in its own folder: the project named after it, or after its site id as the
+    /// farm's phone copy is (CacheFile), else the newest one there.
+    /// </summary>
+    private void OpenFarmProject(string directory, string name, string id)
     {
-        var file = Path.Combine(directory, name + ".welrovia");
-        if (!File.Exists(file))
-            file = new DirectoryInfo(directory).GetFiles("*.welrovia")
+        var file = new[] { name, id }.Select(n => Path.Combine(directory, n + ".welrovia")).FirstOrDefault(File.Exists)
+            ?? new DirectoryInfo(directory).GetFiles("*.welrovia")
                 .OrderByDescending(f => f.LastWriteTimeUtc).FirstOrDefault()?.FullName;
         if (file == null) { _status.Text = "No project in " + directory + "."; return; }
         if (ConfirmDiscard()) Open(file);
