@@ -171,9 +171,11 @@ public sealed partial class MainWindow : Window, IPlantEditor
         var project = _state.Project;
         var restored = WelroViaProject.FromJson(_history[index]);
         // The restored project keeps the year and month now on screen, so undo and redo change the
-        // plan but not the analysis view.
+        // plan but not the analysis view, and the current cloud link, so a save to the farm is
+        // not rolled back to an older version.
         restored.CurrentAnalysisYearOffset = project.CurrentAnalysisYearOffset;
         restored.CurrentAnalysisMonth = project.CurrentAnalysisMonth;
+        restored.Cloud = project.Cloud;
         // The index moves before Replace, so anything that records during the refresh compares
         // against the entry being restored.
         _historyIndex = index;
