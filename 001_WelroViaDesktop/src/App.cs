@@ -11,8 +11,9 @@ namespace WelroVia.Desktop;
 
 /// <summary>
 /// The program's start: the theme, the translations and F1 help for every window, what the
-/// shared code reads from this machine, then the main window. <c>--selftest &lt;folder&gt;</c>
-/// opens the sample orchard in that folder and runs the self test on it.
+/// shared code reads from this machine, the terms, then the main window. <c>--selftest &lt;folder&gt;</c>
+/// opens the sample orchard in that folder and runs the self test on it; <c>--study &lt;folder&gt;
+/// &lt;project.welrovia&gt; [lang]</c> opens that project and runs the unattended study into the folder.
 /// </summary>
 public sealed class App : Application
 {
@@ -31,6 +32,12 @@ public sealed class App : Application
         // The map uses the tile sources the server gave last; the next answer is fetched now.
         _ = MapTiles.RefreshAsync();
 
+        // The terms are asked before the main window (once per version); refused, the program ends.
+        // Closing that question alone must not end the application before it runs.
+        app.ShutdownMode = ShutdownMode.OnExplicitShutdown;
+        if (!Legal.TermsWindow.Ask()) return;
+        app.ShutdownMode = ShutdownMode.OnLastWindowClose;
+
         var window = new MainWindow();
         // The licence is checked at the start, then once a day while the program is open.
         _ = Licence.StartAsync(window.ProjectFarmId);
@@ -42,6 +49,15 @@ public sealed class App : Application
             var folder = Path.GetFullPath(args[test + 1]);
             window.Open(SelfTest.SampleProject(folder));
             window.Loaded += async (_, _) => await SelfTest.Run(window, folder);
+        }
+        var study = Array.IndexOf(args, "--study");
+        if (study >= 0 && study + 2 < args.Length)
+        {
+            var folder = Path.GetFullPath(args[study + 1]);
+            var project = Path.GetFullPath(args[study + 2]);
+            var lang = study + 3 < args.Length ? args[study + 3] : Tr.Language;
+            window.Open(project);
+            window.Loaded += async (_, _) => await window.RunOrchestratedAsync(folder, project, lang);
         }
         app.Run(window);
     }

@@ -110,7 +110,7 @@ public sealed partial class MainWindow : Window, Shell.IPlantEditor
     /// study lacks, applies the recorded pollination and design scenarios, saves the study
     /// into the folder and produces its full report and PDF there.
     /// </summary>
-    private async Task RunOrchestratedAsync(string folder, string projectPath, string lang)
+    internal async Task RunOrchestratedAsync(string folder, string projectPath, string lang)
     {
         Directory.CreateDirectory(folder);
 
