@@ -49,6 +49,18 @@ public class CloudTests
     }
 
     [Fact]
+    public async Task The_self_test_signs_in_with_the_fixed_code_its_number_was_given_at_the_stand_in_start()
+    {
+        // CloudStub starts the stand-in naming the number and code the self test signs in with (MainWindow.3.cs)
+        await Client.StartAsync("+21699000001");
+        Assert.Equal("+21699000001", (await Client.VerifyAsync("+21699000001", "246810", "Self Test")).User!.Phone);
+        // the fixed code is that number's only
+        await Client.StartAsync("+21699000002");
+        var refused = await Assert.ThrowsAsync<CloudException>(() => Client.VerifyAsync("+21699000002", "246810", null));
+        Assert.Equal(401, refused.Status);
+    }
+
+    [Fact]
     public async Task A_project_saved_to_a_farm_site_reads_back_and_a_stale_save_is_refused()
     {
         await _cloud.SignInAsync(NewEmail("grower"), "Grower");
