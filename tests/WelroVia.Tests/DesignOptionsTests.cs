@@ -23,7 +23,7 @@ public class DesignOptionsTests
         p.Plants.RemoveAll(x => x.ZoneId == "new");
         p.Zones.RemoveAt(1);
         var olives = new DesignOption { Name = "Olives only", DesignGz = DesignOptions.Capture(p),
-            Metrics = { Trees = 16, Species = { "Olive" } } };
+            Metrics = { Trees = 16, AreaHa = 0.32, Species = { "Olive" } } };
         p.DesignOptions.Add(olives);
 
         DesignOptions.Restore(p, both);
@@ -33,7 +33,7 @@ public class DesignOptionsTests
         Assert.Equal(
             "measure,\"Two blocks\",\"Olives only\"\n" +
             "\"Trees\",\"46\",\"16 (−65%)\"\n" +
-            "\"Area\",\"12 ha\",\"–\"\n" +
+            "\"Area\",\"12 ha\",\"0.32 ha (−97%)\"\n" +
             "\"Species\",\"Olive, Apple\",\"Olive\"\n" +
             "\"Pays back in\",\"–\",\"–\"\n",
             DesignOptions.Csv(p.DesignOptions));

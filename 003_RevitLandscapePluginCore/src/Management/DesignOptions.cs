@@ -149,9 +149,9 @@ namespace RevitLandscapePlugin.Core.Management
         {
             // A plain count, "%" and three-letter codes that start with a capital, such as a
             // currency, get invariant grouping here, for example "1,250 EUR". Every other unit
-            // goes through Units.Text.
+            // goes through Units.Text; hectares keep two decimals, so a small farm is not "0 ha".
             if (unit != null && unit != "%" && !(unit.Length == 3 && unit != "m³/h" && char.IsUpper(unit[0])))
-                return Units.Text(v, unit, "#,0");
+                return Units.Text(v, unit, unit == "ha" ? "#,0.##" : "#,0");
             return v == null ? "–" : v.Value.ToString("#,0", CultureInfo.InvariantCulture) + (unit != null ? " " + unit : string.Empty);
         }
 
