@@ -214,18 +214,18 @@ public sealed partial class MainWindow : Window, IPlantEditor
         Add("Design", "options", "Design options", "Variants of the design for the same site", "Project menu", "variante option alternative بديل خيار", OpenDesignOptions);
         Add("Design", "export3d", "Export the 3D view", "An HTML file to send to a client", "Project menu", "html exporter partager client تصدير مشاركة", Export3D);
         Add("Design", "cad", "Import plants from CAD", "Trees from a DXF drawing", "Map tools › Plant", "dxf autocad dessin import رسم استيراد", ImportCad);
-        Add("Map tools", "tool.place", "Place trees", "Click the map to place trees one by one", "Map tools › Plant", "arbre planter placer tree شجرة غرس زرع", () => SetMode("plant", null));
-        Add("Map tools", "tool.rows", "Plant rows", "Rows of trees in an outline", "Map tools › Plant", "rangs lignes verger orchard rows صفوف بستان", () => SetMode("outline", null));
-        Add("Map tools", "tool.line", "Line of trees or hedge", "A windbreak, an avenue or a clipped hedge", "Map tools › Plant", "brise vent haie alignement windbreak hedge مصد رياح سياج", () => SetMode("hedge", null));
-        Add("Map tools", "tool.field", "Planted area", "Ground cover or shrubs of a library species", "Map tools › Plant", "couvre sol arbustes massif ground cover shrubs غطاء نباتي شجيرات", () => SetMode("field", null));
-        Add("Map tools", "tool.crop", "Crop field", "Cereals, forage, lawn or vegetable beds", "Map tools › Plant", "culture cereales fourrage legumes gazon champ crop field محاصيل حبوب خضر علف", () => SetMode("cropfield", null));
-        Add("Map tools", "tool.zone", "Soil and water zone", "An area with its own soil and water tests", "Map tools › Areas", "zone sol eau parcelle منطقة تربة ماء قطعة", () => SetMode("zone", null));
-        Add("Map tools", "tool.structure", "Greenhouse or shade structure", "Draw a greenhouse or a shade house", "Map tools › Areas", "serre ombriere tunnel greenhouse بيت محمي ظلة", () => SetMode("structure", null));
+        Add("Map tools", "tool.place", "Place trees", "Click the map to place trees one by one", "Map tools › Plant", "arbre planter placer tree شجرة غرس زرع", () => ChooseTool("place"));
+        Add("Map tools", "tool.rows", "Plant rows", "Rows of trees in an outline", "Map tools › Plant", "rangs lignes verger orchard rows صفوف بستان", () => ChooseTool("rows"));
+        Add("Map tools", "tool.line", "Line of trees or hedge", "A windbreak, an avenue or a clipped hedge", "Map tools › Plant", "brise vent haie alignement windbreak hedge مصد رياح سياج", () => ChooseTool("line"));
+        Add("Map tools", "tool.field", "Planted area", "Ground cover or shrubs of a library species", "Map tools › Plant", "couvre sol arbustes massif ground cover shrubs غطاء نباتي شجيرات", () => ChooseTool("field"));
+        Add("Map tools", "tool.crop", "Crop field", "Cereals, forage, lawn or vegetable beds", "Map tools › Plant", "culture cereales fourrage legumes gazon champ crop field محاصيل حبوب خضر علف", () => ChooseTool("crop"));
+        Add("Map tools", "tool.zone", "Soil and water zone", "An area with its own soil and water tests", "Map tools › Areas", "zone sol eau parcelle منطقة تربة ماء قطعة", () => ChooseTool("zone"));
+        Add("Map tools", "tool.structure", "Greenhouse or shade structure", "Draw a greenhouse or a shade house", "Map tools › Areas", "serre ombriere tunnel greenhouse بيت محمي ظلة", () => ChooseTool("structure"));
         // The animal tool asks whether to draw a building, a fenced area or a fence.
-        Add("Map tools", "tool.animal", "Animal building, yard or fence", "Where the animals live and graze", "Map tools › Areas", "animaux etable bergerie cloture enclos paturage barn fence حيوانات حظيرة سياج مرعى", ChooseAnimalTool);
-        Add("Map tools", "tool.origin", "Site origin", "The point plant positions are measured from", "Map tools › Areas", "origine zero point repere أصل نقطة", () => SetMode("origin", null));
+        Add("Map tools", "tool.animal", "Animal building, yard or fence", "Where the animals live and graze", "Map tools › Areas", "animaux etable bergerie cloture enclos paturage barn fence حيوانات حظيرة سياج مرعى", () => ChooseTool("animal"));
+        Add("Map tools", "tool.origin", "Site origin", "The point plant positions are measured from", "Map tools › Areas", "origine zero point repere أصل نقطة", () => ChooseTool("origin"));
         Add("Map tools", "tool.detect", "Detect trees", "Find the existing trees in the satellite image", "Map tools", "detecter detection satellite image arbres existants كشف أشجار صورة قمر", () => ShowDetectDialog(_selection.ToList()));
-        Add("Map tools", "tool.measure", "Measure", "A distance or an area on the map", "Map tools", "mesurer distance surface metre قياس مسافة مساحة", () => SetMode("measure", null));
+        Add("Map tools", "tool.measure", "Measure", "A distance or an area on the map", "Map tools", "mesurer distance surface metre قياس مسافة مساحة", () => ChooseTool("measure"));
         Add("Map tools", "tool.select", "Select", "Choose plants to change or delete", "Map tools", "selectionner choisir تحديد اختيار", () => SetMode("select", null));
         // The running farm, the project and the settings.
         foreach (var (key, label, desc, en) in new[] {
