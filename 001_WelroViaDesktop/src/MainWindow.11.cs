@@ -121,7 +121,7 @@ public sealed partial class MainWindow : Window, IPlantEditor
         // Alpha becomes 0…1 with at most two decimals, so A = 128 gives 0.5. A missing brush falls
         // back to grey here.
         string Css(string key) => TryFindResource(key) is System.Windows.Media.SolidColorBrush b
-            ? $"rgba({b.Color.R},{b.Color.G},{b.Color.B},{b.Color.A / 255.0:0.##})".Replace(',', ',') : "#888";
+            ? string.Create(System.Globalization.CultureInfo.InvariantCulture, $"rgba({b.Color.R},{b.Color.G},{b.Color.B},{b.Color.A / 255.0:0.##})") : "#888";
         var theme = new Dictionary<string, string>
         {
             ["map-label"] = Css("CZ.Brush.MapLabel"),
