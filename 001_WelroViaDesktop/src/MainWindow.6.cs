@@ -62,7 +62,7 @@ public sealed partial class MainWindow : Window, IPlantEditor
 
         BaseMapUnderlay.Layer? image;
         // The image bounds are the outline's bounding box widened by 10 on every side.
-        try { image = await PrepareImageryMapAsync(minX - 10, maxX + 10, minY - 10, maxY + 10); }
+        try { image = await DetectionImage(minX - 10, minY - 10, maxX + 10, maxY + 10); }
         catch (Exception ex) { _status.Text = "The satellite image could not be downloaded: " + ex.Message; return; }
         if (image == null) return;
 
@@ -99,6 +99,19 @@ public sealed partial class MainWindow : Window, IPlantEditor
         var high = dialog.Trees.Max(t => t.Item4);
         var span = Math.Abs(high - low) < 0.05 ? $"all {low:0.#} years old" : $"{low:0.#} to {high:0.#} years old";
         _status.Text = $"{added.Count} {species.CommonName} trees found and placed ({span}). Check them on the map: click a wrong one and press Delete.";
+    }
+
+    /// <summary>The image the trees are found in: the project's own base map image when it has
+    /// one, else a satellite image of the bounds.</summary>
+    private async Task<BaseMapUnderlay.Layer?> DetectionImage(double minX, double minY, double maxX, double maxY)
+    {
+        if (!HasOwnImage) return await PrepareImageryMapAsync(minX, maxX, minY, maxY);
+        var bm = _state.Project.BaseMap;
+        return new BaseMapUnderlay.Layer
+        {
+            Path = _state.Project.BaseMapPath(_state.Path ?? string.Empty)!,
+            CenterX = bm.CenterX, CenterY = bm.CenterY, WidthM = bm.WidthM, HeightM = bm.HeightM, Rotation = bm.Rotation,
+        };
     }
 
     /// <summary>The numbers and labels on the trees; rebuilt only when a plant's position,
