@@ -19,6 +19,8 @@ public class SiteTests
         var (x, y) = SiteGeo.FromLatLon(site, lat, lon);
         Assert.Equal(100, x, 6);
         Assert.Equal(200, y, 6);
+        // The first origin set on a project that already has plants shifts them by nothing.
+        Assert.Equal((0.0, 0.0), SiteGeo.FromLatLon(new ProjectSite(), 34.74, 10.76));
     }
 
     [Fact]

@@ -27,8 +27,9 @@ public static class SiteGeo
     /// <summary>A latitude and longitude as a site point in metres; the inverse of <see cref="ToLatLon"/>.</summary>
     public static (double X, double Y) FromLatLon(ProjectSite? site, double lat, double lon)
     {
-        double lat0 = site?.Latitude ?? 0, lon0 = site?.Longitude ?? 0;
-        double a = site?.TrueNorthRad ?? 0;
+        // A site without an origin yet has nothing to measure from: the point stands at (0, 0).
+        if (site?.Latitude is not { } lat0 || site.Longitude is not { } lon0) return (0, 0);
+        double a = site.TrueNorthRad;
         double dLon = lon - lon0;
         // The shortest way round the antimeridian.
         if (dLon > 180) dLon -= 360;
