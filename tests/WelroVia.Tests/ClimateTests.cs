@@ -22,7 +22,7 @@ public class ClimateTests
 
         var data = ClimateService.ImportCsv(path);
 
-        Assert.Equal(("Sfax airport", ClimateSourceKind.Csv, "1991-2020"), (data.Name, data.Kind, data.Period));
+        Assert.Equal(("Sfax airport", ClimateSourceKind.Csv, "1991-2020", true), (data.Name, data.Kind, data.Period, data.UserSelected));
         Assert.Equal((34.72, 10.69), (data.Latitude, data.Longitude));
         Assert.Equal(12, data.Monthly.Count);
         Assert.Equal((3.5, 70.0, 7.0, 17.0), (data.MonthData(7).Et0MmPerDay, data.MonthData(7).RainfallMm, data.MonthData(7).TminC, data.MonthData(7).TmaxC));

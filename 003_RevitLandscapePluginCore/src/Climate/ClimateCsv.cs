@@ -54,6 +54,7 @@ namespace RevitLandscapePlugin.Core.Climate
             {
                 Name = meta.TryGetValue("name", out var name) && name.Length > 0 ? name : fallbackName,
                 Kind = ClimateSourceKind.Csv,
+                UserSelected = true,
                 Latitude = Meta("latitude"),
                 Longitude = Meta("longitude"),
                 ElevationM = Meta("elevation_m"),
