@@ -212,6 +212,8 @@ namespace RevitLandscapePlugin.UI
             _library.AddOrReplace(species);
             _search.Text = string.Empty;
             FillList(species.Id);
+            // FillList selects it quietly, so it is made the species shown and edited here.
+            SpeciesChosen();
             _status.Text = "Added " + Name(species) + ". Save writes it to the library file.";
         }
 
