@@ -31,7 +31,7 @@ namespace RevitLandscapePlugin.UI
         }
 
         private SpeciesTableImportWindow(string path, List<string[]> table, PlantSpeciesData example, PlantLibrary library)
-            : this(path, table.Count > 0 ? table[0] : new string[0], table, 0, new List<string>(), example, library)
+            : this(path, table.Count > 0 ? table[0] : new string[0], table.Skip(1).ToList(), -1, new List<string>(), example, library)
         {
         }
 
