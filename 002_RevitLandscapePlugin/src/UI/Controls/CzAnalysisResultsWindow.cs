@@ -94,6 +94,8 @@ public abstract class CzAnalysisResultsWindow : Window
                 // apart.
                 fe.Margin = new Thickness(i == 0 ? 0 : 8, 0, 0, 8);
             }
+            // A button handed over from a caller's own panel leaves it first.
+            if (VisualTreeHelper.GetParent(buttons[i]) is Panel from) from.Children.Remove(buttons[i]);
             row.Children.Add(buttons[i]);
         }
         AddSection(row, 8);
