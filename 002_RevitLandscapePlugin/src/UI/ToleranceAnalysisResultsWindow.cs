@@ -328,11 +328,14 @@ public sealed class ToleranceAnalysisResultsWindow : CzResultsSheet
         searchHint.SetResourceReference(TextBlock.ForegroundProperty, "CZ.Brush.InkMuted");
         _search.TextChanged += (_, _) => searchHint.Visibility = _search.Text.Length == 0 ? Visibility.Visible : Visibility.Collapsed;
         var searchBox = new Grid();
+        // The box and the rows are kept across re-runs: they leave the previous table first.
+        if (_search.Parent is Panel oldSearch) { oldSearch.Children.Remove(_search); }
         searchBox.Children.Add(_search);
         searchBox.Children.Add(searchHint);
         notes.Children.Add(Toolbar(searchBox));
         DockPanel.SetDock(notes, Dock.Top); dock.Children.Add(notes);
 
+        if (_rows.Parent is ScrollViewer oldScroll) { oldScroll.Content = null; }
         var scroll = new ScrollViewer { Content = _rows, HorizontalScrollBarVisibility = ScrollBarVisibility.Auto,
             VerticalScrollBarVisibility = ScrollBarVisibility.Auto, MaxHeight = 360 };
         dock.Children.Add(scroll);
@@ -753,6 +756,7 @@ public sealed class ToleranceAnalysisResultsWindow : CzResultsSheet
             // It may already sit under an earlier Populate's tab (rerun), so detach it first.
             if (_shockPanel.Parent is Panel oldShock) { oldShock.Children.Remove(_shockPanel); }
             else if (_shockPanel.Parent is Decorator oldDocked) { oldDocked.Child = null; }
+            else if (_shockPanel.Parent is ContentControl oldGroup) { oldGroup.Content = null; }
             _notesPanel.Children.Add(CzGroup.Create("Thermal shock (day/night swing)", _shockPanel));
             _notesCount++;
         }
