@@ -324,8 +324,8 @@ namespace WelroVia.Desktop
         void OpenTimeline()
         {
             if (!Ready(false)) return;
-            // One Timeline at a time: a second click brings it forward and
-            // syncs it to the model as it is now.
+            // One Timeline at a time: a second click shows it again (closing only hides it),
+            // brings it forward and syncs it to the model as it is now.
             if (_timeline == null || !_timeline.IsLoaded)
             {
                 _timeline = new RevitLandscapePlugin.UI.TimelineWindow() { Owner = this };
@@ -336,6 +336,7 @@ namespace WelroVia.Desktop
             }
             else
             {
+                _timeline.Show();
                 _timeline.Activate();
                 _timeline.SyncToCurrentModel();
             }
