@@ -137,9 +137,9 @@ public sealed class ShadowAnalysisResultsWindow : CzResultsSheet
         closeButton.Click += (_, _) => Close();
         AddButtonRow(showMapButton, exportButton, exportImageButton, exportSpatialButton, exportSeasonsButton, closeButton);
 
-        // The headline verdict counts LightVerdict values. The banners above count IsUnderShaded,
-        // so the two summaries can give different numbers.
-        int deficient = results.Count(r => r.Verdict == LightVerdict.Unsuitable);
+        // The headline counts the plants short of light (the table's "Under-shaded": short of sun
+        // hours or of DLI, and not over-exposed); an Unsuitable verdict can mean too much sun.
+        int deficient = results.Count(r => !r.IsOverExposed && (r.IsUnderShaded || r.IsLightDeficientByDli));
         int marginal = results.Count(r => r.Verdict == LightVerdict.Marginal);
         AddYearChip(analysisYearOffset);
         // Invariant culture keeps the chip's month name in English whatever the machine's locale.
