@@ -259,6 +259,8 @@ public sealed partial class MainWindow : Window, IPlantEditor
         _layerResult = null;
         _layerStamp = null;
         _sheet?.CloseSheet();
+        PrepareScene();
+        IrrigationService.RefreshAssignments();
         FillSpecies();
         ResetHistory();
         RefreshAll(refit: true, undoMarker: false);

@@ -70,6 +70,16 @@ public class AnalysisTests
         var apple = results.Single(r => r.InstanceId == 17);
         double appleArea = Math.PI * 1.15 * 1.15;
         Assert.Equal((et0 * 0.725 - 0.8 * rain) * appleArea / (1 - 1.5 / 8.5), apple.AppliedWaterLiters, 6);
+
+        // A design's hydrozones stay with its project: the next one opened (no water test in the
+        // old grove) takes its own, as MainWindow.AfterLoad refreshes them on its scene, so its
+        // olive #1 needs no leaching where this design's asked 40 %; drip efficiency 0.9.
+        IrrigationService.Run();
+        new Sample(p => p.Zones[0].Water = null);
+        IrrigationService.RefreshAssignments();
+        olive = WaterAnalysisService.AnalyzeWeek(0, 27, 0.9).Single(r => r.InstanceId == 1);
+        Assert.Equal(0, olive.LeachingRequirementFraction);
+        Assert.Equal((et0 * 0.7 - 0.8 * rain) * oliveArea / 0.9, olive.AppliedWaterLiters, 6);
     }
 
     [Fact]
