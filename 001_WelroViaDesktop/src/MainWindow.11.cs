@@ -139,7 +139,7 @@ public sealed partial class MainWindow : Window, IPlantEditor
         // not sent.
         if (!_web3dReady || _web3d?.CoreWebView2 is null) return;
         string? Css(string key) => TryFindResource(key) is System.Windows.Media.SolidColorBrush b
-            ? $"rgba({b.Color.R},{b.Color.G},{b.Color.B},{b.Color.A / 255.0:0.##})" : null;
+            ? string.Create(System.Globalization.CultureInfo.InvariantCulture, $"rgba({b.Color.R},{b.Color.G},{b.Color.B},{b.Color.A / 255.0:0.##})") : null;
         // Unlike the map theme, brushes that are not found are left out instead of being given a
         // fallback.
         var theme = new Dictionary<string, string?>
