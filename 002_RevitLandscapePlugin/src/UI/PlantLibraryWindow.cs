@@ -51,6 +51,7 @@ namespace RevitLandscapePlugin.UI
             _pages.Items.Add(Page("Production", _production.Build(id => _library.Contains(id) ? _library.Get(id) : null)));
             _pages.Items.Add(Page("Care", _impactsCare.BuildCare()));
             _pages.Items.Add(Page("Impacts", _impactsCare.BuildImpacts()));
+            LibraryTips.Apply(_pages);
 
             var left = new DockPanel { Width = 300, Margin = new Thickness(0, 0, 16, 0) };
             var find = CzText.Label("Find a species");
