@@ -41,8 +41,14 @@ public class SettingsTests
         LocalizationService.SetLanguage("ar");
         Assert.Equal("ar", UiSettingsService.GetLanguage());
         Assert.True(LocalizationService.CurrentIsRtl);
+        Assert.Equal("الصدمة الحرارية", LocalizationService.T("tol.shock.title"));
         LocalizationService.SetLanguage("fr");
         Assert.False(LocalizationService.CurrentIsRtl);
+        Assert.Equal("Choc thermique", LocalizationService.T("tol.shock.title"));
+        // the plant library finds a field's tip from its shown label; the tip falls back to English
+        Assert.StartsWith("The largest", LocalizationService.T("tip." + LocalizationService.KeyOf(LocalizationService.T("tol.shock.maxSwing"))));
+        LocalizationService.SetLanguage("es");
+        Assert.Equal("Choque térmico", LocalizationService.T("tol.shock.title"));
 
         UiSettingsService.SetAppTheme("Dark");
         Assert.Equal("dark", UiSettingsService.GetAppTheme());
