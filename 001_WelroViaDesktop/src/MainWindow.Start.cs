@@ -256,6 +256,7 @@ public sealed partial class MainWindow : Window, IPlantEditor
         _ranOpen.Clear();
         _reportMade = false;
         _lastReport = null;
+        SalinitySimulationService.LastRun = null;
         _layerResult = null;
         _layerStamp = null;
         _sheet?.CloseSheet();

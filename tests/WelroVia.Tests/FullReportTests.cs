@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.Net;
 using System.Text.RegularExpressions;
+using RevitLandscapePlugin.Core.Project;
 using RevitLandscapePlugin.Core.Reporting;
 using RevitLandscapePlugin.Services;
 using RevitLandscapePlugin.TestScene;
@@ -75,5 +76,47 @@ public class FullReportTests
         Assert.Contains("Rapport de site", text);
         Assert.DoesNotContain("Site report", text);
         Assert.DoesNotContain("Peak week", text);
+    }
+
+    /// <summary>The salinity section as the report fills it: the last run, else the default scenario.</summary>
+    private static void AddSalinity(ReportInputs inputs) => inputs.Salinity =
+        SalinitySimulationService.LastRun ?? SalinitySimulationService.Run(SalinitySimulationService.DefaultScenario(20));
+
+    [Fact]
+    public void Zone_chapters_and_a_chosen_zone_report_each_zones_own_salinity()
+    {
+        new Sample();
+        SalinitySimulationService.LastRun = null;
+        var inputs = Inputs();
+        AddSalinity(inputs);
+        // The dialog ticks zone chapters once two zones hold plants.
+        inputs.ZoneChapters = ReportScopeService.ZoneChapters(null);
+
+        var text = Text(ReportTemplateEngine.Render(ReportAssembler.Build(inputs)));
+
+        Assert.Contains("Zone · Old grove", text);
+        Assert.Contains("Zone · New block", text);
+        Assert.Contains("46 trees Simulated over 20 years", text);
+
+        var (ids, scope) = ReportScopeService.Resolve(new FullReportOptions { Scope = ReportScopeKind.Zones, ScopeZoneIds = { "new" } });
+        text = Text(ReportTemplateEngine.Render(ReportAssembler.Build(ReportScoping.Apply(inputs, ids!, scope))));
+
+        Assert.Contains("30 trees Simulated over 20 years", text);
+    }
+
+    [Fact]
+    public void A_tree_deleted_after_the_salinity_run_leaves_the_report()
+    {
+        var s = new Sample();
+        SalinitySimulationService.Run(SalinitySimulationService.DefaultScenario(20));
+        // Deleted as the plan deletes it, the scene then prepared again for the report.
+        s.Project.Plants.RemoveAll(p => p.Id == 1);
+        s.PrepareScene();
+        var inputs = Inputs();
+        AddSalinity(inputs);
+
+        var text = Text(ReportTemplateEngine.Render(ReportAssembler.Build(inputs)));
+
+        Assert.Contains("45 trees Simulated over 20 years", text);
     }
 }

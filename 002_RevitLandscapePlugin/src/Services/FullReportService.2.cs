@@ -214,7 +214,7 @@ namespace RevitLandscapePlugin.Services
 		{
 			var runtime = SceneState.Current;
 			var result = new FullReportResult { Paper = options.Paper };
-			runtime.Library = PlantLibraryLoader.Load();
+			runtime.Library ??= PlantLibraryLoader.Load();
 			var offset = runtime.CurrentAnalysisYearOffset;
 
 			// The folder name carries a timestamp to the second. CreateDirectory does not fail if
@@ -426,8 +426,8 @@ namespace RevitLandscapePlugin.Services
 			if (IsIncluded(ReportText.Salinity))
 			{
 				progress?.Invoke("Salinity simulation...");
-				// A previous simulation is reused when there is one. Otherwise the default
-				// scenario is run.
+				// A previous simulation is reused while it holds the scene's trees. Otherwise the
+				// default scenario is run.
 				Run(result, "Salinity", () => inputs.Salinity = SalinitySimulationService.LastRun ?? SalinitySimulationService.Run(SalinitySimulationService.DefaultScenario(20)));
 			}
 

@@ -19,8 +19,26 @@ public static class SalinitySimulationService
     /// <summary>Yield-loss map layer key.</summary>
     public const string YieldMapKey = "salinity_yield";
 
-    /// <summary>Last solved run.</summary>
-    public static SalinitySiteRun? LastRun { get; set; }
+    private static SalinitySiteRun? _lastRun;
+
+    /// <summary>
+    /// Last solved run. It reads null while it does not hold the scene's trees (one added or
+    /// deleted since): the point plants of library species on both sides, area plants left out.
+    /// </summary>
+    public static SalinitySiteRun? LastRun
+    {
+        get
+        {
+            SceneState runtime = SceneState.Current;
+            if (_lastRun is null || runtime?.Library is null) return _lastRun;
+            var held = new HashSet<int>(_lastRun.Units.SelectMany(u => u.PlantIds)
+                .Where(id => !runtime.AreaBoundariesByInstanceId.ContainsKey(id)));
+            return held.SetEquals(runtime.Instances
+                .Where(i => runtime.Library.Contains(i.SpeciesId) && !runtime.AreaBoundariesByInstanceId.ContainsKey(i.Id))
+                .Select(i => i.Id)) ? _lastRun : null;
+        }
+        set => _lastRun = value;
+    }
 
     /// <summary>
     /// Water-quality auto-default: when any zone defines its applied water (ECw and/or TDS),

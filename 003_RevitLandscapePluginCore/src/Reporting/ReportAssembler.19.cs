@@ -37,7 +37,7 @@ namespace RevitLandscapePlugin.Core.Reporting
                 .Where(r => r.Role == PollinationRole.Receiver || r.Role == PollinationRole.Both).ToList();
             List<PollinationRow> withData = receivers.Where(r => r.Class != CoverageClass.NotRated).ToList();
             int covered = withData.Count(r => r.Class == CoverageClass.Green);
-            int sources = receivers.Count(r => r.Role == PollinationRole.Source || r.Role == PollinationRole.Both);
+            int sources = pr.Rows.Count(r => r.Role == PollinationRole.Source || r.Role == PollinationRole.Both);
             int unrated = receivers.Count(r => r.Class == CoverageClass.NotRated);
 
             // Percent covered counts only rated receivers, so unrated trees never lower it: 6

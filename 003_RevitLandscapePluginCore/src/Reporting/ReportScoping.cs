@@ -8,6 +8,7 @@ using RevitLandscapePlugin.Core.Maintenance;
 using RevitLandscapePlugin.Core.Models;
 using RevitLandscapePlugin.Core.Nutrient;
 using RevitLandscapePlugin.Core.Pollination;
+using RevitLandscapePlugin.Core.Salinity;
 using RevitLandscapePlugin.Core.Solar;
 using RevitLandscapePlugin.Core.Water;
 using RevitLandscapePlugin.Core.Wind;
@@ -125,6 +126,27 @@ namespace RevitLandscapePlugin.Core.Reporting
                     Plants = source.Pollination.Plants,
                     Rows = source.Pollination.Rows.Where(x => ids.Contains(x.Id)).ToList()
                 };
+            }
+            if (source.Salinity != null)
+            {
+                // Each group keeps its scoped trees and its shared result; a group with none
+                // of them drops out. The compare run stays whole.
+                var salinity = new SalinitySiteRun { Scenario = source.Salinity.Scenario, Compare = source.Salinity.Compare, StartYear = source.Salinity.StartYear };
+                salinity.Notes.AddRange(source.Salinity.Notes);
+                foreach (var u in source.Salinity.Units.Where(u => u.PlantIds.Any(ids.Contains)))
+                {
+                    var unit = new SalinityUnit
+                    {
+                        ZoneId = u.ZoneId, ZoneName = u.ZoneName, SpeciesId = u.SpeciesId, SpeciesName = u.SpeciesName,
+                        VarietyName = u.VarietyName, MeanAge = u.MeanAge, GroundAreaPerPlantM2 = u.GroundAreaPerPlantM2,
+                        Method = u.Method, ScheduleSource = u.ScheduleSource, Response = u.Response,
+                        Input = u.Input, Result = u.Result, Skipped = u.Skipped
+                    };
+                    unit.PlantIds.AddRange(u.PlantIds.Where(ids.Contains));
+                    unit.Alerts.AddRange(u.Alerts);
+                    salinity.Units.Add(unit);
+                }
+                r.Salinity = salinity;
             }
             return r;
         }
