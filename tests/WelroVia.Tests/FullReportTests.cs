@@ -119,4 +119,19 @@ public class FullReportTests
 
         Assert.Contains("45 trees Simulated over 20 years", text);
     }
+
+    [Fact]
+    public void Report_counts_the_pollen_sources_of_the_species_the_project_carries()
+    {
+        // One male pistachio and three females, of species only the project carries.
+        PollinationTests.Orchard(new[] { 4 }, new[] { 4 });
+        var inputs = Inputs();
+        inputs.Pollination = PollinationService.Run(true);
+
+        var text = Text(ReportTemplateEngine.Render(ReportAssembler.Build(inputs)));
+
+        Assert.Contains("Pistachio male Pistacia vera × 1", text);
+        Assert.Contains("3 Receiving trees", text);
+        Assert.Contains("1 Pollen sources", text);
+    }
 }

@@ -28,7 +28,7 @@ public class PollinationTests
         return sp;
     }
 
-    private static Sample Orchard(int[] shedding, int[] receptive, Action<WelroViaProject>? more = null) => new(p =>
+    internal static Sample Orchard(int[] shedding, int[] receptive, Action<WelroViaProject>? more = null) => new(p =>
     {
         p.Species.Add(Pistachio("pistachio_m", "male", shedding, receptive));
         p.Species.Add(Pistachio("pistachio_f", "female", shedding, receptive));
