@@ -75,5 +75,7 @@ public class FullReportTests
         Assert.Contains("Rapport de site", text);
         Assert.DoesNotContain("Site report", text);
         Assert.DoesNotContain("Peak week", text);
+        // The site data's climate table reads in French too, not only the headings.
+        Assert.Contains("Pluviométrie annuelle 349 mm Évapotranspiration de référence annuelle (ET0) 1522 mm", text);
     }
 }
