@@ -76,6 +76,8 @@ public class FullReportTests
         Assert.Contains("Rapport de site", text);
         Assert.DoesNotContain("Site report", text);
         Assert.DoesNotContain("Peak week", text);
+        // The site data's climate table reads in French too, not only the headings.
+        Assert.Contains("Pluviométrie annuelle 349 mm Évapotranspiration de référence annuelle (ET0) 1522 mm", text);
     }
 
     /// <summary>The salinity section as the report fills it: the last run, else the default scenario.</summary>
