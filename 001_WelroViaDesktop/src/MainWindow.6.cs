@@ -107,11 +107,7 @@ public sealed partial class MainWindow : Window, IPlantEditor
     {
         if (!HasOwnImage) return await PrepareImageryMapAsync(minX, maxX, minY, maxY);
         var bm = _state.Project.BaseMap;
-        return new BaseMapUnderlay.Layer
-        {
-            Path = _state.Project.BaseMapPath(_state.Path ?? string.Empty)!,
-            CenterX = bm.CenterX, CenterY = bm.CenterY, WidthM = bm.WidthM, HeightM = bm.HeightM, Rotation = bm.Rotation,
-        };
+        return BaseMapUnderlay.FromImage(_state.Project.BaseMapPath(_state.Path ?? string.Empty)!, bm.CenterX, bm.CenterY, bm.WidthM, bm.HeightM, bm.Rotation);
     }
 
     /// <summary>The numbers and labels on the trees; rebuilt only when a plant's position,
