@@ -56,8 +56,9 @@ public sealed class App : Application
             var folder = Path.GetFullPath(args[study + 1]);
             var project = Path.GetFullPath(args[study + 2]);
             var lang = study + 3 < args.Length ? args[study + 3] : Tr.Language;
-            window.Open(project);
-            window.Loaded += async (_, _) => await window.RunOrchestratedAsync(folder, project, lang);
+            // The study runs only on its project: one that can't be opened has shown its error.
+            if (window.Open(project))
+                window.Loaded += async (_, _) => await window.RunOrchestratedAsync(folder, project, lang);
         }
         app.Run(window);
     }

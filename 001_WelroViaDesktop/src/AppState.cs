@@ -192,14 +192,40 @@ public sealed class AppState
     /// <summary>
     /// Writes a copy of the project elsewhere (a farm site's phone copy): the project keeps its
     /// own file, its unsaved or saved state and its base map reference, unless that file is the copy.
+    /// With <paramref name="uploaded"/> (the copy the farm took, holding the version it returned), a
+    /// project with its own file and no unsaved change is saved there too, so that file holds the
+    /// link and the version; one with unsaved changes stays unsaved.
     /// </summary>
-    public void SaveCopy(string path)
+    public void SaveCopy(string path, bool uploaded = false)
     {
         var (own, dirty, map) = (Path, Dirty, Project.BaseMap?.ImageFile);
         Save(path);
         if (own == path) return;
         (Path, Dirty) = (own, dirty);
         if (Project.BaseMap is { } bg) bg.ImageFile = map;
+        if (uploaded && own != null && !dirty) Save(own);
+    }
+
+    /// <summary>
+    /// The project as an undo snapshot (MainWindow.Snapshot): its JSON without the analysis year
+    /// and month and the cloud link.
+    /// </summary>
+    public string Snapshot()
+    {
+        var project = Project;
+        var (offset, month, cloud) = (project.CurrentAnalysisYearOffset, project.CurrentAnalysisMonth, project.Cloud);
+        // The analysis year and month and the cloud link are left out only while serialising, so
+        // moving through the analysis timeline or a save to the farm never counts as an edit. Two
+        // snapshots that differ only in those fields compare equal.
+        project.CurrentAnalysisYearOffset = 0;
+        project.CurrentAnalysisMonth = 0;
+        project.Cloud = null;
+        try { return project.ToJson(); }
+        finally
+        {
+            // These run in finally so the view settings come back even if ToJson throws.
+            (project.CurrentAnalysisYearOffset, project.CurrentAnalysisMonth, project.Cloud) = (offset, month, cloud);
+        }
     }
 
     /// <summary>

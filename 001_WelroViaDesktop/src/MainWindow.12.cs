@@ -112,25 +112,8 @@ public sealed partial class MainWindow : Window, IPlantEditor
         _status.Text = Tr.F("{0}, {1}", lat.ToString("0.00000", CultureInfo.InvariantCulture), lon.ToString("0.00000", CultureInfo.InvariantCulture));
     }
 
-    // Undo and redo: the whole project, kept as snapshots.
-    string Snapshot()
-    {
-        var project = _state.Project;
-        var offset = project.CurrentAnalysisYearOffset;
-        var month = project.CurrentAnalysisMonth;
-        // The analysis year and month are zeroed only while serialising, so moving through the
-        // analysis timeline never counts as an edit. Two snapshots that differ only in those
-        // fields compare equal.
-        project.CurrentAnalysisYearOffset = 0;
-        project.CurrentAnalysisMonth = 0;
-        try { return project.ToJson(); }
-        finally
-        {
-            // These run in finally so the view settings come back even if ToJson throws.
-            project.CurrentAnalysisYearOffset = offset;
-            project.CurrentAnalysisMonth = month;
-        }
-    }
+    // Undo and redo: the whole project, kept as snapshots (AppState.Snapshot).
+    string Snapshot() => _state.Snapshot();
 
     void RecordHistory()
     {

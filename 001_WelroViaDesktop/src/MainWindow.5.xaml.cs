@@ -108,7 +108,7 @@ public sealed partial class MainWindow : Window, Shell.IPlantEditor
     /// <summary>
     /// Runs a study end to end with nobody at the controls: fills in the climate and wind the
     /// study lacks, applies the recorded pollination and design scenarios, saves the study
-    /// into the folder and produces its full report and PDF there.
+    /// into the folder and produces its full report and PDF there, with the run's notes (notes.txt).
     /// </summary>
     internal async Task RunOrchestratedAsync(string folder, string projectPath, string lang)
     {
@@ -325,6 +325,8 @@ public sealed partial class MainWindow : Window, Shell.IPlantEditor
         finally
         {
             RevitLandscapePlugin.Services.PlantLibraryEditorService.LibraryPathOverride = libraryOverride;
+            // The run's notes, beside what it wrote into the folder: an account of a run nobody watched.
+            File.WriteAllLines(Path.Combine(folder, "notes.txt"), log);
         }
     }
 }

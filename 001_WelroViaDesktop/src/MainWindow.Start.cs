@@ -218,28 +218,24 @@ public sealed partial class MainWindow : Window, IPlantEditor
         if (dialog.ShowDialog(this) == true) Open(dialog.FileName);
     }
 
-    /// <summary>Opens the project file in place of the open one (the caller has asked about unsaved changes).</summary>
-    internal void Open(string path)
+    /// <summary>Opens the project file in place of the open one (the caller has asked about unsaved changes); false when it could not be opened.</summary>
+    internal bool Open(string path)
     {
         try { _state.Open(path); }
         catch (Exception ex)
         {
             CzAsk.Error(this, "Open a project", "This project cannot be opened.\n" + ex.Message, ex);
-            return;
+            return false;
         }
         AfterLoad();
         _status.Text = "Opened " + Path.GetFileName(path) + ".";
+        return true;
     }
 
-    /// <summary>
-    /// A farm kept in its own folder: the project named after it, or after its site id as the
-    /// farm's phone copy is (CacheFile), else the newest one there.
-    /// </summary>
+    /// <summary>A farm kept in its folder: its project there (MyFarmsHistory.ProjectIn).</summary>
     private void OpenFarmProject(string directory, string name, string id)
     {
-        var file = new[] { name, id }.Select(n => Path.Combine(directory, n + ".welrovia")).FirstOrDefault(File.Exists)
-            ?? new DirectoryInfo(directory).GetFiles("*.welrovia")
-                .OrderByDescending(f => f.LastWriteTimeUtc).FirstOrDefault()?.FullName;
+        var file = MyFarmsHistory.ProjectIn(directory, name, id);
         if (file == null) { _status.Text = "No project in " + directory + "."; return; }
         if (ConfirmDiscard()) Open(file);
     }

@@ -493,10 +493,11 @@ public sealed partial class MainWindow : Window, IPlantEditor
     try
     {
       // The copy is written twice. The first write produces the bytes to upload. The second
-      // records the version the server returned in the local copy. The project keeps its own file.
+      // records the version the server returned in the local copy, and in the project's own file
+      // when it had no unsaved change.
       _state.SaveCopy(file);
       link.Version = await _cloud.PutProjectAsync(link.SiteId, link.Version, File.ReadAllText(file));
-      _state.SaveCopy(file); // keep the recorded version in the local copy too
+      _state.SaveCopy(file, uploaded: true); // keep the recorded version in the local copy and the own file too
       UpdateTitle();
       return null;
     }
@@ -613,13 +614,14 @@ public sealed partial class MainWindow : Window, IPlantEditor
     try
     {
       // The phone copy is a copy: the project keeps its own file and its unsaved or saved state.
+      // Once uploaded, a saved project's own file takes the link and the version too.
       string file = CacheFile(link.SiteId);
       _state.SaveCopy(file);
       // The put sends the version this copy was based on. A newer version on the server comes back
       // as 409.
       int version = await _cloud.PutProjectAsync(link.SiteId, link.Version, File.ReadAllText(file));
       link.Version = version;
-      _state.SaveCopy(file); // keep the version recorded in the local copy too
+      _state.SaveCopy(file, uploaded: true); // keep the version recorded in the local copy and the own file too
       UpdateTitle();
       RefreshPanels();
       _status.Text = $"Saved to {link.FarmName}: {link.SiteName} (version {version}).";

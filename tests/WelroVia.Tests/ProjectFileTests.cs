@@ -42,6 +42,18 @@ public class ProjectFileTests
         Assert.Equal(copy, s.State.Path);
         Assert.True(s.State.Dirty);
         Assert.Equal("Changed", WelroViaProject.Load(phone).Name);
+
+        // once the farm took it (version 2 returned), a project with unsaved changes stays unsaved ...
+        s.Project.Cloud = new ProjectCloudLink { SiteId = "site-1", Version = 2 };
+        s.State.SaveCopy(phone, uploaded: true);
+        Assert.True(s.State.Dirty);
+        Assert.Null(WelroViaProject.Load(copy).Cloud);
+        // ... and a saved one is saved to its own file again, which holds the link and the version
+        s.State.Save(copy);
+        s.Project.Cloud.Version = 3;
+        s.State.SaveCopy(phone, uploaded: true);
+        Assert.Equal((copy, false), (s.State.Path, s.State.Dirty));
+        Assert.Equal(3, WelroViaProject.Load(copy).Cloud!.Version);
     }
 
     [Fact]
@@ -90,6 +102,19 @@ public class ProjectFileTests
         // a broken file reads as no recent farms
         File.WriteAllText(Path.Combine(AppState.DataFolder, "recent-farms.json"), "{ not json");
         Assert.Empty(MyFarmsHistory.Recent());
+
+        // two farms' projects in one folder: a recent farm opens the one linked to its site, not the newest
+        var folder = Directory.CreateTempSubdirectory("welrovia-farms-").FullName;
+        var apple = AppState.NewProject("Orchard 2026");
+        apple.Cloud = new ProjectCloudLink { SiteId = "apple", SiteName = "Apple slope" };
+        apple.Save(Path.Combine(folder, "Orchard 2026.welrovia"));
+        File.WriteAllText(Path.Combine(folder, "Broken.welrovia"), "{ not json");
+        var figs = AppState.NewProject("Figs");
+        figs.Cloud = new ProjectCloudLink { SiteId = "figs", SiteName = "Fig terrace" };
+        figs.Save(Path.Combine(folder, "Figs.welrovia"));
+        File.SetLastWriteTimeUtc(Path.Combine(folder, "Figs.welrovia"), DateTime.UtcNow.AddMinutes(1));
+        Assert.Equal(Path.Combine(folder, "Orchard 2026.welrovia"), MyFarmsHistory.ProjectIn(folder, "Apple slope", "apple"));
+        Assert.Equal(Path.Combine(folder, "Figs.welrovia"), MyFarmsHistory.ProjectIn(folder, "Pear row", "pears"));
     }
 
     /// <summary>
@@ -114,13 +139,17 @@ public class ProjectFileTests
     {
         var s = new Sample();
         var project = s.Project;
-        // the snapshot MainWindow.Snapshot takes: the project's JSON; a refresh with no change gives the same one
-        var before = project.ToJson();
-        Assert.Equal(before, project.ToJson());
+        // the snapshot MainWindow.Snapshot takes (AppState.Snapshot); a refresh with no change gives the same one,
+        // and so does a save to the farm, which changes only the link's version
+        project.Cloud = new ProjectCloudLink { SiteId = "site-1", Version = 1 };
+        var before = s.State.Snapshot();
+        project.Cloud.Version = 2;
+        Assert.Equal(before, s.State.Snapshot());
+        Assert.Equal(2, project.Cloud.Version);
 
         project.Plants.RemoveAll(p => p.ZoneId == "old");
         project.CurrentAnalysisYearOffset = 5;
-        Assert.NotEqual(before, project.ToJson());
+        Assert.NotEqual(before, s.State.Snapshot());
 
         // RestoreHistory: the snapshot back, the year and month on screen kept, the project unsaved
         var restored = WelroViaProject.FromJson(before);

@@ -37,6 +37,26 @@ internal static class MyFarmsHistory
         return new List<Entry>();
     }
 
+    /// <summary>
+    /// The project of a farm kept in its folder: the one named after it, or after its site id as the
+    /// farm's phone copy is (CacheFile), else the newest one there linked to that site, else the
+    /// newest one there; null when the folder holds none.
+    /// </summary>
+    public static string ProjectIn(string directory, string name, string id)
+    {
+        var files = new DirectoryInfo(directory).GetFiles("*.welrovia").OrderByDescending(f => f.LastWriteTimeUtc).ToList();
+        return new[] { name, id }.Select(n => Path.Combine(directory, n + ".welrovia")).FirstOrDefault(File.Exists)
+            ?? files.FirstOrDefault(f => SiteOf(f.FullName) == id)?.FullName
+            ?? files.FirstOrDefault()?.FullName;
+    }
+
+    /// <summary>The site a project file is linked to; none for a file that can't be read.</summary>
+    private static string SiteOf(string file)
+    {
+        try { return RevitLandscapePlugin.Core.Project.WelroViaProject.Load(file).Cloud?.SiteId; }
+        catch (Exception) { return null; }
+    }
+
     public static void Add(string id, string name, string farmId, string farmName, string role, string directory = null)
     {
         // Any older entry with the same Id is dropped, so reopening a farm moves it to the front
