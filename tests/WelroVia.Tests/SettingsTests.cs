@@ -2,6 +2,7 @@ using RevitLandscapePlugin.Core.Livestock;
 using RevitLandscapePlugin.Core.Management;
 using RevitLandscapePlugin.Core.Project;
 using RevitLandscapePlugin.Services;
+using System.Text.Json;
 
 namespace WelroVia.Tests;
 
@@ -47,8 +48,16 @@ public class SettingsTests
         Assert.Equal("Choc thermique", LocalizationService.T("tol.shock.title"));
         // the plant library finds a field's tip from its shown label; the tip falls back to English
         Assert.StartsWith("The largest", LocalizationService.T("tip." + LocalizationService.KeyOf(LocalizationService.T("tol.shock.maxSwing"))));
+        Assert.StartsWith("How sure", LocalizationService.T("tip." + LocalizationService.KeyOf(LocalizationService.T("tol.header.confidence"))));
         LocalizationService.SetLanguage("es");
         Assert.Equal("Choque térmico", LocalizationService.T("tol.shock.title"));
+        // the main window's first step and its map colouring line are in each of Tr's tables
+        foreach (var code in new[] { "fr", "ar", "es" })
+        {
+            var ui = JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Resources", "Localization", "ui." + code + ".json")))!;
+            foreach (var english in new[] { "Search the site (or paste coordinates), then click its origin on the map.", "Plants coloured by {0} ({1} · {2})." })
+                Assert.NotEqual(english, ui[english]);
+        }
 
         UiSettingsService.SetAppTheme("Dark");
         Assert.Equal("dark", UiSettingsService.GetAppTheme());
