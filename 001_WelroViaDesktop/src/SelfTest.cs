@@ -719,6 +719,78 @@ public static class SelfTest
             File.AppendAllText(Path.Combine(folder, "app-selftest.txt"),
                 "draw rows failed: " + e + Environment.NewLine);
         }
+        // The animals: a building and a fence drawn, the animals window and library (animals.txt).
+        try
+        {
+            await window.SelfTestAnimals(folder);
+        }
+        catch (Exception e)
+        {
+            File.AppendAllText(Path.Combine(folder, "app-selftest.txt"),
+                "animals failed: " + e + Environment.NewLine);
+        }
+        // The search, pickers and dialogs. It ends in the 3D view, which is closed again so the
+        // rows flow below draws on the plan.
+        try
+        {
+            await window.SelfTestLayout(folder);
+            await window.SelfTestShow3D(false);
+        }
+        catch (Exception e)
+        {
+            File.AppendAllText(Path.Combine(folder, "app-selftest.txt"),
+                "layout failed: " + e + Environment.NewLine);
+        }
+        // The rows flow end to end (rows.txt).
+        try
+        {
+            await window.SelfTestRows(folder);
+        }
+        catch (Exception e)
+        {
+            File.AppendAllText(Path.Combine(folder, "app-selftest.txt"),
+                "rows failed: " + e + Environment.NewLine);
+        }
+        // The farm management window on its own copy of the sample: every tab drawn, then the
+        // round trip through the local cloud server (sync.txt) on the same window.
+        ManagementWindow? management = null;
+        try
+        {
+            management = FarmSelfTest.Open(folder);
+            management.Left = 0; management.Top = 0;
+            management.WindowStartupLocation = WindowStartupLocation.Manual;
+            management.Show();
+            await Task.Delay(1500);
+            await FarmSelfTest.Capture(management, folder);
+        }
+        catch (Exception e)
+        {
+            File.AppendAllText(Path.Combine(folder, "app-selftest.txt"),
+                "farm failed: " + e + Environment.NewLine);
+        }
+        try
+        {
+            await FarmSelfTest.SyncTest(management!, folder);
+        }
+        catch (Exception e)
+        {
+            File.AppendAllText(Path.Combine(folder, "app-selftest.txt"),
+                "sync failed: " + e + Environment.NewLine);
+        }
+        management?.Close();
+        // The crop year bars and field rows (crops.txt). Capture waits for the shown window itself.
+        try
+        {
+            var crops = CropsSelfTest.Open(folder);
+            crops.Show();
+            await CropsSelfTest.Capture(crops, folder);
+            crops.Close();
+        }
+        catch (Exception e)
+        {
+            File.AppendAllText(Path.Combine(folder, "app-selftest.txt"),
+                "crop year bars failed: " + e + Environment.NewLine);
+        }
         window.SelfTestDiscardChanges();
         // Shutdown comes last, after every log line has been written.
         Application.Current.Shutdown();
