@@ -3,8 +3,9 @@
 // same JSON names (snake_case), so the program and its tests run against this machine.
 // - Sign-in is a plain stand-in: /v1/auth/start prints a code on this server's console, and
 //   /v1/auth/verify with that code gives a session token; WELROVIA_TEST_TOKEN, when set, is a
-//   session from the start; WELROVIA_TEST_CODE, "<number>=<code>" when set, is a code that
-//   number may always sign in with (the self test's: +21699000001=246810).
+//   session from the start; WELROVIA_TEST_CODE, "<account>=<code>" pairs separated by ';' when
+//   set, names codes those accounts (a number or an email) may always sign in with (the self
+//   test's: +21699000001=246810;sync-owner@example.test=246810).
 // - The licence endpoint always refuses (no seat); checkout and the billing portal answer unpaid;
 //   the ERA5 climate archive answers "era5_off"; no satellite service stands behind /health.
 // - Farms, sites, members, clients and their books, projects (a version each, 409 on a stale
@@ -38,8 +39,8 @@ if (Environment.GetEnvironmentVariable("WELROVIA_TEST_TOKEN") is { Length: > 0 }
     S.Users.Add(tester);
     S.Sessions[testToken] = tester.Id;
 }
-// The one number that may sign in with a fixed code, and that code: only when named at the start.
-var fixedCode = Environment.GetEnvironmentVariable("WELROVIA_TEST_CODE")?.Split('=');
+// The accounts that may sign in with a fixed code, and their codes: only when named at the start.
+var fixedCodes = Environment.GetEnvironmentVariable("WELROVIA_TEST_CODE")?.Split(';').Select(pair => pair.Split('='));
 // The key licences would be checked with; this stand-in never signs one.
 var licenceKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
 
@@ -135,7 +136,7 @@ app.MapPost("/v1/auth/verify", async (HttpRequest r) =>
     var target = Target(b);
     lock (S)
     {
-        bool named = fixedCode is [var number, var code] && number == target && code == Str(b, "code");
+        bool named = fixedCodes?.Any(f => f is [var account, var code] && account == target && code == Str(b, "code")) == true;
         if (!named && (!S.Codes.TryGetValue(target, out var sent) || sent.Until < DateTime.UtcNow || sent.Code != Str(b, "code")))
             return Fail(401, "The code is not right or has run out. Ask for a new one.", "bad_code");
         S.Codes.Remove(target);

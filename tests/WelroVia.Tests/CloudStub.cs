@@ -32,7 +32,7 @@ public sealed class CloudStub : IDisposable
         _server = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --urls {url.GetLeftPart(UriPartial.Authority)}")
         {
             RedirectStandardOutput = true, UseShellExecute = false,
-            Environment = { ["WELROVIA_TEST_CODE"] = "+21699000001=246810" }, // the self test's number and code
+            Environment = { ["WELROVIA_TEST_CODE"] = "+21699000001=246810;sync-owner@example.test=246810" }, // the self test's accounts and codes
         })!;
         _server.OutputDataReceived += (_, e) => { if (e.Data != null) lock (_lines) _lines.Add(e.Data); };
         _server.BeginOutputReadLine();

@@ -49,12 +49,15 @@ public class CloudTests
     }
 
     [Fact]
-    public async Task The_self_test_signs_in_with_the_fixed_code_its_number_was_given_at_the_stand_in_start()
+    public async Task The_self_test_signs_in_with_the_fixed_codes_its_accounts_were_given_at_the_stand_in_start()
     {
-        // CloudStub starts the stand-in naming the number and code the self test signs in with (MainWindow.3.cs)
+        // CloudStub starts the stand-in naming the accounts and codes the self test signs in with
+        // (MainWindow.3.cs; FarmSelfTest.SyncTest and SelfTest.CropHealthLive)
         await Client.StartAsync("+21699000001");
         Assert.Equal("+21699000001", (await Client.VerifyAsync("+21699000001", "246810", "Self Test")).User!.Phone);
-        // the fixed code is that number's only
+        await Client.StartAsync("sync-owner@example.test");
+        Assert.Equal("sync-owner@example.test", (await Client.VerifyAsync("sync-owner@example.test", "246810", "Owner")).User!.Email);
+        // the fixed codes are those accounts' only
         await Client.StartAsync("+21699000002");
         var refused = await Assert.ThrowsAsync<CloudException>(() => Client.VerifyAsync("+21699000002", "246810", null));
         Assert.Equal(401, refused.Status);
