@@ -751,6 +751,16 @@ public static class SelfTest
             File.AppendAllText(Path.Combine(folder, "app-selftest.txt"),
                 "rows failed: " + e + Environment.NewLine);
         }
+        // The crop health layer and the farm's health tab, then its live check (healthlive.txt).
+        try
+        {
+            await CropHealth(window, folder);
+        }
+        catch (Exception e)
+        {
+            File.AppendAllText(Path.Combine(folder, "app-selftest.txt"),
+                "crop health failed: " + e + Environment.NewLine);
+        }
         // The farm management window on its own copy of the sample: every tab drawn, then the
         // round trip through the local cloud server (sync.txt) on the same window.
         ManagementWindow? management = null;
