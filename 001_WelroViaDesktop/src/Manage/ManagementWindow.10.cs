@@ -25,7 +25,8 @@ namespace WelroVia.Desktop.Manage
         #region Settings window
 
         // One screen for the figures that decide when work pays and what a spray may cost — these sit on
-        // this computer and go up with the project.
+        // this computer and go up with the project. A repeat of the Team page's settings (ManagementWindow.3.cs),
+        // which is the fuller form: no button opens it.
         private void SettingsMenu(Button anchor)
         {
             ManagementSettings s = _data.Settings;
@@ -120,6 +121,7 @@ namespace WelroVia.Desktop.Manage
         #endregion
         #region Advice
 
+        // A repeat of RefreshAdvice, which the sync runs: no button opens it.
         private void AdviceMenu(Button anchor)
         {
             // Build the advice off the window's own thread, so the window stays responsive while it is

@@ -73,16 +73,12 @@ public sealed partial class ManagementWindow : CzDialogWindow
         refresh.Click += Refresh_Click;
         var season = CzButtons.Secondary("Season report");
         season.Click += (_, _) => SeasonReportMenu(season);
-        var settings = CzButtons.Secondary("Settings");
-        settings.Click += (_, _) => SettingsMenu(settings);
-        var advice = CzButtons.Secondary("Advice");
-        advice.Click += (_, _) => AdviceMenu(advice);
         var sync = CzButtons.Primary("Sync with phones");
         sync.ToolTip = "Brings the phones' records in, and sends the workers, tasks and stock out to them";
         sync.Click += async (_, _) => await SyncPhones();
         var close = CzButtons.Secondary("Close");
         close.IsCancel = true;
-        SetFooterButtons(refresh, settings, advice, season, sync, close);
+        SetFooterButtons(refresh, season, sync, close);
 
         _tabs.SelectedItem = (_pages.TryGetValue(tab ?? "today", out var start) ? start : _pages["today"]).Tab;
         // Hooked after the first page is chosen, which is then drawn once here.
