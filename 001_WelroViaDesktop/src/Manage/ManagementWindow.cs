@@ -407,9 +407,8 @@ public sealed partial class ManagementWindow
             Button delete = CzButtons.Danger("Delete");
             delete.Click += (_, _) =>
             {
-                // Removes by reference, so only this exact record goes, even if another one has
-                // equal values.
-                _data.Treatments.RemoveAll(x => ReferenceEquals(x, t));
+                // Removes the record with the stock movements it made, so the stock it took comes back.
+                ManagementEngine.DeleteTreatment(_data, t.Id);
                 form.DialogResult = false;
                 Changed();
             };
