@@ -1,3 +1,7 @@
+using System.Text.Json;
+using RevitLandscapePlugin.Core;
+using RevitLandscapePlugin.Core.Models;
+using RevitLandscapePlugin.Core.Project;
 using RevitLandscapePlugin.Services;
 
 namespace WelroVia.Tests;
@@ -33,6 +37,30 @@ public class ProductionTests
             // The old olives bear in the first year; the three-year-old apples bear less per tree.
             Assert.True(f.Plants.Where(p => p.SpeciesId == "olive_chemlali").Average(p => p.Kg[0])
                         > f.Plants.Where(p => p.SpeciesId == "apple_gala").Average(p => p.Kg[0]));
+        }
+    }
+
+    [Fact]
+    public void A_species_with_harvest_months_and_a_legacy_curve_is_forecast_from_that_curve()
+    {
+        // A fig the project carries, made from the shipped Chemlali (so it has its harvest months and
+        // no reference systems), with its yield in the legacy curve: 30 kg from 10 years.
+        new Sample(p =>
+        {
+            var library = PlantLibrary.LoadFromFile(Path.Combine(AppContext.BaseDirectory, "Data", "plant-library.json"));
+            var fig = JsonSerializer.Deserialize<PlantSpeciesData>(JsonSerializer.Serialize(library.Get("olive_chemlali")))!;
+            (fig.Id, fig.CommonName, fig.ScientificName) = ("fig", "Fig", "Ficus carica");
+            fig.Impacts = new ImpactData { YieldCurve = new() { new AgeValue { AgeYears = 3, Value = 0 }, new AgeValue { AgeYears = 10, Value = 30 } } };
+            p.Species.Add(fig);
+            p.Plants.Add(new ProjectPlant { Id = 100, Label = "Fig", SpeciesId = "fig", XMeters = 100, YMeters = 0, PlantedYearsAgo = 12 });
+        });
+        foreach (var f in ProductionService.RunAll(ProductionService.Gather(null)))
+        {
+            Assert.Empty(f.SkippedPlants);
+            var fig = f.Plants.Single(p => p.SpeciesId == "fig");
+            Assert.Equal(30, fig.PeakKg);
+            Assert.True(fig.Kg[0] > 0);
+            Assert.Equal(new List<int> { 11, 12, 1 }, fig.HarvestMonths);
         }
     }
 

@@ -82,7 +82,9 @@ namespace RevitLandscapePlugin.Core.Production
                 string useSpeciesId = Swap(scenario, plant.SpeciesId);
                 var resolved       = Resolve(useSpeciesId);
                 var libSpecies     = ctx.SpeciesById?.Invoke(useSpeciesId);
-                var legacy         = resolved == null && libSpecies != null
+                // The legacy curve is read when no profile resolves, or when the one that does has no
+                // systems (a species given only its harvest months).
+                var legacy         = (resolved?.Data.Systems == null || resolved.Data.Systems.Count == 0) && libSpecies != null
                     ? libSpecies.Impacts?.YieldCurve : null;
 
                 // A plant with neither a resolved profile nor a legacy curve is listed as skipped
@@ -170,7 +172,7 @@ namespace RevitLandscapePlugin.Core.Production
                         if (srcs.TryGetValue(sid, out var s) && !result.Sources.Contains(s))
                             result.Sources.Add(s);
                 }
-                else if (usedSystem.Add(useSpeciesId + "|legacy"))
+                if (management == null && usedSystem.Add(useSpeciesId + "|legacy"))
                 {
                     result.Assumptions.Add(new ProductionAssumption
                     {
