@@ -71,6 +71,13 @@ public class PlantLibraryTests
         var old = s.State.Library.Get("ficus_carica_2");
         Assert.Equal(80.0, old.LifespanYears);                       // 9000 refused, the import's default
         Assert.True(rows[2].Fields.Single(f => f.Path == "lifespan_years").Refused);
+
+        // The window keeps the header out of its rows (-1); the result still names the file's
+        // rows past a blank one: the nameless species on the file's line 5 is row 5.
+        File.WriteAllText(path, "Scientific name;Common name;Lifespan (years)\nFicus carica;Fig;60\n;;\nCeratonia siliqua;Carob;200\n;;40\n");
+        var again = SpeciesTableImport.Run(SensorImport.ReadTable(path).Skip(1).ToList(), -1, columns, example, "trees.csv");
+        Assert.Equal(new[] { 2, 4, 5 }, again.Select(r => r.Row));
+        Assert.Equal("no name", again[2].Problem);
     }
 
     /// <summary>AiSpeciesWindow's check of a pasted answer, then its Add to my library.</summary>
