@@ -84,6 +84,13 @@ public sealed class AppHost : IWelroViaHost, IWelroViaPreviewHost
     public SalinityScenario? LastScenarioA { get; private set; }
     public SalinityScenario? LastScenarioB { get; private set; }
 
+    /// <summary>Drops the last salinity run and its scenarios: a project opened or created starts without them.</summary>
+    public void ClearSalinity()
+    {
+        LastSalinityRun = null;
+        LastScenarioA = LastScenarioB = null;
+    }
+
     public SalinityScenario DefaultScenario() => new()
     {
         Name = "A",

@@ -259,11 +259,12 @@ public sealed partial class MainWindow : Window, IPlantEditor
         _reportMade = false;
         _lastReport = null;
         SalinitySimulationService.LastRun = null;
+        _host.ClearSalinity();
         _layerResult = null;
         _layerStamp = null;
         _sheet?.CloseSheet();
         PrepareScene();
-        IrrigationService.RefreshAssignments();
+        IrrigationService.Clear();
         FillSpecies();
         ResetHistory();
         RefreshAll(refit: true, undoMarker: false);

@@ -51,8 +51,6 @@ public class AnalysisTests
     public void Water_need_of_a_July_week_follows_the_climate_and_the_zone_water()
     {
         new Sample();
-        // No irrigation design has run: no hydrozone efficiency or leaching stands in.
-        IrrigationService.RefreshAssignments(new());
         var results = WaterAnalysisService.AnalyzeWeek(0, 27, 0.9);
 
         // Week 27 is centred on 5 July: ET0 6.9 mm/day x 7, July's 1 mm of rain over 31/7 weeks.
@@ -72,14 +70,13 @@ public class AnalysisTests
         Assert.Equal((et0 * 0.725 - 0.8 * rain) * appleArea / (1 - 1.5 / 8.5), apple.AppliedWaterLiters, 6);
 
         // A design's hydrozones stay with its project: the next one opened (no water test in the
-        // old grove) takes its own, as MainWindow.AfterLoad refreshes them on its scene, so its
-        // olive #1 needs no leaching where this design's asked 40 %; drip efficiency 0.9.
+        // old grove) starts with none, as the program does, so its olive #1 needs no leaching where
+        // this design's asked 40 %, and takes the dialog's spray 75 %, not the design's drip 90 %.
         IrrigationService.Run();
         new Sample(p => p.Zones[0].Water = null);
-        IrrigationService.RefreshAssignments();
-        olive = WaterAnalysisService.AnalyzeWeek(0, 27, 0.9).Single(r => r.InstanceId == 1);
+        olive = WaterAnalysisService.AnalyzeWeek(0, 27, 0.75).Single(r => r.InstanceId == 1);
         Assert.Equal(0, olive.LeachingRequirementFraction);
-        Assert.Equal((et0 * 0.7 - 0.8 * rain) * oliveArea / 0.9, olive.AppliedWaterLiters, 6);
+        Assert.Equal((et0 * 0.7 - 0.8 * rain) * oliveArea / 0.75, olive.AppliedWaterLiters, 6);
     }
 
     [Fact]

@@ -50,5 +50,10 @@ public class IrrigationTests
         var counts = IrrigationExport.DxfPointCounts(File.ReadAllText(dxf));
         Assert.Equal(emitters, counts[IrrigationExport.LayerEmitters]);
         Assert.Equal(46, counts[IrrigationExport.LayerPlants]);
+
+        // The design stays with its project: in the next one opened the salinity simulation finds
+        // no drip program for plant #1, as when that project is opened first.
+        new Sample();
+        Assert.Null(SalinitySimulationService.Plants().Single(p => p.Id == 1).Method);
     }
 }

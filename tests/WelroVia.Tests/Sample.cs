@@ -12,8 +12,9 @@ namespace WelroVia.Tests;
 /// <summary>
 /// A small orchard opened as the program opens a project: saved to a .welrovia file, opened by
 /// by the steps of AppState.Open (with its own data folder, so the library is the shipped one), and
-/// the scene filled with the steps of AppHost.PrepareScene. AppHost, SelfTest and the 3D map cache
-/// that Open clears hold WPF types, which can't load without WPF, so the steps are taken here.
+/// the scene filled with the steps of AppHost.PrepareScene, then started clean as MainWindow.AfterLoad
+/// starts it. AppHost, SelfTest and the 3D map cache that Open clears hold WPF types, which can't
+/// load without WPF, so the steps are taken here.
 /// </summary>
 public sealed class Sample
 {
@@ -64,6 +65,8 @@ public sealed class Sample
         State = new AppState();
         Open(ProjectPath);
         PrepareScene();
+        SalinitySimulationService.LastRun = null;
+        IrrigationService.Clear();
     }
 
     /// <summary>The steps of AppState.Open, less its clearing of the 3D view's WPF map cache.</summary>

@@ -24,7 +24,8 @@ namespace RevitLandscapePlugin.Services;
 public static class IrrigationService
 {
     /// <summary>
-    /// Replaced only when Run completes. A Run that throws leaves the previous run in place.
+    /// Replaced only when Run completes, and dropped by Clear when a project is opened or created.
+    /// A Run that throws leaves the previous run in place.
     /// </summary>
     public static IrrigationRun? LastRun { get; private set; }
 
@@ -296,6 +297,16 @@ public static class IrrigationService
             }
         EfficiencyByInstance = efficiencies;
         LeachingByInstance = leaching;
+    }
+
+    /// <summary>
+    /// A project opened or created starts as the program does: no design run and no hydrozone
+    /// assignments, so the water check takes the efficiency chosen in its dialog.
+    /// </summary>
+    public static void Clear()
+    {
+        LastRun = null;
+        StoreAssignments(new());
     }
 
     /// <summary>Builds the plantings, the hydrozones, the water year and the design.</summary>

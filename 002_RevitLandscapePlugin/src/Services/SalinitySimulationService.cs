@@ -147,7 +147,7 @@ public static class SalinitySimulationService
 
         if (IrrigationService.LastRun is null)
         {
-            run.Notes.Add("No Irrigation Design run in this session: every group uses the rule-based schedule and drip unless the scenario says otherwise.");
+            run.Notes.Add("No Irrigation Design run for this project: every group uses the rule-based schedule and drip unless the scenario says otherwise.");
         }
 
         // The last run and scenarios are stored only after the solver returns. If it throws, the
