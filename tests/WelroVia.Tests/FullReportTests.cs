@@ -78,6 +78,9 @@ public class FullReportTests
         Assert.DoesNotContain("Peak week", text);
         // The site data's climate table reads in French too, not only the headings.
         Assert.Contains("Pluviométrie annuelle 349 mm Évapotranspiration de référence annuelle (ET0) 1522 mm", text);
+        // The chill verdict as the tolerance check writes it, with its source tag, reads whole in French.
+        Assert.Equal("295 heures de froid pour un besoin de 600 : floraison médiocre, récolte réduite (estimé d'après les moyennes mensuelles) [Estimé d'après les températures mensuelles, données climatiques : Sfax-like normals]",
+            ReportTranslator.For(ReportLanguage.French).Translate("295 chill hours, needs 600: poor flowering, smaller crop (estimated from monthly means) [Estimated from monthly temperatures, Climate data: Sfax-like normals]"));
     }
 
     /// <summary>The salinity section as the report fills it: the last run, else the default scenario.</summary>
