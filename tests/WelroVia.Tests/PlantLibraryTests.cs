@@ -72,10 +72,10 @@ public class PlantLibraryTests
         Assert.Equal(80.0, old.LifespanYears);                       // 9000 refused, the import's default
         Assert.True(rows[2].Fields.Single(f => f.Path == "lifespan_years").Refused);
 
-        // The window keeps the header out of its rows (-1); the result still names the file's
-        // rows past a blank one: the nameless species on the file's line 5 is row 5.
+        // As the window runs it (the whole table, header 0), the result names the file's rows
+        // past a blank one: the nameless species on the file's line 5 is row 5.
         File.WriteAllText(path, "Scientific name;Common name;Lifespan (years)\nFicus carica;Fig;60\n;;\nCeratonia siliqua;Carob;200\n;;40\n");
-        var again = SpeciesTableImport.Run(SensorImport.ReadTable(path).Skip(1).ToList(), -1, columns, example, "trees.csv");
+        var again = SpeciesTableImport.Run(SensorImport.ReadTable(path), 0, columns, example, "trees.csv");
         Assert.Equal(new[] { 2, 4, 5 }, again.Select(r => r.Row));
         Assert.Equal("no name", again[2].Problem);
     }

@@ -31,7 +31,7 @@ namespace RevitLandscapePlugin.UI
         }
 
         private SpeciesTableImportWindow(string path, List<string[]> table, PlantSpeciesData example, PlantLibrary library)
-            : this(path, table.Count > 0 ? table[0] : new string[0], table.Skip(1).ToList(), -1, new List<string>(), example, library)
+            : this(path, table.Count > 0 ? table[0] : new string[0], table, 0, new List<string>(), example, library)
         {
         }
 
@@ -63,24 +63,27 @@ namespace RevitLandscapePlugin.UI
             }
             AddBodySection(catalogue);
 
+            // The count, the preview and the notice read the rows below the header; the import
+            // reads them all, so it names the file's rows.
+            var data = rows.Skip(header + 1).ToList();
             // A row counts as a species when its first cell is not blank, whatever column was
             // mapped to the name.
-            AddBodySection(CzText.Hint(Path.GetFileName(path) + " - " + Tr.F("{0} values", rows.Count)
-                + " - " + Tr.F("{0} of them are species", rows.Count(r => r.Length > 0 && (r[0] ?? string.Empty).Trim().Length > 0)) + ".", true));
+            AddBodySection(CzText.Hint(Path.GetFileName(path) + " - " + Tr.F("{0} values", data.Count)
+                + " - " + Tr.F("{0} of them are species", data.Count(r => r.Length > 0 && (r[0] ?? string.Empty).Trim().Length > 0)) + ".", true));
 
             var preview = new Grid();
             CzFormGrid.AddSection(preview, "Preview");
             // The preview shows at most the first six rows and marks names the library already
             // contains.
-            int show = Math.Min(rows.Count, 6);
+            int show = Math.Min(data.Count, 6);
             for (int i = 0; i < show; i++)
             {
-                string first = rows[i].Length > 0 ? rows[i][0] : string.Empty;
+                string first = data[i].Length > 0 ? data[i][0] : string.Empty;
                 preview.Children.Add(CzText.Hint((i + 1) + ". " + (first.Length > 0 ? first : Tr.T("(no name)"))
                     + (!string.IsNullOrWhiteSpace(first) && library.Contains(first) ? "   - " + Tr.T("already in the library") : string.Empty), true));
             }
             // The notice depends on more than 30 rows with a non-blank first cell.
-            if (rows.Count(r => r.Length > 0 && !string.IsNullOrWhiteSpace(r[0])) > 30)
+            if (data.Count(r => r.Length > 0 && !string.IsNullOrWhiteSpace(r[0])) > 30)
                 preview.Children.Add(CzText.Hint(Tr.T("Large file - it will be split across several internet searches."), true));
             AddBodySection(preview);
 

@@ -63,8 +63,8 @@ public static class SpeciesTableImport
         // Parsed once; Kind reads each mapped field's shape from it for every row.
         var template = JsonNode.Parse(JsonSerializer.Serialize(example))!.AsObject();
         var result = new List<SpeciesTableRow>();
-        // Rows up to the header are skipped. Row is the file's 1-based row the user sees: r + 1,
-        // or r + 2 when the header was kept out of rows (headerRow -1) and stood above rows[0].
+        // Rows up to the header are skipped. Row is reported as r + 1, the 1-based row the user
+        // sees.
         for (int r = headerRow + 1; r < rows.Count; r++)
         {
             string[] row = rows[r];
@@ -79,7 +79,7 @@ public static class SpeciesTableImport
                 if (string.IsNullOrEmpty(col.Value)) continue;
                 Set(o, col.Value, Value(row[col.Key].Trim(), Kind(template, col.Value)));
             }
-            var line = new SpeciesTableRow { Row = headerRow < 0 ? r + 2 : r + 1 };
+            var line = new SpeciesTableRow { Row = r + 1 };
             // Only top-level keys count: a row needs a non-blank cell in a column mapped to either
             // name.
             if (o["scientific_name"] == null && o["common_name"] == null)
