@@ -91,7 +91,6 @@ public class FullReportTests
     public void Zone_chapters_and_a_chosen_zone_report_each_zones_own_salinity()
     {
         new Sample();
-        SalinitySimulationService.LastRun = null;
         var inputs = Inputs();
         AddSalinity(inputs);
         // The dialog ticks zone chapters once two zones hold plants.
