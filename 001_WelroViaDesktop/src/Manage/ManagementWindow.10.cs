@@ -25,8 +25,8 @@ namespace WelroVia.Desktop.Manage
         #region Settings window
 
         // One screen for the figures that decide when work pays and what a spray may cost — these sit on
-        // this computer and go up with the project. A repeat of the Team page's settings (ManagementWindow.3.cs),
-        // which is the fuller form: no button opens it.
+        // this computer and go up with the project. A repeat of the settings on Review › Audits (ManagementWindow.3.cs,
+        // RenderAudit), which is the fuller form: no button opens it.
         private void SettingsMenu(Button anchor)
         {
             ManagementSettings s = _data.Settings;
