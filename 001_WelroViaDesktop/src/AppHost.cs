@@ -108,7 +108,9 @@ public sealed class AppHost : IWelroViaHost, IWelroViaPreviewHost
             : null;
         // Only point plants (no AreaBoundary) enter the run. Age is measured age, or
         // PlantedYearsAgo, plus the analysis offset, clamped at 0: planted 2 years ago with offset
-        // -5 gives -3, counted as 0.
+        // -5 gives -3, counted as 0. The last irrigation design's per-plant record gives Method
+        // and HydrozoneId.
+        var design = IrrigationService.LastRun?.Design?.Plants?.ToDictionary(d => d.PlantId) ?? new();
         var plants = project.Plants.Where(p => p.AreaBoundary == null)
             .Select(p => new SalinityPlant
             {
@@ -116,7 +118,9 @@ public sealed class AppHost : IWelroViaHost, IWelroViaPreviewHost
                 SpeciesId = p.SpeciesId,
                 X = p.XMeters, Y = p.YMeters,
                 AgeYears = Math.Max(0, (measured?.Age(p) ?? p.PlantedYearsAgo) + project.CurrentAnalysisYearOffset),
-                ZoneId = p.ZoneId
+                ZoneId = p.ZoneId,
+                Method = design.GetValueOrDefault(p.Id)?.Method,
+                HydrozoneId = design.GetValueOrDefault(p.Id)?.ZoneId
             }).ToList();
         // Zones builds new SiteZone objects on every read, so measured data is applied to this
         // run's list only.
@@ -124,13 +128,14 @@ public sealed class AppHost : IWelroViaHost, IWelroViaPreviewHost
         if (measured != null)
             foreach (var z in zones) measured.Apply(z);
 
-        var run = SalinitySite.Run(a, zones, plants, id => _state.Species(id), monthly);
+        var schedules = SalinitySimulationService.DesignSchedules();
+        var run = SalinitySite.Run(a, zones, plants, id => _state.Species(id), monthly, schedules);
         // Rounds the fractional offset with Math.Round's default to-even rule: 2.6 adds 3, 2.5
         // adds 2.
         run.StartYear = DateTime.Today.Year + (int)Math.Round(project.CurrentAnalysisYearOffset);
         if (b != null)
         {
-            SalinitySite.RunCompare(run, b, zones, plants, id => _state.Species(id), monthly);
+            SalinitySite.RunCompare(run, b, zones, plants, id => _state.Species(id), monthly, schedules);
             run.Compare!.StartYear = run.StartYear;
         }
 

@@ -11,22 +11,26 @@ namespace WelroVia.Tests;
 [Collection("Scene")]
 public class SalinityTests
 {
-    /// <summary>The steps of AppHost.RunSalinity (project without measured data) with its default scenario.</summary>
-    private static SalinitySiteRun RunSalinity(Sample s)
+    /// <summary>The steps of AppHost.RunSalinity (project without measured data), by default with its default scenario.</summary>
+    private static SalinitySiteRun RunSalinity(Sample s, SalinityScenario? a = null, SalinityScenario? b = null)
     {
         var project = s.Project;
+        var design = IrrigationService.LastRun?.Design?.Plants?.ToDictionary(d => d.PlantId) ?? new();
         var plants = project.Plants.Where(p => p.AreaBoundary == null).Select(p => new SalinityPlant
         {
             Id = p.Id, SpeciesId = p.SpeciesId, X = p.XMeters, Y = p.YMeters,
             AgeYears = Math.Max(0, p.PlantedYearsAgo + project.CurrentAnalysisYearOffset), ZoneId = p.ZoneId,
+            Method = design.GetValueOrDefault(p.Id)?.Method, HydrozoneId = design.GetValueOrDefault(p.Id)?.ZoneId,
         }).ToList();
         var zones = project.Zones.Select(z => new SiteZone(z.Id, z.Name)
         {
             Soil = z.Soil, Water = z.Water, Boundary = z.Boundary?.Select(b => new PointXY(b[0], b[1])).ToList(),
         }).ToList();
-        var scenario = new SalinityScenario { Name = "A", UseDesignProgram = false, Years = 20, Runs = 20 };
-        var run = SalinitySite.Run(scenario, zones, plants, id => s.State.Species(id), project.ClimateDataset?.Monthly);
+        a ??= new SalinityScenario { Name = "A", UseDesignProgram = false, Years = 20, Runs = 20 };
+        var schedules = SalinitySimulationService.DesignSchedules();
+        var run = SalinitySite.Run(a, zones, plants, id => s.State.Species(id), project.ClimateDataset?.Monthly, schedules);
         run.StartYear = DateTime.Today.Year + (int)Math.Round(project.CurrentAnalysisYearOffset);
+        if (b != null) SalinitySite.RunCompare(run, b, zones, plants, id => s.State.Species(id), project.ClimateDataset?.Monthly, schedules);
         SalinitySimulationService.LastRun = run;
         if (SalinityHistory.Record(project, run, DateTime.Today) > 0) s.State.Dirty = true;
         return run;
@@ -80,5 +84,17 @@ public class SalinityTests
         Assert.Equal("No irrigation water test (EC or TDS) for this zone.", run.Units.Single(u => u.ZoneId == "new").Skipped);
         Assert.Equal("No salinity tolerance for this species in the library.", run.Units.Single(u => u.SpeciesId == "mystery_shrub").Skipped);
         Assert.Single(run.Simulated);
+    }
+
+    [Fact]
+    public void After_an_irrigation_design_both_scenarios_on_the_design_program_take_its_schedules()
+    {
+        var s = new Sample();
+        IrrigationService.Run();
+        var run = RunSalinity(s, new SalinityScenario { Name = "A", UseDesignProgram = true, Years = 20, Runs = 20 },
+            new SalinityScenario { Name = "B", UseDesignProgram = true, Years = 20, Runs = 20 });
+
+        // Olives and apples each sit in a hydrozone of the design, in run A and in compare run B.
+        Assert.Equal(4, run.Units.Concat(run.Compare!.Units).Count(u => u.ScheduleSource == "design program"));
     }
 }
