@@ -81,6 +81,9 @@ public class FullReportTests
         // The chill verdict as the tolerance check writes it, with its source tag, reads whole in French.
         Assert.Equal("295 heures de froid pour un besoin de 600 : floraison médiocre, récolte réduite (estimé d'après les moyennes mensuelles) [Estimé d'après les températures mensuelles, données climatiques : Sfax-like normals]",
             ReportTranslator.For(ReportLanguage.French).Translate("295 chill hours, needs 600: poor flowering, smaller crop (estimated from monthly means) [Estimated from monthly temperatures, Climate data: Sfax-like normals]"));
+        // A met need reads whole too, its short verdict beside the fuller ones above without swallowing them.
+        Assert.Equal("132 heures de froid pour un besoin de 100 [Données climatiques : Nabeul normals typed in]",
+            ReportTranslator.For(ReportLanguage.French).Translate("132 chill hours, needs 100 [Climate data: Nabeul normals typed in]"));
     }
 
     /// <summary>The salinity section as the report fills it: the last run, else the default scenario.</summary>
