@@ -138,4 +138,54 @@ public class FullReportTests
         Assert.Contains("3 Receiving trees", text);
         Assert.Contains("1 Pollen sources", text);
     }
+
+    [Fact]
+    public void An_issue_card_keeps_the_source_tag_of_its_reason_whole()
+    {
+        // Typed-in normals whose humid summers (85 % RH) are beyond the olive's tolerated 70.
+        new Sample(p =>
+        {
+            p.ClimateDataset!.Name = "Nabeul normals typed in";
+            foreach (var m in p.ClimateDataset.Monthly) { m.RhMinPercent = 50; m.RhMaxPercent = 85; }
+        });
+        var inputs = Inputs();
+        // The tolerance section as GenerateReport fills it.
+        var tol = ToleranceAnalysisService.Run(true);
+        inputs.Tolerance = new ReportToleranceInput { Factors = tol.Factors.ToList(), Notes = tol.Notes, LibraryProblems = tol.LibraryProblems };
+        foreach (var row in tol.Rows)
+            inputs.Tolerance.Rows.Add(new ReportToleranceRow { InstanceId = row.InstanceId, Label = row.Label, SpeciesId = row.SpeciesId, Result = row.Result });
+
+        var text = Text(ReportTemplateEngine.Render(ReportAssembler.Build(inputs)));
+
+        // The colon of "Climate data: ..." is no cut: the reason, too long for a heading, stays whole under the label.
+        Assert.Matches(@"Caution Caution Olive 'Chemlali' ×16 · #1–#16 · Old grove · page \d+ Humidity \(max\) 85 % RH > tolerated 70 \(limit 90\) - Orange \[Climate data: Nabeul normals typed in\] What to do", text);
+
+        inputs.Language = ReportLanguage.French;
+        text = Text(ReportTemplateEngine.Render(ReportAssembler.Build(inputs)));
+
+        Assert.Matches(@"Prudence Prudence Olive 'Chemlali' ×16 · #1–#16 · Old grove · page \d+ Humidité \(max\.\) 85 % HR > toléré 70 \(limite 90\) - Orange \[Données climatiques : Nabeul normals typed in\] Que faire", text);
+    }
+
+    [Fact]
+    public void Orchard_blocks_judge_crowns_closing_at_the_age_on_the_report_timeline()
+    {
+        // Olives planted 3 years ago, 5 m apart: their crowns (5.5 m wide at 9) meet at age 9.
+        new Sample(p =>
+        {
+            foreach (var pl in p.Plants.Where(pl => pl.SpeciesId == "olive_chemlali"))
+            {
+                pl.PlantedYearsAgo = 3;
+                pl.XMeters = -55 + (pl.XMeters + 55) / 2;
+                pl.YMeters = -15 + (pl.YMeters + 15) / 2;
+            }
+        });
+        var inputs = Inputs();
+        inputs.Profile = ReportProfile.Orchard;
+        // The timeline moved 10 years ahead: the olives are 13 there.
+        inputs.YearOffset = 10;
+
+        var text = Text(ReportTemplateEngine.Render(ReportAssembler.Build(inputs)));
+
+        Assert.Matches(@"S\d · Old grove - Olive 'Chemlali' 16 \S+ 5 x 5 \d+ · \S+ in row: already; across: already", text);
+    }
 }

@@ -206,8 +206,12 @@ namespace RevitLandscapePlugin.Core.Reporting
             // and the explanation the detail.
             if (!RatingWords.Contains(i.Label ?? string.Empty) || string.IsNullOrWhiteSpace(i.Why)) return (Sentence(i.Label), i.Why);
             var text = i.Why.Trim();
-            int cut = text.IndexOfAny(new[] { ':', ';' });
-            int dot = text.IndexOf(". ", StringComparison.Ordinal);
+            // The source tag a tolerance reason ends in (" [" + source + "]") can hold a colon of its own
+            // ("Climate data: <name>"), so the cut is looked for only in the text before it.
+            int tag = text.EndsWith("]", StringComparison.Ordinal) ? text.LastIndexOf(" [", StringComparison.Ordinal) : -1;
+            var head = tag > 0 ? text.Substring(0, tag) : text;
+            int cut = head.IndexOfAny(new[] { ':', ';' });
+            int dot = head.IndexOf(". ", StringComparison.Ordinal);
             // The first colon, semicolon or ". " wins. "Too shaded: move it south" gives the
             // heading "Too shaded" and the detail "Move it south".
             if (dot > 0 && (cut < 0 || dot < cut)) cut = dot;

@@ -91,7 +91,7 @@ namespace RevitLandscapePlugin.Core.Reporting
                     Cell(block.AreaM2 > 0 && block.AreaM2 < 50 ? "<0.01" : Num(block.AreaM2 / 10000.0), right: true),
                     Cell(block.RowSpacingM > 0 ? Num(block.RowSpacingM, "0.#") + " x " + Num(block.InRowSpacingM, "0.#") : Num(block.InRowSpacingM, "0.#"), right: true),
                     Cell($"{block.Rows} · {block.RowDirection}"),
-                    Cell(CanopyClosure(site.SpeciesId, block, ids.Average(i => _contextById[i].PlantedYearsAgo))),
+                    Cell(CanopyClosure(site.SpeciesId, block, ids.Average(i => _contextById[i].AgeAt(_in.YearOffset)))),
                     Cell(Has(block, waterM3) ? Group(PerHectare(block, waterM3, 0.001)) : "—", right: true),
                     Cell(Has(block, nKgYear) ? Num(PerHectare(block, nKgYear, 1.0), "0") : "—", right: true),
                     Cell(Has(block, hours) ? Num(PerHectare(block, hours, 1.0), "0") : "—", right: true),
