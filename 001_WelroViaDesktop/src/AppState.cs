@@ -135,6 +135,10 @@ public sealed class AppState
         // Path is left as it was, and the project is marked unsaved.
         Project = project;
         Dirty = true;
+        // The project's own species ride along with the library.
+        foreach (var s in Project.Species.Where(
+                     s => s?.Id != null && !Library.Contains(s.Id)))
+            Library.AddOrReplace(s);
     }
 
     public void Open(string path)
