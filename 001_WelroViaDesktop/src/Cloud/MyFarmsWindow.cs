@@ -30,6 +30,7 @@ public sealed class MyFarmsWindow : CzDialogWindow
 	private readonly TextBlock _message = CzText.Hint(string.Empty, wrap: false);
 	private List<CloudOverview> _spaces = new();
 	private Microsoft.Web.WebView2.Wpf.WebView2 _map;
+	private bool _mapHooked;
 
 	public MyFarmsWindow() : base("My Farms", "All the farms you manage. Choose one to open it.", CzDialogSize.Large)
 	{
@@ -377,7 +378,15 @@ public sealed class MyFarmsWindow : CzDialogWindow
 		var dialog = new SaveFileDialog { FileName = x.Name + ".welrovia", Filter = "WelroVia project|*.welrovia", AddExtension = true };
 		if (dialog.ShowDialog(this) != true) return;
 		string project = (await CloudClient.Current.GetProjectAsync(x.Id)).Json;
-		File.WriteAllText(dialog.FileName, project);
+		try
+		{
+			File.WriteAllText(dialog.FileName, project);
+		}
+		catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+		{
+			CzAsk.Tell(this, "Export the project file", ex.Message);
+			return;
+		}
 		CzToast.Show("Saved: " + Path.GetFileName(dialog.FileName));
 	}
 
@@ -533,7 +542,11 @@ if(b.length>1)m.fitBounds(b,{padding:[40,40],maxZoom:15});else if(b.length==1)m.
 				// redraws never stack duplicate handlers. The message is the site id posted by a
 				// pin click. It is looked up across every loaded workspace, not just the filtered
 				// list.
-				_map.CoreWebView2.WebMessageReceived += (s, e) => { string id = e.TryGetWebMessageAsString(); foreach (var d in _spaces) { var opened = d.Sites.FirstOrDefault(y => y.Id == id); if (opened != null) { Choose(d, opened); break; } } };
+				if (!_mapHooked)
+				{
+					_mapHooked = true;
+					_map.CoreWebView2.WebMessageReceived += (s, e) => { string id = e.TryGetWebMessageAsString(); foreach (var d in _spaces) { var opened = d.Sites.FirstOrDefault(y => y.Id == id); if (opened != null) { Choose(d, opened); break; } } };
+				}
 			}
 			_map.CoreWebView2.NavigateToString(html);
 		}
