@@ -225,15 +225,17 @@ public sealed partial class MainWindow : Window, IPlantEditor
     }
 
     /// <summary>
-    /// Re-anchors the project at the chosen point. Plants and zone outlines are stored
+    /// Re-anchors the project at the chosen point. Plants, outlines, hedges and fields are stored
     /// relative to the origin, so those already placed are shifted by the same amount.
     /// </summary>
     private void SetOrigin(double lat, double lon)
     {
         var site = _state.Project.Site;
-        // Plants and zone outlines keep their place on the ground; an empty
+        // Plants, outlines, hedges and fields keep their place on the ground; an empty
         // project has nothing to carry.
-        if (_state.Project.Plants.Count > 0 || _state.Project.Zones.Count > 0)
+        if (_state.Project.Plants.Count > 0 || _state.Project.Zones.Count > 0 || _state.Project.HedgeRows.Count > 0
+            || _state.Project.Hedges.Count > 0 || _state.Project.Crops.Count > 0 || _state.Project.Greenhouses.Count > 0
+            || _state.Project.ShadeStructures.Count > 0)
         {
             // This must run before the site's latitude and longitude change below, because the
             // shift is measured from the old origin. For example, if the new origin lies at (10,
@@ -248,6 +250,15 @@ public sealed partial class MainWindow : Window, IPlantEditor
             }
             foreach (var z in _state.Project.Zones.Where(z => z.Boundary != null))
                 foreach (var v in z.Boundary) { v[0] -= sx; v[1] -= sy; }
+            foreach (var h in _state.Project.HedgeRows)
+            {
+                foreach (var v in h.Path ?? new()) { v[0] -= sx; v[1] -= sy; }
+                foreach (var v in h.Plants ?? new()) { v[1] -= sx; v[2] -= sy; }
+            }
+            foreach (var h in _state.Project.Hedges) { h.X0Meters -= sx; h.Y0Meters -= sy; h.X1Meters -= sx; h.Y1Meters -= sy; }
+            foreach (var ring in _state.Project.Crops.Select(c => c.Boundary).Concat(_state.Project.Greenhouses.Select(g => g.Footprint))
+                         .Concat(_state.Project.ShadeStructures.Select(s => s.Footprint)).Where(r => r != null))
+                foreach (var v in ring!) { v[0] -= sx; v[1] -= sy; }
         }
 
         site.Latitude = lat;
