@@ -62,7 +62,9 @@ namespace WelroVia.Desktop
             // A path of n points adds n-1 segments. Each gets the next free id, and all share one
             // label.
             int id = p.Hedges.Count == 0 ? 1 : p.Hedges.Max(h => h.Id) + 1;
-            string name = "Hedge " + (p.Hedges.Select(h => h.Label).Distinct().Count() + 1);
+            int n = p.Hedges.Select(h => h.Label).Distinct().Count() + 1;
+            while (p.Hedges.Any(h => h.Label == "Hedge " + n)) n++;
+            string name = "Hedge " + n;
             for (int i = 1; i < path.Count; i++)
                 p.Hedges.Add(new ProjectHedge
                 {
