@@ -207,6 +207,7 @@ public sealed partial class AnimalsWindow : CzDialogWindow
                 // removed.
                 LivestockSync.Apply(_data, gone, -1);
                 _data.Events.Remove(gone);
+                _state.Project.Management?.Movements.RemoveAll(m => m.Reason == "treatment" && m.RefId == gone.Id);
                 // Setting DialogResult to false closes the form as if cancelled, so ShowDialog
                 // returns false and none of the save steps run after a delete.
                 f.DialogResult = false;
