@@ -333,7 +333,16 @@ public sealed class DesignOptionsWindow : CzDialogWindow
         if (Options.Count == 0) return;
         var dialog = new Microsoft.Win32.SaveFileDialog { FileName = "design-options.csv", Filter = "CSV|*.csv", AddExtension = true };
         if (dialog.ShowDialog(this) == true)
-            File.WriteAllText(dialog.FileName, DesignOptions.Csv(Options), new UTF8Encoding(true));
+        {
+            try
+            {
+                File.WriteAllText(dialog.FileName, DesignOptions.Csv(Options), new UTF8Encoding(true));
+            }
+            catch (IOException ex)
+            {
+                CzToast.Show("CSV not saved (" + ex.Message + ").", CzToastKind.Warning);
+            }
+        }
     }
 
     private async Task SavePdf()
