@@ -156,7 +156,7 @@ public sealed partial class ManagementWindow {
         var date = form.Date("Date");
         var quantity = form.Number("Quantity", null, item.Unit, required: true);
         var lot = form.Text("Lot number");
-        var expiry = form.Date("Expiry", required: true);
+        var expiry = form.Date("Expiry");
         var cost = form.Number("Unit cost", null, _data.Settings.Currency + " per " + item.Unit);
         var adjustment = form.Check("Kind", "Stock count correction (not a purchase)", false);
         if (form.ShowDialog() != true) return;
