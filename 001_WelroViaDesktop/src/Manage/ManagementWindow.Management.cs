@@ -202,8 +202,10 @@ public sealed partial class ManagementWindow
         {
             if (measureName() is null) continue;
             // Existing measures keep their key so the values already stored in batches still
-            // match; new ones get m1, m2... by position.
-            var m = new ProcessingMeasure { Key = key ?? $"m{kept.Count + 1}", Name = measureName()!, Unit = measureUnit()! };
+            // match; new ones get the next m1, m2... key that no measure has used.
+            var m = new ProcessingMeasure { Key = key ?? Enumerable.Range(kept.Count + 1, edit.Measures.Count + kept.Count + 1)
+                .Select(i => $"m{i}").First(c => edit.Measures.All(x => x.Key != c) && kept.All(x => x.Key != c)),
+                Name = measureName()!, Unit = measureUnit()! };
             foreach (var part in (grades() ?? string.Empty).Split(';').Select(s => s.Trim()).Where(s => s.Length > 0))
             {
                 // "<=" is tried before ">=". A comma decimal is accepted: "Grade I <= 3,5" gives
