@@ -158,7 +158,7 @@ public static class PlantLayers
 
     public static Dictionary<string, Color> SpeciesColors(AppState state)
     {
-        var present = new HashSet<string>(state.Project.Plants.Select(p => p.SpeciesId), StringComparer.OrdinalIgnoreCase);
+        var present = new HashSet<string>(state.Project.Plants.Select(p => p.SpeciesId ?? string.Empty), StringComparer.OrdinalIgnoreCase);
         // Library order comes first, so a species keeps its colour however the plants are ordered.
         // Ids missing from the library are appended after it.
         var ordered = state.Library.Species.Keys.Where(present.Contains).ToList();
