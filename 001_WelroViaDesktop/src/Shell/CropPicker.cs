@@ -134,9 +134,10 @@ public sealed class CropPicker : Popup
             button.Click += (_, _) =>
             {
                 Choice.CropId = crop.Id;
-                // Zeroing these makes Build load the new crop's catalogue defaults instead of
+                // Zeroing or clearing these makes Build load the new crop's catalogue defaults instead of
                 // keeping the old crop's values.
                 Choice.SowingMonth = 0;
+                Choice.YieldTPerHa = null; Choice.LabourHoursPerHa = null;
                 Choice.RowSpacingM = Choice.InRowSpacingM = 0;
                 // The tiles are separate toggles, so single selection is kept by hand here.
                 foreach (ToggleButton other in _tiles.Children.OfType<ToggleButton>()) other.IsChecked = other == button;
