@@ -74,13 +74,17 @@ namespace WelroVia.Desktop.Shell
         private async System.Threading.Tasks.Task Load()
         {
             if (!_lat.HasValue || !_lon.HasValue) return;
+            var lat = _lat.Value; var lon = _lon.Value;
             try
             {
-                _now = await SiteWeather.FetchAsync(_lat.Value, _lon.Value);
+                var now = await SiteWeather.FetchAsync(lat, lon);
+                if (_lat != lat || _lon != lon) return;
+                _now = now;
                 _problem = null;
             }
             catch (Exception ex)
             {
+                if (_lat != lat || _lon != lon) return;
                 _problem = "Live weather needs the internet (" + ex.Message + ").";
             }
             Render();
