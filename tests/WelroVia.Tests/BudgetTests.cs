@@ -1,7 +1,9 @@
 using System.IO.Compression;
 using System.Xml.Linq;
 using RevitLandscapePlugin.Core.Budget;
+using RevitLandscapePlugin.Core.Geometry;
 using RevitLandscapePlugin.Services;
+using RevitLandscapePlugin.TestScene;
 
 namespace WelroVia.Tests;
 
@@ -40,6 +42,16 @@ public class BudgetTests
         Assert.StartsWith("Establishment!F", total.Formula);
         var stake = Sheet(path, "Prices").Single(r => r.Value[0].Text == "stake").Value;
         Assert.Equal(("2.5", "filled"), (stake[3].Text, stake[4].Text));
+    }
+
+    [Fact]
+    public void Moving_a_zone_corner_recalculates_the_budget_area()
+    {
+        new Sample();
+        Assert.Equal(0.32, BudgetService.Gather(null).AreaHectares, 9);
+        // The new block's corner (40, 20) moves to (60, 20): the same four corners, 400 m² more.
+        SceneState.Current.Zones.Single(z => z.Id == "new").Boundary[2] = new PointXY(60, 20);
+        Assert.Equal(0.36, BudgetService.Gather(null).AreaHectares, 9);
     }
 
     [Fact]

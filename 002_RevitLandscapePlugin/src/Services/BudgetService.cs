@@ -156,13 +156,20 @@ namespace RevitLandscapePlugin.Services
             foreach (var z in runtime.Zones)
             {
                 sb.Append(z.Id).Append(z.HasBoundary ? z.Boundary.Count : 0)
+                    .Append(z.HasBoundary
+                        ? System.Text.Json.JsonSerializer.Serialize(z.Boundary,
+                            new System.Text.Json.JsonSerializerOptions { IncludeFields = true })
+                        : string.Empty)
                     .Append(System.Text.Json.JsonSerializer.Serialize(z.Soil))
                     .Append(System.Text.Json.JsonSerializer.Serialize(z.Water)).Append('|');
             }
             sb.Append(runtime.CurrentAnalysisYearOffset).Append('|').Append(runtime.CurrentAnalysisMonth).Append('|');
             sb.Append(ClimateService.Current?.Name).Append('|')
                 .Append(System.Text.Json.JsonSerializer.Serialize(Data.Settings)).Append('|')
-                .Append(runtime.Library?.Species.Count);
+                .Append(runtime.Library?.Species.Count).Append(':')
+                .Append(runtime.Library == null ? string.Empty
+                    : System.Text.Json.JsonSerializer.Serialize(runtime.Library.Species,
+                        new System.Text.Json.JsonSerializerOptions { IncludeFields = true }));
             sb.Append("|")
                 .Append(System.Text.Json.JsonSerializer.Serialize(RevitLandscapePlugin.TestScene.SceneState.Current.Production))
                 .Append('|')
