@@ -101,10 +101,11 @@ public sealed class LibraryServiceClient
         var left = new List<Dictionary<string, string>>();
         foreach (var r in q)
         {
-            // Only network failures and timeouts keep a request queued. Any other exception leaves
-            // the loop before the file is rewritten, so the whole queue stays as it was.
+            // Network failures, timeouts and error replies keep a request queued. Any other exception
+            // leaves the loop before the file is rewritten, so the whole queue stays as it was.
             try { await Research(new { name = r["name"], cultivar = r.GetValueOrDefault("cultivar"), region = r.GetValueOrDefault("region") }).ConfigureAwait(false); sent++; }
             catch (HttpRequestException) { left.Add(r); }
+            catch (InvalidOperationException) { left.Add(r); }
             catch (TaskCanceledException) { left.Add(r); }
         }
         System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(QueuePath)!);
