@@ -312,7 +312,7 @@ namespace RevitLandscapePlugin.Services
             // Sorting case-insensitively fixes the stack and legend order.
             List<string> categories = result.Operations
                 .Select(o => o.OperationName)
-                .Distinct()
+                .Distinct(StringComparer.OrdinalIgnoreCase)
                 .OrderBy(c => c, StringComparer.OrdinalIgnoreCase)
                 .ToList();
             if (categories.Count == 0) return null;
