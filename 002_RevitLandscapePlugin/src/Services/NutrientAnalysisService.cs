@@ -14,8 +14,8 @@ namespace RevitLandscapePlugin.Services;
 /// Glue that runs the nutrient-need analysis
 /// (<see cref="NutrientNeedAnalyzer"/>) against the live WPF scene.
 /// <para>
-/// Weekly applied water is taken from the water-need result of the current
-/// week of the year: each plant's
+/// Weekly applied water is taken from the water-need result of a week of
+/// the analysis month: each plant's
 /// <see cref="WaterNeedResult.AppliedWaterLiters"/> for that week is passed
 /// as the applied-water input the nutrient analyzer needs. Per-plant root
 /// areas from drawn area boundaries and the annual nitrogen applied are
@@ -71,7 +71,7 @@ public static class NutrientAnalysisService
     }
 
     /// <summary>
-    /// Returns each plant's applied water for the current calendar week, keyed by instance id, for
+    /// Returns each plant's applied water for a week of the analysis month, keyed by instance id, for
     /// use as the nutrient analyzer's water input.
     /// </summary>
     private static Dictionary<int, double> ComputeRepresentativeWeeklyAppliedWater(
@@ -88,12 +88,15 @@ public static class NutrientAnalysisService
         double EcResolver(PlantInstanceDefinition instance) =>
             SceneState.Current.GetZoneForInstance(instance)?.Water?.ElectricalConductivityDsPerM ?? 0;
 
-        // Current week of the year - rainfall/ET0 come from this week's own
+        // A week of the analysis month - rainfall/ET0 come from this week's own
         // climate schedule entry.
         RegionalClimateSchedule schedule = ClimateService.RequireSchedule();
-        // The week comes from today's date, not from the analysis month. Month, ET0 and rainfall
-        // all follow from this week.
+        // Today's week is used when it falls in the analysis month; otherwise the first week of the
+        // analysis month. Month, ET0 and rainfall all follow from this week.
+        int analysisMonth = SceneState.Current.CurrentAnalysisMonth;
         int weekOfYear = CurrentIsoWeek();
+        if (schedule.GetMonthForWeek(weekOfYear) != analysisMonth)
+            weekOfYear = Enumerable.Range(1, 52).FirstOrDefault(w => schedule.GetMonthForWeek(w) == analysisMonth, weekOfYear);
         int month = schedule.GetMonthForWeek(weekOfYear);
         double et0 = schedule.GetWeeklyEt0Mm(weekOfYear);
         double rainfall = schedule.GetWeeklyRainfallMm(weekOfYear);
