@@ -49,6 +49,15 @@ public class AnimationTests
             Path.Combine(Path.GetTempPath(), "none.gif"), null, CancellationToken.None));
     }
 
+    [Fact]
+    public void Shadow_animation_of_a_site_with_no_plants_yet_has_an_empty_input()
+    {
+        new Sample(p => p.Plants.Clear());
+        var input = ShadowAnalysisService.BuildAnimationInput(0, 30);
+        Assert.Empty(input.Plants);
+        Assert.NotEmpty(input.Points);
+    }
+
     /// <summary>Walks the GIF blocks: the delay of each graphic control, the image count, the loop extension.</summary>
     private static (List<int> Delays, int Images, bool Loops) ReadGif(byte[] b)
     {

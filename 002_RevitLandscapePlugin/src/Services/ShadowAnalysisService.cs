@@ -376,14 +376,13 @@ namespace RevitLandscapePlugin.Services
         /// </summary>
         private static SceneGrid BuildSceneGrid(IReadOnlyList<PlantInstanceDefinition> instances, IReadOnlyList<ShadeSlab> slabs)
         {
-            // The instances list must not be empty, because Enumerable.Min and Max throw on an
-            // empty sequence. The exporters return early on an empty scene, but
-            // BuildAnimationInput has no such check. A single plant with no zones gives a 10 m by
-            // 10 m area.
-            double minX = instances.Min(i => i.XMeters) - 5.0;
-            double maxX = instances.Max(i => i.XMeters) + 5.0;
-            double minY = instances.Min(i => i.YMeters) - 5.0;
-            double maxY = instances.Max(i => i.YMeters) + 5.0;
+            // An empty instances list centres the grid on the origin. The exporters return early
+            // on an empty scene, but BuildAnimationInput has no such check. A single plant with
+            // no zones gives a 10 m by 10 m area.
+            double minX = instances.Select(i => i.XMeters).DefaultIfEmpty(0.0).Min() - 5.0;
+            double maxX = instances.Select(i => i.XMeters).DefaultIfEmpty(0.0).Max() + 5.0;
+            double minY = instances.Select(i => i.YMeters).DefaultIfEmpty(0.0).Min() - 5.0;
+            double maxY = instances.Select(i => i.YMeters).DefaultIfEmpty(0.0).Max() + 5.0;
 
             // Area-boundary zones and shade-slab footprints widen the grid, padded 1 m.
             foreach (var boundary in SceneState.Current.AreaBoundariesByInstanceId.Values.Cast<IEnumerable<PointXY>>().Concat(slabs.Select(s => s.Footprint)))
