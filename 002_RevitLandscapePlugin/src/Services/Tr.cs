@@ -264,6 +264,10 @@ namespace RevitLandscapePlugin.Services
             DependencyProperty.RegisterAttached("TipSource", typeof(string), typeof(Tr));
         private static readonly DependencyProperty HeaderSourceProperty =
             DependencyProperty.RegisterAttached("HeaderSource", typeof(string), typeof(Tr));
+        private static readonly DependencyProperty TipShownProperty =
+            DependencyProperty.RegisterAttached("TipShown", typeof(string), typeof(Tr));
+        private static readonly DependencyProperty HeaderShownProperty =
+            DependencyProperty.RegisterAttached("HeaderShown", typeof(string), typeof(Tr));
         /// <summary>Marks controls that already have a change watcher.</summary>
         private static readonly DependencyProperty WatchedProperty =
             DependencyProperty.RegisterAttached("Watched", typeof(bool), typeof(Tr));
@@ -390,13 +394,14 @@ namespace RevitLandscapePlugin.Services
                     // A string tooltip that matches neither the last shown text nor the
                     // translation of the recorded source was newly assigned, and it becomes the
                     // new source.
-                    if (el.ToolTip is string tip && (source == null || (tip != (string?)el.GetValue(ShownProperty)
+                    if (el.ToolTip is string tip && (source == null || (tip != (string?)el.GetValue(TipShownProperty)
                         && tip != T(source))))
                         source = tip;
                     if (source != null)
                     {
                         el.SetValue(TipSourceProperty, source);
                         var shown = T(source);
+                        el.SetValue(TipShownProperty, shown);
                         if (!Equals(el.ToolTip, shown)) el.ToolTip = shown;
                     }
                 }
@@ -423,13 +428,14 @@ namespace RevitLandscapePlugin.Services
         {
             if (d.GetValue(header) is not string current) return;
             var source = (string)d.GetValue(HeaderSourceProperty);
-            // A header that differs from the translation of its recorded source was set anew, so
-            // it becomes the source.
-            if (source == null || current != T(source))
+            // A header that differs from the text last shown was set anew, so it becomes the
+            // source.
+            if (source == null || (current != (string?)d.GetValue(HeaderShownProperty) && current != T(source)))
                 source = current;
 
             d.SetValue(HeaderSourceProperty, source);
             var target = Show(source);
+            d.SetValue(HeaderShownProperty, target);
             if (current != target)
                 d.SetValue(header, target);
         }
