@@ -73,6 +73,9 @@ public static class UiSettingsService
         public double HeightM { get; set; } = 400;
     }
 
+    /// <summary>Set when the most recent Read on this thread could not read an existing file.</summary>
+    [ThreadStatic] private static bool _lastReadFailed;
+
     private static string SettingsPath =>
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
             "RevitLandscapePlugin", "ui-settings.json");
@@ -213,6 +216,7 @@ public static class UiSettingsService
     /// </summary>
     private static UiSettings Read()
     {
+        _lastReadFailed = false;
         try
         {
             if (File.Exists(SettingsPath))
@@ -228,15 +232,19 @@ public static class UiSettingsService
                 }
             }
         }
-        catch
+        catch (Exception e)
         {
-            // Fall back to defaults.
+            // Fall back to defaults. A file that parses badly is replaced on the next save; one
+            // that could not be read (locked) is kept.
+            _lastReadFailed = e is not JsonException;
         }
         return new UiSettings();
     }
 
     private static void Write(UiSettings settings)
     {
+        // Defaults from a failed read must not overwrite the stored file.
+        if (_lastReadFailed) return;
         try
         {
             var dir = Path.GetDirectoryName(SettingsPath);
