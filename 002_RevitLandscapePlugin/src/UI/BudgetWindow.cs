@@ -120,7 +120,7 @@ public sealed class BudgetWindow : CzAnalysisResultsWindow
 
         var cash = new DockPanel();
         _yearPick = new ComboBox { Width = 120, Margin = new Thickness(0, 0, 0, 6) };
-        _yearPick.SelectionChanged += (_, _) => ShowMonthly();
+        _yearPick.SelectionChanged += (_, _) => { ShowMonthly(); ShowActual(); };
         DockPanel.SetDock(_yearPick, Dock.Top);
         cash.Children.Add(_yearPick);
         _monthlyNote = CzText.Body(string.Empty, muted: true);
@@ -574,66 +574,73 @@ public sealed class BudgetWindow : CzAnalysisResultsWindow
             StatusLabel.Text = "Compute the quantities first.";
             return;
         }
-        // A fresh folder per export: the PDF prints the HTML and every number IN that HTML must be this
-        // plan's, never whatever a previous export left behind.
-        string dir = Path.Combine(Path.GetTempPath(), "WelroVia_Budget", DateTime.Now.ToString("yyyyMMdd_HHmmss", CultureInfo.InvariantCulture));
-        Directory.CreateDirectory(dir);
-        // Both exports use the month plan of index 0, the first year of the plan, whatever year is
-        // picked in the cash tab.
-        var month = BudgetEngine.Monthly(_plan, 0);
-        if (!pdf)
+        try
         {
-            var dialog = new SaveFileDialog { Filter = "Excel workbook|*.xlsx", FileName = "welrovia_budget.xlsx" };
-            if (dialog.ShowDialog(this) != true)
+            // A fresh folder per export: the PDF prints the HTML and every number IN that HTML must be this
+            // plan's, never whatever a previous export left behind.
+            string dir = Path.Combine(Path.GetTempPath(), "WelroVia_Budget", DateTime.Now.ToString("yyyyMMdd_HHmmss", CultureInfo.InvariantCulture));
+            Directory.CreateDirectory(dir);
+            // Both exports use the month plan of index 0, the first year of the plan, whatever year is
+            // picked in the cash tab.
+            var month = BudgetEngine.Monthly(_plan, 0);
+            if (!pdf)
             {
+                var dialog = new SaveFileDialog { Filter = "Excel workbook|*.xlsx", FileName = "welrovia_budget.xlsx" };
+                if (dialog.ShowDialog(this) != true)
+                {
+                    return;
+                }
+                BudgetExport.WriteXlsx(dialog.FileName, _plan, _prices!, _incomePlan, month);
+                ClassTable.Open(dialog.FileName);
+                StatusLabel.Text = "Saved " + dialog.FileName + " - prices on the Prices sheet (yellow = to fill); every total is a formula.";
                 return;
             }
-            BudgetExport.WriteXlsx(dialog.FileName, _plan, _prices!, _incomePlan, month);
-            ClassTable.Open(dialog.FileName);
-            StatusLabel.Text = "Saved " + dialog.FileName + " - prices on the Prices sheet (yellow = to fill); every total is a formula.";
-            return;
-        }
 
-        // Charts for the report (simple stacked bars for the running cost and the monthly need).
-        var years = _plan.Years.Select(y => y.Year.ToString(CultureInfo.InvariantCulture)).ToList();
-        // Lines without a price count as 0 in the chart, so the bars show priced costs only.
-        var runningByCat = _plan.Running.GroupBy(l => l.Category)
-            .Select(g => (g.Key, Enumerable.Range(0, _plan.Years.Count).Select(i => g.Sum(l => l.TotalInYear(i) ?? 0)).ToArray()))
-            .ToList();
-        PngWriter.Write(Path.Combine(dir, "cost_per_year.png"), BudgetExport.StackedBars("Running cost per year, by category",
-            years, runningByCat, _plan.Currency, 1000, 520));
-        var monthCats = month.ByCategory.Select(kv => (kv.Key, kv.Value)).ToList();
-        PngWriter.Write(Path.Combine(dir, "monthly_cash.png"), BudgetExport.StackedBars($"Monthly cash need, {month.Year}",
-            CultureInfo.InvariantCulture.DateTimeFormat.AbbreviatedMonthNames.Take(12).ToList(), monthCats, _plan.Currency, 1000, 520));
-        // [title, file] pairs; the files sit beside the HTML page.
-        var portableCharts = new List<(string title, string file)>
-        {
-            ("Running cost per year", "cost_per_year.png"),
-            ("Monthly cash need", "monthly_cash.png"),
-        };
-        // The cumulative chart appears only when at least one year has a cumulative net, which
-        // needs a selling price.
-        if (_incomePlan!.Years.Any(y => y.Cumulative.HasValue))
-        {
-            PngWriter.Write(Path.Combine(dir, "cumulative_net.png"), BudgetExport.Line("Cumulative net (estimate)", years,
-                _incomePlan.Years.Select(y => y.Cumulative).ToList(), _plan.Currency, 1000, 420));
-            portableCharts.Add(("Cumulative net", "cumulative_net.png"));
-        }
+            // Charts for the report (simple stacked bars for the running cost and the monthly need).
+            var years = _plan.Years.Select(y => y.Year.ToString(CultureInfo.InvariantCulture)).ToList();
+            // Lines without a price count as 0 in the chart, so the bars show priced costs only.
+            var runningByCat = _plan.Running.GroupBy(l => l.Category)
+                .Select(g => (g.Key, Enumerable.Range(0, _plan.Years.Count).Select(i => g.Sum(l => l.TotalInYear(i) ?? 0)).ToArray()))
+                .ToList();
+            PngWriter.Write(Path.Combine(dir, "cost_per_year.png"), BudgetExport.StackedBars("Running cost per year, by category",
+                years, runningByCat, _plan.Currency, 1000, 520));
+            var monthCats = month.ByCategory.Select(kv => (kv.Key, kv.Value)).ToList();
+            PngWriter.Write(Path.Combine(dir, "monthly_cash.png"), BudgetExport.StackedBars($"Monthly cash need, {month.Year}",
+                CultureInfo.InvariantCulture.DateTimeFormat.AbbreviatedMonthNames.Take(12).ToList(), monthCats, _plan.Currency, 1000, 520));
+            // [title, file] pairs; the files sit beside the HTML page.
+            var portableCharts = new List<(string title, string file)>
+            {
+                ("Running cost per year", "cost_per_year.png"),
+                ("Monthly cash need", "monthly_cash.png"),
+            };
+            // The cumulative chart appears only when at least one year has a cumulative net, which
+            // needs a selling price.
+            if (_incomePlan!.Years.Any(y => y.Cumulative.HasValue))
+            {
+                PngWriter.Write(Path.Combine(dir, "cumulative_net.png"), BudgetExport.Line("Cumulative net (estimate)", years,
+                    _incomePlan.Years.Select(y => y.Cumulative).ToList(), _plan.Currency, 1000, 420));
+                portableCharts.Add(("Cumulative net", "cumulative_net.png"));
+            }
 
-        string html = Path.Combine(dir, "budget.html");
-        // The report is titled after the first zone, or "project" when there is none.
-        File.WriteAllText(html, BudgetHtml.Build(_plan, _incomePlan, month, _gatherNotes, portableCharts,
-            TestScene.SceneState.Current.Zones.FirstOrDefault()?.Name ?? "project"));
-        string pdfPath = Path.Combine(dir, "budget.pdf");
-        StatusLabel.Text = "Printing the PDF...";
-        // The await frees the window while WebView2 prints.
-        string? failure = await ReportPdfExporter.ExportAsync(html, pdfPath, ReportPaper.A4);
-        // The PDF is the deliverable; when the WebView2 print failed, fall back to the HTML page (which
-        // still has every number and no truncation) instead of returning silently.
-        ClassTable.Open(failure is null ? pdfPath : html);
-        StatusLabel.Text = failure is null
-            ? "Saved " + pdfPath
-            : "PDF failed (" + failure + "); the HTML page was opened instead: " + html;
+            string html = Path.Combine(dir, "budget.html");
+            // The report is titled after the first zone, or "project" when there is none.
+            File.WriteAllText(html, BudgetHtml.Build(_plan, _incomePlan, month, _gatherNotes, portableCharts,
+                TestScene.SceneState.Current.Zones.FirstOrDefault()?.Name ?? "project"));
+            string pdfPath = Path.Combine(dir, "budget.pdf");
+            StatusLabel.Text = "Printing the PDF...";
+            // The await frees the window while WebView2 prints.
+            string? failure = await ReportPdfExporter.ExportAsync(html, pdfPath, ReportPaper.A4);
+            // The PDF is the deliverable; when the WebView2 print failed, fall back to the HTML page (which
+            // still has every number and no truncation) instead of returning silently.
+            ClassTable.Open(failure is null ? pdfPath : html);
+            StatusLabel.Text = failure is null
+                ? "Saved " + pdfPath
+                : "PDF failed (" + failure + "); the HTML page was opened instead: " + html;
+        }
+        catch (Exception ex)
+        {
+            StatusLabel.Text = "Export failed: " + ex.Message;
+        }
     }
 
     /// <summary>One displayed budget line; the unit price is editable in place.</summary>
