@@ -941,8 +941,15 @@ namespace RevitLandscapePlugin.UI
                 "# country: Tunisia\n" +
                 "month,et0_mm_per_day,rainfall_mm,tmin_c,tmax_c,max_swing_c,rh_min_pct,rh_max_pct,clearness_index\n" +
                 "1,,,,,,,,\n2,,,,,,,,\n3,,,,,,,,\n4,,,,,,,,\n5,,,,,,,,\n6,,,,,,,,\n7,,,,,,,,\n8,,,,,,,,\n9,,,,,,,,\n10,,,,,,,,\n11,,,,,,,,\n12,,,,,,,,\n";
-            File.WriteAllText(dialog.FileName, content);
-            _status.Text = "Template saved: fill the twelve rows (ET0 and rainfall are required) and import it.";
+            try
+            {
+                File.WriteAllText(dialog.FileName, content);
+                _status.Text = "Template saved: fill the twelve rows (ET0 and rainfall are required) and import it.";
+            }
+            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+            {
+                _status.Text = "Template could not be saved: " + ex.Message;
+            }
         }
     }
 }
