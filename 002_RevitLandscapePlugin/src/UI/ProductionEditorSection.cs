@@ -407,7 +407,7 @@ public sealed class ProductionEditorSection
             .OrderBy(w => w.Supply).ToList();
         _own.WaterYieldCurve = curve.Count == 0 ? null : curve;
 
-        // harvest rates: "method:lo/typ/hi" - keep the old entry's confidence
+        // harvest rates: "method:lo/typ/hi" - keep the old entry's confidence and source
         var rates = new Dictionary<string, ProductionValue>();
         foreach (var entry in (_rates.Text ?? string.Empty).Split(';'))
         {
@@ -419,6 +419,8 @@ public sealed class ProductionEditorSection
             var key = kv[0].Trim().ToLowerInvariant();
             var range = ParseRange(kv[1].Trim(),
                 _own.HarvestRates != null && _own.HarvestRates.TryGetValue(key, out var old) ? old.Confidence : null);
+            if (range != null && _own.HarvestRates != null && _own.HarvestRates.TryGetValue(key, out var prev))
+                range.Source = prev.Source;
             if (range != null && HarvestMethods.All.Contains(key))
                 rates[key] = range;
         }
