@@ -22,6 +22,7 @@ namespace RevitLandscapePlugin.UI {
         readonly TextBlock _summary;
         readonly Button _applyButton;
         Dictionary<int, double> _hours = new Dictionary<int, double>();
+        PruningAction _simulatedAction;
 
         public PruningSimulationWindow(IEnumerable<int> instanceIds, Action<WindRiskRun> onApplied) : base("Pruning simulation", 280, 180, CzDialogSize.Large) {
             // Duplicate ids are dropped so a tree is neither counted twice nor given two pruning
@@ -88,6 +89,7 @@ namespace RevitLandscapePlugin.UI {
             var before = WindRiskAnalyzer.Analyze(trees, barriers, climate).Rows.Where(r => selected.Contains(r.Id)).ToDictionary(r => r.Id);
             // Replaced on every run, so Apply records the hours from the latest simulation.
             _hours = new Dictionary<int, double>();
+            _simulatedAction = action;
             var basis = new Dictionary<int, string>();
             foreach (var tree in trees.Where(t => selected.Contains(t.Id))) {
                 var (perTree, source) = TreeOverrides.PruningHours(tree.Species, tree.State);
@@ -125,7 +127,7 @@ namespace RevitLandscapePlugin.UI {
         /// success and after failure, and only Simulate enables it again.
         /// </summary>
         void Apply() {
-            var action = Action();
+            var action = _simulatedAction;
             var hours = _hours;
             var ids = _ids.ToList();
             _applyButton.IsEnabled = false;
