@@ -332,9 +332,9 @@ namespace RevitLandscapePlugin.UI
             sb.AppendLine("This week, highest applied water need first (root-to-root overlap already reduces effective area):");
             foreach (var row in results.OrderByDescending(r => r.AppliedWaterLiters))
             {
-                // The indexer throws for an instance missing from the scene, so every result must
-                // refer to a scene instance here. The table labels instead fall back to "?".
-                string name = byId[row.InstanceId].Label;
+                // A result whose instance is missing from the scene is named "?", as in the
+                // table labels.
+                string name = byId.TryGetValue(row.InstanceId, out var plant) ? plant.Label : "?";
                 sb.AppendLine($"  {name}: applied {row.AppliedWaterLiters,6:0.#} L (gross ETc {row.GrossEtcLiters:0.#} L - effective rainfall {row.EffectiveRainfallLiters:0.#} L, effective root area {row.EffectiveRootAreaM2:0.#} m2)");
             }
             return sb.ToString();
