@@ -58,6 +58,21 @@ public class AnimationTests
         Assert.NotEmpty(input.Points);
     }
 
+    [Fact]
+    public void Gif_of_few_colors_keeps_grays_one_level_apart_distinct()
+    {
+        // Two pixels of the first color, one of the second: indices 0, 0, 1 whatever the colors.
+        byte[] Gif(Rgb a, Rgb b)
+        {
+            var image = new RgbImage(3, 1, a);
+            image.Set(2, 0, b);
+            using var stream = new MemoryStream();
+            GifEncoder.Write(stream, new[] { image }, new[] { 10 }, loop: false);
+            return stream.ToArray()[(13 + 768)..];
+        }
+        Assert.Equal(Gif(new Rgb(0, 0, 0), new Rgb(255, 255, 255)), Gif(new Rgb(100, 100, 100), new Rgb(101, 101, 101)));
+    }
+
     /// <summary>Walks the GIF blocks: the delay of each graphic control, the image count, the loop extension.</summary>
     private static (List<int> Delays, int Images, bool Loops) ReadGif(byte[] b)
     {

@@ -42,6 +42,15 @@ namespace RevitLandscapePlugin.Core.Animation
             var palette = BuildPalette(frames);
             var paletteColors = palette.Item1;
             var map5 = palette.Item2;
+            var exactIndex = new Dictionary<int, byte>();
+            for (int i = 0; i < paletteColors.Count; i++)
+            {
+                int colorKey = (paletteColors[i].R << 16) | (paletteColors[i].G << 8) | paletteColors[i].B;
+                if (!exactIndex.ContainsKey(colorKey))
+                {
+                    exactIndex[colorKey] = (byte)i;
+                }
+            }
             var writer = new BinaryWriter(output);
 
             writer.Write(System.Text.Encoding.ASCII.GetBytes("GIF89a"));
@@ -76,10 +85,17 @@ namespace RevitLandscapePlugin.Core.Animation
                 byte[] pixels = frames[f].Pixels;
                 for (int p = 0; p < indices.Length; p++)
                 {
-                    // The lookup goes through the pixel's 15-bit cell rather than its exact color.
-                    // map5 has an entry for every cell any frame touched.
-                    indices[p] = map5[Key15(
-                        pixels[p * 3], pixels[p * 3 + 1], pixels[p * 3 + 2])];
+                    // A pixel whose exact color is in the palette uses that entry; otherwise the
+                    // lookup goes through its 15-bit cell. map5 has an entry for every cell any
+                    // frame touched.
+                    int pixelKey = (pixels[p * 3] << 16) | (pixels[p * 3 + 1] << 8) | pixels[p * 3 + 2];
+                    byte index;
+                    if (!exactIndex.TryGetValue(pixelKey, out index))
+                    {
+                        index = map5[Key15(
+                            pixels[p * 3], pixels[p * 3 + 1], pixels[p * 3 + 2])];
+                    }
+                    indices[p] = index;
                 }
 
                 int delay = delaysCs != null && f < delaysCs.Count ? delaysCs[f] : 10;
