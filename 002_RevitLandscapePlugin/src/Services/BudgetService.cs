@@ -40,9 +40,8 @@ namespace RevitLandscapePlugin.Services
                 {
                     var list = System.Text.Json.JsonSerializer.Deserialize<PriceList>(
                         File.ReadAllText(path)) ?? new PriceList();
-                    // The dictionary is rebuilt so that price keys match without regard to case,
-                    // which the deserialized dictionary does not do. A missing Prices object
-                    // becomes an empty one.
+                    // The dictionary is rebuilt so that price keys match without regard to case.
+                    // A missing Prices object becomes an empty one.
                     list.Prices = new Dictionary<string, double>(list.Prices ?? new Dictionary<string, double>(),
                         StringComparer.OrdinalIgnoreCase);
                     return list;

@@ -30,7 +30,19 @@ namespace RevitLandscapePlugin.Core.Budget
         /// unknown price is never priced at 0.
         /// </summary>
         [JsonPropertyName("prices")]
-        public Dictionary<string, double> Prices { get; set; } = new Dictionary<string, double>(StringComparer.OrdinalIgnoreCase);
+        public Dictionary<string, double> Prices
+        {
+            get => _prices;
+            set
+            {
+                if (value == null || value.Comparer == StringComparer.OrdinalIgnoreCase) { _prices = value; return; }
+                var d = new Dictionary<string, double>(StringComparer.OrdinalIgnoreCase);
+                foreach (var kv in value) d.Add(kv.Key, kv.Value);
+                _prices = d;
+            }
+        }
+
+        private Dictionary<string, double> _prices = new Dictionary<string, double>(StringComparer.OrdinalIgnoreCase);
 
         /// <summary>
         /// A null key returns no price instead of throwing from the dictionary.
