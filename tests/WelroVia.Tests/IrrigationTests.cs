@@ -56,4 +56,21 @@ public class IrrigationTests
         new Sample();
         Assert.Null(SalinitySimulationService.Plants().Single(p => p.Id == 1).Method);
     }
+
+    /// <summary>A lawn on slow soil: its event is split into cycle-and-soak cycles, and the valve
+    /// still runs the event's minutes once.</summary>
+    [Fact]
+    public void A_lawn_split_into_cycles_runs_its_event_minutes_once()
+    {
+        var lawn = new IrrigationPlant
+        {
+            Id = 1, Kind = PlantingKind.AreaFill, AreaM2 = 400, InfiltrationMmPerH = 2, RootDepthM = 0.2,
+            GrossEtcLitersByWeek = Enumerable.Repeat(400 * 5 * 7.0, 52).ToArray(),
+        };
+        var design = IrrigationEngine.Design(new[] { lawn }, null, null);
+
+        var peak = design.Schedules[0].Months.Where(m => m.IntervalDays.HasValue).OrderByDescending(m => m.EtcMmPerDay).First();
+        Assert.True(peak.Cycles > 1);
+        Assert.Equal(peak.MinutesPerEvent / 60, design.System.Valves.Max(v => v.RunHoursOnPeakDay), 9);
+    }
 }

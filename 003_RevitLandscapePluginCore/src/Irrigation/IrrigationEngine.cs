@@ -404,7 +404,7 @@ namespace RevitLandscapePlugin.Core.Irrigation
                 var sched = design.Schedules.First(s => s.ZoneId == zone.Id);
                 var peakProgram = sched.Months.Where(m => m.IntervalDays.HasValue).OrderByDescending(m => m.EtcMmPerDay).FirstOrDefault();
                 // Zones with no interval in any month give 0 hours.
-                double hours = peakProgram == null ? 0 : peakProgram.MinutesPerEvent * peakProgram.Cycles / 60.0;
+                double hours = peakProgram == null ? 0 : peakProgram.MinutesPerEvent / 60.0;
 
                 if (IrrigationMethods.IsEmitterBased(zone.Method))
                 {
