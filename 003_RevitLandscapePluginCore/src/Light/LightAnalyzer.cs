@@ -389,7 +389,7 @@ namespace RevitLandscapePlugin.Core.Light
                 var shadedBy = ownPoints.Select(_ => new HashSet<int>()).ToList();
                 // With no need found, need stays null and the verdict is NotApplicable.
                 needByInstanceId.TryGetValue(receiver.InstanceId, out var need);
-                var months = need?.SeasonMonths ?? new List<int> { dayOfMonth };
+                var months = need?.SeasonMonths ?? Enumerable.Range(1, 12).ToList();
                 var perMonth = AnalyzePoints(ownPoints, crowns, site, months, dayOfMonth, shadedBy, slabs);
 
                 // Mean over the five sample points for one month.
