@@ -268,6 +268,13 @@ public class LivestockTests
             Assert.ThrowsAny<JsonException>(() => AnimalUserLibrary.FromJson("{ not json"));
             File.WriteAllText(AnimalUserLibrary.Path, "{ not json");
             Assert.Empty(AnimalUserLibrary.Load().Breeds);
+
+            // Saving over an unreadable file keeps it aside, and a species of my own joins the library.
+            var fresh = AnimalUserLibrary.Load();
+            fresh.SetSpecies(new AnimalSpecies { Id = "rabbit", Name = "Rabbit" });
+            fresh.Save();
+            Assert.Equal("{ not json", File.ReadAllText(AnimalUserLibrary.Path + ".unreadable"));
+            Assert.Equal("Rabbit", AnimalLibrary.Default.SpeciesById("rabbit")?.Name);
         }
         finally
         {

@@ -25,6 +25,9 @@ namespace RevitLandscapePlugin.Core.Livestock
 
         private static readonly JsonSerializerOptions Json = new JsonSerializerOptions { WriteIndented = true, DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull, Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 
+        // Set when Load found a file it could not read.
+        private bool _unreadable;
+
         /// <summary>
         /// Settable so that Load and Save can point elsewhere. Both read it at call time.
         /// </summary>
@@ -41,12 +44,18 @@ namespace RevitLandscapePlugin.Core.Livestock
                 if (!File.Exists(Path)) return new AnimalUserLibrary();
                 return JsonSerializer.Deserialize<AnimalUserLibrary>(File.ReadAllText(Path)) ?? new AnimalUserLibrary();
             }
-            catch (Exception) { return new AnimalUserLibrary(); }
+            catch (Exception) { return new AnimalUserLibrary { _unreadable = File.Exists(Path) }; }
         }
 
         public void Save()
         {
             Directory.CreateDirectory(System.IO.Path.GetDirectoryName(Path));
+            if (_unreadable && File.Exists(Path))
+            {
+                // The file on disk could not be read at load time; keep a copy before replacing it.
+                File.Copy(Path, Path + ".unreadable", true);
+                _unreadable = false;
+            }
             File.WriteAllText(Path, ToJson());
             // Reloads so the combined library picks up the saved entries. Exceptions from writing
             // are not caught here.
@@ -101,13 +110,19 @@ namespace RevitLandscapePlugin.Core.Livestock
             var lib = Copy(bundled);
             foreach (var mine in Species)
             {
-                // Only species ids that already exist in the bundled library are replaced here.
+                // Species ids that already exist in the bundled library are replaced; others are added.
                 int i = lib.Species.FindIndex(s => s.Id == mine.Id);
                 if (i >= 0)
                 {
                     var s = Copy(mine);
                     s.Breeds = lib.Species[i].Breeds;   // keep the bundled breeds unless overridden below
                     lib.Species[i] = s;
+                }
+                else
+                {
+                    var s = Copy(mine);
+                    s.Breeds = new List<AnimalBreed>();   // user breeds are added below
+                    lib.Species.Add(s);
                 }
             }
             // Runs after the species pass so that breeds land in the replaced species records.
