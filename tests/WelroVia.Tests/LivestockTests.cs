@@ -116,6 +116,11 @@ public class LivestockTests
             "Little roughage: 0% of the dry matter, at least 40% keeps the rumen healthy.",
             "Barley grain: 100% of the dry matter, keep it under 60%.",
         }, own.Warnings);
+        // A hay of the farm's own feed library, not in the shipped one, feeds the rams just as well.
+        var myHay = AnimalUserLibrary.Copy(FeedLibrary.Default.Feed("oat_hay"));
+        myHay.Id = "my_hay";
+        var mine = LivestockFeeding.Optimise(sheep, Ram, new List<(FeedItem, double, double)> { (myHay, 0.45, 1e9), (FeedLibrary.Default.Feed("barley"), 0.75, 1e9) });
+        Assert.Equal((1.0, false), (Math.Round(mine.ProteinMet, 3), mine.Short));
     }
 
     [Fact]

@@ -97,7 +97,7 @@ namespace RevitLandscapePlugin.Core.Livestock
                 if (co.Feed != null) Add(r, co.Feed, co.Price, need.CreepKg * co.Feed.Dm / 100);
                 // Totals returns early for creep rations, so EnergyMet and ProteinMet keep the
                 // Ration defaults.
-                Totals(r);
+                Totals(r, From(offer));
                 return r;
             }
 
@@ -163,7 +163,7 @@ namespace RevitLandscapePlugin.Core.Livestock
             }
 
             for (int j = 0; j < n; j++) if (x[j] > 1e-4) Add(r, feeds[j].Feed, feeds[j].Price, x[j]);
-            Totals(r);
+            Totals(r, From(offer));
             return r;
         }
 
@@ -227,7 +227,7 @@ namespace RevitLandscapePlugin.Core.Livestock
             // Shares are of the as-fed mix and FeedKg is as fed, so this gives kg of dry matter:
             // 0.6 × 0.108 kg × 88% ≈ 0.057 kg.
             for (int j = 0; j < n; j++) if (x[j] > 1e-4) Add(r, feeds[j].Feed, feeds[j].Price, x[j] * need.FeedKg * feeds[j].Feed.Dm / 100);
-            Totals(r);
+            Totals(r, From(offer));
             return r;
         }
 
@@ -242,7 +242,7 @@ namespace RevitLandscapePlugin.Core.Livestock
                 // A feed missing from the offer is priced at 0, as are the farm's own feeds.
                 Add(r, f, offer.FirstOrDefault(o => o.Feed.Id == f.Id).Price, kv.Value * f.Dm / 100);
             }
-            Totals(r);
+            Totals(r, id => lib.Feed(id));
             // Ruminant rations other than creep warn when dry matter exceeds 110% of intake,
             // roughage falls under 90% of ForageMin, or a feed passes its Max by more than 2
             // points.
@@ -270,22 +270,23 @@ namespace RevitLandscapePlugin.Core.Livestock
             r.Lines.Add(new RationLine { FeedId = f.Id, Name = f.Name, KgDm = Math.Round(kgDm, 5), KgAsFed = Math.Round(af, 5), Cost = Math.Round(af * price, 5), FromFarm = f.FromFarm });
         }
 
-        private static void Totals(Ration r)
+        private static Func<string, FeedItem> From(IList<(FeedItem Feed, double Price, double Kg)> offer) => id => offer.FirstOrDefault(o => o.Feed.Id == id).Feed;
+
+        private static void Totals(Ration r, Func<string, FeedItem> feed)
         {
-            // Nutrients always come from the default library, whatever library Plan or Check was
-            // given; an id it lacks adds nothing.
-            var lib = FeedLibrary.Default;
+            // Nutrients come from the feeds the ration was drawn from; an id not found adds
+            // nothing.
             var n = r.Need;
             r.DmKg = Math.Round(r.Lines.Sum(l => l.KgDm), 3);
             if (n.FeedKg > 0)
             {
                 // Poultry: the mix is judged per kilo as fed, against the daily feed.
                 double af = r.Lines.Sum(l => l.KgAsFed);
-                r.Kcal = af > 0 ? r.Lines.Sum(l => (lib.Feed(l.FeedId)?.Kcal ?? 0) * l.KgAsFed) / af : 0;
+                r.Kcal = af > 0 ? r.Lines.Sum(l => (feed(l.FeedId)?.Kcal ?? 0) * l.KgAsFed) / af : 0;
                 // CP and Ca are held per kilo of dry matter, so weighting by KgDm over the kilos
                 // as fed gives a percentage as fed.
-                r.CpPct = af > 0 ? r.Lines.Sum(l => (lib.Feed(l.FeedId)?.Cp ?? 0) * l.KgDm) / af : 0;
-                r.CaPct = af > 0 ? r.Lines.Sum(l => (lib.Feed(l.FeedId)?.Ca ?? 0) * l.KgDm) / af : 0;
+                r.CpPct = af > 0 ? r.Lines.Sum(l => (feed(l.FeedId)?.Cp ?? 0) * l.KgDm) / af : 0;
+                r.CaPct = af > 0 ? r.Lines.Sum(l => (feed(l.FeedId)?.Ca ?? 0) * l.KgDm) / af : 0;
                 // Scaled by how much is fed against the daily feed. A 2,750 kcal/kg mix fed at 0.1
                 // kg, against 2,750 kcal and 0.11 kg needed, gives about 0.91. The value is capped
                 // at 1.5.
@@ -294,8 +295,8 @@ namespace RevitLandscapePlugin.Core.Livestock
             }
             else
             {
-                r.MeMj = r.Lines.Sum(l => (lib.Feed(l.FeedId)?.Me ?? 0) * l.KgDm);
-                r.CpG = r.Lines.Sum(l => (lib.Feed(l.FeedId)?.Cp ?? 0) * 10 * l.KgDm);
+                r.MeMj = r.Lines.Sum(l => (feed(l.FeedId)?.Me ?? 0) * l.KgDm);
+                r.CpG = r.Lines.Sum(l => (feed(l.FeedId)?.Cp ?? 0) * 10 * l.KgDm);
                 if (n.CreepKg > 0) return; // measured by the mother's milk, which is not in the line
                 r.EnergyMet = n.MeMj > 0 ? Math.Min(1.5, r.MeMj / n.MeMj) : 1;
                 r.ProteinMet = n.CpG > 0 ? Math.Min(1.5, r.CpG / n.CpG) : 1;
