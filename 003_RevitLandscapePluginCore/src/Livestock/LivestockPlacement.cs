@@ -66,7 +66,9 @@ namespace RevitLandscapePlugin.Core.Livestock
                     // Rounding up can overshoot what is left. For 5 head over eight equal yards,
                     // the first five take 1 each, and the sixth rounds to 1 but is clamped to 0.
                     h = Math.Min(h, placedHead);
-                    y = Math.Min(y, placedYoung);
+                    y = Math.Min(y, Math.Min(h, placedYoung));
+                    // Keep the young still to place no more than the heads still to place.
+                    y = Math.Max(y, placedYoung - (placedHead - h));
                     placedHead -= h;
                     placedYoung -= y;
                     // Yards left with no heads are omitted, so a group can yield fewer entries
