@@ -548,10 +548,11 @@ namespace RevitLandscapePlugin.Core.Livestock
                     int pregnant = Binomial(rng, ef, Math.Min(1, fertility[r]));
                     // A fractional young-per-birth adds or removes one young per pregnancy with
                     // the fractional chance. Example: 1.5 adds one with p 0.5, and 0.8 removes one
-                    // with p 0.2. Because p is capped at 1, no more than two young are drawn per
+                    // with p 0.2. The whole part of any extra young is added to every
                     // pregnancy.
                     double ypb = c.YoungPerBirth - 1;
-                    int live = pregnant + (ypb > 0 ? Binomial(rng, pregnant, Math.Min(1, ypb)) : -Binomial(rng, pregnant, Math.Min(1, -ypb)));
+                    int whole = ypb > 0 ? (int)Math.Floor(ypb) : 0;
+                    int live = pregnant * (1 + whole) + (ypb > 0 ? Binomial(rng, pregnant, ypb - whole) : -Binomial(rng, pregnant, Math.Min(1, -ypb)));
                     // Only pregnancies are stored here; the milk step counts them as lactating
                     // females.
                     births[r] = pregnant;
