@@ -116,11 +116,27 @@ public class LivestockTests
             "Little roughage: 0% of the dry matter, at least 40% keeps the rumen healthy.",
             "Barley grain: 100% of the dry matter, keep it under 60%.",
         }, own.Warnings);
+
         // A hay of the farm's own feed library, not in the shipped one, feeds the rams just as well.
         var myHay = AnimalUserLibrary.Copy(FeedLibrary.Default.Feed("oat_hay"));
         myHay.Id = "my_hay";
         var mine = LivestockFeeding.Optimise(sheep, Ram, new List<(FeedItem, double, double)> { (myHay, 0.45, 1e9), (FeedLibrary.Default.Feed("barley"), 0.75, 1e9) });
         Assert.Equal((1.0, false), (Math.Round(mine.ProteinMet, 3), mine.Short));
+    }
+
+    [Fact]
+    public void A_phone_purchase_of_a_tag_already_in_the_group_leaves_that_animal_when_the_record_is_deleted()
+    {
+        var ewes = new LivestockGroup { Name = "Ewes", SpeciesId = "sheep", BreedId = "barbarine" };
+        var data = new LivestockData { Groups = { ewes }, Animals = { new LivestockAnimal { Tag = "E7", GroupId = ewes.Id } } };
+        PhoneRecord Buy(bool deleted) => new()
+        {
+            Id = "r1", Type = "animal", Date = "2025-03-01", Deleted = deleted,
+            Data = { ["event"] = "purchase", ["group_id"] = ewes.Id, ["new_tag"] = "E7" },
+        };
+        LivestockSync.Import(data, new[] { Buy(false) });
+        LivestockSync.Import(data, new[] { Buy(true) });
+        Assert.Equal("E7", data.Animals.Single().Tag);
     }
 
     [Fact]

@@ -101,7 +101,9 @@ public static class LivestockSync
                             Tag = tag, GroupId = g.Id, BreedId = g.BreedId,
                             Sex = ev.Text("sex") ?? "f", BirthDate = ev.Text("birth_date")
                         });
-                    else if (sign < 0) data.Animals.RemoveAll(x => x.Tag == tag && x.GroupId == g.Id);
+                    else if (sign > 0 && ev.Data != null) ev.Data["tag_existed"] = "1";
+                    else if (sign < 0 && ev.Data?.Remove("tag_existed") != true)
+                        data.Animals.RemoveAll(x => x.Tag == tag && x.GroupId == g.Id);
                 }
                 else if (g != null) Count(g, ev.Text("class") ?? "female", sign * count);
                 break;
