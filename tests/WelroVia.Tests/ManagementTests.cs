@@ -421,6 +421,22 @@ public class ManagementTests
     }
 
     [Fact]
+    public void A_harvest_deleted_on_a_phone_takes_its_pay_line_and_two_accounts_of_one_name_stay_two_workers()
+    {
+        var data = new ManagementData();
+        var production = new ProjectProductionData();
+        data.Workers.Add(new Worker { Name = "Sami" });
+        PhoneRecord Row(string id, string account, bool deleted = false) => new()
+        {
+            Id = id, Type = "harvest", Date = "2025-06-02", Author = "Sami", AuthorId = account, Deleted = deleted, Data = { ["kg"] = "40" },
+        };
+        PhoneSync.Import(data, production, new[] { Row("h1", "u1"), Row("h2", "u2") });
+        Assert.Equal(new[] { "u1", "u2" }, data.Workers.Select(w => w.CloudUserId));
+        PhoneSync.Import(data, production, new[] { Row("h1", "u1", true) });
+        Assert.Equal(new[] { "harvest:h2" }, data.Time.Select(t => t.Note));
+    }
+
+    [Fact]
     public void The_crop_health_ramp_stretches_a_narrow_spread_and_keeps_values_outside_it_on_its_ends()
     {
         Assert.Null(CropHealthScale.Range(Array.Empty<double>()));

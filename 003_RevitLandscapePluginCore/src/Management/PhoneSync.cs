@@ -32,6 +32,8 @@ namespace RevitLandscapePlugin.Core.Management
                                 + data.Observations.RemoveAll(o => o.Id == rec.Id)
                                 + data.Visits.RemoveAll(v => v.Id == rec.Id)
                                 + data.Time.RemoveAll(t => t.Note == "attendance:" + rec.Id);
+                    // A harvest's piece-rate pay line goes with it.
+                    data.Time.RemoveAll(t => t.Note == "harvest:" + rec.Id);
                     // A treatment goes through ManagementEngine.DeleteTreatment rather than
                     // RemoveAll. It counts as one removal whatever that call does.
                     if (data.Treatments.Any(t => t.Id == rec.Id))
@@ -418,7 +420,8 @@ namespace RevitLandscapePlugin.Core.Management
             // worker is not resolved by name.
             if (account != null && account == rec.AuthorId && !string.IsNullOrWhiteSpace(rec.Author))
             {
-                hit = data.Workers.FirstOrDefault(x => string.Equals(x.Name?.Trim(), rec.Author.Trim(), StringComparison.OrdinalIgnoreCase));
+                hit = data.Workers.FirstOrDefault(x => string.IsNullOrEmpty(x.CloudUserId)
+                                                   && string.Equals(x.Name?.Trim(), rec.Author.Trim(), StringComparison.OrdinalIgnoreCase));
                 if (hit == null) { hit = new Worker { Name = rec.Author.Trim() }; data.Workers.Add(hit); }
                 hit.CloudUserId = account;
                 return hit;
