@@ -101,6 +101,20 @@ public class PlantLibraryTests
         Assert.NotNull(AiSpeciesAnswer.Check("I could not find this plant.", example).Error);
     }
 
+    [Fact]
+    public void An_ai_answer_fills_a_field_left_empty_in_the_template_and_refuses_odd_months_alone()
+    {
+        var example = new Sample().State.Library.Get("olive_chemlali");
+        example.Variety = null;
+        var answer = "{ \"common_name\": \"Carob\", \"variety\": \"Tylliria\", \"dormant_months\": [1, [2]] }";
+
+        var (_, fields, error) = AiSpeciesAnswer.Check(answer, example);
+
+        Assert.Null(error);
+        Assert.False(fields.Single(f => f.Path == "variety").Refused);
+        Assert.Equal("months must be 1 to 12", fields.Single(f => f.Path == "dormant_months").Problem);
+    }
+
     /// <summary>ResearchSpeciesWindow queues what it could not send and flushes the queue when it
     /// opens; with the library service away (its default address on this machine, where nothing
     /// answers) a request stays queued.</summary>

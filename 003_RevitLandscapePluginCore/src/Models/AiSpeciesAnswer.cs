@@ -114,7 +114,7 @@ public static class AiSpeciesAnswer
         foreach (var drop in new[] { "_sources", "_data_quality", "_value_sources", "_library", "image_path" }) start.Remove(drop);
 
         // Which fields this library has, and how deep.
-        var known = new HashSet<string>(Leaves(JsonNode.Parse(JsonSerializer.Serialize(example))!.AsObject()).Select(l => l.Path), StringComparer.Ordinal);
+        var known = new HashSet<string>(KnownPaths(JsonNode.Parse(JsonSerializer.Serialize(example))!.AsObject()), StringComparer.Ordinal);
 
         // Each field on its own: one field that is the wrong kind of value must not throw
         // the whole answer away.
@@ -245,7 +245,7 @@ public static class AiSpeciesAnswer
         if (node is not JsonValue v || !v.TryGetValue<double>(out var d))
         {
             // Months a plant is dormant.
-            if (path == "dormant_months" && node is JsonArray arr && arr.Any(m => m == null || !m!.AsValue().TryGetValue<int>(out var i) || i < 1 || i > 12)) return "months must be 1 to 12";
+            if (path == "dormant_months" && node is JsonArray arr && arr.Any(m => m is not JsonValue mv || !mv.TryGetValue<int>(out var i) || i < 1 || i > 12)) return "months must be 1 to 12";
             return null;
         }
         // Bounds are judged from the last segment of the path only.
@@ -281,6 +281,16 @@ public static class AiSpeciesAnswer
         }
         // Numbers with no known bounds are refused only when extreme.
         return d is < -1e6 or > 1e7 ? "far outside what is possible" : null;
+    }
+
+    private static IEnumerable<string> KnownPaths(JsonObject o, string prefix = "")
+    {
+        foreach (var kv in o)
+        {
+            var path = prefix.Length == 0 ? kv.Key : prefix + "." + kv.Key;
+            if (kv.Value is JsonObject child) { foreach (var p in KnownPaths(child, path)) yield return p; continue; }
+            yield return path;
+        }
     }
 
     private static double? Number(JsonObject root, string path)
