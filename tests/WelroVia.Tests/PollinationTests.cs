@@ -108,4 +108,15 @@ public class PollinationTests
         Assert.Equal(new[] { 4, 5 }, olive.Receptive);
         Assert.True(olive.FromFlowering);
     }
+
+    /// <summary>The grid that the pollinizer patterns and the budget's row length read, on trees
+    /// in one straight row 5 m apart.</summary>
+    [Fact]
+    public void A_straight_row_of_trees_gets_its_spacing_and_one_column_per_tree()
+    {
+        var grid = PlantingGrid.Detect(Enumerable.Range(0, 10).Select(i => new PollinationPlant { Id = i, X = 5 * i, Y = 0 }).ToList());
+
+        Assert.Equal(5.0, grid.TreeSpacingM, 9);
+        Assert.Equal(Enumerable.Range(0, 10), grid.Cells.OrderBy(c => c.Key).Select(c => c.Value.col));
+    }
 }

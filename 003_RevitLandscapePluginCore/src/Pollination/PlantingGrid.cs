@@ -27,9 +27,11 @@ namespace RevitLandscapePlugin.Core.Pollination
             if (plants.Count == 1) { grid.Cells[plants[0].Id] = (0, 0); grid.Rows = 1; return grid; }
 
             double x0 = plants.Min(p => p.X), y0 = plants.Min(p => p.Y);
-            // The area is floored at 1 so collinear plantings don't give a zero cell size. For
+            // The area is at least the longer side squared over the tree count, so a straight row
+            // gets a cell size near its spacing, and it is floored at 1. For
             // example, 100 trees over 40 x 40 m give a 4 m guess.
-            double area = Math.Max(1, (plants.Max(p => p.X) - x0) * (plants.Max(p => p.Y) - y0));
+            double width = plants.Max(p => p.X) - x0, height = plants.Max(p => p.Y) - y0;
+            double area = Math.Max(1, Math.Max(width * height, Math.Max(width, height) * Math.Max(width, height) / plants.Count));
             double guess = Math.Max(0.5, Math.Sqrt(area / plants.Count));
 
             // 1) the principal line direction: each tree's nearest neighbour gives a direction; trees in the same
