@@ -391,7 +391,7 @@ namespace RevitLandscapePlugin.Core.Production
 
             // calibration against the recorded harvests
             Calibrate(result, project, pastModels, model,
-                plants.ToDictionary(p => p.InstanceId, p => p.AgeAtStart));
+                (plants ?? Enumerable.Empty<ProductionPlantInput>()).ToDictionary(p => p.InstanceId, p => p.AgeAtStart));
 
             foreach (var pf in result.Plants)
             {
