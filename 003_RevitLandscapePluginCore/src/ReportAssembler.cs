@@ -6,9 +6,9 @@ using RevitLandscapePlugin.Core.Tolerance; namespace RevitLandscapePlugin.Core.R
             // Results missing any of the three ratings are left out of every count, row and note
             // below.
             var plants=results.Where(r=>r.Phosphorus!=null && r.Potassium!=null && r.Iron!=null).ToList();
-            // Plants that are all adequate, or an empty list, get a single empty table and an
+            // An empty list gets a single empty table and an
             // early return, still chained after lastTable.
-            if(!plants.Any(r=>r.Phosphorus.Status!=MineralStatus.Adequate || r.Potassium.Status!=MineralStatus.Adequate || r.Iron.Status!=MineralStatus.Adequate)){
+            if(plants.Count==0){
                 var sheets=TableSheets(section,new List<Dictionary<string,object>>{Col("Plant",false)},new List<Dictionary<string,object>>(),"Phosphorus, potassium and iron","Phosphorus, potassium and iron are not rated","Enter the soil test (phosphorus, potassium, pH) and the irrigation water bicarbonate in the Site Soil & Water Profile, and rate each species' needs in the Plant Library.");
                 if(lastTable!=null) _continuations.Add((lastTable,sheets[0])); return;
             }

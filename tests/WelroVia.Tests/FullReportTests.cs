@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.Net;
 using System.Text.RegularExpressions;
+using RevitLandscapePlugin.Core.Nutrient;
 using RevitLandscapePlugin.Core.Project;
 using RevitLandscapePlugin.Core.Reporting;
 using RevitLandscapePlugin.Services;
@@ -84,6 +85,20 @@ public class FullReportTests
         // A met need reads whole too, its short verdict beside the fuller ones above without swallowing them.
         Assert.Equal("132 heures de froid pour un besoin de 100 [Données climatiques : Nabeul normals typed in]",
             ReportTranslator.For(ReportLanguage.French).Translate("132 chill hours, needs 100 [Climate data: Nabeul normals typed in]"));
+    }
+
+    [Fact]
+    public void Plants_adequate_in_every_mineral_are_listed_not_called_unrated()
+    {
+        new Sample();
+        var inputs = Inputs();
+        var ok = new MineralAssessment("Iron", MineralStatus.Adequate, "");
+        inputs.Nutrient = new NutrientAnalysisReport(new() { new NutrientNeedResult(1, 38, 30, 0, 0, 30) { Phosphorus = ok, Potassium = ok, Iron = ok } }, new());
+
+        var text = Text(ReportTemplateEngine.Render(ReportAssembler.Build(inputs)));
+
+        Assert.DoesNotContain("Phosphorus, potassium and iron are not rated", text);
+        Assert.Contains("Adequate Adequate Adequate Adequate", text);
     }
 
     /// <summary>The salinity section as the report fills it: the last run, else the default scenario.</summary>
