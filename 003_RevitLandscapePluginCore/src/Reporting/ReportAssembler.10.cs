@@ -117,7 +117,8 @@ namespace RevitLandscapePlugin.Core.Reporting
                     Cell(Num(f.SiteKg[i] / 1000.0, "0.00"), false, "right", "fw-semibold")
                 };
                 if (pess != null && opt != null)
-                    cells.Add(Cell(RangeText(pess.SiteKg[i] / 1000.0, opt.SiteKg[i] / 1000.0), false, "right"));
+                    cells.Add(Cell(i < pess.Horizon && i < opt.Horizon
+                        ? RangeText(pess.SiteKg[i] / 1000.0, opt.SiteKg[i] / 1000.0) : "—", false, "right"));
                 foreach (var p in shownProducts)
                 {
                     var s = f.Products.FirstOrDefault(x => x.ProductId == p.ProductId);
