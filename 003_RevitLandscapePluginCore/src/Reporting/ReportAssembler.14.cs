@@ -185,7 +185,7 @@ namespace RevitLandscapePlugin.Core.Reporting
                     Cell(u.Name, false),
                     Cell(u.PlantIds.Count(_byId.ContainsKey).ToString(CultureInfo.InvariantCulture), true),
                     Cell(u.Method + ", " + u.ScheduleSource, false),
-                    Cell(Num(u.Input.Water.EcwDsPerM, "0.#"), true),
+                    Cell(Num(u.Input.Water?.EcwDsPerM ?? 0, "0.#"), true),
                     Cell(u.Result.Runs > 1 ? $"{Num(band.P50, "0.#")} ({Num(band.P10, "0.#")}-{Num(band.P90, "0.#")})" : Num(band.P50, "0.#"), true),
                     Cell(Num(u.Result.Yield[last].P50 * 100, "0") + " %", true),
                     Cell(Num(u.Result.Survival[last].P50 * 100, "0") + " %", true),
