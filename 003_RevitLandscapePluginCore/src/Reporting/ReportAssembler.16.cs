@@ -116,7 +116,7 @@ public sealed partial class ReportAssembler
     /// </summary>
     private static string WaterKey(IrrigationWaterProfile w) => string.Join("|", new object[]
     {
-        w.SourceType, w.FlowM3h, w.PH, w.ElectricalConductivityDsPerM,
+        w.SourceType, w.FlowM3h, w.PH, w.ElectricalConductivityDsPerM, w.TdsMgPerL,
         w.CalciumPpm, w.MagnesiumPpm, w.SodiumPpm, w.ChloridePpm, w.BoronPpm,
         w.SulfatePpm, w.BicarbonatePpm, w.NitrateNPpm
     }.Select(o => Convert.ToString(o, CultureInfo.InvariantCulture)));
