@@ -163,7 +163,7 @@ namespace RevitLandscapePlugin.Core.Reporting
             int t = (int)Math.Round(decimalHour * 60);
             // Rounds to the nearest whole minute before splitting, so 6.75 gives 405 minutes and
             // ":45", and 6.999 carries over to 420 minutes and ":00" of the next hour.
-            return (t / 60 % A4Rows).ToString("00") + ":" + (t % 60).ToString("00");
+            return (t / 60 % 24).ToString("00") + ":" + (t % 60).ToString("00");
         }
     }
 }
