@@ -75,10 +75,10 @@ namespace RevitLandscapePlugin.Core.Reporting
             {
                 Cell(g.Group.Name, false), Cell(g.Breed == null ? "-" : g.Breed.Name + (g.Breed.Origin != null ? " (" + LivestockCatalog.GetOrigin(g.Breed.Origin, g.Breed.Origin) + ")" : string.Empty), false),
                 Cell(Num(g.Heads), true),
-                g.Climate.HeatLevel >= 4 ? Badge("problem", g.Climate.HeatText) : g.Climate.HeatLevel >= 3 ? Badge("caution", g.Climate.HeatText) : Cell(g.Climate.HeatText, false),
-                g.Climate.WaterLevel >= 4 ? Badge("problem", g.Climate.WaterText) : g.Climate.WaterLevel >= 3 ? Badge("caution", g.Climate.WaterText) : Cell(g.Climate.WaterText, false),
+                g.Climate == null ? Cell("-", false) : g.Climate.HeatLevel >= 4 ? Badge("problem", g.Climate.HeatText) : g.Climate.HeatLevel >= 3 ? Badge("caution", g.Climate.HeatText) : Cell(g.Climate.HeatText, false),
+                g.Climate == null ? Cell("-", false) : g.Climate.WaterLevel >= 4 ? Badge("problem", g.Climate.WaterText) : g.Climate.WaterLevel >= 3 ? Badge("caution", g.Climate.WaterText) : Cell(g.Climate.WaterText, false),
                 g.Housing == null ? Cell("-", false) : g.Housing.Finished == 0 ? Badge("caution", "No building for this group (needs " + Num(g.Housing.Required, "0.#") + " m²)") : Badge(g.Housing.Level >= 3 ? "problem" : g.Housing.Level >= 2 ? "caution" : "ok", g.Housing.Text),
-                Cell("‘" + g.Breed.Scenario.Name + "’ " + Num(g.Breed.Scenario.BirthRatePerFemaleYear * 100, "0") + "% a year; drink " + Num(g.Breed.Scenario.DrinkLitersPerHeadDay, "0.#") + " L a day", false)
+                g.Breed == null ? Cell("-", false) : Cell("‘" + g.Breed.Scenario.Name + "’ " + Num(g.Breed.Scenario.BirthRatePerFemaleYear * 100, "0") + "% a year; drink " + Num(g.Breed.Scenario.DrinkLitersPerHeadDay, "0.#") + " L a day", false)
             }))).ToList();
             TableSheets(info, gc, gr, "Groups, climate and housing", "No groups");
 
