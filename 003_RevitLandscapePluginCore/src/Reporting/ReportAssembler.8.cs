@@ -133,7 +133,7 @@ namespace RevitLandscapePlugin.Core.Reporting
                         Cell(p.Planned != null && p.Future != null
                              ? (p.Planned.EmitterCount + " / " + p.Future.YearFive.EmitterCount + " / " + p.Future.Maturity.EmitterCount)
                              : (p.Future != null ? (p.Now.EmitterCount + " / " + p.Future.YearFive.EmitterCount + " / " + p.Future.Maturity.EmitterCount) : string.Empty), true),
-                        Cell(p.Now.RingDiameterM != null
+                        Cell(p.Now.RingDiameterM != null && p.Future != null
                              ? Num(p.Now.RingDiameterM.Value / 2.0) + " / "
                                + Num(p.Future.YearFive.RingDiameterM.GetValueOrDefault() / 2.0) + " / "
                                + Num(p.Future.Maturity.RingDiameterM.GetValueOrDefault() / 2.0)
