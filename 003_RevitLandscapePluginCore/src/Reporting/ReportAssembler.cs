@@ -392,7 +392,7 @@ namespace RevitLandscapePlugin.Core.Reporting
             // One row a group, where several plants of one kind share the same kind of
             // collision: a number shown as a range (10–12) covers the whole group.
             var rows = GroupedRows(all,
-                result => result.Type + "\u0001" + LabelOf(result.InstanceAId),
+                result => result.Type + "\u0001" + LabelOf(result.InstanceAId) + "\u0001" + LabelOf(result.InstanceBId),
                 members =>
                 {
                     var first = members[0];
