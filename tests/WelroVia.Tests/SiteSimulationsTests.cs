@@ -82,6 +82,17 @@ public class SiteSimulationsTests
     }
 
     [Fact]
+    public void A_roof_under_a_wide_dense_crown_is_shaded_once_at_15_h_with_hourly_steps()
+    {
+        var roof = new SimZone { Name = "Shed", Type = "building", HeightM = 3, Polygon = Sample.Square(0, 0, 2).Select(p => new RevitLandscapePlugin.Core.Geometry.PointXY(p[0], p[1])).ToList() };
+        var crown = new RevitLandscapePlugin.Core.Light.Crown(1, 0, 0, 8, 20, 4, 8, 1, Enumerable.Repeat(1.0, 12).ToArray());
+
+        var shade = EcosystemBenefits.ShadeOnBuildings(new[] { roof }, new[] { crown }, new RevitLandscapePlugin.Core.Light.LightSite { TimeStepMinutes = 60 }, new[] { 7 });
+
+        Assert.Equal(1.0, shade.Single().RoofShadedShareAt15);
+    }
+
+    [Fact]
     public void Heat_comfort_takes_the_hottest_afternoon_hour_of_the_weather_file()
     {
         // Three July days at 30 C; 2 July 15:00-16:00 reaches 44 C, and a 46 C night hour is not an afternoon.

@@ -174,7 +174,7 @@ namespace RevitLandscapePlugin.Core.Simulations
             wallSum += Frac(wallPts) * stepHours;
             double rf = Frac(roofPts);
             roofSum += rf * stepHours;
-            if (Math.Abs(hr + stepHours / 2.0 - 15.0) <= stepHours / 2.0) roofNoon += rf;
+            if (hr <= 15.0 && 15.0 < hr + stepHours) roofNoon += rf;
           }
         }
         // One simulated day per month, so dividing by the month count gives hours per average day.
