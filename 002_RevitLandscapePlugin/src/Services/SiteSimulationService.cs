@@ -629,10 +629,9 @@ public static class SiteSimulationService
     private static SimRun Comfort(List<SimPlant> plants, SimOptions o)
     {
         var weather = Weather();
-        // The EPW's hottest hour is used only when it is asked for and the file parsed to at least
-        // one hour. Otherwise the hour from the options is used.
-        var hour = o.HottestFromEpw && weather.Count > 0
-            ? ComfortHour.Hottest(weather) : o.Weather;
+        // The EPW's hottest hour is used only when it is asked for and the file has an afternoon
+        // hour with a known temperature. Otherwise the hour from the options is used.
+        var hour = (o.HottestFromEpw ? ComfortHour.Hottest(weather) : null) ?? o.Weather;
         var input = ShadowAnalysisService.BuildAnimationInput(
             SceneState.Current.CurrentAnalysisYearOffset, 30);
         var grid = SimGrid.Around(plants.Select(p => (p.X, p.Y)), 6, 2, 2500);
@@ -669,7 +668,7 @@ public static class SiteSimulationService
         // valid for any month, e.g. a day of 31 shows as 28.
         run.Lines.Add($"{new DateTime(2001, hour.Month, Math.Min(28, hour.Day)):d MMM} {hour.Hour:0.#} h: " +
                       $"air {hour.AirTempC:0.#} C, RH {hour.RhPercent:0} %, wind {hour.Wind10Ms:0.#} m/s" +
-                      (o.HottestFromEpw && weather.Count > 0 ? " (hottest afternoon of the EPW)" : string.Empty));
+                      (hour != o.Weather ? " (hottest afternoon of the EPW)" : string.Empty));
         if (values.Count > 0)
             run.Lines.Add($"UTCI {values.Min():0.0} to {values.Max():0.0} C " +
                           $"({Utci.StressCategory(values.Min())} to {Utci.StressCategory(values.Max())}); " +

@@ -22,11 +22,14 @@ public sealed class ComfortHour
     public double GhiWm2 { get; set; } = double.NaN;
     public double WindFromDeg { get; set; } = double.NaN;
 
-    /// <summary>The hottest available afternoon hour, to start from a real number.</summary>
-    public static ComfortHour Hottest(IReadOnlyList<WeatherHour> hours)
+    /// <summary>The hottest available afternoon hour, to start from a real number; null when
+    /// there is none.</summary>
+    public static ComfortHour? Hottest(IReadOnlyList<WeatherHour> hours)
     {
         // Afternoon window 12-18 inclusive, with unknown temperatures skipped.
-        var h = hours.Where(x => x.Hour >= 12 && x.Hour <= 18 && !double.IsNaN(x.TempC)).OrderByDescending(x => x.TempC).FirstOrDefault();
+        var candidates = hours.Where(x => x.Hour >= 12 && x.Hour <= 18 && !double.IsNaN(x.TempC)).OrderByDescending(x => x.TempC).ToList();
+        if (candidates.Count == 0) return null;
+        var h = candidates[0];
         return new ComfortHour
         {
             Month = h.Month, Day = h.Day, Hour = h.Hour + 0.5, AirTempC = h.TempC,
