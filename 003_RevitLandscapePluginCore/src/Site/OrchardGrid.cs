@@ -102,8 +102,8 @@ namespace RevitLandscapePlugin.Core.Site
                 }
             }
 
-            // Only clear crowns count toward the half-of-strong test.
-            int onGrid = best == null ? 0 : best.Cells.Values.Count(t => t.Score >= cut);
+            // Only crowns in strong count toward the half-of-strong test.
+            int onGrid = best == null ? 0 : best.Cells.Values.Count(t => strong.Contains(t));
             if (best == null || best.Cells.Count < 6 || onGrid < 0.5 * strong.Count)
             {
                 reason = best == null
