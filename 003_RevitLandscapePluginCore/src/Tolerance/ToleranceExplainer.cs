@@ -225,7 +225,7 @@ namespace RevitLandscapePlugin.Core.Tolerance
         /// The bare reason without the source tag and without the "OK" or level label
         /// the evaluators append: "Soil type loam OK" -> "Soil type loam",
         /// "Soil type hydric - Red [measured]" -> "Soil type hydric",
-        /// "Min Temp - 8.4 C OK [TMeanF]" -> "Min Temp - 8.4 C".
+        /// "Min Temp - 8.4 C OK [TMeanF]" -> "Min Temp -8.4 C".
         /// </summary>
         static string Strip(string reason)
         {
@@ -240,6 +240,8 @@ namespace RevitLandscapePlugin.Core.Tolerance
                 if (body.EndsWith(suffix, System.StringComparison.Ordinal))
                     body = body.Substring(0, body.Length - suffix.Length);
             }
+            // A minus written apart from its digits ("- 8.4") is joined to them ("-8.4").
+            body = Regex.Replace(body, @"(?<=\s)-\s+(?=\d)", "-");
             return body.Trim();
         }
     }
