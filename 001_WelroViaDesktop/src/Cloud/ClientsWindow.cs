@@ -660,7 +660,8 @@ public sealed class ClientsWindow : CzDialogWindow
             foreach (var i in m.Income)
                 csv.Append($"{i.Month},\"{(i.Owner ?? string.Empty).Replace("\"", "\"\"")}\",{i.Amount.ToString(CultureInfo.InvariantCulture)},{i.Currency}\n");
             // The byte order mark lets spreadsheet programs read non-ASCII client names as UTF-8.
-            File.WriteAllText(dialog.FileName, csv.ToString(), new UTF8Encoding(true));
+            try { File.WriteAllText(dialog.FileName, csv.ToString(), new UTF8Encoding(true)); }
+            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException) { _message.Text = ex.Message; }
         });
         panel.Children.Add(export);
         // Clearing the selection unhighlights every row. Any later Reload, such as after a Run,
