@@ -202,7 +202,8 @@ public sealed partial class ManagementWindow : CzDialogWindow
         var dialog = new SaveFileDialog { FileName = fileName, Filter = "CSV (Excel)|*.csv", AddExtension = true };
         if (dialog.ShowDialog(this) != true) return;
         // The UTF-8 byte order mark lets Excel read non-ASCII text in the CSV correctly.
-        System.IO.File.WriteAllText(dialog.FileName, csv, new System.Text.UTF8Encoding(true));
+        try { System.IO.File.WriteAllText(dialog.FileName, csv, new System.Text.UTF8Encoding(true)); }
+        catch (System.IO.IOException ex) { CzToast.Show("CSV not saved (" + ex.Message + ").", CzToastKind.Warning); return; }
         CzToast.Show("Saved " + System.IO.Path.GetFileName(dialog.FileName), CzToastKind.Done);
     }
 
