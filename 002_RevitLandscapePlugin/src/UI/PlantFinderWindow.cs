@@ -268,7 +268,8 @@ public sealed class PlantFinderWindow : CzAnalysisResultsWindow
     {
         var dlg = new SaveFileDialog { Filter = "CSV (*.csv)|*.csv", FileName = "plant-search-conditions.csv" };
         if (!dlg.ShowDialog(this).GetValueOrDefault()) return;
-        System.IO.File.WriteAllText(dlg.FileName, Read().ToCsv());
+        try { System.IO.File.WriteAllText(dlg.FileName, Read().ToCsv()); }
+        catch (System.IO.IOException ex) { StatusLabel.Text = "Not saved: " + ex.Message; return; }
         StatusLabel.Text = "Saved " + dlg.FileName;
     }
 
