@@ -443,7 +443,7 @@ public sealed class SalinityWindow : CzResultsSheet
                 Name = u.Name,
                 Trees = u.PlantIds.Count.ToString(CultureInfo.InvariantCulture),
                 Irrigation = u.Method + ", " + u.ScheduleSource,
-                Ecw = Num(u.Input.Water.EcwDsPerM),
+                Ecw = Num(u.Input.Water?.EcwDsPerM ?? 0),
                 Ece = u.Result.Runs > 1 ? $"{Num(band.P50)} ({Num(band.P10)}-{Num(band.P90)})" : Num(band.P50),
                 Yield = Num(u.Result.Yield[last].P50 * 100, "0") + " %",
                 Survival = Num(u.Result.Survival[last].P50 * 100, "0") + " %",
@@ -604,7 +604,7 @@ public sealed class SalinityWindow : CzResultsSheet
         _facts.Children.Add(Wrap(CzText.Body(facts, true)));
         if (u.Result.Median.WaterQuality is { } q)
             _facts.Children.Add(Wrap(CzText.Hint(
-                $"Water: ECw {Num(u.Input.Water.EcwDsPerM)} dS/m, FAO-29 restriction {q.Worst}" +
+                $"Water: ECw {Num(u.Input.Water?.EcwDsPerM ?? 0)} dS/m, FAO-29 restriction {q.Worst}" +
                 (q.Sar is { } sar ? $", SAR {Num(sar)}" : ", no ion analysis") + ".", false)));
         // The card shown beside the chart is the most severe alert. Among equal severities, the
         // earliest year wins.
@@ -707,7 +707,7 @@ public sealed class SalinityWindow : CzResultsSheet
             var name = new StackPanel();
             name.Children.Add(new TextBlock { Text = u.ZoneName ?? u.Name, FontSize = 13,
                                               FontWeight = FontWeights.SemiBold, TextWrapping = TextWrapping.Wrap });
-            var detail = new TextBlock { Text = $"{u.SpeciesName} ×{u.PlantIds.Count} · water {Num(u.Input.Water.EcwDsPerM)} dS/m",
+            var detail = new TextBlock { Text = $"{u.SpeciesName} ×{u.PlantIds.Count} · water {Num(u.Input.Water?.EcwDsPerM ?? 0)} dS/m",
                                          FontSize = 12, TextWrapping = TextWrapping.Wrap };
             detail.SetResourceReference(TextBlock.ForegroundProperty, "CZ.Brush.InkMuted");
             name.Children.Add(detail);
