@@ -52,7 +52,7 @@ public class CloudTests
     public async Task The_self_test_signs_in_with_the_fixed_codes_its_accounts_were_given_at_the_stand_in_start()
     {
         // CloudStub starts the stand-in naming the accounts and codes the self test signs in with
-        // (MainWindow.3.cs; FarmSelfTest.SyncTest and SelfTest.CropHealthLive)
+        // (MainWindow.CloudAndCrops.cs; FarmSelfTest.SyncTest and SelfTest.CropHealthLive)
         await Client.StartAsync("+21699000001");
         Assert.Equal("+21699000001", (await Client.VerifyAsync("+21699000001", "246810", "Self Test")).User!.Phone);
         await Client.StartAsync("sync-owner@example.test");
