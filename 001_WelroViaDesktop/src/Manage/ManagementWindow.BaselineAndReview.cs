@@ -212,7 +212,7 @@ namespace WelroVia.Desktop.Manage
         /// </summary>
         internal async Task RunReview(int year)
         {
-            // The review itself is worked out by ReviewRun (ManagementWindow.9.cs): the year's
+            // The review itself is worked out by ReviewRun (ManagementWindow.NestedClasses.cs): the year's
             // weather, the measured needs and, without a saved plan, today's plan, built into one
             // YearReview that replaces any earlier review of the year.
             await BackgroundWork(Tx("Running the analyses for the year..."),

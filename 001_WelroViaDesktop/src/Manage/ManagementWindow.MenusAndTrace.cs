@@ -25,7 +25,7 @@ namespace WelroVia.Desktop.Manage
         #region Settings window
 
         // One screen for the figures that decide when work pays and what a spray may cost — these sit on
-        // this computer and go up with the project. A repeat of the settings on Review › Audits (ManagementWindow.3.cs,
+        // this computer and go up with the project. A repeat of the settings on Review › Audits (ManagementWindow.AuditAndGroups.cs,
         // RenderAudit), which is the fuller form: no button opens it.
         private void SettingsMenu(Button anchor)
         {
