@@ -50,19 +50,19 @@ namespace RevitLandscapePlugin.Core.Climate
             return DaysIn(month) * NormalCdf((WeekThresholdC - mean) / DailyMeanSpreadC);
         }
 
-        // From a month's daily (day, tmin, tmax) sequence, keeping day-to-day variation:
-        // chill hours summed per day group and averaged over the groups, and the average
-        // number of entries whose mean T is below 12 °C.
+        // From a month's daily (year, tmin, tmax) sequence, keeping day-to-day variation:
+        // chill hours summed per year and averaged over the years, and the average
+        // number of days per year whose mean T is below 12 °C.
         public static (double chillHours, double daysBelow12) MonthFromDaily(
-            IEnumerable<(int day, double tmin, double tmax)> days)
+            IEnumerable<(int year, double tmin, double tmax)> days)
         {
-            // Entries sharing a day number are added together within their group before the groups
+            // Days of the same year are added together within their group before the groups
             // are averaged.
-            var byDay = days.GroupBy(d => d.day).ToList();
+            var byYear = days.GroupBy(d => d.year).ToList();
             // Empty input returns zeros, because Average would throw on an empty sequence.
-            if (byDay.Count == 0) return (0.0, 0.0);
-            double chill = byDay.Average(g => g.Sum(d => HoursBelow(d.tmin, d.tmax)));
-            double below = byDay.Average(g => g.Count(d => (d.tmin + d.tmax) / 2.0 < WeekThresholdC));
+            if (byYear.Count == 0) return (0.0, 0.0);
+            double chill = byYear.Average(g => g.Sum(d => HoursBelow(d.tmin, d.tmax)));
+            double below = byYear.Average(g => g.Count(d => (d.tmin + d.tmax) / 2.0 < WeekThresholdC));
             return (chill, below);
         }
 
