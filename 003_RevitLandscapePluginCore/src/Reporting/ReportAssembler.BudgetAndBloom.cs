@@ -176,7 +176,7 @@ namespace RevitLandscapePlugin.Core.Reporting
                 ("role", b.Role == "male" ? "Male" : b.Role == "female" ? "Female" : b.Role == "pollinizer" ? "Pollinizer (sheds and receives)" : "Other"),
                 ("plants", b.Plants),
                 ("estimated", b.FromFlowering),
-                ("cells", Enumerable.Range(1, CardsPerSheet).Select(m =>
+                ("cells", Enumerable.Range(1, 12).Select(m =>
                 {
                     // A month in both lists is marked "both", so one cell can show shedding and
                     // receptivity together.

@@ -28,7 +28,7 @@ namespace RevitLandscapePlugin.Core.Reporting
             foreach (var hz in idRed)
                 _issues.Add(new Issue
                 {
-                    Priority = CardsPerSheet, Plant = string.IsNullOrEmpty(hz.ZoneId) ? "Irrigation" : hz.ZoneId,
+                    Priority = 12, Plant = string.IsNullOrEmpty(hz.ZoneId) ? "Irrigation" : hz.ZoneId,
                     Status = "problem", Label = "Water too saline",
                     Why = hz.Text,
                     Todo = "Use better water, a more salt-tolerant planting, or accept that leaching cannot compensate.", Mark = "#c5221f"
@@ -208,8 +208,8 @@ namespace RevitLandscapePlugin.Core.Reporting
             if (!string.IsNullOrWhiteSpace(sys.FiltrationNote)) Row("Filtration", sys.FiltrationNote);
             // Assumptions follow the fixed system rows in the order the dictionary gives them.
             foreach (var a in d.Assumptions) Row(a.Key, a.Value);
-            // A3 sheets take 22 rows; other sizes use CardsPerSheet.
-            TableSheets(def, kvCols, kv, "System card, data sources and assumptions", "Nothing to show", "No system data.", _a3 ? 22 : CardsPerSheet)[0]["tableNotes"] = InfoBars(new[]
+            // A3 sheets take 22 rows; other sizes 12.
+            TableSheets(def, kvCols, kv, "System card, data sources and assumptions", "Nothing to show", "No system data.", _a3 ? 22 : 12)[0]["tableNotes"] = InfoBars(new[]
             {
                 ("info", "Design brief only", IrrigationDisclaimer + " Values marked estimated are typical screening figures: replace them with soil-test or manufacturer values when you have them.")
             });

@@ -45,9 +45,9 @@ namespace RevitLandscapePlugin.Core.Reporting
                                         .ToList();
             var series = opNames.Select(name =>
             {
-                // Indexed by Month - 1, so Month is 1-based. A Month of 0 or above CardsPerSheet
+                // Indexed by Month - 1, so Month is 1-based. A Month of 0 or above 12
                 // throws.
-                var monthly = new double[CardsPerSheet];
+                var monthly = new double[12];
                 foreach (var op in res.Operations.Where(o => o.OperationName == name))
                     monthly[op.Month - 1] += op.Hours;
                 return monthly;
@@ -151,13 +151,13 @@ namespace RevitLandscapePlugin.Core.Reporting
         {
             var months = new List<string>();
             int i = 0;
-            while (i < CardsPerSheet)
+            while (i < 12)
             {
                 // Any month at or below zero ends a run, and runs never wrap past December. For
                 // example, hours in Jan, Feb and Dec give "Jan–Feb, Dec".
                 if (monthlyHours[i] <= 0) { i++; continue; }
                 int j = i;
-                while (j + 1 < CardsPerSheet && monthlyHours[j + 1] > 0) j++;
+                while (j + 1 < 12 && monthlyHours[j + 1] > 0) j++;
                 months.Add(i == j ? MonthNames[i] : MonthNames[i] + "–" + MonthNames[j]);
                 i = j + 1;
             }

@@ -78,13 +78,13 @@ namespace RevitLandscapePlugin.Core.Reporting
             var charts = new List<Dictionary<string, object>>
             {
                 D(("title", "Production - " + f.Scenario.Name), ("unit", "t of fresh harvest"),
-                  ("svg", SvgCharts.StackedBarsWithLines(years, series, ProductionColors, lines, lineColors, f.Horizon > A4Reasons ? 5 : f.Horizon > 10 ? 2 : 1)),
+                  ("svg", SvgCharts.StackedBarsWithLines(years, series, ProductionColors, lines, lineColors, f.Horizon > 20 ? 5 : f.Horizon > 10 ? 2 : 1)),
                   ("key", barKey))
             };
             if (priced)
                 charts.Add(D(("title", "Gross revenue per year and cumulative"), ("unit", cur),
                     ("svg", SvgCharts.BarsAndLine(years, f.Revenue, f.CumulativeRevenue, "#f9a825", "#2e7d32",
-                        f.Horizon > A4Reasons ? 5 : f.Horizon > 10 ? 2 : 1)),
+                        f.Horizon > 20 ? 5 : f.Horizon > 10 ? 2 : 1)),
                     ("key", new List<Dictionary<string, object>>
                         { D(("color", "#f9a825"), ("label", "Per year (left scale)")),
                           D(("color", "#2e7d32"), ("label", "Cumulative (right scale)")) })));
@@ -99,7 +99,7 @@ namespace RevitLandscapePlugin.Core.Reporting
             stable["tableNotes"] = InfoBars(tableNotes);
 
             // year by year
-            int every = f.Horizon > A4Reasons ? 5 : f.Horizon > 10 ? 2 : 1;
+            int every = f.Horizon > 20 ? 5 : f.Horizon > 10 ? 2 : 1;
             // Keeps every step-th year plus always the last. For example, 23 years at step 5 gives
             // indices 0, 5, 10, 15, 20, 22.
             var years0 = Enumerable.Range(0, f.Horizon).Where(i => i % every == 0 || i == f.Horizon - 1).ToList();

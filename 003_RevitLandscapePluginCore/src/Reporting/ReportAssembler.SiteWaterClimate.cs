@@ -155,7 +155,7 @@ public sealed partial class ReportAssembler
         const double plotWidth = 378, left = 34, plotH = 134;
 
         // Only month slots with both a minimum and a maximum count toward the axis range.
-        var months = Enumerable.Range(0, CardsPerSheet)
+        var months = Enumerable.Range(0, 12)
             .Where(l => l < c.MonthlyTminC.Length && c.MonthlyTminC[l].HasValue
                         && l < c.MonthlyTmaxC.Length && c.MonthlyTmaxC[l].HasValue).ToList();
         if (months.Count == 0) return null;
@@ -185,8 +185,8 @@ public sealed partial class ReportAssembler
             sb.Append("<text x=\"" + N1(left - 5) + "\" y=\"" + N1(Up(v) + 3.5) + "\" text-anchor=\"end\" font-size=\"10\" fill=\"#5b6270\">" + N1(v) + "</text>");
         }
         sb.Append("<text x=\"" + N1(left - 5) + "\" y=\"13\" text-anchor=\"end\" font-size=\"10\" fill=\"#5b6270\">°C</text>");
-        double cell = plotWidth / CardsPerSheet;
-        foreach (var l in Enumerable.Range(0, CardsPerSheet))
+        double cell = plotWidth / 12;
+        foreach (var l in Enumerable.Range(0, 12))
         {
             double cx = left + cell * l + cell / 2;
             sb.Append("<text x=\"" + N1(cx + 4) + "\" y=\"168\" text-anchor=\"end\" font-size=\"9.5\" fill=\"#5b6270\" transform=\"rotate(-35 " + N1(cx + 4) + " 168)\">" + MonthNames[l] + "</text>");

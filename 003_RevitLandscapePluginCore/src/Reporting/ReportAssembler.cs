@@ -337,7 +337,7 @@ namespace RevitLandscapePlugin.Core.Reporting
 
                 _issues.Add(new Issue
                 {
-                    Priority = isRoot && r.Rating <= RootCollisionRating.Yellow ? A3Rows : A4Reasons,
+                    Priority = isRoot && r.Rating <= RootCollisionRating.Yellow ? 35 : 20,
                     Plant = a + " / " + bLabel,
                     Status = isRoot && r.Rating >= RootCollisionRating.Red ? "problem" : "caution",
                     Label = isRoot ? "Root collision" : "Foliage collision",
