@@ -28,7 +28,7 @@ using RevitLandscapePlugin.Core.Tolerance; namespace RevitLandscapePlugin.Core.R
                 // group.
                 foreach(var a in inputs) if(a.Status==MineralStatus.Watch || a.Status==MineralStatus.LikelyShort) { var bb=MineralBadge(a.Status);reasons.Add(D(("status",bb.Item1),("label",bb.Item2),("plant",CommonName(sp)+" "+ids),("factor",a.Nutrient),("text",a.Reason)));_issues.Add(new Issue{Priority=a.Status==MineralStatus.LikelyShort?35:75,Plant=CommonName(sp)+" "+ids,Species=CommonName(sp),Ids=g.Select(x=>x.InstanceId).ToList(),Status=bb.Item1,Label=bb.Item2,Why=a.Nutrient+": "+a.Reason,Todo=ReportText.TodoForMineral(a.Nutrient),Mark=a.Status==MineralStatus.LikelyShort?"#c5221f":"#f2c94c"});}
                 rows.Add((cellObj,reasons));}
-            int cap=_a3?A3MatrixRows:7; var pages=Chunk(rows,cap);
+            int cap=_a3?A3MatrixRows:A4MatrixRows; var pages=Chunk(rows,cap);
             // These are the nutrients that are NoData for every rated plant, and they drive the
             // warning on the first page only.
             var dataFactors=new[]{ "Phosphorus", "Potassium", "Iron" }.Where(t=>{switch(t){case "Phosphorus":return plants.All(r=>r.Phosphorus.Status==MineralStatus.NoData);case "Potassium":return plants.All(r=>r.Potassium.Status==MineralStatus.NoData);default:return plants.All(r=>r.Iron.Status==MineralStatus.NoData);}}).Select(t=>t).ToList();

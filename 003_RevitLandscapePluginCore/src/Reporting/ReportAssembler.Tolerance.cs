@@ -73,7 +73,7 @@ namespace RevitLandscapePlugin.Core.Reporting
             }
 
             // The matrix page(s): 13 plant rows per A3 page, 7 on A4.
-            int matrixRows = _a3 ? A3MatrixRows : 7;
+            int matrixRows = _a3 ? A3MatrixRows : A4MatrixRows;
             var matrixChunks = Chunk(groups, matrixRows);
             // Despite its name, this ends each pass holding the page just built. Each continuation
             // page is therefore linked to the page before it.
