@@ -264,14 +264,14 @@ namespace RevitLandscapePlugin.Core.Irrigation
                     EmitterStage BasisFor(PlantStage stage, int intervalDays)
                     {
                         double cell = Math.PI * stage.RootRadiusM * stage.RootRadiusM;
-                        // Despite the name, this is litres per day over the root circle: ET0 in
+                        // Litres per day over the root circle: ET0 in
                         // mm/day times Kc times the circle in m2, cut to the plant's own share,
                         // then grossed up for delivery losses. Example: 6 mm/day x 0.5 x 12.57 m2
                         // x 1.0 / 0.8 = 47.1 L/day, or 141 L per event at a 3-day interval.
-                        double demandPerDayPerM2 = peakEt0 * stage.Kc * cell * supplementalShare / WaterNeedAnalyzer.DeliveryShare(zone.Efficiency, zone.LeachingRequirement);
-                        double demandPerEvent = demandPerDayPerM2 * intervalDays;
+                        double demandPerDay = peakEt0 * stage.Kc * cell * supplementalShare / WaterNeedAnalyzer.DeliveryShare(zone.Efficiency, zone.LeachingRequirement);
+                        double demandPerEvent = demandPerDay * intervalDays;
                         var stageEmitter = EmitterDesigner.Design(p, stage, demandPerEvent, Math.Max(0.5, settings.WateringWindowH), soil, p.InfiltrationMmPerH, defaults, out string eWarn);
-                        stageEmitter.PeakDayLiters = demandPerDayPerM2;
+                        stageEmitter.PeakDayLiters = demandPerDay;
                         // Identical warning text is reported only once, for the first plant that
                         // raises it.
                         if (eWarn != null && !design.Issues.Any(i => i.Text == eWarn))

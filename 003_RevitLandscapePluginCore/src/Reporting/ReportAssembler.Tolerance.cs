@@ -75,9 +75,9 @@ namespace RevitLandscapePlugin.Core.Reporting
             // The matrix page(s): 13 plant rows per A3 page, 7 on A4.
             int matrixRows = _a3 ? A3MatrixRows : A4MatrixRows;
             var matrixChunks = Chunk(groups, matrixRows);
-            // Despite its name, this ends each pass holding the page just built. Each continuation
+            // This ends each pass holding the page just built. Each continuation
             // page is therefore linked to the page before it.
-            Dictionary<string, object> firstMatrix = null;
+            Dictionary<string, object> previousMatrix = null;
             for (int c = 0; c < matrixChunks.Count; c++)
             {
                 var sheet = Sheet(section, "matrix", true, c == 0 ? "Plants against the site" : "Plants against the site · continued");
@@ -99,8 +99,8 @@ namespace RevitLandscapePlugin.Core.Reporting
                     foreach (var p in tol.LibraryProblems.Take(2)) notes.Add(("warn", "Library data", p));
                 }
                 sheet["notes"] = InfoBars(notes);
-                if (firstMatrix != null) _continuations.Add((firstMatrix, sheet));
-                firstMatrix = sheet;
+                if (previousMatrix != null) _continuations.Add((previousMatrix, sheet));
+                previousMatrix = sheet;
             }
 
             var reasonsRows = groups.SelectMany(m => m.Cells).ToList();
@@ -115,7 +115,7 @@ namespace RevitLandscapePlugin.Core.Reporting
                 var reasonsSheets = TableSheets(section, rcols, rrows, "Why a cell is not OK", "Nothing to explain", "Every cell is OK.", _a3 ? A3Reasons : A4Reasons);
                 reasonsSheets[0]["tableNotes"] = InfoBars(new (string, string, string)[] { ("info", "How to read it", "Each row explains one cell that is not green in the matrix. * on a value means it is estimated, not measured.") });
                 // The first reasons page is chained to the last matrix page.
-                if (firstMatrix != null) _continuations.Add((firstMatrix, reasonsSheets[0]));
+                if (previousMatrix != null) _continuations.Add((previousMatrix, reasonsSheets[0]));
             }
 
             BuildThermalShock(section, tol);
