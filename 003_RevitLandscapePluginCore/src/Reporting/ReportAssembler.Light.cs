@@ -50,12 +50,12 @@ namespace RevitLandscapePlugin.Core.Reporting
             var list = g.ToList();
             var first = list[0];
             var ids = list.Select(i => i.id).OrderBy(i => i).ToList();
-            var planture = list.Count == 1 ? LabelOf(first.id)
+            var plantLabel = list.Count == 1 ? LabelOf(first.id)
                          : CommonName(g.Key.species) + " " + CompactIds(ids, 4);
             flagged.Add(D(
                 ("flag", D(("color", first.color), ("textColor", first.textColor),
                             ("letter", first.letter), ("label", first.label))),
-                ("plant", planture),
+                ("plant", plantLabel),
                 ("status", first.verdict),
                 ("label", first.label),
                 ("reason", list.Count == 1 ? first.why : list.Count + " plants. For example " + LabelOf(first.id) + ": " + first.why)));
