@@ -107,20 +107,20 @@ namespace RevitLandscapePlugin.Core.Irrigation
             var system = new XlsxSheet("System", new[] { "Item", "Value", "Unit" });
             void Item(string item, object value, string unit = "") { system.Rows.Add(new object[] { item, value, unit }); };
             var s = design.System;
-            Item("Peak-day volume", (object)Round(s.PeakDayLiters, 0), "L");
-            Item("Watering window", (object)Round(s.WateringWindowH, 1), "h");
-            Item("Valve-hours on the peak day", (object)Round(s.TotalValveHoursOnPeakDay, 2), "h");
-            Item("Fits the window one valve after another", (object)s.FitsWindow, "");
-            Item("Valves running at the same time", (object)s.ConcurrentValves, "");
-            Item("Peak source flow", (object)Round(s.PeakSourceFlowM3h, 2), "m3/h");
-            Item("Valves", (object)s.ValveCount, "");
-            Item("Source capacity", s.SourceCapacityM3h == null ? (object)"not entered" : (object)Round(s.SourceCapacityM3h.Value, 2), "m3/h");
+            Item("Peak-day volume", Round(s.PeakDayLiters, 0), "L");
+            Item("Watering window", Round(s.WateringWindowH, 1), "h");
+            Item("Valve-hours on the peak day", Round(s.TotalValveHoursOnPeakDay, 2), "h");
+            Item("Fits the window one valve after another", s.FitsWindow, "");
+            Item("Valves running at the same time", s.ConcurrentValves, "");
+            Item("Peak source flow", Round(s.PeakSourceFlowM3h, 2), "m3/h");
+            Item("Valves", s.ValveCount, "");
+            Item("Source capacity", s.SourceCapacityM3h == null ? (object)"not entered" : Round(s.SourceCapacityM3h.Value, 2), "m3/h");
             // A computed tank volume wins over the reference volume. With neither, the cell
             // explains that no source capacity was given.
             Item("Storage tank", s.TankLiters == null
-                ? (s.TankReferenceLiters == null ? (object)"not computed (no source capacity)"
-                   : (object)("reference only: " + Round(s.TankReferenceLiters.Value, 0).ToString(CultureInfo.InvariantCulture) + " (2 days of peak-day demand; the irrigation engineer gives the accurate capacity)"))
-                : (object)("reference only: " + Round(s.TankLiters.Value, 0).ToString(CultureInfo.InvariantCulture) + " (the irrigation engineer gives the accurate capacity)"), "L");
+                ? (s.TankReferenceLiters == null ? "not computed (no source capacity)"
+                   : "reference only: " + Round(s.TankReferenceLiters.Value, 0).ToString(CultureInfo.InvariantCulture) + " (2 days of peak-day demand; the irrigation engineer gives the accurate capacity)")
+                : "reference only: " + Round(s.TankLiters.Value, 0).ToString(CultureInfo.InvariantCulture) + " (the irrigation engineer gives the accurate capacity)", "L");
             Item("Filtration", s.FiltrationNote);
             foreach (var valve in s.Valves)
             {

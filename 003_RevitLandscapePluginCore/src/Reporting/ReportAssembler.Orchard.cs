@@ -63,7 +63,7 @@ namespace RevitLandscapePlugin.Core.Reporting
             double? hoursHa = totalHa > 0 && hours.Count > 0 ? hours.Where(kv => inScope.Contains(kv.Key)).Sum(kv => kv.Value) / totalHa : (double?)null;
             var headline = Stats(
                 (Num(totalHa), "ha", "Planted area (blocks)", null),
-                (Num(totalHa > 0 ? (double)totalTrees / totalHa : 0.0, "0"), "trees/ha", "Density", null),
+                (Num(totalHa > 0 ? totalTrees / totalHa : 0.0, "0"), "trees/ha", "Density", null),
                 (waterHa is { } wh ? Group(wh) : "—", waterHa is not null ? "m³/ha/yr" : null, "Irrigation water", null),
                 (hoursHa is { } hh ? Num(hh, "0") : "—", hoursHa is not null ? "h/ha/yr" : null, "Work", null));
             var columns = new List<Dictionary<string, object>>
