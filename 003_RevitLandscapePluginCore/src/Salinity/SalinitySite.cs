@@ -8,7 +8,7 @@ using RevitLandscapePlugin.Core.Site;
 namespace RevitLandscapePlugin.Core.Salinity
 {
     /// <summary>
-    /// The soil-salinity tab for a whole project (esp8 §14) — every zone the site has, since each
+    /// The soil-salinity tab for a whole project — every zone the site has, since each
     /// zone is a separate crop with its own soil, water, weather and irrigation.
     ///
     /// A "unit" = one zone × one species × one hydrozone (× irrigation method). The group is decided
@@ -122,7 +122,7 @@ namespace RevitLandscapePlugin.Core.Salinity
                     unit.ScheduleSource = "rule-based";
                 }
 
-                // End-of-season leaching pass (§5.7 #3 / esp1 #15) — same flow and lead rules.
+                // End-of-season leaching pass (§5.7 #3) — same flow and lead rules.
                 if (scenario.Leaching)
                     schedule.Leaching = new LeachingIrrigation
                     {
