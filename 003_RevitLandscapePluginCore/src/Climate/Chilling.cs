@@ -13,7 +13,7 @@ namespace RevitLandscapePlugin.Core.Climate
         /// </summary>
         private static readonly int[] Days = { 31, 28, 31, 30, 31, 30, 31, 31, 30, 31, 30, 31 };
         public const double ChillHourThresholdC = 7.2;
-        public const double WeekThresholdC = 12.0;
+        public const double DaysBelowThresholdC = 12.0;
         public const double DailyMeanSpreadC = 3.0;   // assumed ±3 °C around the mean
 
         /// <summary>
@@ -47,7 +47,7 @@ namespace RevitLandscapePlugin.Core.Climate
             double mean = (tminC + tmaxC) / 2.0;
             // Daily means are treated as normal around the monthly mean with a 3 °C spread. A mean
             // of exactly 12 gives z = 0, so half the month's days.
-            return DaysIn(month) * NormalCdf((WeekThresholdC - mean) / DailyMeanSpreadC);
+            return DaysIn(month) * NormalCdf((DaysBelowThresholdC - mean) / DailyMeanSpreadC);
         }
 
         // From a month's daily (year, tmin, tmax) sequence, keeping day-to-day variation:
@@ -62,7 +62,7 @@ namespace RevitLandscapePlugin.Core.Climate
             // Empty input returns zeros, because Average would throw on an empty sequence.
             if (byYear.Count == 0) return (0.0, 0.0);
             double chill = byYear.Average(g => g.Sum(d => HoursBelow(d.tmin, d.tmax)));
-            double below = byYear.Average(g => g.Count(d => (d.tmin + d.tmax) / 2.0 < WeekThresholdC));
+            double below = byYear.Average(g => g.Count(d => (d.tmin + d.tmax) / 2.0 < DaysBelowThresholdC));
             return (chill, below);
         }
 
