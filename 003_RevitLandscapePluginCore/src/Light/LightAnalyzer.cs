@@ -66,7 +66,7 @@ namespace RevitLandscapePlugin.Core.Light
             // Clamp keeps Acos from returning NaN when rounding pushes the cosine just past ±1.
             double zenith = Math.Acos(Clamp(
                 Math.Sin(lat) * Math.Sin(decl) + Math.Cos(lat) * Math.Cos(decl) * Math.Cos(hourAngle), -1.0, 1.0));
-            double elevation = OpenSkyPaclPercent - ToDegrees(zenith);
+            double elevation = 90.0 - ToDegrees(zenith);
 
             // Adding 180 turns the Atan2 angle into an azimuth from north, clockwise.
             double azimuth = ToDegrees(Math.Atan2(
@@ -109,7 +109,7 @@ namespace RevitLandscapePlugin.Core.Light
         {
             // No beam with the sun at or below the horizon; this also keeps the air mass finite.
             if (elevationDegrees <= 0.0) return 0.0;
-            double zenith = OpenSkyPaclPercent - elevationDegrees;
+            double zenith = 90.0 - elevationDegrees;
             // Relative air mass; the Max keeps the negative power's base positive as zenith nears
             // 96.08°.
             double airMass = 1.0 / (Math.Cos(ToRadians(zenith))

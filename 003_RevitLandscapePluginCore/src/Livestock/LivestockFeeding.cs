@@ -11,10 +11,7 @@ namespace RevitLandscapePlugin.Core.Livestock
     /// <summary>What each class needs per day, and the cheapest mix of the feeds the farm has that meets it.</summary>
     public static class LivestockFeeding
     {
-        /// <summary>
-        /// Besides the pregnant share of females, this 0.9 also sets the roughage tolerance in
-        /// Check and the indoor manure share in Manure; changing it moves all three.
-        /// </summary>
+        /// <summary>The share of females in late pregnancy or lactation; the rest stay in maintenance.</summary>
         private const double PregnantShare = 0.9;
 
         /// <summary>The farm's feed list, with price and monthly delivery. When none was set, the built-in default feeds,
@@ -251,7 +248,7 @@ namespace RevitLandscapePlugin.Core.Livestock
                 if (r.DmKg > need.DmiMaxKg * 1.1)
                     r.Warnings.Add($"More than the animals can eat: {r.DmKg:0.##} kg of dry matter for about {need.DmiMaxKg:0.##} kg.");
                 double rough = r.Lines.Where(l => lib.Feed(l.FeedId)?.Roughage == true).Sum(l => l.KgDm);
-                if (r.DmKg > 0 && rough / r.DmKg < sp.Nutrition.ForageMin * PregnantShare)
+                if (r.DmKg > 0 && rough / r.DmKg < sp.Nutrition.ForageMin * 0.9)
                     r.Warnings.Add($"Little roughage: {rough / r.DmKg:0%} of the dry matter, at least {sp.Nutrition.ForageMin:0%} keeps the rumen healthy.");
                 foreach (var l in r.Lines)
                 {
@@ -576,7 +573,7 @@ namespace RevitLandscapePlugin.Core.Livestock
             bool grazed = kinds.Contains("pasture");
             // Collected share: housed and grazed 0.5, housed only 0.9, grazed only 0.2, neither
             // 0.5.
-            gf.ManureCollectedShare = indoors && grazed ? 0.5 : indoors ? PregnantShare : grazed ? 0.2 : 0.5;
+            gf.ManureCollectedShare = indoors && grazed ? 0.5 : indoors ? 0.9 : grazed ? 0.2 : 0.5;
             gf.Manure = new NutrientKg
             {
                 N = adults * rate.N * gf.ManureCollectedShare,
