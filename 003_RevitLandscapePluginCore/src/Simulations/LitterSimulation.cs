@@ -113,7 +113,7 @@ public static class LitterSimulation
         if (climate == null) return (0, 0);
         var freq = climate.MonthlyFrequency[month - 1];
         // On a tie, the lowest sector index wins.
-        int sector = Enumerable.Range(0, 16).OrderByDescending(s => freq[s]).First();
+        int sector = Enumerable.Range(0, WindClimate.SectorCount).OrderByDescending(s => freq[s]).First();
         // A month with no recorded wind throws nothing.
         if (freq[sector] <= 0) return (0, 0);
         // The 2 m cap is reached at a crown radius of 6 m.

@@ -151,7 +151,7 @@ namespace RevitLandscapePlugin.Core.Wind
         /// <summary>
         /// One index per sector of the 16-sector rose, so the sector argument must be 0 to 15.
         /// </summary>
-        private readonly SectorIndex[] _index = new SectorIndex[16];
+        private readonly SectorIndex[] _index = new SectorIndex[WindClimate.SectorCount];
 
         /// <summary>
         /// A barrier counts as shelter only when it reaches at least this share of the
@@ -167,7 +167,7 @@ namespace RevitLandscapePlugin.Core.Wind
             _trees = all.Where(b => b.Kind == WindBarrierKind.Tree && b.Height > 0 && b.Radius > 0).ToList();
             _long = all.Where(b => b.Kind != WindBarrierKind.Tree && b.Height > 0 && b.Path != null && b.Path.Count >= 2).ToList();
             _table = table ?? ShelterTable.Default;
-            for (int s = 0; s < 16; s++) _index[s] = new SectorIndex(_trees, s);
+            for (int s = 0; s < WindClimate.SectorCount; s++) _index[s] = new SectorIndex(_trees, s);
         }
 
         /// <summary>

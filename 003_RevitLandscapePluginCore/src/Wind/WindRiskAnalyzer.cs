@@ -291,14 +291,14 @@ namespace RevitLandscapePlugin.Core.Wind
 
             // One shelter per sector characteristic (leaf season phases merge),
             // then every month applies its own leaf-on/off cawReq.
-            for (int s = 0; s < 16; s++) row.Cws10BySector[s] = double.MaxValue;
+            for (int s = 0; s < WindClimate.SectorCount; s++) row.Cws10BySector[s] = double.MaxValue;
             foreach (var (months, rep) in states)
             {
                 // The tree is itself one of the barriers, so its own leaf-off months split the
                 // month groups. The representative month's leaf state therefore holds for every
                 // month in the group. A tree with no leaf-off months always uses cawFull.
                 double cawReq = data.LeafOffMonths.Contains(rep) ? cawLeaf : cawFull;
-                for (int s = 0; s < 16; s++)
+                for (int s = 0; s < WindClimate.SectorCount; s++)
                 {
                     double rel = field.Ratio(tree.X, tree.Y, tree.Height, s, rep, tree.Id).Ratio;
                     // The floor keeps a near-total shelter from driving cws10 towards infinity.
@@ -323,7 +323,7 @@ namespace RevitLandscapePlugin.Core.Wind
             }
 
             // Worst feasible sector: below the frequency cut a sector's wind is too rare to matter.
-            for (int s = 0; s < 16; s++)
+            for (int s = 0; s < WindClimate.SectorCount; s++)
             {
                 if (climate.SectorFrequency[s] < options.MinSectorFrequency) continue;
                 if (row.Cws10BySector[s] < worstCws)
@@ -336,7 +336,7 @@ namespace RevitLandscapePlugin.Core.Wind
             // reported rather than leaving MaxValue.
             if (worstCws == double.MaxValue)
             {
-                worstSector = Enumerable.Range(0, 16).OrderBy(s => row.Cws10BySector[s]).First();
+                worstSector = Enumerable.Range(0, WindClimate.SectorCount).OrderBy(s => row.Cws10BySector[s]).First();
                 worstCws = row.Cws10BySector[worstSector];
             }
 
@@ -409,7 +409,7 @@ namespace RevitLandscapePlugin.Core.Wind
             mask = new bool[rows, cols];
             var sectors = sector.HasValue
                 ? new[] { sector.Value }
-                : Enumerable.Range(0, 16).Where(s => climate.SectorFrequency[s] > 0).ToArray();
+                : Enumerable.Range(0, WindClimate.SectorCount).Where(s => climate.SectorFrequency[s] > 0).ToArray();
             // A chosen sector gets weight 1; otherwise sectors are weighted by frequency and
             // divided by the total below, giving a weighted mean.
             var freq = sectors.Select(s => sector.HasValue ? 1.0 : climate.SectorFrequency[s]).ToArray();
@@ -456,7 +456,7 @@ namespace RevitLandscapePlugin.Core.Wind
             var keepBarriers = (otherBarriers ?? Enumerable.Empty<WindBarrier>()).ToList();
 
             WindbreakHint best = null;
-            foreach (int s in Enumerable.Range(0, 16).Where(s => climate.SectorFrequency[s] >= options.MinSectorFrequency))
+            foreach (int s in Enumerable.Range(0, WindClimate.SectorCount).Where(s => climate.SectorFrequency[s] >= options.MinSectorFrequency))
             {
                 var (ux, uy) = ShelterField.Upwind(s);
                 // Projects onto the upwind axis. The largest value is the most upwind red tree.

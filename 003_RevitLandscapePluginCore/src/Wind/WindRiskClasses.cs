@@ -145,12 +145,12 @@ namespace RevitLandscapePlugin.Core.Wind
         public string ModeDetail { get; set; }
         public bool Measured { get; set; }                   // FOLIAGEHEIGHT+FOLIAGEWIDTH off the element
         public string FailureMode { get; set; }
-        public double[] Cws10BySector { get; set; } = new double[16]; // sheltered open-terrain U10 (m/s); 0 = sector not modelled
+        public double[] Cws10BySector { get; set; } = new double[WindClimate.SectorCount]; // sheltered open-terrain U10 (m/s); 0 = sector not modelled
         /// <summary>
         /// Fraction of the open wind reaching the tree in each sector. 1 means unsheltered. Indexed
         /// like Cws10BySector.
         /// </summary>
-        public double[] ShelterBySector { get; set; } = new double[16];
+        public double[] ShelterBySector { get; set; } = new double[WindClimate.SectorCount];
         public double CrownCriticalSpeed { get; set; }       // m/s for the worst sector, crown centroid
         public double MinCws10 { get; set; }
         public int WorstSector { get; set; }
