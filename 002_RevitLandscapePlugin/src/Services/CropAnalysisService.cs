@@ -46,8 +46,8 @@ public static class CropAnalysisService
     }
 
     /// <summary>Total litres de la semaine donnée pour les parcelles
-    /// climatisées à l'an du scénario (semaine 0-indexée dans le bilan
-    /// hydrique 52 semaines).</summary>
+    /// climatisées à l'an du scénario (semaine numérotée de 1 à 52 comme
+    /// dans le bilan hydrique).</summary>
     public static double LitersInWeek(IEnumerable<CropFieldYear>? fields, int week, double? offset = null)
     {
         var year = AnalysisYear(offset);
