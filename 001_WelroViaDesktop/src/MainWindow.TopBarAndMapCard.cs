@@ -21,7 +21,7 @@ public sealed partial class MainWindow : Window, IPlantEditor
         {
             Width = 36, Height = 36, CornerRadius = new CornerRadius(10), BorderThickness = new Thickness(1),
             Margin = new Thickness(0, 0, 10, 0),
-            Child = CzIcons.Create("folder", 18) as UIElement,
+            Child = CzIcons.Create("folder", 18),
         };
         logoTile.SetResourceReference(Border.BackgroundProperty, "CZ.Brush.Surface");
         logoTile.SetResourceReference(Border.BorderBrushProperty, "CZ.Brush.Border");
@@ -35,7 +35,7 @@ public sealed partial class MainWindow : Window, IPlantEditor
         StackPanel projectText = new() { VerticalAlignment = VerticalAlignment.Center, MaxWidth = 380 };
         projectText.Children.Add(_projectName);
         projectText.Children.Add(_projectState);
-        ((System.Windows.FrameworkElement)logoTile).Margin = new Thickness(0);
+        logoTile.Margin = new Thickness(0);
         Button project = new() { Content = logoTile, Height = 40, Width = 40, Padding = new Thickness(0), Margin = new Thickness(4, 0, 8, 0), ToolTip = "Project: new, open, save (Ctrl+N, Ctrl+O, Ctrl+S)" };
         project.SetResourceReference(FrameworkElement.StyleProperty, "CZ.Button.App.Ghost");
         project.Click += (_, _) => ProjectMenu(project);

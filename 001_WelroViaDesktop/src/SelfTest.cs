@@ -112,7 +112,7 @@ public static class SelfTest
         // The capture is sized from the content, not the window, so title bar and borders are left
         // out. The cast throws when Content is not a FrameworkElement. Ceiling rounds up, so
         // 1283.4 device-independent pixels becomes 1284 at 96 dpi.
-        var content = (FrameworkElement)((System.Windows.Controls.ContentControl)w).Content;
+        var content = (FrameworkElement)w.Content;
         var target = new RenderTargetBitmap(
             (int)System.Math.Ceiling(content.ActualWidth),
             (int)System.Math.Ceiling(content.ActualHeight),

@@ -192,7 +192,7 @@ internal static class CropsSelfTest
             await Task.Delay(700);
             // The drop-down list lives in its own popup window, so rendering the form alone would
             // not include it. The popup's child is rendered separately.
-            if (((ComboBox)combo).Template.FindName("PART_Popup", combo) is System.Windows.Controls.Primitives.Popup popup &&
+            if (combo.Template.FindName("PART_Popup", combo) is System.Windows.Controls.Primitives.Popup popup &&
                 popup.Child is FrameworkElement pop)
                 SelfTest.RenderElement(pop, Path.Combine(folder, "app-dropdown.png"));
             SelfTest.Render(pick, Path.Combine(folder, "app-pick.png"));

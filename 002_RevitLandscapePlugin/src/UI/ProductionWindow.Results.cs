@@ -36,7 +36,7 @@ namespace RevitLandscapePlugin.UI
             var pess = _forecasts.FirstOrDefault(x =>
                 x.Scenario.Pick == RangePick.Min && x.Scenario.SystemOverride == null && x.Scenario.CultivarSwap.Count == 0);
 
-            Func<PlantForecast, string> seriesKey = ((int)_chartBy.SelectedIndex) == 1
+            Func<PlantForecast, string> seriesKey = _chartBy.SelectedIndex == 1
                 ? (p => Name(p.SpeciesId))
                 : (Func<PlantForecast, string>)(p => p.System);
             // Each group is summed per year and sorted by total yield. The largest series is

@@ -621,7 +621,7 @@ public sealed class ToleranceAnalysisResultsWindow : CzResultsSheet
         chip.VerticalAlignment = VerticalAlignment.Top;
         DockPanel.SetDock(chip, Dock.Right);
         head.Children.Add(chip);
-        string word = (int)p.Result.Overall == (int)ToleranceLevel.Green ? "green"
+        string word = p.Result.Overall == ToleranceLevel.Green ? "green"
             : p.Result.Overall == ToleranceLevel.Yellow ? "yellow"
             : p.Result.Overall == ToleranceLevel.Orange ? "orange"
             : p.Result.Overall == ToleranceLevel.Red ? "red" : "grey";
