@@ -266,8 +266,7 @@ public sealed partial class AnimalsWindow
             }
             row++;
         }
-        var scroll = new System.Windows.Controls.ScrollViewer { Content = grid, HorizontalScrollBarVisibility = System.Windows.Controls.ScrollBarVisibility.Auto, VerticalScrollBarVisibility = System.Windows.Controls.ScrollBarVisibility.Disabled };
-        return scroll;
+        return new System.Windows.Controls.ScrollViewer { Content = grid, HorizontalScrollBarVisibility = System.Windows.Controls.ScrollBarVisibility.Auto, VerticalScrollBarVisibility = System.Windows.Controls.ScrollBarVisibility.Disabled };
     }
 
     /// <summary>
