@@ -152,7 +152,7 @@ public sealed class DesignOptionsWindow : CzDialogWindow
     private async Task AskSave()
     {
         // The limit of six matches the number of columns the comparison holds.
-        if (Options.Count >= 6)
+        if (Options.Count >= DesignOptions.MaxOptions)
         {
             CzToast.Show(Tx("Six options at most: delete one first."), CzToastKind.Info);
             return;

@@ -180,8 +180,8 @@ namespace WelroVia.Desktop.Manage
             {
                 // Severity 3 or more is shown as danger with a warning sign, 2 as a warning, and
                 // anything lower as muted.
-                var line = ShellUi.Text((w.Severity >= 3 ? "⚠ " : "• ") + w.Text, 13, null,
-                    w.Severity >= 3 ? "CZ.Brush.Danger600" : (w.Severity == 2 ? "CZ.Brush.Warning700" : "CZ.Brush.InkMuted"),
+                var line = ShellUi.Text((w.Severity >= ManagementSeverity.Risk ? "⚠ " : "• ") + w.Text, 13, null,
+                    w.Severity >= ManagementSeverity.Risk ? "CZ.Brush.Danger600" : (w.Severity == ManagementSeverity.Watch ? "CZ.Brush.Warning700" : "CZ.Brush.InkMuted"),
                     true);
                 line.Margin = new Thickness(0, 2, 0, 2);
                 _warnings.Children.Add(line);

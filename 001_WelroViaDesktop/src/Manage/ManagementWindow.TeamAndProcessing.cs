@@ -218,7 +218,7 @@ public sealed partial class ManagementWindow : CzDialogWindow
                 var chips = ProcessingEngine.Grades(chain, batch).Select(x => (UIElement)ShellUi.Chip(x.Item2, x.Item1.Grades.Count > 0 && x.Item2 == x.Item1.Grades[0].Label ? "ok" : "warn")).ToList();
                 if (value != null) chips.Add(ShellUi.Chip(Money(value.Value), "ok"));
                 // Only findings with severity 2 or more mark the row.
-                var problem = ProcessingEngine.Check(chain, batch).Any(w => w.Severity >= 2);
+                var problem = ProcessingEngine.Check(chain, batch).Any(w => w.Severity >= ManagementSeverity.Watch);
                 var label = main != null && batch.Outputs.TryGetValue(main.Id, out var made) ? $"{N(made, "#,0.#")} {main.Unit} {main.Name.ToLowerInvariant()}" : chain?.Name ?? "Batch";
                 body.Children.Add(Row(label, detail, chips, edit: () => EditBatch(batch, chains), severity: problem ? 2 : 0));
             }

@@ -424,7 +424,7 @@ public sealed partial class ManagementWindow
         // The check runs before SaveTreatment, so it sees stock as it was before this application
         // is drawn from it. Only warnings of severity 3 or more are reported, and only the first
         // one is shown. They never stop the save.
-        List<ManagementWarning> problems = SafeCheck(build).Where(x => x.Severity >= 3).ToList();
+        List<ManagementWarning> problems = SafeCheck(build).Where(x => x.Severity >= ManagementSeverity.Risk).ToList();
         ManagementEngine.SaveTreatment(_data, saved);
         if (problems.Count > 0)
         {

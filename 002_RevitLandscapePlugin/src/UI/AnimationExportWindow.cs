@@ -277,11 +277,11 @@ namespace RevitLandscapePlugin.UI
         private void Encode(AnimationRequest request, List<AnimationFrame> frames, string path,
             IProgress<AnimationProgress> progress, CancellationToken cancel, TimeSpan compute)
         {
-            if (frames.Count > 300)
+            if (frames.Count > AnimationJob.WarnFrames)
             {
                 // This notice is replaced by later progress or by the final message. Above 300
                 // frames the export still goes ahead.
-                Dispatcher.Invoke(() => StatusLabel.Text = frames.Count + " frames (above " + 300 +
+                Dispatcher.Invoke(() => StatusLabel.Text = frames.Count + " frames (above " + AnimationJob.WarnFrames +
                     ") - encoding anyway; use a longer step for a smaller file.");
             }
             AnimationResult result = AnimationExporter.Export(request.Job, frames, path, progress, cancel);
@@ -314,7 +314,7 @@ namespace RevitLandscapePlugin.UI
         {
             bool gif = (AnimationFormat)((ComboBoxItem)_format.SelectedItem).Tag == AnimationFormat.Gif;
             // GIF is limited to 1920 px wide. Larger sizes stay selectable only for MP4 and WebP.
-            foreach (ComboBoxItem item in _size.Items) item.IsEnabled = !gif || (int)item.Tag <= 1920;
+            foreach (ComboBoxItem item in _size.Items) item.IsEnabled = !gif || (int)item.Tag <= AnimationJob.MaxGifWidth;
             // If the current size was just disabled, fall back to index 1, the 1920 px entry.
             if (!((ComboBoxItem)_size.SelectedItem).IsEnabled) _size.SelectedIndex = 1;
         }
