@@ -15,8 +15,8 @@ using RevitLandscapePlugin.Core.Management;
 using RevitLandscapePlugin.Core.Project;
 using RevitLandscapePlugin.Services;
 using RevitLandscapePlugin.UI.Controls;
-using TestBareBearing = RevitLandscapePlugin.TestScene.SceneProject;
-using TestScene = RevitLandscapePlugin.TestScene.SceneState;
+using SceneProject = RevitLandscapePlugin.TestScene.SceneProject;
+using SceneState = RevitLandscapePlugin.TestScene.SceneState;
 
 namespace WelroVia.Desktop.Manage;
 
@@ -258,7 +258,7 @@ public sealed class DesignOptionsWindow : CzDialogWindow
         {
             // The scene is built from this project before the Budget calls. Any failure here lands
             // in the catch below like a Budget error.
-            TestScene.Current = TestBareBearing.ToScene(project, state.Library, false);
+            SceneState.Current = SceneProject.ToScene(project, state.Library, false);
             var data = BudgetService.Data;
             var prices = TestPrices ?? BudgetService.LoadPrices(data.Currency, data.Region);
             // With no prices, the method returns early. Cost, return and currency stay unset,
