@@ -11,7 +11,6 @@ using RevitLandscapePlugin.Core.Production;
 using RevitLandscapePlugin.Core.Site;
 using RevitLandscapePlugin.Services;
 using RevitLandscapePlugin.UI.Controls;
-using CzStackPanel = System.Windows.Controls.StackPanel;
 
 namespace RevitLandscapePlugin.UI;
 
@@ -77,7 +76,7 @@ public sealed partial class ProductionWindow : CzResultsSheet
         run.Click += (_, _) => RunForecast();
         form.Children.Add(run);
 
-        var input = new CzStackPanel();
+        var input = new StackPanel();
         input.Children.Add(form);
         input.Children.Add(CzText.Hint(
             "Year 1 is the project start. Prices are your own figures, never fetched. "
@@ -262,7 +261,7 @@ public sealed partial class ProductionWindow : CzResultsSheet
                 _scenarioRows.Remove(row);
             }
         };
-        var buttons = new CzStackPanel
+        var buttons = new StackPanel
         {
             Orientation = Orientation.Horizontal,
             Margin = new Thickness(0, 6, 0, 6)
@@ -270,7 +269,7 @@ public sealed partial class ProductionWindow : CzResultsSheet
         buttons.Children.Add(add);
         buttons.Children.Add(remove);
 
-        var tab = new CzStackPanel();
+        var tab = new StackPanel();
         tab.Children.Add(CzText.Hint(
             "Pessimistic / Typical / Optimistic read the min / typical / max library "
             + "values (the unfavourable or favourable end of each). Add your own to "
@@ -387,7 +386,7 @@ public sealed partial class ProductionWindow : CzResultsSheet
         // Year table and charts: one tab with a view switch, since both show
         // the same numbers.
         var tablePanel = new DockPanel();
-        var groupRow = new CzStackPanel
+        var groupRow = new StackPanel
             { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 6) };
         var view = new CzSegmented("Table", "Charts")
             { Width = 180, Margin = new Thickness(0, 0, 16, 0) };
@@ -405,7 +404,7 @@ public sealed partial class ProductionWindow : CzResultsSheet
 
         // The charts, hidden until the view switches to them.
         var chartPanel = new DockPanel { Visibility = Visibility.Collapsed };
-        var stackRow = new CzStackPanel
+        var stackRow = new StackPanel
             { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 6) };
         stackRow.Children.Add(CzText.Label("Stack by "));
         _chartBy = new ComboBox
@@ -434,7 +433,7 @@ public sealed partial class ProductionWindow : CzResultsSheet
             FlowDirection = FlowDirection.LeftToRight
         };
         _revenueNote = CzText.Hint(string.Empty);
-        var stack = new CzStackPanel();
+        var stack = new StackPanel();
         stack.Children.Add(CzText.Section("Production, t of fresh harvest per year"));
         stack.Children.Add(_chart);
         stack.Children.Add(CzText.Section("Gross revenue per year (bars) and cumulative (line)"));
