@@ -18,7 +18,6 @@ using RevitLandscapePlugin.Core.Wind;
 using RevitLandscapePlugin.Services;
 using RevitLandscapePlugin.UI;
 using RevitLandscapePlugin.UI.Controls;
-using WinApi = System.Windows.Input;
 using WelroVia.Desktop.Shell;
 
 namespace WelroVia.Desktop
