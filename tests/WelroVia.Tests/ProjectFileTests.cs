@@ -9,7 +9,7 @@ namespace WelroVia.Tests;
 
 /// <summary>
 /// The Project menu: save, save as and open (AppState), recent farm folders, the sample orchard,
-/// and undo / redo, whose snapshots (MainWindow.HelpUndoAndSelfTests.cs) are the project's own JSON.
+/// and undo / redo, whose snapshots (MainWindow.HelpAndUndo.cs) are the project's own JSON.
 /// </summary>
 [Collection("Scene")]
 public class ProjectFileTests
