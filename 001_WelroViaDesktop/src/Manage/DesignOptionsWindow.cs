@@ -15,8 +15,8 @@ using RevitLandscapePlugin.Core.Management;
 using RevitLandscapePlugin.Core.Project;
 using RevitLandscapePlugin.Services;
 using RevitLandscapePlugin.UI.Controls;
-using TestBareBearing = RevitLandscapePlugin.TestScene.SceneProject;
-using TestScene = RevitLandscapePlugin.TestScene.SceneState;
+using SceneProject = RevitLandscapePlugin.TestScene.SceneProject;
+using SceneState = RevitLandscapePlugin.TestScene.SceneState;
 
 namespace WelroVia.Desktop.Manage;
 
@@ -152,7 +152,7 @@ public sealed class DesignOptionsWindow : CzDialogWindow
     private async Task AskSave()
     {
         // The limit of six matches the number of columns the comparison holds.
-        if (Options.Count >= 6)
+        if (Options.Count >= DesignOptions.MaxOptions)
         {
             CzToast.Show(Tx("Six options at most: delete one first."), CzToastKind.Info);
             return;
@@ -258,7 +258,7 @@ public sealed class DesignOptionsWindow : CzDialogWindow
         {
             // The scene is built from this project before the Budget calls. Any failure here lands
             // in the catch below like a Budget error.
-            TestScene.Current = TestBareBearing.ToScene(project, state.Library, false);
+            SceneState.Current = SceneProject.ToScene(project, state.Library, false);
             var data = BudgetService.Data;
             var prices = TestPrices ?? BudgetService.LoadPrices(data.Currency, data.Region);
             // With no prices, the method returns early. Cost, return and currency stay unset,
@@ -333,7 +333,16 @@ public sealed class DesignOptionsWindow : CzDialogWindow
         if (Options.Count == 0) return;
         var dialog = new Microsoft.Win32.SaveFileDialog { FileName = "design-options.csv", Filter = "CSV|*.csv", AddExtension = true };
         if (dialog.ShowDialog(this) == true)
-            File.WriteAllText(dialog.FileName, DesignOptions.Csv(Options), new UTF8Encoding(true));
+        {
+            try
+            {
+                File.WriteAllText(dialog.FileName, DesignOptions.Csv(Options), new UTF8Encoding(true));
+            }
+            catch (IOException ex)
+            {
+                CzToast.Show("CSV not saved (" + ex.Message + ").", CzToastKind.Warning);
+            }
+        }
     }
 
     private async Task SavePdf()

@@ -40,9 +40,8 @@ namespace RevitLandscapePlugin.Services
                 {
                     var list = System.Text.Json.JsonSerializer.Deserialize<PriceList>(
                         File.ReadAllText(path)) ?? new PriceList();
-                    // The dictionary is rebuilt so that price keys match without regard to case,
-                    // which the deserialized dictionary does not do. A missing Prices object
-                    // becomes an empty one.
+                    // The dictionary is rebuilt so that price keys match without regard to case.
+                    // A missing Prices object becomes an empty one.
                     list.Prices = new Dictionary<string, double>(list.Prices ?? new Dictionary<string, double>(),
                         StringComparer.OrdinalIgnoreCase);
                     return list;
@@ -156,13 +155,20 @@ namespace RevitLandscapePlugin.Services
             foreach (var z in runtime.Zones)
             {
                 sb.Append(z.Id).Append(z.HasBoundary ? z.Boundary.Count : 0)
+                    .Append(z.HasBoundary
+                        ? System.Text.Json.JsonSerializer.Serialize(z.Boundary,
+                            new System.Text.Json.JsonSerializerOptions { IncludeFields = true })
+                        : string.Empty)
                     .Append(System.Text.Json.JsonSerializer.Serialize(z.Soil))
                     .Append(System.Text.Json.JsonSerializer.Serialize(z.Water)).Append('|');
             }
             sb.Append(runtime.CurrentAnalysisYearOffset).Append('|').Append(runtime.CurrentAnalysisMonth).Append('|');
             sb.Append(ClimateService.Current?.Name).Append('|')
                 .Append(System.Text.Json.JsonSerializer.Serialize(Data.Settings)).Append('|')
-                .Append(runtime.Library?.Species.Count);
+                .Append(runtime.Library?.Species.Count).Append(':')
+                .Append(runtime.Library == null ? string.Empty
+                    : System.Text.Json.JsonSerializer.Serialize(runtime.Library.Species,
+                        new System.Text.Json.JsonSerializerOptions { IncludeFields = true }));
             sb.Append("|")
                 .Append(System.Text.Json.JsonSerializer.Serialize(RevitLandscapePlugin.TestScene.SceneState.Current.Production))
                 .Append('|')

@@ -13,7 +13,7 @@ namespace RevitLandscapePlugin.Core.Climate
         /// </summary>
         private static readonly int[] Days = { 31, 28, 31, 30, 31, 30, 31, 31, 30, 31, 30, 31 };
         public const double ChillHourThresholdC = 7.2;
-        public const double WeekThresholdC = 12.0;
+        public const double DaysBelowThresholdC = 12.0;
         public const double DailyMeanSpreadC = 3.0;   // assumed ±3 °C around the mean
 
         /// <summary>
@@ -47,22 +47,22 @@ namespace RevitLandscapePlugin.Core.Climate
             double mean = (tminC + tmaxC) / 2.0;
             // Daily means are treated as normal around the monthly mean with a 3 °C spread. A mean
             // of exactly 12 gives z = 0, so half the month's days.
-            return DaysIn(month) * NormalCdf((WeekThresholdC - mean) / DailyMeanSpreadC);
+            return DaysIn(month) * NormalCdf((DaysBelowThresholdC - mean) / DailyMeanSpreadC);
         }
 
-        // From a month's daily (day, tmin, tmax) sequence, keeping day-to-day variation:
-        // chill hours summed per day group and averaged over the groups, and the average
-        // number of entries whose mean T is below 12 °C.
+        // From a month's daily (year, tmin, tmax) sequence, keeping day-to-day variation:
+        // chill hours summed per year and averaged over the years, and the average
+        // number of days per year whose mean T is below 12 °C.
         public static (double chillHours, double daysBelow12) MonthFromDaily(
-            IEnumerable<(int day, double tmin, double tmax)> days)
+            IEnumerable<(int year, double tmin, double tmax)> days)
         {
-            // Entries sharing a day number are added together within their group before the groups
+            // Days of the same year are added together within their group before the groups
             // are averaged.
-            var byDay = days.GroupBy(d => d.day).ToList();
+            var byYear = days.GroupBy(d => d.year).ToList();
             // Empty input returns zeros, because Average would throw on an empty sequence.
-            if (byDay.Count == 0) return (0.0, 0.0);
-            double chill = byDay.Average(g => g.Sum(d => HoursBelow(d.tmin, d.tmax)));
-            double below = byDay.Average(g => g.Count(d => (d.tmin + d.tmax) / 2.0 < WeekThresholdC));
+            if (byYear.Count == 0) return (0.0, 0.0);
+            double chill = byYear.Average(g => g.Sum(d => HoursBelow(d.tmin, d.tmax)));
+            double below = byYear.Average(g => g.Count(d => (d.tmin + d.tmax) / 2.0 < DaysBelowThresholdC));
             return (chill, below);
         }
 

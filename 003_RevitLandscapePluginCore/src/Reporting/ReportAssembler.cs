@@ -337,7 +337,7 @@ namespace RevitLandscapePlugin.Core.Reporting
 
                 _issues.Add(new Issue
                 {
-                    Priority = isRoot && r.Rating <= RootCollisionRating.Yellow ? A3Rows : A4Reasons,
+                    Priority = isRoot && r.Rating <= RootCollisionRating.Yellow ? 35 : 20,
                     Plant = a + " / " + bLabel,
                     Status = isRoot && r.Rating >= RootCollisionRating.Red ? "problem" : "caution",
                     Label = isRoot ? "Root collision" : "Foliage collision",
@@ -392,7 +392,7 @@ namespace RevitLandscapePlugin.Core.Reporting
             // One row a group, where several plants of one kind share the same kind of
             // collision: a number shown as a range (10–12) covers the whole group.
             var rows = GroupedRows(all,
-                result => result.Type + "\u0001" + LabelOf(result.InstanceAId),
+                result => result.Type + "\u0001" + LabelOf(result.InstanceAId) + "\u0001" + LabelOf(result.InstanceBId),
                 members =>
                 {
                     var first = members[0];

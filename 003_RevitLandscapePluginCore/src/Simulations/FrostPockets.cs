@@ -2,169 +2,245 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using RevitLandscapePlugin.Core.Geometry;
+using RevitLandscapePlugin.Core.Pollination;
 
-namespace RevitLandscapePlugin.Core.Simulations
+namespace RevitLandscapePlugin.Core.Simulations;
+
+/// <summary>3.4 Cold-air drainage: a digital dam at every cold-air barrier, then a
+/// depression fill that says where the air would pool, and by how much.</summary>
+public static class FrostPockets
 {
-  /// <summary>Regular DEM grid built from measured point heights; cells without data stay NaN.</summary>
-  public sealed class DemGrid
-  {
-    public double OriginX { get; set; }
-    public double OriginY { get; set; }
-    public double Cell { get; set; } = 1.0;
-    public int Rows { get; set; }
-    public int Cols { get; set; }
-    public double[,] Z { get; set; }
+    /// <summary>
+    /// Depth in metres to class. For example, 0.3 m gives class 2, and 0.75 m or more gives class
+    /// 3.
+    /// </summary>
+    public static int ClassOf(double depth) =>
+        depth < 0.05 ? 0 : depth < 0.25 ? 1 : depth < 0.75 ? 2 : 3;
 
-    public DemGrid() { }
-    /// <summary>A grid over the given heights, Z[row, column], with 1 m cells from the origin.</summary>
-    public DemGrid(double[,] z) { Z = z; Rows = z.GetLength(0); Cols = z.GetLength(1); }
-    /// <summary>Heights z(x, y) taken at every cell centre of a rows × cols grid.</summary>
-    public static DemGrid FromFunction(int rows, int cols, double cell, Func<double, double, double> z)
-    {
-      var g = new DemGrid(new double[rows, cols]) { Cell = cell };
-      for (int r = 0; r < rows; r++)
-        for (int c = 0; c < cols; c++) g.Z[r, c] = z(g.X(c), g.Y(r));
-      return g;
-    }
     /// <summary>
-    /// No-data (NaN) cells count as outside, just like out-of-range indices.
+    /// Any class outside 0-2 is labelled as a deep pool.
     /// </summary>
-    public bool Inside(int r, int c) => r >= 0 && c >= 0 && r < Rows && c < Cols && !double.IsNaN(Z[r, c]);
-    /// <summary>
-    /// Returns (row, column): the row comes from y. Floor makes points below or left of the origin
-    /// negative.
-    /// </summary>
-    public (int r, int c) CellOf(double x, double y) =>
-      ((int)Math.Floor((y - OriginY) / Cell), (int)Math.Floor((x - OriginX) / Cell));
-    /// <summary>
-    /// Cell centre: origin 10, cell 2, column 3 gives 17.
-    /// </summary>
-    public double X(int c) => OriginX + (c + 0.5) * Cell;
-    public double Y(int r) => OriginY + (r + 0.5) * Cell;
+    public static string ClassLabel(int c) => c switch { 0 => "no pooling", 1 => "slight", 2 => "moderate", _ => "deep pool" };
 
-    /// <summary>Interpolates measured heights (x, y, z) onto a grid of the given cell size —
-    /// inverse-distance weighting over neighbouring source cells, NaN where no measurement is
-    /// within reach (no extrapolation).</summary>
-    public static DemGrid FromPoints(IReadOnlyList<(double x, double y, double z)> points, double cell,
-      double margin = 0.0)
+    public static FrostResult Run(DemGrid dem, IReadOnlyList<ColdAirBarrier> barriers,
+        IReadOnlyList<SimPlant> plants, IReadOnlyList<WeatherHour>? hours,
+        double thresholdC = 0.0, double calmWindMs = 2.0)
     {
-      var g = new DemGrid { Cell = cell };
-      // An empty point list throws in Min/Max.
-      g.OriginX = points.Min(p => p.x) - margin; g.OriginY = points.Min(p => p.y) - margin;
-      // Ceiling plus the floor of 1 covers the full extent: x from 0 to 9.5 with 2 m cells gives 5
-      // columns.
-      g.Cols = Math.Max(1, (int)Math.Ceiling((points.Max(p => p.x) + margin - g.OriginX) / cell));
-      g.Rows = Math.Max(1, (int)Math.Ceiling((points.Max(p => p.y) + margin - g.OriginY) / cell));
-      g.Z = new double[g.Rows, g.Cols];
-      // Bucket size is at least 4 cells or twice the mean point spacing: 2500 m² and 100 points
-      // give 2 × 5 = 10 m.
-      double search = Math.Max(cell * 4.0, Math.Sqrt(g.Cols * cell * g.Rows * cell / Math.Max(1, points.Count)) * 2.0);
-      var bySource = new Dictionary<(int, int), List<(double x, double y, double z)>>();
-      foreach (var p in points)
-      {
-        // Buckets are keyed on absolute coordinates, independent of the grid origin.
-        var key = ((int)Math.Floor(p.x / search), (int)Math.Floor(p.y / search));
-        if (!bySource.TryGetValue(key, out var l)) bySource[key] = l = new List<(double, double, double)>();
-        l.Add(p);
-      }
-      for (int r = 0; r < g.Rows; r++)
-        for (int c = 0; c < g.Cols; c++)
+        var result = new FrostResult { Dem = dem };
+        // Dams must be added before the flood, or the fill would ignore the barriers.
+        result.Effective = Effective(dem, barriers);
+        result.Filled = PriorityFlood(dem, result.Effective);
+
+        // Pool depth only counts where there is no barrier: a strip-shaped barrier
+        // wins its own cell and that is not a landscape hollow.
+        var barrierCells = BarrierCells(dem, barriers);
+        result.PoolDepth = new double[dem.Rows, dem.Cols];
+        result.PoolClass = new int[dem.Rows, dem.Cols];
+        for (int row = 0; row < dem.Rows; row++)
+            for (int col = 0; col < dem.Cols; col++)
+            {
+                // Barrier cells keep depth 0 and class 0, and so risk 0.
+                if (!dem.Inside(row, col) || barrierCells.Contains((row, col))) continue;
+                // Depth is measured against the dammed surface, so the dam height itself never
+                // counts as pooling.
+                result.PoolDepth[row, col] = Math.Max(0.0, result.Filled[row, col] - result.Effective[row, col]);
+                result.PoolClass[row, col] = ClassOf(result.PoolDepth[row, col]);
+            }
+        // Accumulation runs on the dammed surface, so flow is routed around the walls.
+        result.FlowAccumulation = Accumulation(dem, result.Effective);
+
+        var meta = result.Meta;
+        bool haveWeather = hours != null && hours.Count > 0;
+        if (!haveWeather) meta.Notes.Add("No hourly temperature (import an EPW file): frost hours unknown - the map shows pooling only.");
+
+        // 3.4.2 Frost hours per month, and the same count per plant inside its bloom;
+        // a cold night against a pool of cold air is one thing, an exposed ridge
+        // on the same night is another, so the hours are multiplied by the
+        // pooling class where the two meet.
+        var frostByMonth = new double[13];
+        // Months index the 13-slot array directly, with slot 0 unused. A month outside 0-12 would
+        // throw.
+        if (haveWeather)
+            foreach (var h in hours!)
+                if (h.TempC <= thresholdC && (double.IsNaN(h.WindMs) || h.WindMs < calmWindMs))
+                    frostByMonth[h.Month]++;
+
+        result.RiskIndex = new double[dem.Rows, dem.Cols];
+        double yearHours = frostByMonth.Sum();
+        for (int row = 0; row < dem.Rows; row++)
+            for (int col = 0; col < dem.Cols; col++)
+                result.RiskIndex[row, col] = result.PoolClass[row, col] * (haveWeather ? yearHours : 1.0);
+
+        // Plants: read the pool where each one stands, and count the frost in
+        // its own bloom when the file has a thermometer.
+        foreach (var p in plants)
         {
-          double cx = g.X(c), cy = g.Y(r);
-          double wsum = 0.0, zsum = 0.0;
-          int k = (int)Math.Floor(cx / search), l = (int)Math.Floor(cy / search);
-          // The search widens ring by ring from 3×3 buckets and stops at the first ring that finds
-          // any point, so inner buckets are never summed twice. Beyond 6 rings the cell stays NaN.
-          for (int dk = 1; dk <= 6 && wsum == 0.0; dk++)
-          {
-            for (int kk = k - dk; kk <= k + dk; kk++)
-              for (int ll = l - dk; ll <= l + dk; ll++)
-                if (bySource.TryGetValue((kk, ll), out var l2))
-                  foreach (var p in l2)
-                  {
-                    double d2 = (p.x - cx) * (p.x - cx) + (p.y - cy) * (p.y - cy);
-                    // Inverse squared distance. The 1e-6 floor lets a point at the cell centre
-                    // dominate without producing infinity.
-                    double w = 1.0 / Math.Max(1e-6, d2);
-                    wsum += w; zsum += w * p.z;
-                  }
-          }
-          g.Z[r, c] = wsum > 0.0 ? zsum / wsum : double.NaN;
+            var (row, col) = dem.CellOf(p.X, p.Y);
+            // A plant standing off the grid gets no entry in Plants at all.
+            if (!dem.Inside(row, col)) continue;
+            var receptive = Pollination.PollinationAnalyzer.ReceptiveMonths(p.Species, out bool _);
+            // If no receptive months are known, shedding months stand in, and only then the whole
+            // year.
+            if (receptive.Count == 0)
+                receptive = Pollination.PollinationAnalyzer.SheddingMonths(p.Species, out bool __);
+            if (receptive.Count == 0) meta.MissingField(p.Name, "bloom months (whole year counted)");
+            // Without weather, plantHours is 1, so RiskIndex equals the class and
+            // FrostHoursInBloom is NaN.
+            double plantHours = haveWeather
+                ? (receptive.Count == 0 ? yearHours : receptive.Sum(m => frostByMonth[m]))
+                : 1.0;
+            double depth = result.PoolDepth[row, col];
+            result.Plants.Add(new FrostPlantRisk
+            {
+                PlantId = p.Id,
+                Label = p.Label,
+                PoolDepthM = depth,
+                PoolClass = ClassOf(depth),
+                FrostHoursInBloom = haveWeather ? plantHours : double.NaN,
+                RiskIndex = ClassOf(depth) * plantHours,
+            });
         }
-      return g;
+        meta.Notes.Add(
+            $"Frost hour: {thresholdC:0.#} C or colder with wind below {calmWindMs:0.#} m/s. " +
+            "Pooling classes: slight 0.05-0.25 m, moderate 0.25-0.75 m, deep above.");
+        meta.Notes.Add("Qualitative: ranks the risk on this site from the terrain and barriers; it does not predict temperatures.");
+        meta.Confidence = "low";
+        return result;
     }
-  }
 
-  /// <summary>A barrier (wall/building run) in plan that obstructs cold-air drainage, with
-  /// height and porosity.</summary>
-  public sealed class ColdAirBarrier
-  {
-    public string Name { get; set; }
-    public List<PointXY> Path { get; set; } = new List<PointXY>();
-    public double HeightM { get; set; }
-    public double Porosity { get; set; }
-  }
-
-  /// <summary>Hourly record from an EnergyPlus .epw weather file (0-based columns: 1 month,
-  /// 2 day, 3 hour, 6 dry-bulb [°C], 8 relative humidity [%], 13 global horizontal irradiance
-  /// [W/m²], 21 wind speed [m/s]).</summary>
-  public readonly struct WeatherHour
-  {
-    public WeatherHour(int month, int day, int hour, double tempC, double windMs,
-      double rhPercent = double.NaN, double ghiWm2 = double.NaN)
-    { Month = month; Day = day; Hour = hour; TempC = tempC; WindMs = windMs;
-      RhPercent = rhPercent; GhiWm2 = ghiWm2; }
-    public int Month { get; init; }
-    public int Day { get; }
-    public int Hour { get; }
-    public double TempC { get; init; }
-    public double WindMs { get; init; }
-    public double RhPercent { get; }
-    public double GhiWm2 { get; }
-    public static List<WeatherHour> ParseEpw(string text)
+    /// <summary>3.4.4 A barrier that would be added next spring: did it put a plant in a pool.</summary>
+    public static List<FrostPlantRisk> NewPoolsFromBarrier(DemGrid dem,
+        IReadOnlyList<ColdAirBarrier> barriers, ColdAirBarrier added, IReadOnlyList<SimPlant> plants)
     {
-      var list = new List<WeatherHour>();
-      // EPW files start with 8 header lines.
-      foreach (string line in text.Split('\n').Skip(8))
-      {
-        string[] f = line.Split(',');
-        // Unparseable numbers become NaN instead of dropping the record.
-        double D(int i) => double.TryParse(f[i], System.Globalization.NumberStyles.Float,
-          System.Globalization.CultureInfo.InvariantCulture, out double v) ? v : double.NaN;
-        // Short lines or non-integer date fields, such as a trailing blank line, are skipped.
-        if (f.Length >= 22 && int.TryParse(f[1], out int mo) && int.TryParse(f[2], out int dy)
-          && int.TryParse(f[3], out int hh))
-          list.Add(new WeatherHour(mo, dy, hh - 1, D(6), D(21), D(8), D(13)));
-      }
-      return list;
+        // Both runs omit weather, so only pool classes are compared.
+        var before = Run(dem, barriers, plants, null).Plants;
+        var after = Run(dem, barriers.Concat(new[] { added }).ToList(), plants, null).Plants;
+        // A plant with no earlier entry is treated as class 0. Only plants whose class rose are
+        // returned.
+        return after.Where(a => a.PoolClass > (before.FirstOrDefault(b => b.PlantId == a.PlantId)?.PoolClass ?? 0)).ToList();
     }
-  }
 
-  /// <summary>Per-plant frost risk: cold-air pool depth and class at the plant position, frost
-  /// hours in the bloom period and a risk index.</summary>
-  public sealed class FrostPlantRisk
-  {
-    public int PlantId { get; set; }
-    public string Label { get; set; }
-    public double PoolDepthM { get; set; }
-    public int PoolClass { get; set; }
-    public double FrostHoursInBloom { get; set; }
-    public double RiskIndex { get; set; }
-  }
+    /// <summary>All barriers at once: the elementwise maximum of their dams.</summary>
+    public static double[,] Effective(DemGrid dem, IReadOnlyList<ColdAirBarrier> barriers)
+    {
+        // The dam is built on a copy, so dem.Z is left unchanged.
+        var z = (double[,])dem.Z.Clone();
+        foreach (var b in barriers ?? new List<ColdAirBarrier>())
+        {
+            // Porosity is clamped to 0-1. For example, a 2 m hedge with porosity 0.25 acts as a
+            // 1.5 m dam.
+            double dam = b.HeightM * (1.0 - Math.Max(0.0, Math.Min(1.0, b.Porosity))); // porous: meshy or wide gaps: the air leaks through
+            foreach (var (r, c) in Cells(dem, b))
+                if (dem.Inside(r, c)) z[r, c] = Math.Max(z[r, c], dem.Z[r, c] + dam);
+        }
+        return z;
+    }
 
-  /// <summary>Result of the frost-pocket / cold-air-drainage analysis: terrain grids, pool depth
-  /// and class, flow accumulation, risk index and the per-plant risks.</summary>
-  public sealed class FrostResult
-  {
-    public SimulationMeta Meta { get; set; } = new SimulationMeta
-      { Name = "Frost pockets / cold-air drainage", Mode = "qualitative" };
-    public DemGrid Dem { get; set; }
-    public double[,] Effective { get; set; }
-    public double[,] Filled { get; set; }
-    public double[,] PoolDepth { get; set; }
-    public int[,] FlowAccumulation { get; set; }
-    public int[,] PoolClass { get; set; }
-    public double[,] RiskIndex { get; set; }
-    public List<FrostPlantRisk> Plants { get; set; } = new List<FrostPlantRisk>();
-  }
+    private static HashSet<(int, int)> BarrierCells(DemGrid dem, IReadOnlyList<ColdAirBarrier> barriers)
+    {
+        var set = new HashSet<(int, int)>();
+        foreach (var b in barriers ?? new List<ColdAirBarrier>())
+            if (b.HeightM * (1.0 - b.Porosity) > 0.01)
+                foreach (var c in Cells(dem, b)) set.Add(c);
+        return set;
+    }
+
+    /// <summary>Cells a barrier line passes over (a few samples per cell).</summary>
+    private static IEnumerable<(int, int)> Cells(DemGrid dem, ColdAirBarrier b)
+    {
+        var set = new HashSet<(int, int)>();
+        // A path with fewer than two points marks no cells.
+        for (int i = 1; i < b.Path.Count; i++)
+        {
+            PointXY a = b.Path[i - 1], c = b.Path[i];
+            double len = Math.Sqrt((c.X - a.X) * (c.X - a.X) + (c.Y - a.Y) * (c.Y - a.Y));
+            // Sampling every quarter cell; n is at least 1, so a zero-length segment still marks
+            // its endpoint.
+            int n = Math.Max(1, (int)Math.Ceiling(len / (dem.Cell / 4.0)));
+            (int r, int cL)? prev = null;
+            for (int k = 0; k <= n; k++)
+            {
+                var cell = dem.CellOf(a.X + (c.X - a.X) * k / n, a.Y + (c.Y - a.Y) * k / n);
+                // On a diagonal step, the corner cell is added as well. The flood moves through 8
+                // neighbours, so a diagonal-only line would let air leak through between two dam
+                // cells.
+                if (prev is { } p && p.r != cell.Item1 && p.cL != cell.Item2) set.Add((p.r, cell.Item2)); // no diagonal gaps
+                set.Add(cell);
+                prev = cell;
+            }
+        }
+        return set;
+    }
+
+    /// <summary>Priority-flood (Barnes et al. 2014): every cell gets the height of the
+    /// lowest way out. Border cells drain, so flow to the border gives the depth zero.</summary>
+    public static double[,] PriorityFlood(DemGrid dem, double[,] z)
+    {
+        var filled = new double[dem.Rows, dem.Cols];
+        var done = new bool[dem.Rows, dem.Cols];
+        // Row and column follow the height in the key, so cells of equal height stay distinct and
+        // none is dropped as a duplicate.
+        var queue = new SortedSet<(double z, int r, int c)>();
+        for (int r = 0; r < dem.Rows; r++)
+            for (int c = 0; c < dem.Cols; c++)
+            {
+                // Cells outside the site are NaN and marked done, so the flood never enters them.
+                if (!dem.Inside(r, c)) { done[r, c] = true; filled[r, c] = double.NaN; continue; }
+                // Cells on the grid edge, or beside an outside cell, drain. They seed the flood at
+                // their own height.
+                if (r == 0 || c == 0 || r == dem.Rows - 1 || c == dem.Cols - 1 || !dem.Inside(r - 1, c) || !dem.Inside(r + 1, c) || !dem.Inside(r, c - 1) || !dem.Inside(r, c + 1))
+                {
+                    filled[r, c] = z[r, c]; done[r, c] = true;
+                    queue.Add((z[r, c], r, c));
+                }
+            }
+        while (queue.Count > 0)
+        {
+            // The lowest open cell is always expanded first. This is what makes each fill level
+            // the lowest way out.
+            var cell = queue.Min!;
+            queue.Remove(cell);
+            for (int dr = -1; dr <= 1; dr++)
+                for (int dc = -1; dc <= 1; dc++)
+                {
+                    if (dr == 0 && dc == 0) continue;
+                    int r = cell.r + dr, c = cell.c + dc;
+                    if (r < 0 || c < 0 || r >= dem.Rows || c >= dem.Cols || done[r, c]) continue;
+                    done[r, c] = true;
+                    // The fill never lowers terrain. A cell below its parent is raised to the
+                    // parent's level.
+                    filled[r, c] = Math.Max(z[r, c], cell.z);
+                    queue.Add((filled[r, c], r, c));
+                }
+        }
+        return filled;
+    }
+
+    /// <summary>Steepest-descent flow accumulation: +1 per cell that drains through.</summary>
+    public static int[,] Accumulation(DemGrid dem, double[,] z)
+    {
+        var acc = new int[dem.Rows, dem.Cols];
+        var cells = new List<(int r, int c)>();
+        for (int r = 0; r < dem.Rows; r++)
+            for (int c = 0; c < dem.Cols; c++)
+                if (dem.Inside(r, c)) { cells.Add((r, c)); acc[r, c] = 1; }
+        foreach (var cell in cells.OrderByDescending(x => z[x.r, x.c])) // highest first: a cell is complete before it passes on
+        {
+            var (sr, sc) = (-1, -1);
+            // Only a strictly positive drop passes flow on. Flats and pits keep their count, and
+            // the order among equal heights does not matter.
+            double best = 0;
+            for (int dr = -1; dr <= 1; dr++)
+                for (int dc = -1; dc <= 1; dc++)
+                {
+                    if (dr == 0 && dc == 0 || !dem.Inside(cell.r + dr, cell.c + dc)) continue;
+                    // Diagonal drops are divided by √2 to account for the longer step. For
+                    // example, a 1 m drop diagonally counts as about 0.71.
+                    double drop = (z[cell.r, cell.c] - z[cell.r + dr, cell.c + dc]) / ((dr != 0 && dc != 0) ? Math.Sqrt(2) : 1);
+                    if (drop > best) { best = drop; (sr, sc) = (cell.r + dr, cell.c + dc); }
+                }
+            if (sr >= 0) acc[sr, sc] += acc[cell.r, cell.c];
+        }
+        return acc;
+    }
 }

@@ -28,7 +28,7 @@ namespace RevitLandscapePlugin.Core.Reporting
             foreach (var hz in idRed)
                 _issues.Add(new Issue
                 {
-                    Priority = CardsPerSheet, Plant = string.IsNullOrEmpty(hz.ZoneId) ? "Irrigation" : hz.ZoneId,
+                    Priority = 12, Plant = string.IsNullOrEmpty(hz.ZoneId) ? "Irrigation" : hz.ZoneId,
                     Status = "problem", Label = "Water too saline",
                     Why = hz.Text,
                     Todo = "Use better water, a more salt-tolerant planting, or accept that leaching cannot compensate.", Mark = "#c5221f"
@@ -133,7 +133,7 @@ namespace RevitLandscapePlugin.Core.Reporting
                         Cell(p.Planned != null && p.Future != null
                              ? (p.Planned.EmitterCount + " / " + p.Future.YearFive.EmitterCount + " / " + p.Future.Maturity.EmitterCount)
                              : (p.Future != null ? (p.Now.EmitterCount + " / " + p.Future.YearFive.EmitterCount + " / " + p.Future.Maturity.EmitterCount) : string.Empty), true),
-                        Cell(p.Now.RingDiameterM != null
+                        Cell(p.Now.RingDiameterM != null && p.Future != null
                              ? Num(p.Now.RingDiameterM.Value / 2.0) + " / "
                                + Num(p.Future.YearFive.RingDiameterM.GetValueOrDefault() / 2.0) + " / "
                                + Num(p.Future.Maturity.RingDiameterM.GetValueOrDefault() / 2.0)
@@ -208,8 +208,8 @@ namespace RevitLandscapePlugin.Core.Reporting
             if (!string.IsNullOrWhiteSpace(sys.FiltrationNote)) Row("Filtration", sys.FiltrationNote);
             // Assumptions follow the fixed system rows in the order the dictionary gives them.
             foreach (var a in d.Assumptions) Row(a.Key, a.Value);
-            // A3 sheets take 22 rows; other sizes use CardsPerSheet.
-            TableSheets(def, kvCols, kv, "System card, data sources and assumptions", "Nothing to show", "No system data.", _a3 ? 22 : CardsPerSheet)[0]["tableNotes"] = InfoBars(new[]
+            // A3 sheets take 22 rows; other sizes 12.
+            TableSheets(def, kvCols, kv, "System card, data sources and assumptions", "Nothing to show", "No system data.", _a3 ? 22 : 12)[0]["tableNotes"] = InfoBars(new[]
             {
                 ("info", "Design brief only", IrrigationDisclaimer + " Values marked estimated are typical screening figures: replace them with soil-test or manufacturer values when you have them.")
             });

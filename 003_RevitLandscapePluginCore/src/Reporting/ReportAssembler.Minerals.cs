@@ -6,9 +6,9 @@ using RevitLandscapePlugin.Core.Tolerance; namespace RevitLandscapePlugin.Core.R
             // Results missing any of the three ratings are left out of every count, row and note
             // below.
             var plants=results.Where(r=>r.Phosphorus!=null && r.Potassium!=null && r.Iron!=null).ToList();
-            // Plants that are all adequate, or an empty list, get a single empty table and an
+            // An empty list gets a single empty table and an
             // early return, still chained after lastTable.
-            if(!plants.Any(r=>r.Phosphorus.Status!=MineralStatus.Adequate || r.Potassium.Status!=MineralStatus.Adequate || r.Iron.Status!=MineralStatus.Adequate)){
+            if(plants.Count==0){
                 var sheets=TableSheets(section,new List<Dictionary<string,object>>{Col("Plant",false)},new List<Dictionary<string,object>>(),"Phosphorus, potassium and iron","Phosphorus, potassium and iron are not rated","Enter the soil test (phosphorus, potassium, pH) and the irrigation water bicarbonate in the Site Soil & Water Profile, and rate each species' needs in the Plant Library.");
                 if(lastTable!=null) _continuations.Add((lastTable,sheets[0])); return;
             }
@@ -28,7 +28,7 @@ using RevitLandscapePlugin.Core.Tolerance; namespace RevitLandscapePlugin.Core.R
                 // group.
                 foreach(var a in inputs) if(a.Status==MineralStatus.Watch || a.Status==MineralStatus.LikelyShort) { var bb=MineralBadge(a.Status);reasons.Add(D(("status",bb.Item1),("label",bb.Item2),("plant",CommonName(sp)+" "+ids),("factor",a.Nutrient),("text",a.Reason)));_issues.Add(new Issue{Priority=a.Status==MineralStatus.LikelyShort?35:75,Plant=CommonName(sp)+" "+ids,Species=CommonName(sp),Ids=g.Select(x=>x.InstanceId).ToList(),Status=bb.Item1,Label=bb.Item2,Why=a.Nutrient+": "+a.Reason,Todo=ReportText.TodoForMineral(a.Nutrient),Mark=a.Status==MineralStatus.LikelyShort?"#c5221f":"#f2c94c"});}
                 rows.Add((cellObj,reasons));}
-            int cap=_a3?A3MatrixRows:7; var pages=Chunk(rows,cap);
+            int cap=_a3?A3MatrixRows:A4MatrixRows; var pages=Chunk(rows,cap);
             // These are the nutrients that are NoData for every rated plant, and they drive the
             // warning on the first page only.
             var dataFactors=new[]{ "Phosphorus", "Potassium", "Iron" }.Where(t=>{switch(t){case "Phosphorus":return plants.All(r=>r.Phosphorus.Status==MineralStatus.NoData);case "Potassium":return plants.All(r=>r.Potassium.Status==MineralStatus.NoData);default:return plants.All(r=>r.Iron.Status==MineralStatus.NoData);}}).Select(t=>t).ToList();
