@@ -114,7 +114,7 @@ public static class AiSpeciesAnswer
         foreach (var drop in new[] { "_sources", "_data_quality", "_value_sources", "_library", "image_path" }) start.Remove(drop);
 
         // Which fields this library has, and how deep.
-        var known = new HashSet<string>(KnownPaths(JsonNode.Parse(JsonSerializer.Serialize(example))!.AsObject()), StringComparer.Ordinal);
+        var known = new HashSet<string>(Leaves(JsonNode.Parse(JsonSerializer.Serialize(example))!.AsObject(), withNulls: true).Select(l => l.Path), StringComparer.Ordinal);
 
         // Each field on its own: one field that is the wrong kind of value must not throw
         // the whole answer away.
@@ -224,14 +224,14 @@ public static class AiSpeciesAnswer
     /// Every leaf value of a JSON object, with its path: primitives and arrays count as
     /// leaves, nested objects are walked. Null values are skipped.
     /// </summary>
-    public static IEnumerable<(string Path, JsonNode Value)> Leaves(JsonObject o, string prefix = "")
+    public static IEnumerable<(string Path, JsonNode Value)> Leaves(JsonObject o, string prefix = "", bool withNulls = false)
     {
         foreach (var kv in o)
         {
             var path = prefix.Length == 0 ? kv.Key : prefix + "." + kv.Key;
-            if (kv.Value == null) continue;
+            if (kv.Value == null && !withNulls) continue;
             // Arrays are leaves and are not walked into.
-            if (kv.Value is JsonObject child) { foreach (var leaf in Leaves(child, path)) yield return leaf; continue; }
+            if (kv.Value is JsonObject child) { foreach (var leaf in Leaves(child, path, withNulls)) yield return leaf; continue; }
             yield return (path, kv.Value);
         }
     }
@@ -281,16 +281,6 @@ public static class AiSpeciesAnswer
         }
         // Numbers with no known bounds are refused only when extreme.
         return d is < -1e6 or > 1e7 ? "far outside what is possible" : null;
-    }
-
-    private static IEnumerable<string> KnownPaths(JsonObject o, string prefix = "")
-    {
-        foreach (var kv in o)
-        {
-            var path = prefix.Length == 0 ? kv.Key : prefix + "." + kv.Key;
-            if (kv.Value is JsonObject child) { foreach (var p in KnownPaths(child, path)) yield return p; continue; }
-            yield return path;
-        }
     }
 
     private static double? Number(JsonObject root, string path)
