@@ -135,6 +135,8 @@ namespace RevitLandscapePlugin.Services
         }
 
         private static string _cacheKey;
+        // One options instance, so its type metadata is built once rather than on every key.
+        private static readonly System.Text.Json.JsonSerializerOptions KeyJson = new System.Text.Json.JsonSerializerOptions { IncludeFields = true };
         private static (EstablishmentQuantities Establishment, List<YearQuantities> Years, List<string> Notes, double AreaHectares, int TreeCount) _cache;
 
         // Everything the quantities depend on, in the land plan AND the crop fields (both feed BudgetQuantities.Year): the plants, the zones, the year and month being looked at, the climate, the budget settings (water patterns, labor rate, horizon are all there), the species library, and the last production calculation (its site factors multiply the fruit quantity; its timestamp goes in the key). Freeform on purpose - it may change whenever anything does; a false miss just recalculates.
@@ -156,8 +158,7 @@ namespace RevitLandscapePlugin.Services
             {
                 sb.Append(z.Id).Append(z.HasBoundary ? z.Boundary.Count : 0)
                     .Append(z.HasBoundary
-                        ? System.Text.Json.JsonSerializer.Serialize(z.Boundary,
-                            new System.Text.Json.JsonSerializerOptions { IncludeFields = true })
+                        ? System.Text.Json.JsonSerializer.Serialize(z.Boundary, KeyJson)
                         : string.Empty)
                     .Append(System.Text.Json.JsonSerializer.Serialize(z.Soil))
                     .Append(System.Text.Json.JsonSerializer.Serialize(z.Water)).Append('|');
@@ -167,8 +168,7 @@ namespace RevitLandscapePlugin.Services
                 .Append(System.Text.Json.JsonSerializer.Serialize(Data.Settings)).Append('|')
                 .Append(runtime.Library?.Species.Count).Append(':')
                 .Append(runtime.Library == null ? string.Empty
-                    : System.Text.Json.JsonSerializer.Serialize(runtime.Library.Species,
-                        new System.Text.Json.JsonSerializerOptions { IncludeFields = true }));
+                    : System.Text.Json.JsonSerializer.Serialize(runtime.Library.Species, KeyJson));
             sb.Append("|")
                 .Append(System.Text.Json.JsonSerializer.Serialize(RevitLandscapePlugin.TestScene.SceneState.Current.Production))
                 .Append('|')
