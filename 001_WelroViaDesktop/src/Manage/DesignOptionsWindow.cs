@@ -338,7 +338,7 @@ public sealed class DesignOptionsWindow : CzDialogWindow
             {
                 File.WriteAllText(dialog.FileName, DesignOptions.Csv(Options), new UTF8Encoding(true));
             }
-            catch (IOException ex)
+            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
             {
                 CzToast.Show("CSV not saved (" + ex.Message + ").", CzToastKind.Warning);
             }

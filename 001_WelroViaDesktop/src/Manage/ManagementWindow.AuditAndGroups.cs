@@ -203,7 +203,7 @@ public sealed partial class ManagementWindow : CzDialogWindow
         if (dialog.ShowDialog(this) != true) return;
         // The UTF-8 byte order mark lets Excel read non-ASCII text in the CSV correctly.
         try { System.IO.File.WriteAllText(dialog.FileName, csv, new System.Text.UTF8Encoding(true)); }
-        catch (System.IO.IOException ex) { CzToast.Show("CSV not saved (" + ex.Message + ").", CzToastKind.Warning); return; }
+        catch (Exception ex) when (ex is System.IO.IOException || ex is UnauthorizedAccessException) { CzToast.Show("CSV not saved (" + ex.Message + ").", CzToastKind.Warning); return; }
         CzToast.Show("Saved " + System.IO.Path.GetFileName(dialog.FileName), CzToastKind.Done);
     }
 

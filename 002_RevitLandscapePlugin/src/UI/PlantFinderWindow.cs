@@ -269,7 +269,7 @@ public sealed class PlantFinderWindow : CzAnalysisResultsWindow
         var dlg = new SaveFileDialog { Filter = "CSV (*.csv)|*.csv", FileName = "plant-search-conditions.csv" };
         if (!dlg.ShowDialog(this).GetValueOrDefault()) return;
         try { System.IO.File.WriteAllText(dlg.FileName, Read().ToCsv()); }
-        catch (System.IO.IOException ex) { StatusLabel.Text = "Not saved: " + ex.Message; return; }
+        catch (Exception ex) when (ex is System.IO.IOException || ex is UnauthorizedAccessException) { StatusLabel.Text = "Not saved: " + ex.Message; return; }
         StatusLabel.Text = "Saved " + dlg.FileName;
     }
 
