@@ -105,11 +105,16 @@ public sealed class AppState
     {
         if (!System.IO.File.Exists(LibraryPath)) return;
         var fresh = PlantLibrary.LoadFromFile(LibraryPath);
-        // Species the project carries but the library lacks stay loadable.
-        foreach (var s in Project.Species.Where(
-                     s => s?.Id != null && !fresh.Contains(s.Id)))
-            fresh.AddOrReplace(s);
+        KeepProjectSpecies(fresh);
         Library = fresh;
+    }
+
+    /// <summary>Species the project carries but the library lacks ride along with it and stay loadable.</summary>
+    private void KeepProjectSpecies(PlantLibrary library)
+    {
+        foreach (var s in Project.Species.Where(
+                     s => s?.Id != null && !library.Contains(s.Id)))
+            library.AddOrReplace(s);
     }
 
     public static WelroViaProject NewProject(string name) => new()
@@ -135,10 +140,7 @@ public sealed class AppState
         // Path is left as it was, and the project is marked unsaved.
         Project = project;
         Dirty = true;
-        // The project's own species ride along with the library.
-        foreach (var s in Project.Species.Where(
-                     s => s?.Id != null && !Library.Contains(s.Id)))
-            Library.AddOrReplace(s);
+        KeepProjectSpecies(Library);
     }
 
     public void Open(string path)
@@ -147,10 +149,7 @@ public sealed class AppState
         Path = path;
         Dirty = false;
         Viewer3DMapSink.Clear();
-        // The project's own species ride along with the library.
-        foreach (var s in Project.Species.Where(
-                     s => s?.Id != null && !Library.Contains(s.Id)))
-            Library.AddOrReplace(s);
+        KeepProjectSpecies(Library);
 
         // Raw envelopes get the same inference the app's own save path runs.
         NoteHarvestTrees();
