@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.Net;
 using System.Text.RegularExpressions;
+using RevitLandscapePlugin.Core.Budget;
 using RevitLandscapePlugin.Core.Nutrient;
 using RevitLandscapePlugin.Core.Project;
 using RevitLandscapePlugin.Core.Reporting;
@@ -205,5 +206,22 @@ public class FullReportTests
         var text = Text(ReportTemplateEngine.Render(ReportAssembler.Build(inputs)));
 
         Assert.Matches(@"S\d · Old grove - Olive 'Chemlali' 16 \S+ 5 x 5 \d+ · \S+ in row: already; across: already", text);
+    }
+    [Fact]
+    public void Budget_costs_by_category_count_the_lines_without_a_price_as_the_total_does()
+    {
+        new Sample();
+        var inputs = Inputs();
+        var (q, years, _, _, _) = BudgetService.Gather(null);
+        var prices = new PriceList { Currency = "TND" };
+        prices.Set("stake", 2.5);
+        inputs.Budget = new ReportBudgetInput { Plan = BudgetEngine.Build(q, years, prices, BudgetService.Data.Settings, null) };
+
+        var text = Text(ReportTemplateEngine.Render(ReportAssembler.Build(inputs)));
+
+        // Only the stake is priced: the plants lack theirs, the contingency needs none, and the rows add up to the total.
+        Assert.Contains("Lines without a price Plants 0 0 0 0 2 Replacement stock 0 0 0 0 2", text);
+        Assert.Contains("Contingency 12 0 0 0 0 Labour", text);
+        Assert.Contains($"Total 126 0 0 0 {inputs.Budget.Plan.ToFill.Count} ", text);
     }
 }

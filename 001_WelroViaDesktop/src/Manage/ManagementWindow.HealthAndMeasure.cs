@@ -288,7 +288,7 @@ public sealed partial class ManagementWindow : CzDialogWindow
             stockItem.KPct = values.FirstOrDefault(v => v.Field.Key == "k_pct").Get() is double c ? c : stockItem.KPct;
             var diary = new Treatment { Date = date(), Time = "00:00", Note = notes() };
             if (!string.IsNullOrEmpty(zone())) diary.ZoneIds.Add(zone());
-            diary.Products.Add(new TreatmentProduct { ItemId = stockItem.Id, Quantity = values.FirstOrDefault(v => v.Field.Key == "quantity_kg").Get()!.Value });
+            diary.Products.Add(new TreatmentProduct { ItemId = stockItem.Id, Quantity = values.FirstOrDefault(v => v.Field.Key == "quantity_kg").Get() ?? 0 });
             ManagementEngine.SaveTreatment(_data, diary);
             Changed();
             return;

@@ -163,6 +163,9 @@ public sealed class ImpactsCareEditorSection
             Pairs(b).Where(p => !double.IsNaN(Key(p.K))).Select(p => new SizeClassHours { MaxHeightM = Key(p.K), Hours = p.V })
             .OrderBy(x => x.MaxHeightM).ToList() is { Count: > 0 } l ? l : null;
 
+        // Operation names must be unique. ToDictionary throws on a repeated name, so "mowing:0.02;
+        // mowing:0.03" fails the whole commit before anything is written.
+        var mach = Pairs(_machine).ToDictionary(p => p.K, p => p.V);
         // The existing object is updated in place, so members this form doesn't set keep their
         // values. It is replaced by null only when IsEmpty.
         var c = s.Care ?? new CareData();
@@ -174,9 +177,6 @@ public sealed class ImpactsCareEditorSection
             .OrderBy(x => x.AgeYears).ToList() is { Count: > 0 } em ? em : null;
         c.MortalityYear1Percent = Num(_mort1);
         c.MortalityLaterPercent = Num(_mortLater);
-        // Operation names must be unique. ToDictionary throws on a repeated name, so "mowing:0.02;
-        // mowing:0.03" fails the whole commit.
-        var mach = Pairs(_machine).ToDictionary(p => p.K, p => p.V);
         c.MachineHoursPerTree = mach.Count == 0 ? null : mach;
         s.Care = c.IsEmpty ? null : c;
 

@@ -55,7 +55,7 @@ public sealed partial class ProductionWindow : Controls.CzResultsSheet
                         : "in a typical year-to-year climate";
 
         SetVerdict(new Controls.CzVerdictInfo(
-            summary.Count > 0 ? Controls.CzVerdictKind.Warn : Controls.CzVerdictKind.Warn,
+            summary.Count > 0 ? Controls.CzVerdictKind.Warn : Controls.CzVerdictKind.Ok,
             $"About {Tons(forecast.SiteKg.Sum())} t of harvest over {forecast.Horizon} years {basisPhrase}",
             string.Join(" ", facts)));
 

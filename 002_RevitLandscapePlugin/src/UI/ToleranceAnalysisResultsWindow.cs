@@ -382,6 +382,7 @@ public sealed class ToleranceAnalysisResultsWindow : CzResultsSheet
         // The map picker is only offered when the host can highlight the model.
         if (_model?.Highlight != null)
         {
+            if (_mapCombo.Parent is Panel oldBar) { oldBar.Children.Remove(_mapCombo); }
             bar.Children.Add(_mapCombo);
         }
 

@@ -85,8 +85,8 @@ namespace RevitLandscapePlugin.Core.Production
         /// </summary>
         public double? PricePerUnit { get; set; }
         /// <summary>
-        /// Yearly change applied from the forecast start onwards, fraction —
-        /// 0 holds the price flat, 0.03 grows it 3% a year, -0.05 erodes it.
+        /// Yearly change applied from the forecast start onwards, in percent —
+        /// 0 holds the price flat, 3 grows it 3% a year, -5 erodes it.
         /// </summary>
         public double YearlyChangePct { get; set; }
         /// <summary>

@@ -72,7 +72,7 @@ namespace RevitLandscapePlugin.Core.Reporting
                     var cells = new List<Dictionary<string, object>> { Cell(g.Key) };
                     foreach (var p in probe)
                         cells.Add(Cell(Group(g.Select(p.Value).Where(v => v.HasValue).Sum(v => v.Value))));
-                    cells.Add(Cell(g.Count(l => l.PriceKey == null).ToString(CultureInfo.InvariantCulture)));
+                    cells.Add(Cell(g.Count(l => !l.Priced).ToString(CultureInfo.InvariantCulture)));
                     return D(("cells", cells));
                 })
                 .ToList();
