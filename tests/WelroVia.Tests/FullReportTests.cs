@@ -207,6 +207,7 @@ public class FullReportTests
 
         Assert.Matches(@"S\d · Old grove - Olive 'Chemlali' 16 \S+ 5 x 5 \d+ · \S+ in row: already; across: already", text);
     }
+
     [Fact]
     public void Budget_costs_by_category_count_the_lines_without_a_price_as_the_total_does()
     {
